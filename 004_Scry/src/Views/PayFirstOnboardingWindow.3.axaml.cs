@@ -1,0 +1,7 @@
+using Avalonia.Controls;
+
+namespace Scry.Views;
+
+public partial class PayFirstOnboardingWindow : Window
+{
+}
