@@ -12,6 +12,7 @@ using SIPSorcery.Net;
 using SIPSorceryMedia.Abstractions;
 using System.Net.Http;
 using ScryLinuxHost.Services;
+using Scry.Shared.FileTransfer;
 
 namespace Scry.Client;
 

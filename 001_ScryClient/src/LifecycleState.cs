@@ -72,7 +72,8 @@ internal sealed record LifecycleState
 
   /** Teardown to attach-completion or actual Close. */
   public bool IsLive =>
-    Phase is LifecyclePhase.Opening or LifecyclePhase.Connecting or LifecyclePhase.Connected or LifecyclePhase.Closing;
+    Phase is LifecyclePhase.Opening or LifecyclePhase.Connecting or LifecyclePhase.Connected
+      or LifecyclePhase.Recovering or LifecyclePhase.Rebuilding or LifecyclePhase.Closing;
 
   /// <summary>
   /// Only unattended sessions may be rebuilt in place; every other kind needs a fresh session.

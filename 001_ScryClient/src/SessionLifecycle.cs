@@ -4,6 +4,9 @@ namespace Scry.Client;
 // optional text of its own.
 internal sealed record SessionFailure(FailureKey Key, FailureTone Tone, string Reason, string? Text = null)
 {
+	/// <summary>No failure: the value a state holds until something fails.</summary>
+	public static readonly SessionFailure None = new(FailureKey.None, FailureTone.Failed, "none");
+
 	public static SessionFailure Of(FailureKey key) => key switch
 	{
 		FailureKey.EndHost => new SessionFailure(key, FailureTone.Ended, "host_ended"),

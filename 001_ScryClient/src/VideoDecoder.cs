@@ -1,5 +1,4 @@
 using Microsoft.Extensions.Logging;
-using Scry.Linux.Backend;
 using ScryLinuxHost.Services;
 using SIPSorceryMedia.Abstractions;
 using SIPSorceryMedia.Encoders;

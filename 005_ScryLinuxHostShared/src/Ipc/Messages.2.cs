@@ -63,7 +63,7 @@ public sealed record VirtualDisplayRemoveBody(
     [property: JsonPropertyName("screenHeight")] int ScreenHeight = 0,
     [property: JsonPropertyName("screenWidthMm")] int ScreenWidthMm = 0,
     [property: JsonPropertyName("screenHeightMm")] int ScreenHeightMm = 0,
-    [property: JsonPropertyName("stage")] string Stage = StageOff,
+    [property: JsonPropertyName("stage")] string Stage = VirtualDisplayRemoveBody.StageOff,
     [property: JsonPropertyName("settle")]
     bool Settle = false)
 {

@@ -62,6 +62,12 @@ public sealed class RelayClient
     public event Action<PresenceState, string?>? PresenceStateChanged;
 
     /// <summary>
+    /// Raised when the relay refuses the presence handshake with 401/403 (and no heal took over):
+    /// device id, HTTP status, and the refused token.
+    /// </summary>
+    public event Action<string, int, string>? PresenceRegistrationRejected;
+
+    /// <summary>
     /// <paramref name="tokenProvider"/> supplies the bearer token used to re-register a device when
     /// the presence socket is refused. <paramref name="platform"/> defaults to <c>linux</c>.
     /// <paramref name="log"/> is an optional trace hook; null = silent.
@@ -323,6 +329,8 @@ public sealed class RelayClient
                 ws.Dispose();
                 return;
             }
+            if (ws.HttpStatusCode is HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden && _deviceId is { } refusedDevice)
+                PresenceRegistrationRejected?.Invoke(refusedDevice, (int)ws.HttpStatusCode, credential.Token);
             ws.Dispose();
             SetState(PresenceState.Error, "presence connect failed: " + ex.Message);
             ScheduleReconnect();

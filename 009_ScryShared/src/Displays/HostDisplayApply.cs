@@ -1,32 +1,4 @@
 namespace Scry.Shared.Displays;
-/// <summary>One current display mode, as Windows reports it, with its real pixel size.</summary>
-/// <param name="PixelWidth">Actual width of the display surface in pixels.</param>
-/// <param name="PixelHeight">Actual height of the display surface in pixels.</param>
-/// <param name="RefreshHz">Refresh rate that surface is reported at, in whole hertz. Windows reports cheap panels rounded, like 59 for 59.94.</param>
-/// <param name="BitsPerPixel">Colour depth of that mode; matching it keeps a change to just the size and rate the user asked for.</param>
-/// <param name="Interlaced">Whether the mode alternates lines rather than drawing a frame at once; a mode is only usable when false.</param>
-/// <param name="FixedOutput">0 if the hardware can draw this mode; anything else means it only exists for the server.</param>
-public readonly record struct HostDisplayModeInfo(int PixelWidth, int PixelHeight, int RefreshHz, int BitsPerPixel, bool Interlaced, int FixedOutput);
-
-/// <summary>
-/// A mode as the client sees it: Windows reports sizes in pixels, but the viewer lays itself out in
-/// device-independent units, and DPI scaling makes those one and the same only on a 100% display.
-/// </summary>
-/// <param name="Index">The position of the usable mode it came from, so a pick maps back to that mode.</param>
-/// <param name="Width">Its width in the client's layout units.</param>
-/// <param name="Height">Its height in the client's layout units.</param>
-/// <param name="PixelWidth">Its actual surface width, the number that is compared to the client's.</param>
-/// <param name="PixelHeight">Its actual surface height.</param>
-/// <param name="RefreshHz">Its reported refresh rate.</param>
-public readonly record struct HostDisplayCandidate(int Index, int Width, int Height, int PixelWidth, int PixelHeight, int RefreshHz)
-{
-    /// <summary>Proportions, which is what "the same resolution at a higher DPI" actually is.</summary>
-    public double Ratio => (double)PixelWidth / PixelHeight;
-
-    /// <summary>Surface area, the gap that decides which non-identical mode fits best.</summary>
-    public double Area => (double)PixelWidth * PixelHeight;
-}
-
 /// <summary>
 /// The client's drawable area, in its own layout units, with the DPI it is drawn at. These three numbers
 /// arrive separately and are only meaningful together, which is why they are one value.

@@ -24,11 +24,11 @@ public sealed record SecondDisplayPlan(
         new(SecondDisplayPlanKind.Refuse, DetailCode: detailCode);
 
     public static SecondDisplayPlan Show(int displayId) =>
-        new(SecondDisplayPlanKind.Show, DisplayId: displayId);
+        new(SecondDisplayPlanKind.Open, DisplayId: displayId);
 
     /// <summary>
     /// A virtual plan names no display id; only the size for the display to create.
     /// </summary>
     public static SecondDisplayPlan Virtual(PixelSize size) =>
-        new(SecondDisplayPlanKind.Virtual, Size: size);
+        new(SecondDisplayPlanKind.OpenVirtual, Size: size);
 }

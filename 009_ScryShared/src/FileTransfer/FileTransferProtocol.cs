@@ -17,6 +17,9 @@ public static class FileTransferProtocol
     public const string ChannelLabel = "scry-file";
     public const string CapabilityFeature = "file_transfer";
 
+    /// <summary>A receive is written beside its target under this suffix until it verifies.</summary>
+    public const string PartExtension = ".part";
+
     /// <summary>
     /// Binary-side prefix: fileIdHash (4 bytes LE) + chunkIndex (u64 LE).
     /// </summary>

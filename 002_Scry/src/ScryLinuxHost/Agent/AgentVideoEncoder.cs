@@ -96,26 +96,26 @@ public sealed class AgentVideoEncoder : IAsyncDisposable
     /// The backpressure decision is taken here, before the IPC write; a dropped frame is
     /// counted in <see cref="_framesDropped"/> and triggers a throttled keyframe request.
     /// </summary>
-    public void OnFrameCaptured(ScryLinuxHost.Services.CapturedFrame frame)
+    public void OnFrameCaptured(Scry.Core.Platform.CapturedFrame frame)
     {
         // Empty payloads are never enqueued, and nothing is accepted once disposal has started.
         if (_cts.IsCancellationRequested || frame.Payload.Length == 0) return;
-        string codec = frame.Codec == ScryLinuxHost.Services.VideoCodec.Vp8 ? "VP8" : "H264";
+        string codec = frame.Codec == Scry.Core.Platform.VideoCodec.VP8 ? "VP8" : "H264";
         bool isKeyframe = ScryLinuxHost.Shared.Video.VideoKeyframe.IsKeyframe(codec, frame.Payload);
         // Pre-enqueue backpressure on the current pending depth.
-        if (ScryLinuxHost.Shared.Video.FrameBackpressure.Decide(Volatile.Read(ref _pending), isKeyframe) == ScryLinuxHost.Shared.Video.FrameBackpressure.Action.Drop)
+        if (ScryLinuxHost.Shared.Video.FrameBackpressure.Decide(Volatile.Read(ref _pending), isKeyframe) == ScryLinuxHost.Shared.Video.FrameBackpressure.Action.DropAndRequestKeyframe)
         {
             Interlocked.Increment(ref _framesDropped);
             MaybeRequestKeyframe();
             return;
         }
         FrameBody body = new(
-            Width: frame.Width, Height: frame.Height, StrideBytes: 0,
+            Width: frame.Width, Height: frame.Height, Stride: 0,
             Codec: codec,
             FrameId: Interlocked.Increment(ref _frameId),
             IsKeyFrame: isKeyframe,
             // Agent send-time on the monotonic TickCount64 clock, taken at enqueue.
-            SentUpstreamMonotonicMs: Environment.TickCount64,
+            CaptureTicks: Environment.TickCount64,
             Slot: _slot);
         // Bump pending on the producer thread; the pump decrements after its write attempt.
         Interlocked.Increment(ref _pending);

@@ -1,6 +1,7 @@
 using Microsoft.Extensions.Logging;
 using ScryLinuxHost.Services;
 using ScryLinuxHost.Utilities;
+using Scry.Core.Relay;
 
 namespace ScryLinuxHost.Service.Services;
 
@@ -80,7 +81,7 @@ public sealed class HostServiceContext : IAsyncDisposable
         var entitlement = new EntitlementService(analytics);
 
         // Relay client with the default handler and hub URL.
-        var relay = new RelayClient(config);
+        var relay = new RelayClient(config.RelayBaseUrl);
 
         var ctx = new HostServiceContext(log, config, device, analytics, account, entitlement, relay);
 
