@@ -179,7 +179,9 @@ public sealed class ClientSessionController
                 var dc = _inputChannel;
                 // File-transfer control messages share the input channel and are silently lost
                 // while it is closed.
-                if (dc != null) SendSystemEventOnChannel(dc, eventName, ToNullableDict(extra));
+                if (dc == null || dc.readyState != RTCDataChannelState.open) return false;
+                SendSystemEventOnChannel(dc, eventName, extra);
+                return true;
             },
             SendChunk = frame =>
             {
@@ -1262,7 +1264,7 @@ public sealed class ClientSessionController
             _inputReady = false;
             InputReadyChanged?.Invoke(false);
         }
-        try { FileTransfer.FileLaneClosed(); } catch { }
+        try { FileTransfer.SessionEnded(); } catch { }
     }
 
     private void OnInputChannelMessage(RTCDataChannel dc, DataChannelPayloadProtocols protocol, byte[] data)
@@ -1305,7 +1307,7 @@ public sealed class ClientSessionController
         ch.onopen += OnFileChannelOpen;
         ch.onclose += () =>
         {
-            try { FileTransfer.FileLaneClosed(); } catch { }
+            try { FileTransfer.SessionEnded(); } catch { }
         };
         if (ch.IsOpened || ch.readyState == RTCDataChannelState.open) OnFileChannelOpen();
     }
@@ -1320,7 +1322,9 @@ public sealed class ClientSessionController
         if (file is null || file.readyState != RTCDataChannelState.open) return;
         // MarkEnabled is expected to return true only on the transition to enabled, so the
         // reconcile is sent once per enablement.
-        if (FileTransfer.MarkEnabled())
+        var wasEnabled = FileTransfer.IsEnabled;
+        FileTransfer.MarkEnabled();
+        if (!wasEnabled && FileTransfer.IsEnabled)
         {
             try { FileTransfer.SendSlotReconcile(); } catch { }
         }
@@ -1341,7 +1345,7 @@ public sealed class ClientSessionController
         var eventName = eventEl.GetString();
         // File-transfer control events are offered to the transfer service first. Any event it
         // claims never reaches the switch below.
-        if (eventName is not null && FileTransfer.HandleControlEvent(eventName, payload)) return;
+        if (eventName is not null && FileTransfer.HandleControlEvent(eventName, new JsonElementControlReader(payload))) return;
 
         switch (eventName)
         {

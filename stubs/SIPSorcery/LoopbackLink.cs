@@ -6,6 +6,7 @@
 //   DcMessage [id:2][payload protocol (PPID):1][data]
 //   Video / Audio [stream index:1][seq:2][timestamp:4][ssrc:4][payload type:1][duration:4][frame]
 //   Rtcp      [media type:1][stream index:1][PSFB type:1][sender ssrc:4][media ssrc:4]
+//   Ping / Pong (empty): the connectivity check timed into ChecklistEntry.
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -26,11 +27,6 @@ public enum DataChannelPayloadProtocols : byte
 public class RTCDataChannelInit
 {
     public bool? ordered { get; set; }
-    public ushort? maxPacketLifeTime { get; set; }
-    public ushort? maxRetransmits { get; set; }
-    public string? protocol { get; set; }
-    public bool? negotiated { get; set; }
-    public ushort? id { get; set; }
 }
 
 /// <summary>A data channel. Messages are always delivered in order and reliably: the link is one TCP stream.</summary>
@@ -44,13 +40,11 @@ public class RTCDataChannel
         _pc = pc;
         this.label = label;
         ordered = init?.ordered ?? true;
-        protocol = init?.protocol ?? string.Empty;
     }
 
     public string label { get; }
     public ushort? id { get; internal set; }
     public bool ordered { get; }
-    public string protocol { get; }
     public RTCDataChannelState readyState { get; private set; } = RTCDataChannelState.connecting;
     public bool IsOpened => readyState == RTCDataChannelState.open;
 
@@ -119,7 +113,7 @@ public class RTCDataChannel
 /// <summary>The framed TCP connection between the two peer connections: one writer task, one reader task.</summary>
 internal sealed class LoopbackLink : IDisposable
 {
-    internal const byte DcOpen = 1, DcMessage = 2, DcClose = 3, Video = 4, Audio = 5, Rtcp = 6;
+    internal const byte DcOpen = 1, DcMessage = 2, DcClose = 3, Video = 4, Audio = 5, Rtcp = 6, Ping = 7, Pong = 8;
 
     private readonly TcpClient _client;
     private readonly NetworkStream _stream;

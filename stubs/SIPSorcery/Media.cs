@@ -61,11 +61,11 @@ namespace SIPSorceryMedia.Abstractions
     }
 
     /// <summary>One decoded picture.</summary>
-    public record VideoSample
+    public struct VideoSample
     {
-        public uint Width { get; init; }
-        public uint Height { get; init; }
-        public byte[] Sample { get; init; } = Array.Empty<byte>();
+        public uint Width { get; set; }
+        public uint Height { get; set; }
+        public byte[] Sample { get; set; }
     }
 
     /// <summary>An encoded audio frame received on an audio stream.</summary>
@@ -87,7 +87,6 @@ namespace SIPSorceryMedia.Abstractions
 
     public interface IVideoEncoder : IDisposable
     {
-        List<VideoFormat> SupportedFormats { get; }
         byte[]? EncodeVideo(int width, int height, byte[] sample, VideoPixelFormatsEnum pixelFormat, VideoCodecsEnum codec);
         IEnumerable<VideoSample>? DecodeVideo(byte[] encodedSample, VideoPixelFormatsEnum pixelFormat, VideoCodecsEnum codec);
         void ForceKeyFrame();
@@ -104,8 +103,6 @@ namespace SIPSorcery
         public static void Set(ILoggerFactory? factory) => s_factory = factory ?? NullLoggerFactory.Instance;
 
         public static ILogger CreateLogger(string categoryName) => s_factory.CreateLogger(categoryName);
-
-        public static ILogger<T> CreateLogger<T>() => new Logger<T>(s_factory);
     }
 }
 

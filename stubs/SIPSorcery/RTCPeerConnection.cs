@@ -20,7 +20,7 @@ public enum RTCPeerConnectionState { @new, connecting, connected, disconnected, 
 public enum RTCIceTransportPolicy { all, relay }
 public enum RTCIceCredentialType { password, oauth }
 public enum RTCIceCandidateType { host, srflx, prflx, relay }
-public enum SetDescriptionResultEnum { OK, Error, NoRemoteMedia, NoMatchingMediaType, WrongSdpTypeOfferAfterOffer }
+public enum SetDescriptionResultEnum { OK, Error, NoRemoteMedia }
 
 public class RTCIceServer
 {
@@ -36,13 +36,9 @@ public class RTCConfiguration
     public RTCIceTransportPolicy iceTransportPolicy { get; set; }
 }
 
-public class RTCOfferOptions
-{
-}
+public class RTCOfferOptions { }
 
-public class RTCAnswerOptions
-{
-}
+public class RTCAnswerOptions { }
 
 public class RTCSessionDescriptionInit
 {
@@ -70,8 +66,6 @@ public class RTCIceCandidate
     public string? sdpMid { get; set; }
     public ushort sdpMLineIndex { get; set; }
     public RTCIceCandidateType type { get; set; }
-    public string? address { get; set; }
-    public ushort port { get; set; }
 }
 
 /// <summary>The candidate pair in use.</summary>
@@ -79,6 +73,10 @@ public class ChecklistEntry
 {
     public RTCIceCandidate? LocalCandidate { get; set; }
     public RTCIceCandidate? RemoteCandidate { get; set; }
+
+    /// <summary>When the link's check (a ping frame sent as the link came up) went out, and when its answer came.</summary>
+    public DateTime LastCheckSentAt { get; internal set; } = DateTime.MinValue;
+    public DateTime LastConnectedResponseAt { get; internal set; } = DateTime.MinValue;
 }
 
 /// <summary>The media transport. Its TURN-over-TCP socket map stays empty: the link never goes through a relay.</summary>
@@ -132,7 +130,7 @@ public class MediaStream
     public string? MID { get; internal set; }
     public MediaStreamTrack? LocalTrack { get; internal set; }
     public MediaStreamTrack? RemoteTrack { get; internal set; }
-    public RTCPSession RtcpSession { get; } = new(0);
+    public RTCPSession RtcpSession { get; } = new();
     public bool IsClosed { get; internal set; }
     internal List<SDPAudioVideoMediaFormat> Negotiated { get; set; } = new();
 
@@ -297,6 +295,8 @@ public class RTCPeerConnection : RTPSession, IDisposable
             }
             if (_dataMid is not null) sdp.Media.Add(DataSection(_dataMid));
         }
+        // Sections keep the places they first had: mids are handed out in creation order.
+        sdp.Media = sdp.Media.OrderBy(m => int.TryParse(m.MediaID, out var mid) ? mid : int.MaxValue).ToList();
         return new RTCSessionDescriptionInit { type = RTCSdpType.offer, sdp = sdp.ToString() };
     }
 
@@ -404,15 +404,6 @@ public class RTCPeerConnection : RTPSession, IDisposable
     /// <summary>Accepted and not used: the address the link needs travels in the description.</summary>
     public void addIceCandidate(RTCIceCandidateInit? candidateInit)
     {
-        if (candidateInit?.candidate is { } c && _rtpChannel.NominatedEntry is { RemoteCandidate: null } entry)
-        {
-            entry.RemoteCandidate = new RTCIceCandidate
-            {
-                candidate = c, sdpMid = candidateInit.sdpMid, sdpMLineIndex = candidateInit.sdpMLineIndex,
-                type = c.Contains(" typ relay", StringComparison.Ordinal) ? RTCIceCandidateType.relay
-                    : c.Contains(" typ srflx", StringComparison.Ordinal) ? RTCIceCandidateType.srflx : RTCIceCandidateType.host,
-            };
-        }
     }
 
     /// <summary>There is no ICE to restart: the loopback link either stands or the session has failed.</summary>
@@ -524,6 +515,8 @@ public class RTCPeerConnection : RTPSession, IDisposable
         var entry = _rtpChannel.NominatedEntry ??= new ChecklistEntry();
         entry.RemoteCandidate = HostCandidate(remote.Port, false, null);
         link.Start();
+        entry.LastCheckSentAt = DateTime.UtcNow;
+        link.Send(LoopbackLink.Ping, [], null);
         SetStates(RTCIceConnectionState.connected, RTCPeerConnectionState.connected);
         RTCDataChannel[] pending;
         lock (_sync) pending = _channels.Where(c => c.id is null).ToArray();
@@ -575,6 +568,7 @@ public class RTCPeerConnection : RTPSession, IDisposable
                 };
                 var frame = body[16..];
                 stream.RtcpSession.PacketsReceivedCount++;
+                stream.RtcpSession.OctetsReceivedCount += (uint)frame.Length;
                 var format = stream.Negotiated.Concat(stream.RemoteTrack?.Capabilities ?? []).FirstOrDefault(f => f.ID == header.PayloadType)
                     ?? stream.Negotiated.FirstOrDefault();
                 if (format is null) break;
@@ -593,10 +587,16 @@ public class RTCPeerConnection : RTPSession, IDisposable
                 }
                 break;
             }
+            case LoopbackLink.Ping:
+                SendFrame(LoopbackLink.Pong, []);
+                break;
+            case LoopbackLink.Pong:
+                if (_rtpChannel.NominatedEntry is { } checkedEntry) checkedEntry.LastConnectedResponseAt = DateTime.UtcNow;
+                break;
             case LoopbackLink.Rtcp:
             {
                 var kind = (SDPMediaTypesEnum)body[0];
-                var report = new RTCPCompoundPacket { Feedback = new RTCPFeedback(U32(body, 3), U32(body, 7), (PSFBFeedbackTypesEnum)body[2]) };
+                var report = new RTCPCompoundPacket(null, new RTCPFeedback(U32(body, 3), U32(body, 7), (PSFBFeedbackTypesEnum)body[2]));
                 OnReceiveReport?.Invoke(remote, kind, report);
                 OnReceiveReportByIndex?.Invoke(body[1], remote, kind, report);
                 break;
@@ -673,6 +673,6 @@ public class RTCPeerConnection : RTPSession, IDisposable
     private static RTCIceCandidate HostCandidate(int port, bool active, string? mid) => new()
     {
         candidate = $"candidate:1 1 tcp 2105524479 127.0.0.1 {port} typ host{(active ? " tcptype active" : " tcptype passive")}",
-        sdpMid = mid ?? "0", sdpMLineIndex = 0, type = RTCIceCandidateType.host, address = "127.0.0.1", port = (ushort)port,
+        sdpMid = mid ?? "0", sdpMLineIndex = 0, type = RTCIceCandidateType.host,
     };
 }

@@ -37,13 +37,12 @@ public class SDPAudioVideoMediaFormat
     public string? Fmtp { get; }
 
     /// <summary>The rtpmap value, e.g. <c>H264/90000</c> or <c>opus/48000/2</c>.</summary>
-    public string Rtpmap => _channels > 1 || (Kind == SDPMediaTypesEnum.audio && _channels > 0)
+    public string Rtpmap => Kind == SDPMediaTypesEnum.audio && _channels > 0
         ? $"{_name}/{_clockRate}/{_channels}"
         : $"{_name}/{_clockRate}";
 
     public string Name() => _name;
     public int ClockRate() => _clockRate;
-    public int Channels() => _channels;
 
     /// <summary>Same codec: names compare without case, clock rates must agree.</summary>
     public bool IsCompatible(SDPAudioVideoMediaFormat other) =>
@@ -55,8 +54,6 @@ public class SDPAudioVideoMediaFormat
 
     public AudioFormat ToAudioFormat() =>
         new(AudioFormat.CodecOf(_name), ID, _clockRate, _clockRate, _channels == 0 ? 1 : _channels, Fmtp) { FormatName = _name };
-
-    public override string ToString() => $"{ID} {Rtpmap}";
 }
 
 /// <summary>One <c>m=</c> section of a session description.</summary>
@@ -255,7 +252,6 @@ public class RTPHeader
     public ushort SequenceNumber { get; set; }
     public uint Timestamp { get; set; }
     public int PayloadType { get; set; }
-    public int MarkerBit { get; set; }
 }
 
 /// <summary>One received media unit. The loopback link carries whole frames, so a packet is one frame.</summary>
@@ -270,53 +266,28 @@ public enum RTCPReportTypesEnum : byte { SR = 200, RR = 201, SDES = 202, BYE = 2
 
 public enum PSFBFeedbackTypesEnum : byte { unassigned = 0, PLI = 1, SLI = 2, RPSI = 3, FIR = 4, TSTR = 5, TSTN = 6, VBCM = 7, AFB = 15 }
 
-public class RTCPHeader
-{
-    public RTCPReportTypesEnum PacketType { get; set; }
-    public PSFBFeedbackTypesEnum PayloadFeedbackMessageType { get; set; }
-}
+public record RTCPHeader(RTCPReportTypesEnum PacketType, PSFBFeedbackTypesEnum PayloadFeedbackMessageType);
 
 /// <summary>Payload-specific feedback (RFC 4585), e.g. a picture loss indication.</summary>
-public class RTCPFeedback
+public class RTCPFeedback(uint senderSsrc, uint mediaSsrc, PSFBFeedbackTypesEnum feedbackMessageType)
 {
-    public RTCPFeedback(uint senderSsrc, uint mediaSsrc, PSFBFeedbackTypesEnum feedbackMessageType)
-    {
-        SenderSSRC = senderSsrc;
-        MediaSSRC = mediaSsrc;
-        Header = new RTCPHeader { PacketType = RTCPReportTypesEnum.PSFB, PayloadFeedbackMessageType = feedbackMessageType };
-    }
-
-    public RTCPHeader Header { get; }
-    public uint SenderSSRC { get; }
-    public uint MediaSSRC { get; }
+    public RTCPHeader Header { get; } = new(RTCPReportTypesEnum.PSFB, feedbackMessageType);
+    public uint SenderSSRC { get; } = senderSsrc;
+    public uint MediaSSRC { get; } = mediaSsrc;
 }
 
-public class ReceptionReportSample
-{
-    public uint SSRC { get; set; }
-    public byte FractionLost { get; set; }
-    public int PacketsLost { get; set; }
-}
+public record ReceptionReportSample(byte FractionLost);
 
-public class RTCPReceiverReport
-{
-    public uint SSRC { get; set; }
-    public List<ReceptionReportSample> ReceptionReports { get; set; } = new();
-}
+public record RTCPReceiverReport(List<ReceptionReportSample> ReceptionReports);
 
-/// <summary>What one RTCP arrival carried. The link loses nothing, so only feedback is ever sent.</summary>
-public class RTCPCompoundPacket
-{
-    public RTCPReceiverReport? ReceiverReport { get; set; }
-    public RTCPFeedback? Feedback { get; set; }
-}
+/// <summary>What one RTCP arrival carried. The link loses nothing, so only feedback is ever sent and no receiver report.</summary>
+public record RTCPCompoundPacket(RTCPReceiverReport? ReceiverReport, RTCPFeedback? Feedback);
 
 /// <summary>Per-stream RTCP counters.</summary>
 public class RTCPSession
 {
-    internal RTCPSession(uint ssrc) => Ssrc = ssrc;
-
     public uint Ssrc { get; internal set; }
     public uint PacketsReceivedCount { get; internal set; }
+    public uint OctetsReceivedCount { get; internal set; }
     public uint PacketsSentCount { get; internal set; }
 }

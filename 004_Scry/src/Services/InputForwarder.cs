@@ -2,7 +2,6 @@ using Gdk;
 using Gtk;
 using Scry.Client;
 using Scry.Core;
-using Scry.Core.Contracts;
 using Scry.Views;
 
 namespace Scry.Services;

@@ -1,4 +1,3 @@
-using Scry.Core.Models;
 
 namespace Scry.Services;
 

@@ -1,4 +1,3 @@
-using Scry.Debug;
 using Scry.Views;
 
 namespace Scry.Services;

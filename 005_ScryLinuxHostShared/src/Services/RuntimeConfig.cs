@@ -12,7 +12,7 @@ public sealed record RuntimeConfig
     public string RelayBaseUrl { get; init; } = "https://scry-relay.example";
 
     /// <summary>Capture frame rate the host asks its agent for.</summary>
-    public int CaptureFps { get; init; } = 30;
+    public int CaptureFps { get; set; } = 30;
 
     /// <summary>X display the client-side helpers (clipboard, capture) attach to; null = $DISPLAY.</summary>
     public string? CaptureDisplay { get; init; }

@@ -25,6 +25,45 @@ namespace BravelyAccount
 
     /// <summary>The answer to a trial extension.</summary>
     public sealed record TrialExtensionResult(bool Extended, string? Reason, TrialStatus? Trial);
+
+    /// <summary>The answer to a download-link email request.</summary>
+    public enum DownloadEmailResult
+    {
+        Requested,
+        Unavailable,
+        Failed,
+    }
+
+    /// <summary>Where the app goes once the onboarding experience ends.</summary>
+    public enum BravelyLaunchRoute
+    {
+        /// <summary>On to the app (the content).</summary>
+        App,
+        /// <summary>Hold until access resolves.</summary>
+        Hold,
+        /// <summary>The money surface is due first.</summary>
+        MoneySurface,
+        ContentHandoff = App,
+    }
+
+    /// <summary>The short names of <see cref="BravelyLaunchRoute"/> the library used before.</summary>
+    public static class LaunchRoute
+    {
+        public const BravelyLaunchRoute App = BravelyLaunchRoute.App;
+        public const BravelyLaunchRoute Hold = BravelyLaunchRoute.Hold;
+        public const BravelyLaunchRoute MoneySurface = BravelyLaunchRoute.MoneySurface;
+    }
+
+    public static class BravelyLaunchRouter
+    {
+        public static bool IsHold(BravelyLaunchRoute route) => route == BravelyLaunchRoute.Hold;
+
+        public static BravelyLaunchRoute RouteAfterExperience(global::BravelyAccount.Onboarding.AccessState access)
+            => access.Kind == global::BravelyAccount.Onboarding.AccessStateKind.Unresolved ? BravelyLaunchRoute.Hold
+                : access.IsCovered ? BravelyLaunchRoute.App
+                : BravelyLaunchRoute.MoneySurface;
+    }
+
 }
 
 namespace BravelyAccount.Onboarding
@@ -119,34 +158,6 @@ namespace BravelyAccount.Onboarding
         UnactHold,
         InAppLock,
         EntitledWithoutPlan,
-    }
-
-    /// <summary>Where the app goes once the onboarding experience ends.</summary>
-    public enum BravelyLaunchRoute
-    {
-        /// <summary>On to the app (the content).</summary>
-        App,
-        /// <summary>Hold until access resolves.</summary>
-        Hold,
-        /// <summary>The money surface is due first.</summary>
-        MoneySurface,
-        ContentHandoff = App,
-    }
-
-    /// <summary>The short names of <see cref="BravelyLaunchRoute"/> the library used before.</summary>
-    public static class LaunchRoute
-    {
-        public const BravelyLaunchRoute App = BravelyLaunchRoute.App;
-        public const BravelyLaunchRoute Hold = BravelyLaunchRoute.Hold;
-        public const BravelyLaunchRoute MoneySurface = BravelyLaunchRoute.MoneySurface;
-    }
-
-    public static class BravelyLaunchRouter
-    {
-        public static BravelyLaunchRoute RouteAfterExperience(AccessState access)
-            => access.Kind == AccessStateKind.Unresolved ? BravelyLaunchRoute.Hold
-                : access.IsCovered ? BravelyLaunchRoute.App
-                : BravelyLaunchRoute.MoneySurface;
     }
 
     public static class TrialChooserPolicy

@@ -16,6 +16,26 @@ public sealed record BravelyAccount(string BravelyAccountId, string? Email)
     }
 }
 
+/// <summary>The ids of the settings panes, as links and the command line name them.</summary>
+public static class SettingsPaneId
+{
+    private static readonly string[] Known = ["account", "permissions", "device", "display", "quality", "updates", "about"];
+
+    /// <summary>The known pane id <paramref name="paneId"/> names (case-insensitive), else null.</summary>
+    public static string? Normalize(string? paneId)
+        => Known.FirstOrDefault(k => string.Equals(k, paneId?.Trim(), StringComparison.OrdinalIgnoreCase));
+
+    /// <summary>The pane of <c>--show-settings:&lt;pane&gt;</c>; null for a bare or unknown one.</summary>
+    public static string? ParseFromCliArg(string arg)
+    {
+        var colon = arg.IndexOf(':');
+        return colon < 0 ? null : Normalize(arg[(colon + 1)..]);
+    }
+
+    /// <summary>The explicit pane, else the stored one, else <c>account</c>.</summary>
+    public static string Resolve(string? requested, string? stored) => Normalize(requested) ?? Normalize(stored) ?? "account";
+}
+
 /// <summary>Which app and library version talks to the account service.</summary>
 public sealed record BravelyConfig(string AppSlug, string AppVersion, string LibVersion)
 {
@@ -66,6 +86,16 @@ public class BravelyInstallTokenRejectedException() : Exception("The install tok
 public static class BravelyInstallMetrics
 {
     internal const string InstallIdKey = "install_id.v1";
+    private const string FirstOpenKey = "first_open.v1";
+
+    /// <summary>Records the install's first open; true only the first time (per store).</summary>
+    public static async Task<bool> TryMarkFirstOpenAsync(IBravelyStorage storage, CancellationToken ct = default)
+    {
+        if (await storage.GetSecretAsync(FirstOpenKey, ct).ConfigureAwait(false) is not null)
+            return false;
+        await storage.SetSecretAsync(FirstOpenKey, Encoding.UTF8.GetBytes(DateTimeOffset.UtcNow.ToString("o")), ct).ConfigureAwait(false);
+        return true;
+    }
 
     /// <summary>The install id kept in <paramref name="storage"/>, created on first use.</summary>
     public static async Task<string> GetOrCreateInstallIdAsync(IBravelyStorage storage, CancellationToken ct = default)

@@ -34,13 +34,16 @@ public sealed class BravelyAccountManager : INotifyPropertyChanged, IAsyncDispos
     private BravelyAccount? _account;
     private State _state = State.Anonymous;
     private IReadOnlyList<BravelyEntitlement> _entitlements = [];
+    private StorageReadStatus _storageStatus = StorageReadStatus.Readable;
+    private AccessState _access = AccessState.Unknown;
 
     private BravelyAccountManager(BravelyConfig config, IBravelyStorage storage)
     {
         Config = config;
         _storage = storage;
         _tokens = new InstallTokenStore(storage);
-        Journey = new BravelyJourney(config.AppSlug);
+        Journey = new BravelyJourney(null, config.AppSlug, OperatingSystem.IsWindows() ? "windows" : OperatingSystem.IsMacOS() ? "macos" : "linux",
+            config.AppVersion, config.LibVersion);
         OfferSetup = new OfferSetupStore();
     }
 
@@ -61,7 +64,7 @@ public sealed class BravelyAccountManager : INotifyPropertyChanged, IAsyncDispos
     /// <summary>Whether the signed-in session is written to the store (and survives a restart).</summary>
     public bool HasPersistedSession { get; private set; }
 
-    public StorageReadStatus SessionStorageStatus { get; private set; } = StorageReadStatus.Readable;
+    public StorageReadStatus SessionStorageStatus { get => _storageStatus; private set => Set(ref _storageStatus, value); }
 
     public string InstallId { get; set; } = "";
 
@@ -83,21 +86,13 @@ public sealed class BravelyAccountManager : INotifyPropertyChanged, IAsyncDispos
     /// sign-in screen offered (<see cref="EmailSignIn"/>); otherwise the local account named by
     /// <see cref="LocalEmailVariable"/> signs in; without either the sign-in is refused.
     /// </summary>
-    public Task<BravelyAccount> SignInAsync(CancellationToken ct = default, ProviderHint? providerHint = null)
+    public async Task<BravelyAccount> SignInAsync(CancellationToken ct = default, ProviderHint? providerHint = null)
     {
         var email = (providerHint == ProviderHint.Email ? EmailSignIn.Take() : null)
                     ?? Environment.GetEnvironmentVariable(LocalEmailVariable);
         if (string.IsNullOrWhiteSpace(email) || !email.Contains('@'))
             throw new BravelyApiException(401, "local_account_not_configured",
                 $"No local account: set {LocalEmailVariable} to the email to sign in with.");
-        return SignInWithEmailAsync(email, ct);
-    }
-
-    /// <summary>Signs in the local account of <paramref name="email"/> (any address signs in).</summary>
-    private async Task<BravelyAccount> SignInWithEmailAsync(string email, CancellationToken ct = default)
-    {
-        if (string.IsNullOrWhiteSpace(email) || !email.Contains('@'))
-            throw new BravelyApiException(400, "invalid_email", "Enter an email address.");
         var account = BravelyAccount.ForEmail(email);
         await CompleteSignInAsync(account, ct).ConfigureAwait(false);
         return account;
@@ -120,6 +115,7 @@ public sealed class BravelyAccountManager : INotifyPropertyChanged, IAsyncDispos
         HasPersistedSession = false;
         Account = null;
         Entitlements = [];
+        Access = AccessState.Unknown;
         CurrentState = State.SignedOut;
         CurrentState = State.Anonymous;
     }
@@ -129,7 +125,6 @@ public sealed class BravelyAccountManager : INotifyPropertyChanged, IAsyncDispos
     {
         var (account, unreadable, signedOut) = await SessionStore.ReadAsync(_storage, ct).ConfigureAwait(false);
         SessionStorageStatus = unreadable ? StorageReadStatus.Unreadable : StorageReadStatus.Readable;
-        OnPropertyChanged(nameof(SessionStorageStatus));
         if (account is null)
         {
             HasPersistedSession = false;
@@ -168,6 +163,48 @@ public sealed class BravelyAccountManager : INotifyPropertyChanged, IAsyncDispos
         ct.ThrowIfCancellationRequested();
         var keys = Account is null ? [] : Entitlements.Select(e => e.LookupKey).OfType<string>().ToArray();
         return Task.FromResult(new BravelyAccountEntitlements(keys));
+    }
+
+    /// <summary>The access this manager last read (<see cref="AccessState.Unknown"/> before the first read).</summary>
+    public AccessState Access { get => _access; private set => Set(ref _access, value); }
+
+    /// <summary>The account's no-card trial (none: the stand-in grants no trial).</summary>
+    public TrialStatus? Trial => null;
+
+    /// <summary>
+    /// Reads the account's access: Paid while it holds an entitlement, otherwise None (no plan, and
+    /// no trial to start). Answers for a signed-out manager too.
+    /// </summary>
+    public Task<AccessState> ReadAccessAsync(BravelyEntitlementReadKind kind = BravelyEntitlementReadKind.Current,
+        CancellationToken ct = default)
+    {
+        ct.ThrowIfCancellationRequested();
+        var held = Account is null ? [] : Entitlements;
+        Access = held.Count > 0
+            ? new AccessState(AccessStateKind.Paid, held.Select(e => e.ExpiresAt).Max())
+            : new AccessState(AccessStateKind.None);
+        return Task.FromResult(Access);
+    }
+
+    /// <summary>Asks for a no-card trial; the stand-in has no trial to grant.</summary>
+    public Task<TrialGrantResult> StartNoCardTrialAsync(CancellationToken ct = default)
+    {
+        ct.ThrowIfCancellationRequested();
+        return Task.FromResult(new TrialGrantResult(false, Account is null ? "not_signed_in" : "trial_unavailable", null));
+    }
+
+    /// <summary>Asks to extend the no-card trial; there is none to extend.</summary>
+    public Task<TrialExtensionResult> ExtendNoCardTrialAsync(CancellationToken ct = default)
+    {
+        ct.ThrowIfCancellationRequested();
+        return Task.FromResult(new TrialExtensionResult(false, "no_trial", null));
+    }
+
+    /// <summary>Binds a pay-first purchase's claim to the account; no such purchase exists locally.</summary>
+    public Task<PayFirstClaimResult> ConsumeClaimAsync(string claimToken, CancellationToken ct = default)
+    {
+        ct.ThrowIfCancellationRequested();
+        return Task.FromResult(new PayFirstClaimResult(false, Account is null ? "not_signed_in" : "claim_not_found", null));
     }
 
     /// <summary>

@@ -7,7 +7,7 @@ using System.Text.Json;
 namespace BravelyAccount;
 
 /// <summary>A freshly issued install token; <see cref="Token"/> is shown once.</summary>
-public sealed record BravelyCreatedInstallToken(string Id, string Token, DateTimeOffset ExpiresAt, int MaxUses);
+public sealed record BravelyCreatedInstallToken(string Id, string Token, DateTimeOffset ExpiresAt, int MaxUses, string? Label);
 
 /// <summary>An issued install token as listed (without the secret).</summary>
 public sealed record BravelyInstallTokenSummary(
@@ -111,7 +111,7 @@ internal sealed class InstallTokenStore(IBravelyStorage storage)
         };
         entries.Add(entry);
         await SaveAsync(entries, ct).ConfigureAwait(false);
-        return new BravelyCreatedInstallToken(entry.Id, token, entry.ExpiresAt, entry.MaxUses);
+        return new BravelyCreatedInstallToken(entry.Id, token, entry.ExpiresAt, entry.MaxUses, entry.Label);
     }
 
     public async Task<IReadOnlyList<BravelyInstallTokenSummary>> ListAsync(BravelyAccount account, CancellationToken ct)

@@ -5,11 +5,17 @@ using System.Text;
 namespace BravelyAccount.Onboarding;
 
 /// <summary>The app's onboarding analytics trail.</summary>
-public sealed class BravelyJourney(string appSlug)
+public sealed class BravelyJourney(HttpClient? httpClient, string appSlug, string platform, object? appVersion, string libVersion)
 {
     private readonly List<(string Name, string? Value)> _events = [];
 
     public string AppSlug { get; } = appSlug;
+
+    public string Platform { get; } = platform;
+
+    public string AppVersion { get; } = appVersion?.ToString() ?? "";
+
+    public string LibVersion { get; } = libVersion;
 
     /// <summary>The events emitted so far, oldest first.</summary>
     public IReadOnlyList<(string Name, string? Value)> Events { get { lock (_events) { return _events.ToList(); } } }
@@ -38,7 +44,7 @@ public sealed class BravelyJourney(string appSlug)
         return true;
     }
 
-    private void Emit(string name, string? value = null)
+    internal void Emit(string name, string? value = null)
     {
         lock (_events) { _events.Add((name, value)); }
     }

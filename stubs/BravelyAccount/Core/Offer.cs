@@ -258,10 +258,11 @@ public abstract record OfferPurchaseOutcome
 /// </summary>
 public sealed class OfferPurchaseRunner(BravelyAccountManager manager, Func<Uri, CancellationToken, Task> openCheckout)
 {
-    private readonly Func<Uri, CancellationToken, Task> _openCheckout = openCheckout;
+    /// <summary>The browser opener a checkout address would be handed to.</summary>
+    public Func<Uri, CancellationToken, Task> OpenCheckout { get; } = openCheckout;
 
-    /// <summary>Raised once the checkout page is open in the browser.</summary>
-    public event EventHandler? CheckoutOpened;
+    /// <summary>Raised once the checkout page is open in the browser (never here: no checkout opens).</summary>
+    public event EventHandler? CheckoutOpened { add { } remove { } }
 
     public Task<OfferPurchaseOutcome> RunAsync(ResolvedOfferCard card, CancellationToken ct = default)
     {
@@ -333,6 +334,7 @@ public enum OfferInkRole
 {
     Primary,
     Secondary,
+    Accent,
 }
 
 /// <summary>The offer setups of the app (remote configuration; the local stand-in has none).</summary>

@@ -82,6 +82,7 @@ public sealed partial class AgentCaptureWorker : IAsyncDisposable
         CancellationToken ct = _cts.Token;
         await SendAsync(MessageTypes.Hello, new HelloBody(Environment.ProcessId, _sessionId, _posture, Constants.BackendX11Grab));
         _displays = await ListDisplaysAsync();
+        _active = ResolveActive();
         _lockWatcher = new AgentLogindLockWatcher(_log, _sessionId, OnLockChanged);
         _ = _lockWatcher.StartAsync(ct);
         _ = InputLoopAsync(ct);
@@ -411,7 +412,7 @@ public sealed partial class AgentCaptureWorker : IAsyncDisposable
         var (exit, output, _) = await RunToolAsync("xrandr", ["--listmonitors"]);
         if (exit == 0)
             foreach (Match m in MonitorLine().Matches(output))
-                list.Add(new DisplayInfo(Inv(list.Count + 1), m.Groups[6].Value, Int(m, 2), Int(m, 3), m.Groups[1].Length > 0, X: Int(m, 4), Y: Int(m, 5)));
+                list.Add(new DisplayInfo(Inv(list.Count + 1), m.Groups[2].Value, Int(m, 3), Int(m, 4), m.Groups[1].Length > 0, X: Int(m, 5), Y: Int(m, 6)));
         if (list.Count > 1)
             list.Add(new DisplayInfo(WholeScreenId, "All displays", list.Max(d => d.X + d.Width), list.Max(d => d.Y + d.Height), false));
         else if (list.Count == 0 && await RunToolAsync("xdotool", ["getdisplaygeometry"]) is (0, var geometry, _)
@@ -423,7 +424,7 @@ public sealed partial class AgentCaptureWorker : IAsyncDisposable
     }
 
     /// <summary>One <c>xrandr --listmonitors</c> row, e.g. <c> 0: +*DP-1 1920/527x1080/296+0+0  DP-1</c>.</summary>
-    [GeneratedRegex(@"^\s*\d+: \+?(\*?)\S+ (\d+)/\d+x(\d+)/\d+\+(-?\d+)\+(-?\d+)\s+(\S+)", RegexOptions.Multiline)]
+    [GeneratedRegex(@"^\s*\d+: \+?(\*?)(\S+) (\d+)/\d+x(\d+)/\d+\+(-?\d+)\+(-?\d+)", RegexOptions.Multiline)]
     private static partial Regex MonitorLine();
 
     /// <summary>

@@ -55,7 +55,7 @@ public static class CvtReducedBlanking
         const int hBlank = 160, hSync = 32, hFront = 48, vFront = 3, minVBack = 6;
         const double minVBlankUs = 460.0;
         var hActive = width / 8 * 8;
-        var vSync = (double)hActive / height switch
+        var vSync = ((double)hActive / height) switch
         {
             var a when Math.Abs(a - 4.0 / 3) < 0.01 => 4,
             var a when Math.Abs(a - 16.0 / 9) < 0.01 => 5,

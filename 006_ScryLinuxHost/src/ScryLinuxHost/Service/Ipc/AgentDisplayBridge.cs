@@ -1,6 +1,7 @@
 using System.Globalization;
 using ScryLinuxHost.Services;
 using ScryLinuxHost.Shared.Ipc;
+using DisplayInfo = ScryLinuxHost.Services.DisplayInfo;
 namespace ScryLinuxHost.Service.Ipc;
 /// <summary>
 /// Adapts one agent session controller to the display, window-move, resolution and arrangement

@@ -150,8 +150,8 @@ public sealed class AgentSecondDisplayBridge : ISecondDisplaySource, IDisposable
         }
 
         var start = new SecondCaptureStartBody(
-            TraceId: 0,
-            Target: displayId.ToString(System.Globalization.CultureInfo.InvariantCulture),
+            Seq: 0,
+            DisplayId: displayId.ToString(System.Globalization.CultureInfo.InvariantCulture),
             Fps: settings.Fps,
             MaxDimension: settings.MaxDimension,
             MaxBitrateKbps: settings.MaxBitrateKbps,

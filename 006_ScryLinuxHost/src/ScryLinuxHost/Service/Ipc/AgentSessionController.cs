@@ -374,7 +374,7 @@ public sealed class AgentSessionController : IAgentSessionController, IDisposabl
     {
         try
         {
-            await _writer.WriteAsync(IpcEnvelopeFactory.Build(type, body, SessionId), cancellationToken: ct).ConfigureAwait(false);
+            await _writer.WriteAsync(IpcEnvelopeFactory.Build(type, body, SessionId), ct: ct).ConfigureAwait(false);
         }
         catch (Exception ex)
         {
@@ -567,7 +567,7 @@ public sealed class AgentSessionController : IAgentSessionController, IDisposabl
             await _writer.WriteAsync(IpcEnvelopeFactory.Build("START_SESSION",
                 new StartSessionBody(Posture, targetFps, maxDimension, start.PreferredOutput,
                     start.MaxBitrateKbps, start.MinBitrateKbps),
-                SessionId), cancellationToken: ct).ConfigureAwait(false);
+                SessionId), ct: ct).ConfigureAwait(false);
             _log.LogInformation("coordinator: -> START_SESSION session={Session} posture={Posture} fps={Fps} maxDim={Max} display={Display}",
                 SessionId, Posture, targetFps, maxDimension, start.PreferredOutput ?? "(default)");
         }
@@ -616,7 +616,7 @@ public sealed class AgentSessionController : IAgentSessionController, IDisposabl
         try
         {
             await _writer.WriteAsync(IpcEnvelopeFactory.Build("STOP_SESSION",
-                new StopSessionBody(reason), SessionId), cancellationToken: ct).ConfigureAwait(false);
+                new StopSessionBody(reason), SessionId), ct: ct).ConfigureAwait(false);
             _log.LogInformation("coordinator: -> STOP_SESSION session={Session} reason={Reason}", SessionId, reason);
         }
         catch (Exception ex)
@@ -630,7 +630,7 @@ public sealed class AgentSessionController : IAgentSessionController, IDisposabl
         try
         {
             await _writer.WriteAsync(IpcEnvelopeFactory.Build("STREAM_SETTINGS",
-                new StreamSettingsBody(fps, maxDimension, null, null), SessionId), cancellationToken: ct).ConfigureAwait(false);
+                new StreamSettingsBody(fps, maxDimension, null, null), SessionId), ct: ct).ConfigureAwait(false);
         }
         catch (Exception ex)
         {
@@ -650,7 +650,7 @@ public sealed class AgentSessionController : IAgentSessionController, IDisposabl
             try
             {
                 await _writer.WriteAsync(IpcEnvelopeFactory.Build("HEARTBEAT", new HeartbeatBody(seq), SessionId),
-                    cancellationToken: ct).ConfigureAwait(false);
+                    ct: ct).ConfigureAwait(false);
             }
             catch (Exception ex) when (!ct.IsCancellationRequested)
             {

@@ -374,7 +374,7 @@ public sealed class ControlSocketListener
                 IpcEnvelopeFactory.Build(
                     "HOST_STATUS",
                     _presence.BuildStatus(peerUid)),
-                cancellationToken: ct).ConfigureAwait(false);
+                ct: ct).ConfigureAwait(false);
         }
         catch (Exception ex)
         {
@@ -441,13 +441,13 @@ public sealed class ControlSocketListener
                             Progress: 0,
                             Terminal: true,
                             Detail: "The session ended")),
-                    cancellationToken: ct).ConfigureAwait(false);
+                    ct: ct).ConfigureAwait(false);
             }
 
             foreach (var item in live)
             {
                 var state = item.State.ToString().ToLowerInvariant();
-                if (item.State == ScryLinuxHost.Services.FileTransferService.TransferState.Pending
+                if (item.State == Scry.Shared.FileTransfer.FileTransferService.TransferStateKind.Offered
                     && announced.Add(item.Id))
                 {
                     // The offer's `path` is advisory: the resolved destination for this uid,
@@ -462,8 +462,8 @@ public sealed class ControlSocketListener
                                 item.Name,
                                 item.Size,
                                 item.Mime,
-                                Path: advisoryPath)),
-                        cancellationToken: ct).ConfigureAwait(false);
+                                SavePath: advisoryPath)),
+                        ct: ct).ConfigureAwait(false);
                     _log.LogInformation(
                         "file transfer: offer from the connected guest ({Size} bytes) — prompting the person at this machine",
                         item.Size);
@@ -486,8 +486,8 @@ public sealed class ControlSocketListener
                                 state,
                                 item.Progress,
                                 item.IsTerminal,
-                                item.Detail)),
-                        cancellationToken: ct).ConfigureAwait(false);
+                                item.DetailReason)),
+                        ct: ct).ConfigureAwait(false);
                 }
             }
         }
@@ -535,7 +535,7 @@ public sealed class ControlSocketListener
                 IpcEnvelopeFactory.Build(
                     "PREFERRED_DISPLAY_CHANGED",
                     new PreferredDisplayChangedBody(displayId)),
-                cancellationToken: ct).ConfigureAwait(false);
+                ct: ct).ConfigureAwait(false);
         }
         catch (Exception ex)
         {

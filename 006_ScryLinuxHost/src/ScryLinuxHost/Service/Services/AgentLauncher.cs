@@ -217,7 +217,7 @@ public sealed class AgentLauncher : IDisposable
         // A dead current worker counts as not alive, so the plan can decide to start again even
         // when the session id matches.
         var plan = WorkerSwapPlan.Decide(_current?.Posture ?? WorkerPosture.None, _current?.SessionId, _current?.IsAlive ?? false, incoming, s.SessionId);
-        if (plan.Action == SwapAction.NoChange)
+        if (plan.Action == SwapAction.None)
         {
             if (incoming == IncomingSessionKind.NonGraphical)
             {
@@ -314,7 +314,7 @@ public sealed class AgentLauncher : IDisposable
         var socketPath = _sockets.SocketPathFor(s.SessionId);
 
         // BeginSession BEFORE spawn so the root worker's CONNECT finds the session's secret.
-        _sockets.BeginSession(s.SessionId, uid: null);
+        _sockets.BeginSession(s.SessionId, expectedUid: null);
         var agentCmd = ResolveAgentCommand(s.SessionId, "greeter");
         if (agentCmd is null)
         {

@@ -13,7 +13,7 @@ public interface ILogindManager : IDBusObject
     /// invokes the logind manager method <c>ListSessions</c>, which enumerates all current user sessions.
     /// </summary>
     /// <returns>a tuple of session id, login UID, username, seat id, and session object path.</returns>
-    Task<(string Id, uint Uid, string User, string Seat, ObjectPath Path)[]> ListSessionsAsync();
+    Task<(string SessionId, uint Uid, string UserName, string SeatId, ObjectPath Path)[]> ListSessionsAsync();
 
     /// <summary>
     /// invokes <c>GetSeat</c> to resolve a seat identifier into its seat object path.
@@ -108,21 +108,6 @@ public enum IncomingSessionKind
 
     /// <summary>Not a graphical session.</summary>
     NonGraphical,
-}
-
-/// <summary>
-/// What to do about the worker process when the active session changes.
-/// </summary>
-public enum SwapAction
-{
-    /// <summary>No change.</summary>
-    None,
-
-    /// <summary>Start a user worker.</summary>
-    StartUser,
-
-    /// <summary>Start a greeter worker.</summary>
-    StartGreeter,
 }
 
 /// <summary>

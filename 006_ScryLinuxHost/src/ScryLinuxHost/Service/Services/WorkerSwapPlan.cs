@@ -1,5 +1,3 @@
-using ScryLinuxHost.Linux.Backend.Session;
-
 namespace ScryLinuxHost.Service.Services;
 
 /// <summary>What to do about the connected viewer's worker when a session goes active.</summary>

@@ -1,0 +1,175 @@
+using System.Diagnostics;
+using System.Net.Sockets;
+using ScryLinuxHost.Shared.Ipc;
+using ScryLinuxHost.Shared.Video;
+
+namespace ScryLinuxHost.Agent.Tests;
+
+/// <summary>
+/// Runs the built agent (Scry.HostAgent) as the Service launches it, against a Unix socket that speaks
+/// the Service's side of the handshake. Capture and input tests start their own Xvfb on a free display.
+/// </summary>
+public sealed class AgentTests : IDisposable
+{
+    private static readonly TimeSpan Limit = TimeSpan.FromSeconds(20);
+    private readonly string _socketPath = Path.Combine(Path.GetTempPath(), $"scry-agent-test-{Guid.NewGuid():N}.sock");
+    private readonly byte[] _secret = HandshakeCrypto.GenerateSecret();
+    private readonly Socket _listener = new(AddressFamily.Unix, SocketType.Stream, ProtocolType.Unspecified);
+    private readonly List<Process> _processes = new();
+    private NetworkStream? _stream;
+
+    public AgentTests()
+    {
+        _listener.Bind(new UnixDomainSocketEndPoint(_socketPath));
+        _listener.Listen(1);
+    }
+
+    [Theory]
+    [InlineData(null, "/tmp/none.sock", "00")]
+    [InlineData("s1", null, "00")]
+    [InlineData("s1", "/tmp/none.sock", null)]
+    [InlineData("s1", "/tmp/none.sock", "not-hex")]
+    public async Task BadLaunchInputExitsWithTwo(string? session, string? socket, string? secret)
+    {
+        Assert.Equal(2, await ExitCodeAsync(StartAgent(session, socket, secret)));
+    }
+
+    [Fact]
+    public async Task HandshakeIsAcceptedAndTheWorkerSaysHello()
+    {
+        var (agent, reader, _) = await HandshakeAsync();
+        HelloBody hello = IpcEnvelopeFactory.BodyAs<HelloBody>(await NextAsync(reader, "HELLO"));
+        Assert.Equal(("s1", "x11grab"), (hello.SessionId, hello.Backend));
+        _stream!.Socket.Shutdown(SocketShutdown.Both);
+        Assert.Equal(0, await ExitCodeAsync(agent));
+    }
+
+    [Theory]
+    [InlineData(false, 3)]
+    [InlineData(true, 4)]
+    public async Task FailedHandshakeExitCodes(bool challenge, int expected)
+    {
+        // Without a challenge the Service answers AgentHello with AuthAccepted; with one, the agent holds
+        // another secret, so its proof does not verify.
+        var (agent, _, _) = await HandshakeAsync(challenge: challenge, agentSecret: challenge ? HandshakeCrypto.GenerateSecret() : null);
+        Assert.Equal(expected, await ExitCodeAsync(agent));
+    }
+
+    [Fact]
+    public async Task CapturesTheDisplayIntoH264Frames()
+    {
+        var (_, reader, writer) = await HandshakeAsync(StartXvfb());
+        await SendAsync(writer, "START_SESSION", new StartSessionBody("user", 10, 320, null!));
+        Assert.Equal("x11grab", IpcEnvelopeFactory.BodyAs<CaptureStartedBody>(await NextAsync(reader, "CAPTURE_STARTED")).Backend);
+        var (env, payload) = await ReadUntilAsync(reader, "FRAME");
+        FrameBody frame = IpcEnvelopeFactory.BodyAs<FrameBody>(env);
+        Assert.Equal((320, 240, "H264", true), (frame.Width, frame.Height, frame.Codec, frame.IsKeyFrame));
+        Assert.True(VideoKeyframe.IsH264Keyframe(payload));
+    }
+
+    [Fact]
+    public async Task InputEventsReachTheDisplay()
+    {
+        string display = StartXvfb();
+        Process xev = Start("xev", display, "-root", "-event", "keyboard");
+        var (_, reader, writer) = await HandshakeAsync(display);
+        await SendAsync(writer, "INPUT_EVENT", new InputEventBody("mouse-move", 0.5, 0.25, null, null, null, null));
+        await SendAsync(writer, "INPUT_EVENT", new InputEventBody("key-down", null, null, null, null, null, 0));
+        await SendAsync(writer, "INPUT_EVENT", new InputEventBody("key-up", null, null, null, null, null, 0));
+        await SendAsync(writer, "INPUT_EVENT", new InputEventBody("key-down", null, null, null, null, null, 999));
+        var results = new List<InputResultBody>();
+        for (int i = 0; i < 4; i++) results.Add(IpcEnvelopeFactory.BodyAs<InputResultBody>(await NextAsync(reader, "INPUT_RESULT")));
+        Assert.Equal([true, true, true, false], results.Select(r => r.Ok));
+        Assert.Equal("unmapped_key", results[3].Error);
+        Process where = Start("xdotool", display, "getmouselocation");
+        Assert.StartsWith("x:319 y:119 ", await where.StandardOutput.ReadToEndAsync());
+        // Mac key code 0 ('A') is evdev KEY_A, X keycode 38.
+        xev.Kill();
+        Assert.Contains("keycode 38 ", await xev.StandardOutput.ReadToEndAsync());
+    }
+
+    private Process StartAgent(string? session, string? socket, string? secret, string? display = null)
+    {
+        var psi = new ProcessStartInfo("dotnet") { ArgumentList = { typeof(Program).Assembly.Location }, RedirectStandardOutput = true, RedirectStandardError = true };
+        foreach (var (name, value) in new[] { ("SCRY_AGENT_SESSION_ID", session), ("SCRY_AGENT_SOCKET", socket), ("SCRY_AGENT_BOOT_SECRET", secret), ("DISPLAY", display) })
+        {
+            if (value is null) psi.Environment.Remove(name);
+            else psi.Environment[name] = value;
+        }
+        Process agent = Track(Process.Start(psi)!);
+        agent.BeginOutputReadLine();
+        agent.BeginErrorReadLine();
+        return agent;
+    }
+
+    /// <summary>Starts the agent and plays the Service's side: AgentHello, AuthChallenge, AuthProof, then AuthAccepted or AuthRejected.</summary>
+    private async Task<(Process Agent, IpcFrameReader Reader, IpcFrameWriter Writer)> HandshakeAsync(string? display = null, bool challenge = true, byte[]? agentSecret = null)
+    {
+        Process agent = StartAgent("s1", _socketPath, HandshakeCrypto.ToHex(agentSecret ?? _secret), display);
+        _stream = new NetworkStream(await _listener.AcceptAsync().WaitAsync(Limit), ownsSocket: true);
+        var (reader, writer) = (new IpcFrameReader(_stream), new IpcFrameWriter(_stream));
+        AgentHelloBody hello = IpcEnvelopeFactory.BodyAs<AgentHelloBody>(await NextAsync(reader, "AgentHello"));
+        if (!challenge)
+        {
+            await SendAsync(writer, "AuthAccepted", new AuthAcceptedBody("00"));
+            return (agent, reader, writer);
+        }
+        byte[] nonce = HandshakeCrypto.GenerateChallenge();
+        await SendAsync(writer, "AuthChallenge", new AuthChallengeBody(HandshakeCrypto.ToHex(nonce)));
+        AuthProofBody proof = IpcEnvelopeFactory.BodyAs<AuthProofBody>(await NextAsync(reader, "AuthProof"));
+        if (HandshakeCrypto.VerifyProof(_secret, nonce, hello.SessionId, hello.AgentPid, hello.AgentVersion, HandshakeCrypto.FromHex(proof.HmacHex)))
+            await SendAsync(writer, "AuthAccepted", new AuthAcceptedBody("00"));
+        else
+            await SendAsync(writer, "AuthRejected", new AuthRejectedBody("auth_failed"));
+        return (agent, reader, writer);
+    }
+
+    private static Task SendAsync<T>(IpcFrameWriter writer, string type, T body) => writer.WriteAsync(IpcEnvelopeFactory.Build(type, body, "s1"));
+
+    private static async Task<IpcEnvelope> NextAsync(IpcFrameReader reader, string type) => (await ReadUntilAsync(reader, type)).Envelope;
+
+    /// <summary>Reads envelopes until one of <paramref name="type"/> arrives, skipping the rest (heartbeat acks, inventory ...).</summary>
+    private static async Task<(IpcEnvelope Envelope, byte[] Payload)> ReadUntilAsync(IpcFrameReader reader, string type)
+    {
+        using var limit = new CancellationTokenSource(Limit);
+        while (true)
+        {
+            var read = await reader.ReadAsync(limit.Token);
+            if (read.Envelope.Type == type) return read;
+        }
+    }
+
+    private static async Task<int> ExitCodeAsync(Process agent)
+    {
+        await agent.WaitForExitAsync(new CancellationTokenSource(Limit).Token);
+        return agent.ExitCode;
+    }
+
+    /// <summary>An Xvfb on a display it picks free itself (<c>-displayfd</c>), ready once it names it.</summary>
+    private string StartXvfb() => ":" + Start("Xvfb", null, "-displayfd", "1", "-screen", "0", "640x480x24", "-nolisten", "tcp").StandardOutput.ReadLine();
+
+    private Process Start(string tool, string? display, params string[] args)
+    {
+        var psi = new ProcessStartInfo(tool, args) { RedirectStandardOutput = true };
+        if (display is not null) psi.Environment["DISPLAY"] = display;
+        return Track(Process.Start(psi)!);
+    }
+
+    private Process Track(Process process)
+    {
+        _processes.Add(process);
+        return process;
+    }
+
+    public void Dispose()
+    {
+        foreach (Process p in _processes)
+        {
+            try { p.Kill(entireProcessTree: true); } catch (InvalidOperationException) { }
+            p.Dispose();
+        }
+        _stream?.Dispose();
+        _listener.Dispose();
+        File.Delete(_socketPath);
+    }
+}
