@@ -53,7 +53,6 @@ public class RTCDataChannel
 
     public event Action? onopen;
     public event Action? onclose;
-    public event Action<string>? onerror;
     public event Action<RTCDataChannel, DataChannelPayloadProtocols, byte[]>? onmessage;
 
     public void send(string message) => Send(message.Length == 0 ? DataChannelPayloadProtocols.WebRTC_String_Empty : DataChannelPayloadProtocols.WebRTC_String,
@@ -98,15 +97,7 @@ public class RTCDataChannel
 
     internal void Receive(DataChannelPayloadProtocols ppid, byte[] data)
     {
-        if (readyState != RTCDataChannelState.open) return;
-        try
-        {
-            onmessage?.Invoke(this, ppid, data);
-        }
-        catch (Exception ex)
-        {
-            onerror?.Invoke(ex.Message);
-        }
+        if (readyState == RTCDataChannelState.open) onmessage?.Invoke(this, ppid, data);
     }
 }
 

@@ -57,7 +57,6 @@ public class RTCIceCandidateInit
     public string? candidate { get; set; }
     public string? sdpMid { get; set; }
     public ushort sdpMLineIndex { get; set; }
-    public string? usernameFragment { get; set; }
 }
 
 public class RTCIceCandidate
@@ -159,7 +158,6 @@ public class MediaStream
             _timestamp += durationRtpUnits;
         }
         RtcpSession.Ssrc = track.Ssrc;
-        RtcpSession.PacketsSentCount++;
         _pc.SendFrame(type, [(byte)Index, (byte)(seq >> 8), (byte)seq, .. BE(ts), .. BE(track.Ssrc), (byte)Negotiated[0].ID,
             .. BE(durationRtpUnits), .. frame]);
     }
@@ -230,7 +228,6 @@ public class RTCPeerConnection : RTPSession, IDisposable
     public event Action<RTCPeerConnectionState>? onconnectionstatechange;
     public event Action<RTCIceConnectionState>? oniceconnectionstatechange;
     public event Action<RTCDataChannel>? ondatachannel;
-    public event Action<IPEndPoint, uint, byte[], VideoFormat>? OnVideoFrameReceived;
     public event Action<int, IPEndPoint, uint, byte[], VideoFormat>? OnVideoFrameReceivedByIndex;
     public event Action<EncodedAudioFrame>? OnAudioFrameReceived;
     public event Action<IPEndPoint, SDPMediaTypesEnum, RTPPacket>? OnRtpPacketReceived;
@@ -575,9 +572,7 @@ public class RTCPeerConnection : RTPSession, IDisposable
                 OnRtpPacketReceived?.Invoke(remote, kind, new RTPPacket { Header = header, Payload = frame });
                 if (kind == SDPMediaTypesEnum.video)
                 {
-                    var vf = format.ToVideoFormat();
-                    OnVideoFrameReceivedByIndex?.Invoke(index, remote, header.Timestamp, frame, vf);
-                    if (index == 0) OnVideoFrameReceived?.Invoke(remote, header.Timestamp, frame, vf);
+                    OnVideoFrameReceivedByIndex?.Invoke(index, remote, header.Timestamp, frame, format.ToVideoFormat());
                 }
                 else
                 {

@@ -289,5 +289,4 @@ public class RTCPSession
     public uint Ssrc { get; internal set; }
     public uint PacketsReceivedCount { get; internal set; }
     public uint OctetsReceivedCount { get; internal set; }
-    public uint PacketsSentCount { get; internal set; }
 }

@@ -66,10 +66,11 @@ namespace SIPSorceryMedia.Encoders
         private static readonly byte[] AccessUnitDelimiter = [0, 0, 0, 1, 9, 0xF0];
 
         // The encoding process, which also converts the pixels; the Windows agent's backend reaches it by this name.
-        private CodecProcess? _encoderPixelConverter;
+        private protected CodecProcess? _encoderPixelConverter;
         private CodecProcess? _decoder;
         private (int W, int H, VideoPixelFormatsEnum Pixels, VideoCodecsEnum Codec) _encodeShape;
         private VideoCodecsEnum _decodeCodec;
+        private long _decodedFrames;
         private bool _restartEncoder;
         private bool _disposed;
 
@@ -124,11 +125,13 @@ namespace SIPSorceryMedia.Encoders
                     _decoder?.Dispose();
                     _decoder = new CodecProcess(DecodeArgs(codec), CodecProcess.ReadBmp);
                     _decodeCodec = codec;
+                    _decodedFrames = 0;
                     if (codec == VideoCodecsEnum.VP8) _decoder.Write(IvfHeader(encodedSample));
                 }
                 if (codec == VideoCodecsEnum.VP8)
                 {
-                    _decoder.Write([.. BitConverter.GetBytes(encodedSample.Length), .. new byte[8], .. encodedSample]);
+                    // Each frame gets the next timestamp: frames with equal timestamps would be dropped as duplicates.
+                    _decoder.Write([.. BitConverter.GetBytes(encodedSample.Length), .. BitConverter.GetBytes(_decodedFrames++), .. encodedSample]);
                 }
                 else
                 {
