@@ -83,14 +83,18 @@ public class ProgramJobTests
         var runtimeDir = Path.Combine(home, "run");
         Directory.CreateDirectory(runtimeDir);
         var asRoot = Environment.UserName == "root";
-        var psi = new ProcessStartInfo(asRoot ? "setpriv" : "dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
+        // The service keeps /run/scry whenever that dir already exists (a root run left it), so a
+        // root test hides /run behind a private tmpfs for the child before dropping to uid 1500.
+        var command = $"exec dotnet exec '{typeof(Program).Assembly.Location}'";
         if (asRoot)
         {
             foreach (var p in new[] { home, runtimeDir }) File.SetUnixFileMode(p, (UnixFileMode)0b111_111_111);
-            foreach (var a in new[] { "--reuid=1500", "--regid=1500", "--clear-groups", "dotnet" }) psi.ArgumentList.Add(a);
+            command = "mount -t tmpfs -o mode=755 tmpfs /run && exec setpriv --reuid=1500 --regid=1500 --clear-groups "
+                + command["exec ".Length..];
         }
-        psi.ArgumentList.Add("exec");
-        psi.ArgumentList.Add(typeof(Program).Assembly.Location);
+        var psi = new ProcessStartInfo(asRoot ? "unshare" : "sh") { RedirectStandardOutput = true, RedirectStandardError = true };
+        foreach (var a in asRoot ? new[] { "--mount", "--propagation", "private", "sh", "-c", command } : new[] { "-c", command })
+            psi.ArgumentList.Add(a);
         psi.Environment["HOME"] = home;
         psi.Environment["DOTNET_CLI_HOME"] = home;
         psi.Environment["XDG_RUNTIME_DIR"] = runtimeDir;

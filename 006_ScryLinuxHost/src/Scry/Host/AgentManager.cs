@@ -367,7 +367,7 @@ public sealed class AgentManager : IAsyncDisposable
     /// Ensure a live agent exists for the given session ID. Idempotent — if an
     /// agent is already alive for that session, this is a no-op.
     /// </summary>
-    public async Task EnsureAgentForSessionAsync(int sessionId, CancellationToken ct)
+    public async Task EnsureAgentForSessionAsync(int sessionId, CancellationToken ct = default)
     {
         if (_disposed)
         {
@@ -405,7 +405,7 @@ public sealed class AgentManager : IAsyncDisposable
     /// Stop the agent and the secure-desktop worker for the given session (if any),
     /// terminating their processes and releasing their handles. Idempotent.
     /// </summary>
-    public async Task StopAgentForSessionAsync(int sessionId, CancellationToken ct)
+    public async Task StopAgentForSessionAsync(int sessionId, CancellationToken ct = default)
     {
         if (_disposed)
         {

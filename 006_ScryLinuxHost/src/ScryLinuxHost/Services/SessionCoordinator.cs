@@ -68,6 +68,7 @@ public sealed class SessionCoordinator
     private long _framesSent;
     private long _lastFrameTicks;
     private IAudioFrameSource? _audio;
+    private int _captureStarted;
     private string? _lastClipboard;
 
     public SessionCoordinator(
@@ -139,6 +140,7 @@ public sealed class SessionCoordinator
             _sessionId = sessionId;
             _offerSent = _ended = _everConnected = _endedByHost = false;
             _framesSent = 0;
+            _captureStarted = 0;
         }
         SetState(State.Negotiating);
 
@@ -194,7 +196,8 @@ public sealed class SessionCoordinator
         _capture.FrameCaptured += OnFrameCaptured;
         if (_cursor is not null) _cursor.ShapeChanged += OnCursorShape;
         _virtualDisplay?.Claim();
-        if (useBackendFrames) await _capture.StartAsync(_capture.Codec).ConfigureAwait(false);
+        // With backend frames the capture runs from the start; otherwise it starts once the viewer is connected.
+        if (useBackendFrames) await StartCaptureAsync().ConfigureAwait(false);
 
         var url = RelayClient.BuildSignalingUrl(_config.RelayBaseUrl, sessionId, SessionRoles.Host, credential);
         var cts = _signalCts = new CancellationTokenSource();
@@ -305,7 +308,7 @@ public sealed class SessionCoordinator
             case RTCPeerConnectionState.connected:
                 lock (_sync) { _everConnected = true; _connectedAtUtc ??= DateTime.UtcNow; }
                 SetState(State.Connected);
-                _ = _capture.ForceKeyFrameAsync();
+                _ = StartCaptureAsync();
                 StartAudio();
                 break;
             case RTCPeerConnectionState.failed:
@@ -315,6 +318,17 @@ public sealed class SessionCoordinator
                 _ = FinishAsync(State.Disconnected, "connection closed");
                 break;
         }
+    }
+
+    private async Task StartCaptureAsync()
+    {
+        if (Interlocked.Exchange(ref _captureStarted, 1) == 1)
+        {
+            await _capture.ForceKeyFrameAsync().ConfigureAwait(false);
+            return;
+        }
+        try { await _capture.StartAsync(_capture.Codec).ConfigureAwait(false); }
+        catch (Exception ex) { await FinishAsync(State.Failed, "capture did not start: " + ex.Message).ConfigureAwait(false); }
     }
 
     private void OnFrameCaptured(Scry.Core.Platform.CapturedFrame frame)
@@ -388,7 +402,7 @@ public sealed class SessionCoordinator
     private void HandleSystemEvent(JsonElement payload)
     {
         var ev = payload.TryGetProperty("event", out var evEl) ? evEl.GetString() : null;
-        if (ev is null || FileTransfer.HandleControlEvent(ev, new JsonFileControlReader(payload))) return;
+        if (ev is null || FileTransfer.HandleControlEvent(ev, new JsonElementControlReader(payload))) return;
         switch (ev)
         {
             case "client_info_response":
@@ -527,6 +541,8 @@ public sealed class SessionCoordinator
         }
         try { _signalCts?.Cancel(); } catch { }
         _capture.FrameCaptured -= OnFrameCaptured;
+        if (Interlocked.Exchange(ref _captureStarted, 0) == 1)
+            try { await _capture.StopAsync().ConfigureAwait(false); } catch { }
         if (_cursor is not null) { _cursor.ShapeChanged -= OnCursorShape; _cursor.SetSending(false); }
         if (audio is not null) { audio.FrameReady -= OnAudioFrame; try { audio.Stop(); } catch { } }
         try { _input.ResetModifiers(); } catch { }
@@ -550,16 +566,5 @@ public sealed class SessionCoordinator
         try { SessionReported?.Invoke(new SessionReport(_sessionId!, reason, connectedFor, Interlocked.Read(ref _framesSent), _capture.CaptureBackend)); } catch { }
         if (wasConnected && !_endedByHost && final != State.Idle && reason is not ("ended" or "viewer left" or "bye"))
             try { UnexpectedSessionDeath?.Invoke(reason); } catch { }
-    }
-
-    /// <summary>Reads the fields of a file-transfer control event from its JSON payload.</summary>
-    private sealed class JsonFileControlReader(JsonElement payload) : IFileControlReader
-    {
-        public string? GetString(string name) => payload.TryGetProperty(name, out var e) && e.ValueKind == JsonValueKind.String ? e.GetString() : null;
-        public long? GetInt64(string name) => payload.TryGetProperty(name, out var e) && e.TryGetInt64(out var v) ? v : null;
-        public bool? GetBool(string name) => payload.TryGetProperty(name, out var e) && e.ValueKind is JsonValueKind.True or JsonValueKind.False ? e.GetBoolean() : null;
-        public IReadOnlyList<string>? GetStringArray(string name) =>
-            payload.TryGetProperty(name, out var e) && e.ValueKind == JsonValueKind.Array
-                ? e.EnumerateArray().Where(x => x.ValueKind == JsonValueKind.String).Select(x => x.GetString()!).ToList() : null;
     }
 }

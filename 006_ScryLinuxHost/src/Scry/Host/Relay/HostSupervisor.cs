@@ -23,7 +23,7 @@ namespace Scry.Host.Relay;
 //                        supervisor re-registers and reopens presence, so the
 //                        host comes back online once a fresh token is available.
 [SupportedOSPlatform("windows")]
-public sealed class HostSupervisor : IAsyncDisposable, HostAdvertising.IAdvertiser
+public sealed partial class HostSupervisor : IAsyncDisposable, HostAdvertising.IAdvertiser
 {
     // Device registration POST retries, with the delay BEFORE each retry. We
     // give up and fall back to the machine credential (when one is cached) once
@@ -70,7 +70,7 @@ public sealed class HostSupervisor : IAsyncDisposable, HostAdvertising.IAdvertis
     // Cancelled by the next session.
     private CancellationTokenSource? _appLaunchCts;
     // Relay client used to create support sessions.
-    private readonly RelayClient _supportRelay = new(null, null, null);
+    private readonly SupportSessionRelay _supportRelay = new();
     private readonly object _lifecycleLock = new();
     private RelayClient.PresenceState _presenceState;
     private AvailabilityState _availability;
@@ -133,7 +133,8 @@ public sealed class HostSupervisor : IAsyncDisposable, HostAdvertising.IAdvertis
         _loggerFactory = loggerFactory;
         _secureAgentManager = secureAgentManager;
         _identity = new HostDeviceIdentity();
-        _relay = new RelayClient(loggerFactory?.CreateLogger<RelayClient>(), null, null);
+        _relay = new RelayClient(RelayConstants.RelayBaseUrl, platform: RelayConstants.Platform, cache: _deviceCache,
+            log: message => _log.LogDebug("{Relay}", message));
         Advertising = new HostAdvertising(this, HostAdvertising.DefaultOffMarkerPath, loggerFactory?.CreateLogger<HostAdvertising>());
         _relay.InviteReceived += OnInvite;
         _relay.PresenceStateChanged += OnPresenceStateChanged;
@@ -237,7 +238,7 @@ public sealed class HostSupervisor : IAsyncDisposable, HostAdvertising.IAdvertis
     /// Creates a support session via the caller's Bravely Account bearer and starts a
     /// coordinator for it. Returns the created session.
     /// </summary>
-    public async Task<RelayClient.CreateSupportSessionResult> StartSupportSessionAsync(string idToken)
+    public async Task<SupportSessionRelay.CreateSupportSessionResult> StartSupportSessionAsync(string idToken)
     {
         if (string.IsNullOrEmpty(idToken))
             throw new InvalidOperationException("A Bravely Account token is required to start a support session.");
@@ -268,8 +269,8 @@ public sealed class HostSupervisor : IAsyncDisposable, HostAdvertising.IAdvertis
             _loggerFactory?.CreateLogger<WebRtcSessionCoordinator>(),
             _secureAgentManager,
             _audioSwitches,
-            initialPreferredDeviceName: _preferredDisplayDeviceName,
-            suppressViewerPrompt: true,
+            preferredDisplayDeviceName: _preferredDisplayDeviceName,
+            isSupportSession: true,
             virtualDisplays: _virtualDisplays);
 
         coordinator.StateChanged += (state, message) => OnCoordinatorStateChanged(coordinator, state, message);
@@ -675,7 +676,7 @@ public sealed class HostSupervisor : IAsyncDisposable, HostAdvertising.IAdvertis
 
         // No account session, but a device credential already cached -> open
         // presence on the device-credential path.
-        var cachedDevice = RelayClient.TryLoadCachedDevice();
+        var cachedDevice = _deviceCache.TryLoad();
         // With no account token, a cached machine credential keeps the PC reachable. Without one,
         // the host waits in NotReady until CredentialUpdated re-drives registration.
         if (string.IsNullOrEmpty(token))
@@ -697,7 +698,7 @@ public sealed class HostSupervisor : IAsyncDisposable, HostAdvertising.IAdvertis
         {
             try
             {
-                deviceId = await _relay.RegisterDeviceIfNeededAsync(_identity.LocalDeviceId, _identity.DeviceName, token).ConfigureAwait(false);
+                deviceId = (await _relay.RegisterDeviceIfNeededAsync(_identity.LocalDeviceId, _identity.DeviceName, token).ConfigureAwait(false)).DeviceId;
                 registrationFailure = null;
                 break;
             }
@@ -720,7 +721,7 @@ public sealed class HostSupervisor : IAsyncDisposable, HostAdvertising.IAdvertis
         // without a relay device id.
         if (registrationFailure != null || deviceId is null)
         {
-            var fallbackDevice = RelayClient.TryLoadCachedDevice();
+            var fallbackDevice = _deviceCache.TryLoad();
             if (fallbackDevice != null)
             {
                 _log.LogWarning(registrationFailure, "HostSupervisor: device registration failed — falling back to the machine credential (relay deviceId={DeviceId}) so the host stays reachable.", fallbackDevice.DeviceId);
@@ -738,13 +739,13 @@ public sealed class HostSupervisor : IAsyncDisposable, HostAdvertising.IAdvertis
         // paths clear it, so OnCredentialUpdated's same-account shortcut never matches a
         // device-credential socket.
         _presenceAccountBaId = registeringBaId;
-        OpenPresenceWith(deviceId, RelayClient.TryLoadCachedDevice(), usedAccountCredential: true);
+        OpenPresenceWith(deviceId, _deviceCache.TryLoad(), usedAccountCredential: true);
     }
 
     // Open the per-device presence WebSocket and record the resolved relay device +
     // auth mode. Called by RegisterAndOpenPresenceAsync on the successful
     // registration path and on the machine-credential paths.
-    private void OpenPresenceWith(string deviceId, RelayClient.RelayDeviceCredential? deviceCredential, bool usedAccountCredential)
+    private void OpenPresenceWith(string deviceId, CachedDevice? deviceCredential, bool usedAccountCredential)
     {
         lock (_lifecycleLock)
         {
@@ -761,7 +762,8 @@ public sealed class HostSupervisor : IAsyncDisposable, HostAdvertising.IAdvertis
             _presenceUsedAccountCredential = usedAccountCredential;
             // This passes the token getter as a delegate, not a token value, so presence can fetch
             // the current token each time it needs one.
-            _relay.OpenPresence(deviceId, _identity.DeviceName, _credentials.GetIdTokenAsync, deviceCredential);
+            _deviceCredential = deviceCredential is { IsUsable: true } d ? RelayCredential.ForDevice(d.DeviceId, d.RegistrationToken) : null;
+            _relay.OpenPresence(deviceId, _identity.DeviceName, PresenceCredentialAsync);
         }
     }
 
@@ -818,7 +820,7 @@ public sealed class HostSupervisor : IAsyncDisposable, HostAdvertising.IAdvertis
                     _loggerFactory?.CreateLogger<WebRtcSessionCoordinator>(),
                     _secureAgentManager,
                     _audioSwitches,
-                    _relay.DeviceCredential,
+                    _deviceCredential,
                     _preferredDisplayDeviceName,
                     virtualDisplays: _virtualDisplays);
                 coordinator.StateChanged += (state, message) => OnCoordinatorStateChanged(coordinator, state, message);

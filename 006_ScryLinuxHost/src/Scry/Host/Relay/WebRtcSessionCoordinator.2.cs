@@ -8,14 +8,6 @@ using SIPSorcery.Media;
 using SIPSorcery.Net;
 using SIPSorceryMedia.Abstractions;
 using SIPSorceryMedia.FFmpeg;
-using Scry.Host.Controlled;
-using Scry.Host.Input;
-using Scry.Host.Ipc;
-using Scry.Host.Platform;
-using Scry.Host.Platform.Windows;
-using Scry.Host.Service;
-using Scry.Host.Session;
-using Scry.Host.Support;
 using Scry.Shared;
 using Scry.Shared.Ipc;
 using Scry.Shared.Net;
@@ -145,7 +137,7 @@ public partial class WebRtcSessionCoordinator
                 _negotiatedAudioFormat?.ClockRate ?? 0,
                 _negotiatedAudioFormat?.ChannelCount ?? 0);
         };
-        pc.OnVideoFormatsNegotiated += OnVideoFormatsNegotiated;
+        pc.OnVideoFormatsNegotiated += NormalizeNegotiatedCodec;
         // RTCP compound reports carry the loss the other direction
         // misses: the receiver's own fraction-lost. Feed it to the
         // bitrate controller alongside the relay-side TWCC view, and
@@ -316,7 +308,7 @@ public partial class WebRtcSessionCoordinator
         _agentTransport.OnDisplayArrangeResult += OnAgentDisplayArrangeResult;
 
         // 6. Open the signalling WS, then build + send our offer.
-        var sigUrl = RelayClient.BuildSignalingUrl(sessionId, "host", token, _deviceCredential);
+        var sigUrl = RelayClient.BuildSignalingUrl(RelayConstants.RelayBaseUrl, sessionId, "host", RelayCredentialFor(token));
         _logger?.LogInformation("Opening signaling WS for session {SessionId}", sessionId);
         _signalCts = new CancellationTokenSource();
         // Retry the initial connect a few times with a short backoff: a signaling-service
@@ -395,155 +387,13 @@ public partial class WebRtcSessionCoordinator
                 await ws.SendAsync(new ArraySegment<byte>(bytes), WebSocketMessageType.Text, true, ct).ConfigureAwait(false);
                 _logger?.LogInformation("End from the host: sent bye reason=host_ended");
             },
-            endAsync: () => EndAsync(restoreDisplayNow: true),
-            sendTimeout: HostBar.ByeSendTimeout);
+            teardown: () => EndAsync(restoreDisplayNow: true),
+            timeout: HostBar.ByeSendTimeout);
     }
 
     public Task EndAsync() => EndAsync(restoreDisplayNow: false);
 
-    public async Task EndAsync(bool restoreDisplayNow)
-    {
-        // A coordinator shared across session restarts kept the previous
-        // session's identity, so a restarted viewer doorbelling the same
-        // device was suppressed by the same-id doorbell-spam guard until
-        // an agent restart reset it.
-        ResetViewerIdentity();
-        // The disarm is fire-and-forget so ending the session never waits on the controlled-access
-        // pipe.
-        if (_secureInputHold)
-        {
-            // Tearing the session down normally (the viewer ended it)
-            // also releases the secure-desktop input hold — otherwise a
-            // session that ended while the lock screen / UAC prompt was
-            // up would strand the machine's input if no one ever
-            // disarms it explicitly.
-            _secureInputHold = false;
-            _ = InvokeControlledPipeAsync(
-                new ControlledAccessRequest(ControlledAccessCommands.SecureInputDisarm),
-                hookOnly: true);
-            _logger?.LogInformation(
-                "'{Operation}' — disarming secure-desktop input on session end",
-                InputOperations.SecureInputDeactivate);
-        }
-        // Nothing was started, so teardown is skipped. The viewer identity and the secure input
-        // hold above are still reset.
-        if (_state == State.Idle && _offerSent == false && _pc is null) return;
-
-        // Restore the host display before any teardown step can fail
-        // or throw: restoring is exactly what a viewer disconnect must
-        // guarantee (a physical monitor goes blank and someone has to
-        // walk over to switch back). Same for the capture killswitch —
-        // an ended session must never leave a viewer-stopped capture
-        // dead under a new viewer.
-        _captureStopped = false;
-        ResetSecondDisplayState();
-        _diagnosticAutoUploadFired = false;
-        _clientSupportsLocalCursor = false;
-        _showCursorRequested = false;
-        _appliedPointerInVideo = true;
-        RestoreHostDisplayModeOnSessionEnd();
-        // A normal session end ALSO reverts to the desired (single-
-        // monitor) state — see RestoreHostDisplayModeOnSessionEnd for
-        // why failed-restart restore differs.
-        await RestoreHostDisplayModeIfActiveAsync(restoreDisplayNow);
-        // Commit the deferred resolution change only now, after the
-        // monitor switch-back above, so the view window stays open
-        // until its capture-failed teardown completes.
-        await ApplyPendingCaptureResolutionAsync();
-
-        // _ended is set only after the display restore, so video frames keep flowing during the
-        // awaits above.
-        _ended = true;
-        CancelIceDisconnectGrace();
-        CancelResizeResolve();
-        SetState(State.Ending);
-
-        // Cancel before Dispose lets the listen loop exit through cancellation rather than an
-        // ObjectDisposedException.
-        try { _signalCts?.Cancel(); } catch { }
-        try { _signalWs?.Dispose(); } catch { }
-        // Superseded signal loops are awaited before the peer connection closes, so no late signal
-        // reaches a disposed PC.
-        await DrainReplacedSignalLoopsAsync();
-        try { _pc?.close(); } catch { }
-        try { _pc?.Dispose(); } catch { }
-        // Primary video encoder must dispose FIRST: its callback enqueues
-        // to tracks bound to the PC being disposed.
-        try { _videoEncoder?.Dispose(); } catch { }
-        _videoEncoder = null;
-        // The second display's pipeline dies with the session; only the
-        // VCD instance outlives EndAsync (the agent-side display is
-        // non-disposable by design).
-        try { _secondDisplayPc?.Dispose(); } catch { }
-        _secondDisplayPc = null;
-        _secondDisplayTrack = null;
-        try { _secondDisplayEncoderSource?.Dispose(); } catch { }
-        _secondDisplayEncoderSource = null;
-        _secondDisplayFrameForwarder?.Disconnect();
-        _secondDisplayFrameForwarder = null;
-        _pendingSecondDisplayIdr = false;
-        // This viewer's audio stream must stop with the session — the
-        // host keeps serving its captures to future viewers.
-        _ = _audio.EndSessionAsync();
-        // AFTER the audio session: WASAPI keeps pulling our loopback
-        // source while the session is being torn down.
-        DisposeHostAudioSource();
-        // Detach this viewer's routing callbacks so a future StartAsync
-        // doesn't double-subscribe. (Capture + encoder live in the agent;
-        // teardown is via StopSlot when the agent kills the worker.)
-        _agentTransport.OnVideoFrame -= OnAgentVideoFrame;
-        _agentTransport.OnCaptureStats -= OnAgentCaptureStats;
-        _agentTransport.OnDisplayInventory -= OnAgentDisplayInventory;
-        _agentTransport.OnMoveActiveWindowResult -= OnAgentMoveActiveWindowResult;
-        _agentTransport.OnHostDisplayModeState -= OnAgentHostDisplayModeState;
-        _agentTransport.OnCursorUpdate -= OnAgentCursorUpdate;
-        _agentTransport.OnClipboardUpdate -= OnAgentClipboardUpdate;
-        _agentTransport.OnFileSaveResponse -= OnAgentFileSaveResponse;
-        _agentTransport.OnAgentError -= OnAgentReportedError;
-        _agentTransport.OnSecureDesktopState -= OnAgentSecureDesktopState;
-        _agentTransport.OnAudioFrame -= OnAgentAudioFrame;
-        _agentTransport.OnAudioStarted -= OnAgentAudioStarted;
-        _agentTransport.OnAudioStopped -= OnAgentAudioStopped;
-        _agentTransport.OnAudioCaptureFailed -= OnAgentAudioCaptureFailed;
-        _agentTransport.OnDisconnected -= OnAgentDisconnected;
-        _agentTransport.OnCaptureSlotState -= OnAgentCaptureSlotState;
-        _agentTransport.OnVirtualDisplayModeState -= OnAgentVirtualDisplayModeState;
-        _agentTransport.OnDisplayArrangeResult -= OnAgentDisplayArrangeResult;
-
-        // Close the clipboard text channel BEFORE nulling the PC reference:
-        // the close sends the final close frame (pending clipboard SCTP
-        // data included), and the PC dispose right after then cannot cut
-        // an in-flight clipboard push short.
-        await CloseClipboardTextChannelAsync();
-
-        _pc = null;
-        _videoTrack = null;
-        _lockMonitor?.Dispose();
-        _lockMonitor = null;
-        _twccTimer?.Dispose();
-        _twccTimer = null;
-        _inputDc = null;
-        _moveDc = null;
-        _inputDcResilience = null;
-        _fileDc = null;
-        _cursorDc = null;
-        _clipboardDc = null;
-        _secondCursorDc = null;
-        _offerSent = false;
-        ClearTransferState();
-        _connectedClientEmail = null;
-        _lastSentHostFeatures = null;
-        ClientIdentityChanged?.Invoke(null);
-        // Cancel the capture-start readiness retry only at the very end of
-        // teardown, so a restart racing the disposes above still wins.
-        _captureStartCts?.Cancel();
-
-        SetState(State.Idle);
-        FireRevokeDiagnosticGrant();
-        RevokeStreamingDisplayBestEffort();
-        // After Dispose, no Disconnected event is raised.
-        if (!_disposed) Disconnected?.Invoke();
-    }
+    public Task EndAsync(bool restoreDisplayNow) => EndSessionAsync(restoreDisplayNow);
 
     private static MediaStreamTrack BuildVideoTrack(VideoCodecsEnum? pinnedCodec = null)
     {

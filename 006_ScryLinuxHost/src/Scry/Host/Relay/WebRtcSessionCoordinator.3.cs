@@ -368,7 +368,7 @@ public partial class WebRtcSessionCoordinator
         {
             // Only offers still waiting for a location are declined; transfers already accepted or
             // finished are left alone.
-            if (item.State != FileTransferService.TransferStateKind.AwaitingSaveLocation) continue;
+            if (item.State != FileTransferService.TransferStateKind.Offered) continue;
 
             _fileTransfer.DeclineOffer(item.Id, reason);
             var transport = _agentTransport;
@@ -551,13 +551,13 @@ public partial class WebRtcSessionCoordinator
                     secureBody.Codec);
                 await SafeSecureAgentSend(() => secure.SendStartCaptureAsync(secureBody)).ConfigureAwait(false);
                 // Cursor mode always follows StartCapture on the transport that received it.
-                await SendCursorModeAsync(secure, includeCaptureIdentity: true).ConfigureAwait(false);
+                await SendCursorModeAsync(secure, secureWorker: true).ConfigureAwait(false);
                 return;
             }
         }
 
         await SafeAgentSend(() => _agentTransport.SendStartCaptureAsync(body)).ConfigureAwait(false);
-        await SendCursorModeAsync(_agentTransport, includeCaptureIdentity: false).ConfigureAwait(false);
+        await SendCursorModeAsync(_agentTransport, secureWorker: false).ConfigureAwait(false);
     }
 
     /// <summary>

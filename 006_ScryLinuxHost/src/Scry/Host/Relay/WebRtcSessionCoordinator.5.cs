@@ -115,7 +115,7 @@ private async Task<List<RTCIceServer>> FetchIceServersOrFallbackAsync(string tok
     var authRetried = false;
     try
     {
-        var fetched = await _relay.FetchIceServersAsync(token, _deviceCredential);
+        var fetched = ToRtcIceServers(await _relay.FetchIceServersAsync(RelayCredentialFor(token)));
         if (fetched.Count > 0) return fetched;
     }
     catch (RelayClient.RelayError ex) when (ex.Status == 401)
@@ -142,7 +142,7 @@ private async Task<List<RTCIceServer>> FetchIceServersOrFallbackAsync(string tok
         {
             try
             {
-                var fetched = await _relay.FetchIceServersAsync(fresh!, _deviceCredential);
+                var fetched = ToRtcIceServers(await _relay.FetchIceServersAsync(RelayCredentialFor(fresh)));
                 if (fetched.Count > 0) return fetched;
             }
             catch
@@ -382,21 +382,21 @@ public DiagnosticHostStats? CaptureStatsSnapshot()
     var secureFrames = Interlocked.Read(ref _secureFramesEncoded);
     return new DiagnosticHostStats(
         SessionId: sessionId,
-        VideoCodec: _activeCodec.ToString(),
-        TargetFps: (int)Math.Round(capture?.FpsActual ?? 30.0),
-        Width: DefaultMaxDimension,
-        TargetBitrateBps: _lastReportedBitrateBps,
+        Codec: _activeCodec.ToString(),
+        Fps: (int)Math.Round(capture?.FpsActual ?? 30.0),
+        MaxDim: DefaultMaxDimension,
+        BitrateBps: _lastReportedBitrateBps,
         FramesEncoded: Interlocked.Read(ref _framesEncoded),
         IceState: pc.iceConnectionState.ToString(),
         ConnectionState: pc.connectionState.ToString(),
         CaptureBackend: capture?.Backend ?? "unknown",
         FramesCaptured: capture?.FramesCaptured ?? 0,
-        Failures: capture?.Failures ?? 0,
-        ConsecutiveFailures: capture?.ConsecutiveFailures ?? 0,
-        StallCount: capture?.StallCount ?? 0,
-        SecondsSinceLastFrame: capture?.SecondsSinceLastFrame ?? 0,
-        SecureCaptureBackend: secureBackend,
-        SecureFramesEncoded: secureFrames);
+        CaptureFailures: capture?.Failures ?? 0,
+        CaptureConsecutiveFailures: capture?.ConsecutiveFailures ?? 0,
+        CaptureStallCount: capture?.StallCount ?? 0,
+        CaptureSecondsSinceLastFrame: capture?.SecondsSinceLastFrame ?? 0,
+        SecureDesktopActive: _secureDesktopActive,
+        ClientRoleHint: $"secure={secureBackend}/{secureFrames}");
 }
     /// <summary>
     /// The active session's ID, null between sessions.
@@ -449,7 +449,7 @@ private async Task EndSecondDisplayForSessionAsync()
     {
         // Best-effort: a pipe already down must not block the viewer's teardown.
         await _agentTransport
-            .SendSecondCaptureStopAsync(new StopCaptureBody("session_ended", DisplayId: 2))
+            .SendSecondCaptureStopAsync(new StopCaptureBody("session_ended", Slot: 2))
             .ConfigureAwait(false);
     }
     catch (Exception ex)
@@ -602,7 +602,7 @@ private void ForceSecondKeyframe(string reason)
     }
 
     SafeAgentSend(() => _agentTransport.SendForceKeyFrameAsync(
-        new ForceKeyFrameBody(reason, DisplayId: 2)));
+        new ForceKeyFrameBody(reason, Slot: 2)));
 }
 
 /// <summary>
@@ -619,7 +619,7 @@ private void HandleSecondDisplayRequest(JsonElement payload)
         return;
     }
 
-    _ = ApplySecondDisplayRequestAsync(request);
+    _ = HandleSecondDisplayAsync(request);
 }
 
 private async Task ApplySecondDisplayRequestAsync(SecondDisplayRequest request)
@@ -630,7 +630,7 @@ private async Task ApplySecondDisplayRequestAsync(SecondDisplayRequest request)
         return;
     }
 
-    if (!request.Open)
+    if (request.Kind == SecondDisplayRequestKind.Close)
     {
         await CloseSecondDisplayAsync(null).ConfigureAwait(false);
         return;

@@ -156,7 +156,7 @@ public partial class WebRtcSessionCoordinator
             }
             _logger?.LogInformation("second display {DisplayId} ended by itself ({Reason})",
                 display, body.Reason);
-            await CloseSecondDisplayAsync(SecondDisplayState.Failed("capture"), stopCapture: true)
+            await CloseSecondDisplayAsync(SecondDisplayState.Failed("capture"))
                 .ConfigureAwait(false);
         }
         catch (Exception e)
@@ -207,7 +207,7 @@ public partial class WebRtcSessionCoordinator
             }
             if (size is null)
             {
-                await CloseSecondDisplayAsync(SecondDisplayState.Failed("capture"), stopCapture: true)
+                await CloseSecondDisplayAsync(SecondDisplayState.Failed("capture"))
                     .ConfigureAwait(false);
                 return;
             }
@@ -282,7 +282,7 @@ public partial class WebRtcSessionCoordinator
         // track is negotiated reports as closed.
         return SecondDisplayId is { } id && _secondMid is { } mid
             ? SecondDisplayState.Open(id, mid, _secondWidth, _secondHeight,
-                virtualDisplay: id == VirtualDisplayId)
+                isVirtual: id == VirtualDisplayId)
             : SecondDisplayState.Closed;
     }
 
@@ -479,7 +479,7 @@ public partial class WebRtcSessionCoordinator
         // this display after the caller looked.
         if (secondWindowWasOnIt || (SecondDisplayId is not null && SecondDisplayId == VirtualDisplayId))
         {
-            await CloseSecondDisplayAsync(SecondDisplayState.Failed("virtualFailed"), stopCapture: true)
+            await CloseSecondDisplayAsync(SecondDisplayState.Failed("virtualFailed"))
                 .ConfigureAwait(false);
         }
         else

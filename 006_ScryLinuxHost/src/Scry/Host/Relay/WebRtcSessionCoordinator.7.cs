@@ -27,11 +27,11 @@ public partial class WebRtcSessionCoordinator
 
             var inventory = this._lastDisplayInventory;
             var context = new SecondDisplayChoice.Context(
-                ServiceHasInput: !this._isSupportSession,
-                ActiveDisplayId: inventory?.ActiveDisplayId,
-                AgentDisplayIds: inventory?.Displays.Select(d => d.Id).ToArray() ?? [],
-                SecondDisplayId: this.SecondDisplayId,
-                VirtualDisplayId: VirtualDisplayIdIn(inventory),
+                OwnDevice: !this._isSupportSession,
+                MainDisplay: inventory?.ActiveDisplayId,
+                Inventory: inventory?.Displays.Select(d => d.Id).ToArray() ?? [],
+                Current: this.SecondDisplayId,
+                VirtualDisplay: VirtualDisplayIdIn(inventory),
                 VirtualAvailable: this.VirtualDisplayAvailable());
             var plan = SecondDisplayChoice.Decide(request, context);
 
@@ -46,7 +46,7 @@ public partial class WebRtcSessionCoordinator
             switch (plan.Kind)
             {
                 case SecondDisplayPlanKind.Close:
-                    await this.CloseSecondDisplayAsync(SecondDisplayState.Closed, restoreDisplayNow: true).ConfigureAwait(false);
+                    await this.CloseSecondDisplayAsync(SecondDisplayState.Closed).ConfigureAwait(false);
                     break;
                 case SecondDisplayPlanKind.Open:
                     // An Open plan always carries a display id, so the null-forgiving access
@@ -54,7 +54,7 @@ public partial class WebRtcSessionCoordinator
                     await this.OpenSecondDisplayAsync(plan.DisplayId!.Value).ConfigureAwait(false);
                     break;
                 case SecondDisplayPlanKind.OpenVirtual:
-                    await this.OpenVirtualDisplayAsync(plan.Size!.Value).ConfigureAwait(false);
+                    await this.SetupVirtualDisplayAndCaptureAsync(plan.Size!.Value).ConfigureAwait(false);
                     break;
                 case SecondDisplayPlanKind.Refuse:
                     // With nothing open there is nothing to tear down, so only the failure state
@@ -66,7 +66,7 @@ public partial class WebRtcSessionCoordinator
                     }
                     else
                     {
-                        await this.CloseSecondDisplayAsync(SecondDisplayState.Failed(plan.DetailCode), restoreDisplayNow: true).ConfigureAwait(false);
+                        await this.CloseSecondDisplayAsync(SecondDisplayState.Failed(plan.DetailCode)).ConfigureAwait(false);
                     }
                     break;
             }
@@ -169,7 +169,7 @@ public partial class WebRtcSessionCoordinator
             }
 
             var readBack = answer?.Inventory?.Displays
-                .Where(d => d.Connected && d.X is not null && d.Y is not null)
+                .Where(d => d.X is not null && d.Y is not null)
                 .Select(d => new ArrangePlacement(d.Id, d.X ?? 0, d.Y ?? 0))
                 .ToList();
             var ok = answer?.Ok == true;

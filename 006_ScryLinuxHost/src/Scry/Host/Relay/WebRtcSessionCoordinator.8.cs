@@ -1,23 +1,10 @@
 using SIPSorceryMedia.Abstractions;
 using System.Collections.Concurrent;
 using System.Text.Json;
-using Scry.Host.Agent;
-using Scry.Host.Capture;
-using Scry.Host.Clipboard;
 using Scry.Host.VirtualDisplay;
-using Scry.Host.Cursor;
-using Scry.Host.Logging;
-using Scry.Host.Audio;
-using Scry.Host.Input;
-using Scry.Host.Streaming;
-using Scry.Host.Windows;
 using Scry.Shared;
 using Scry.Shared.Displays;
-using Scry.Shared.Features;
 using Scry.Shared.Ipc;
-using Scry.Shared.Protocol;
-using Scry.Shared.SecureDesktop;
-using Scry.Shared.WebRtc;
 using SIPSorcery.Net;
 using Microsoft.Extensions.Logging;
 
@@ -28,8 +15,6 @@ namespace Scry.Host.Relay;
 /// peer connection, plus the agent process that captures the desktop.
 /// </summary>
 public partial class WebRtcSessionCoordinator {
-    // Fields (non-lock)
-    private bool _ended;
     // End the current session: stop capture and audio on the agent, detach the agent's
     // events, close the signaling link, data channels and peer connection, and reset all
     // per-session state. Idempotent: once _ended is set, a later call returns immediately.

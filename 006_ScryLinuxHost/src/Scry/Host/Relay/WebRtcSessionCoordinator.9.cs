@@ -4,23 +4,9 @@ using Microsoft.Extensions.Logging;
 using SIPSorcery.Net;
 using SIPSorceryMedia.Abstractions;
 using SIPSorceryMedia.Encoders;
-using Scry.Host.Agent;
-using Scry.Host.Audio;
-using Scry.Host.Capture;
-using Scry.Host.Ipc;
-using Scry.Host.IpcGateway;
-using Scry.Host.Paths;
-using Scry.Host.Support;
-using Scry.Host.Supervision;
-using Scry.Host.Telemetry;
 using Scry.Host.VirtualDisplay;
-using Scry.Host.Windows;
-using Scry.Shared.Control;
 using Scry.Shared.Ipc;
-using Scry.Shared.Protocol;
-using Scry.Shared.Security;
 using Scry.Shared.Displays;
-using Scry.Host.Win32;
 
 namespace Scry.Host.Relay;
 
@@ -54,7 +40,7 @@ public partial class WebRtcSessionCoordinator
                 return;
             }
             DisplayInfo? known = knownId is int k
-                ? _lastDisplayInventory?.Displays.FirstOrDefault(d => d.DisplayId == k)
+                ? _lastDisplayInventory?.Displays.FirstOrDefault(d => d.Id == k)
                 : null;
             // The display is created fresh when there is no known display, no recorded creation
             // size, or no entry for it in the last display list. Only then is there nothing to
@@ -121,7 +107,7 @@ public partial class WebRtcSessionCoordinator
                 if (size is null)
                 {
                     await CloseSecondDisplayAsync(
-                            SecondDisplayState.Failed("capture"), removeDisplay: true)
+                            SecondDisplayState.Failed("capture"))
                         .ConfigureAwait(false);
                     return;
                 }
@@ -172,7 +158,7 @@ public partial class WebRtcSessionCoordinator
             // The lock screen is up: Scry's display stays paused on the lock picture until unlock,
             // and its size is taken from the last display list.
             DisplayInventoryBody? snapshot = _lastDisplayInventory;
-            DisplayInfo? shown = snapshot?.Displays.FirstOrDefault(d => d.DisplayId == displayId);
+            DisplayInfo? shown = snapshot?.Displays.FirstOrDefault(d => d.Id == displayId);
             if (shown is null) return null;
             _secondPausedForLock = true;
             _logger?.LogInformation(
@@ -206,7 +192,7 @@ public partial class WebRtcSessionCoordinator
             string requestId = await _agentTransport
                 .SendSecondCaptureStartAsync(body).ConfigureAwait(false);
             if (_secondReply.Bind(requestId, out CaptureSlotStateBody? bound) && bound is not null)
-                OnAgentCaptureSlotState(bound, viaSession: null);
+                OnAgentCaptureSlotState(bound, null);
             reply = await replyArrives
                 .WaitAsync(SecondDisplayWire.CaptureTimeout).ConfigureAwait(false);
         }
@@ -221,7 +207,7 @@ public partial class WebRtcSessionCoordinator
         {
             // Close the request; a reply left over from it is still handled.
             if (_secondReply.End(out CaptureSlotStateBody? leftover) && leftover is not null)
-                OnAgentCaptureSlotState(leftover, viaSession: null);
+                OnAgentCaptureSlotState(leftover, null);
         }
         // A reply that is for another display counts as a failed start, the same as no reply.
         if (reply is null || !reply.Running || reply.DisplayId != displayId)

@@ -43,7 +43,7 @@ public partial class WebRtcSessionCoordinator
 
     private readonly IAgentSessionTransport _agentTransport;
     private readonly Func<Task<string?>> _tokenProvider;
-    private readonly RelayClient.RelayDeviceCredential? _deviceCredential;
+    private readonly RelayCredential? _deviceCredential;
     private readonly RelayClient _relay;
     private State _state;
     private string? _stateMessage;
@@ -334,7 +334,7 @@ public partial class WebRtcSessionCoordinator
         ILogger<WebRtcSessionCoordinator>? logger = null,
         ISecureAgentManager? secureAgentManager = null,
         HostAudioSwitchState? audioSwitches = null,
-        RelayClient.RelayDeviceCredential? deviceCredential = null,
+        RelayCredential? deviceCredential = null,
         string? preferredDisplayDeviceName = null,
         bool isSupportSession = false,
         IVirtualDisplayHost? virtualDisplays = null)
@@ -357,7 +357,7 @@ public partial class WebRtcSessionCoordinator
         _preferredDisplayDeviceName = PreferredDisplay.Normalize(preferredDisplayDeviceName);
         _isSupportSession = isSupportSession;
         // This RelayClient is built with no endpoint or credentials.
-        _relay = new RelayClient(null, null, null);
+        _relay = new RelayClient(RelayConstants.RelayBaseUrl, platform: RelayConstants.Platform);
         // The drain loop starts here, before any session exists, so input enqueued early is held
         // in order until the loop forwards it.
         _inputDrainTask = Task.Run(DrainInputQueueAsync);
@@ -395,7 +395,7 @@ public partial class WebRtcSessionCoordinator
         var request = DisplayArrangeWire.ParseRequest(payload);
         if (request == null)
             return;
-        _ = ArrangeDisplaysAsync(request);
+        _ = HandleDisplayArrangeAsync(request);
     }
 
     /// <summary>

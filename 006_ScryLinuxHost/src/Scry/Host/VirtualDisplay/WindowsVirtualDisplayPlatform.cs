@@ -76,10 +76,10 @@ public sealed class WindowsVirtualDisplayPlatform : IVirtualDisplayPlatform
     public VirtualDisplayFacts Facts() => new(
         X64: RuntimeInformation.OSArchitecture == Architecture.X64
              && RuntimeInformation.ProcessArchitecture == Architecture.X64,
-        HasSoftwareDeviceApi: HasSoftwareDeviceApi(),
+        SoftwareDeviceApi: HasSoftwareDeviceApi(),
         BundleIntact: _bundleIntact.Value,
-        Staged: VirtualDisplaySetup.IsStaged(),
-        ForeignDeviceRegistered: ForeignDevicePresent(_log),
+        DriverStaged: VirtualDisplaySetup.IsStaged(),
+        ForeignDevice: ForeignDevicePresent(_log),
         VddPath: VddPathOwner());
 
     public string? Create(PixelSize first)
@@ -216,7 +216,7 @@ public sealed class WindowsVirtualDisplayPlatform : IVirtualDisplayPlatform
             }
             // The vendor value is only ever added when no VDDPATH exists; a path that Scry already
             // owns is left as it is.
-            if (owner == Scry.Shared.Displays.VddPathOwner.Absent)
+            if (owner == Scry.Shared.Displays.VddPathOwner.Unset)
             {
                 var parent = Registry.LocalMachine.OpenSubKey("SOFTWARE\\MikeTheTech");
                 // "existed" is true whenever the vendor's parent key was already there before this
@@ -431,7 +431,7 @@ public sealed class WindowsVirtualDisplayPlatform : IVirtualDisplayPlatform
         {
             // VDDPATH is removed only when it is judged to be Scry's. The vendor key goes too, but
             // only once removing the value leaves it with no values and no subkeys.
-            if (VddPathOwner() == Scry.Shared.Displays.VddPathOwner.Scry)
+            if (VddPathOwner() == Scry.Shared.Displays.VddPathOwner.Ours)
             {
                 using (var vendor = Registry.LocalMachine.OpenSubKey(
                            "SOFTWARE\\MikeTheTech\\VirtualDisplayDriver", true))
