@@ -136,7 +136,7 @@ public sealed partial class AgentSession : IAsyncDisposable
         try
         {
             var msg = IpcEnvelopeFactory.Build("VirtualDisplayModeState", outcome,
-                sessionId: _args.SessionId, requestId: requestId);
+                sessionId: _args.SessionId, correlationId: requestId);
             await pipe.WriteEnvelopeAsync(msg).ConfigureAwait(false);
         }
         catch (Exception ex) { _log.LogDebug(ex, "VirtualDisplayModeState emit failed"); }

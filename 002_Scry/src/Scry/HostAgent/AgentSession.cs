@@ -272,7 +272,7 @@ public sealed partial class AgentSession : IAsyncDisposable
             ? HostDisplayRequestMode.Client
             : body.Mode == "host"
                 ? HostDisplayRequestMode.Host
-                : HostDisplayRequestMode.Toggle;
+                : HostDisplayRequestMode.Fill;
         // The client's screen is only used in client mode and only when both width and height are
         // given; the scale defaults to 1.0.
         HostDisplayClientScreen? client = mode == HostDisplayRequestMode.Client && body.Width is int w && body.Height is int h
@@ -314,7 +314,7 @@ public sealed partial class AgentSession : IAsyncDisposable
             await Task.Delay(HostDisplayRestoreSchedule.Grace).ConfigureAwait(false);
             // If another request raised the generation during the grace period, this restore is
             // skipped so the new mode is kept.
-            if (Interlocked.Read(in _displayEngine.Generation) != generation.Value)
+            if (_displayEngine.Schedule.Pending != generation.Value)
             {
                 return;
             }
@@ -384,7 +384,7 @@ public sealed partial class AgentSession : IAsyncDisposable
             _log.LogInformation("{Line}", HostDisplayWire.LogLine(
                 outcome.Mode, outcome.Width, outcome.Height,
                 outcome.PixelWidth, outcome.PixelHeight, outcome.Reason));
-            await FollowDisplayModeChangeAsync().ConfigureAwait(false);
+            await RestartCaptureAfterModeChangeAsync().ConfigureAwait(false);
         }
         else if (!outcome.Ok)
         {
@@ -555,7 +555,7 @@ public sealed partial class AgentSession : IAsyncDisposable
     }
 
     private async Task SendSlotStateAsync(
-        PipeClient pipe, bool running, int? displayId, Size size, string? reason, string? requestId)
+        PipeClient pipe, bool running, int? displayId, Size size, string? reason = null, string? requestId = null)
     {
         try
         {
@@ -745,7 +745,7 @@ public sealed partial class AgentSession : IAsyncDisposable
         // Slot 2's frame rate follows the budget's current step, while its bitrate is always the
         // dual-slot share.
         int fps = _budget.SecondSlotFps(_configuredFps);
-        int bitrate = SecondDisplayEncodeBudget.BitrateFor(_configuredBitrate, dualSlot: true);
+        int bitrate = SecondDisplayEncodeBudget.BitrateFor(_configuredBitrate, twoStreams: true);
         encoder.TryReconfigure(fps, _configuredMaxDim, bitrate);
         capture.TargetFps = fps;
         capture.MaxDimension = _configuredMaxDim;
@@ -797,18 +797,18 @@ public sealed partial class AgentSession : IAsyncDisposable
                 {
                     Rectangle b = capture.ActiveCaptureBounds ?? Rectangle.Empty;
                     CaptureStatsBody cs = new(
-                        ActiveBackend: capture.ActiveBackend,
-                        TargetFps: capture.TargetFps,
-                        TotalFramesCaptured: capture.TotalFramesCaptured,
-                        TotalFramesEncoded: Interlocked.Read(ref _slot2FramesEncoded),
-                        TotalFramesDropped: Interlocked.Read(ref _slot2DroppedFrames),
-                        TotalCaptureFailures: capture.TotalCaptureFailures,
-                        ConsecutiveCaptureFailures: capture.ConsecutiveCaptureFailures,
-                        CaptureStallCount: capture.CaptureStallCount,
+                        Backend: capture.ActiveBackend,
+                        FpsActual: capture.TargetFps,
+                        FramesCaptured: capture.TotalFramesCaptured,
+                        FramesEncoded: Interlocked.Read(ref _slot2FramesEncoded),
+                        DroppedFrames: Interlocked.Read(ref _slot2DroppedFrames),
+                        Failures: capture.TotalCaptureFailures,
+                        ConsecutiveFailures: capture.ConsecutiveCaptureFailures,
+                        StallCount: capture.CaptureStallCount,
                         SecondsSinceLastFrame: capture.SecondsSinceLastFrame,
-                        ActiveDisplayId: capture.ActiveDisplayId ?? 0,
-                        ActiveCaptureWidth: b.Width,
-                        ActiveCaptureHeight: b.Height,
+                        DisplayId: capture.ActiveDisplayId ?? 0,
+                        Width: b.Width,
+                        Height: b.Height,
                         Slot: 2);
                     try
                     {

@@ -30,6 +30,7 @@ public sealed class PipeClient(
         _pipe = pipe;
 
         using var runCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
+        session.Attach(this, runCts.Token);
         var beats = heartbeat.RunAsync(this, runCts.Token);
         try
         {

@@ -36,7 +36,7 @@ public sealed class HostService(
         await supervisor.Advertising.ApplyAsync().ConfigureAwait(false);
         try { await Task.Delay(Timeout.Infinite, stoppingToken).ConfigureAwait(false); }
         catch (OperationCanceledException) { }
-        await supervisor.DisposeAsync().ConfigureAwait(false);
+        await supervisor.StopAsync().ConfigureAwait(false);
         await agents.StopAllAgentsAsync(CancellationToken.None).ConfigureAwait(false);
         await controlPipe.ConfigureAwait(false);
     }

@@ -65,7 +65,8 @@ public sealed class DesktopDuplicationService : IAsyncDisposable
                 wgc.Dispose();
             }
         }
-        var displays = new WgcScreenCapturer().GetAvailableDisplays();
+        using var probe = new WgcScreenCapturer();
+        var displays = probe.GetAvailableDisplays();
         var display = displays.FirstOrDefault(d => d.Id == displayId)
             ?? displays.FirstOrDefault(d => d.Primary) ?? displays.FirstOrDefault()
             ?? throw new InvalidOperationException("No display available for capture.");
@@ -79,7 +80,8 @@ public sealed class DesktopDuplicationService : IAsyncDisposable
     public Task<bool> SwitchToDisplayAsync(int displayId) => Task.Run(() =>
     {
         if (_wgc is { } wgc) return wgc.SwitchToDisplay(displayId);
-        var display = new WgcScreenCapturer().GetAvailableDisplays().FirstOrDefault(d => d.Id == displayId);
+        using var probe = new WgcScreenCapturer();
+        var display = probe.GetAvailableDisplays().FirstOrDefault(d => d.Id == displayId);
         if (_gdi is null || display is null) return false;
         _gdi.SwitchTo(display);
         return true;
