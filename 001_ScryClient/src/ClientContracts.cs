@@ -134,7 +134,8 @@ public sealed class RemoteCursorCache
 
     public RemoteCursorShape? Current { get; private set; }
 
-    public bool Visible { get; private set; }
+    /// <summary>Whether the host's pointer shows; true until an update says otherwise.</summary>
+    public bool Visible { get; private set; } = true;
 
     /// <summary>
     /// The pointer to draw: none of ours while the host draws its own into the video, hidden while
@@ -187,7 +188,7 @@ public sealed class RemoteCursorCache
         {
             _shapes.Clear();
             Current = null;
-            Visible = false;
+            Visible = true;
         }
     }
 }

@@ -70,6 +70,9 @@ public static class SecondDisplay
     /// <summary>How long an open or a switch is waited for before the window says it couldn't.</summary>
     public static readonly TimeSpan OpenTimeout = TimeSpan.FromSeconds(10);
 
+    /// <summary>How long a second-display pill stays, as long as the display picker's.</summary>
+    public static readonly TimeSpan PillDuration = ViewerDisplayPicker.PillDuration;
+
     public const string CouldNotConnect = "The second window couldn't connect.";
     public const string VirtualName = "Second display";
 
@@ -207,8 +210,12 @@ public static class SecondDisplay
     /// <summary>A choice is only worth offering with three displays or more.</summary>
     public static bool PickerShown(int displayCount) => displayCount >= 3;
 
-    public static string Title(string? deviceName, string displayName)
-        => $"{(string.IsNullOrWhiteSpace(deviceName) ? "the other computer" : deviceName.Trim())} – {displayName}";
+    public static string Title(string? deviceName, string displayName) => $"{DeviceName(deviceName)} – {displayName}";
+
+    public static string Tooltip(string? deviceName) => $"Open another of {DeviceName(deviceName)}'s displays in a new window";
+
+    /// <summary>A blank device name reads as a generic phrase, so no title or tooltip has an empty name.</summary>
+    private static string DeviceName(string? deviceName) => string.IsNullOrWhiteSpace(deviceName) ? "the other computer" : deviceName.Trim();
 
     /// <summary>Each video section's mid in SDP order; a section without one is <c>#N</c>, N counting video sections.</summary>
     public static IReadOnlyList<string> VideoMids(string? sdp)

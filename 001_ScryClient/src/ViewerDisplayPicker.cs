@@ -191,6 +191,10 @@ public sealed class ViewerDisplayPicker
         return false;
     }
 
+    /// <summary>Whether <see cref="Tick"/> has a horizon to watch: a switch in
+    /// flight or a timed pill still showing.</summary>
+    public bool NeedsTicks => Switching || _pillUntil is not null;
+
     private DateTime _switchStartedAt;
     private DateTime? _pillUntil;
 

@@ -7,6 +7,7 @@ using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Effects;
+using BravelyAccount.Onboarding;
 
 namespace GalviRex;
 
@@ -21,13 +22,13 @@ internal sealed class BravelyGuidedCardChrome
     /// Theme the palette is built from; the constructor never leaves it null, so Palette can always
     /// call GuidedCardPalette.For with it.
     /// </summary>
-    private readonly TaldaTo.Offer.OfferTheme _theme;
+    private readonly BravelyAccount.Offer.OfferTheme _theme;
 
-    internal BravelyGuidedCardChrome(TaldaTo.Offer.OfferTheme theme)
+    internal BravelyGuidedCardChrome(BravelyAccount.Offer.OfferTheme theme)
     {
         // A null theme falls back to the theme looked up for an empty key, so callers may pass
         // null.
-        _theme = theme ?? TaldaTo.Offer.OfferTheme.For(string.Empty);
+        _theme = theme ?? BravelyAccount.Offer.OfferTheme.For(string.Empty);
     }
 
     internal BravelySurfaceTheme? SurfaceTheme { get; set; }
@@ -52,8 +53,8 @@ internal sealed class BravelyGuidedCardChrome
     /// </summary>
     internal bool IsLight => Resolve(HostIsLight, SurfaceTheme, GroundSource);
 
-    internal TaldaTo.Onboarding.GuidedCardPalette Palette
-        => TaldaTo.Onboarding.GuidedCardPalette.For(_theme, IsLight);
+    internal BravelyAccount.Onboarding.GuidedCardPalette Palette
+        => BravelyAccount.Onboarding.GuidedCardPalette.For(_theme, IsLight);
 
     internal Brush Scrim => Brush(Palette.ScrimArgb);
 

@@ -5,12 +5,12 @@ namespace ScryClient.Tests;
 
 public class FfmpegProcessDecoderTests
 {
-    /// <summary>A few H.264 frames as one Annex B stream, made by the ffmpeg the decoder itself runs.</summary>
+    /// <summary>Ten H.264 frames as one Annex B stream, encoded without B-frames as a host streams them.</summary>
     private static byte[] EncodeTestClip(int width, int height)
     {
         var start = new ProcessStartInfo("ffmpeg") { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
         foreach (var arg in new[] { "-hide_banner", "-loglevel", "error", "-f", "lavfi", "-i", $"testsrc=size={width}x{height}:rate=5",
-                     "-frames:v", "3", "-c:v", "libx264", "-pix_fmt", "yuv420p", "-f", "h264", "pipe:1" })
+                     "-frames:v", "10", "-c:v", "libx264", "-tune", "zerolatency", "-pix_fmt", "yuv420p", "-f", "h264", "pipe:1" })
             start.ArgumentList.Add(arg);
         using var process = Process.Start(start)!;
         using var output = new MemoryStream();
@@ -20,7 +20,7 @@ public class FfmpegProcessDecoderTests
     }
 
     [Fact]
-    public void DecodesHostVideoToBgraFrames()
+    public async Task DecodesHostVideoToBgraFrames()
     {
         var clip = EncodeTestClip(64, 48);
         Assert.NotEmpty(clip);
@@ -29,8 +29,7 @@ public class FfmpegProcessDecoderTests
             (bgra, w, h) => frame.TrySetResult((bgra, w, h)));
         Assert.NotNull(decoder);
         decoder!.Submit(clip);
-        Assert.True(frame.Task.Wait(TimeSpan.FromSeconds(20)), "no frame came back from ffmpeg");
-        var (pixels, width, height) = frame.Task.Result;
+        var (pixels, width, height) = await frame.Task.WaitAsync(TimeSpan.FromSeconds(20));
         Assert.Equal((64, 48), (width, height));
         Assert.Equal(64 * 48 * 4, pixels.Length);
     }

@@ -147,10 +147,10 @@ internal sealed class ArrangeDisplaysWindow : Window
 		_undo = Button.NewWithLabel("Undo"); _undo.AddCssClass("btn-secondary");
 		// Ticks are armed only when the session accepted the undo, since that is when it has
 		// deadlines to drive.
-		_undo.OnClicked += (_, _) => { if (_session.UndoLast(DateTime.UtcNow)) ArmTicks(); };
+		_undo.OnClicked += (_, _) => { if (_session.UndoLast(System.DateTime.UtcNow)) ArmTicks(); };
 		actions.Append(_undo);
 		_apply = Button.NewWithLabel("Apply"); _apply.AddCssClass("cta-default");
-		_apply.OnClicked += (_, _) => { if (_session.ApplyDraft(DateTime.UtcNow)) ArmTicks(); };
+		_apply.OnClicked += (_, _) => { if (_session.ApplyDraft(System.DateTime.UtcNow)) ArmTicks(); };
 		actions.Append(_apply);
 		_done = Button.NewWithLabel("Done"); _done.AddCssClass("btn-secondary");
 		_done.OnClicked += (_, _) => Close();
@@ -233,7 +233,7 @@ internal sealed class ArrangeDisplaysWindow : Window
 			// Returning false removes the source, so _tickSource is reset to allow a later
 			// ArmTicks.
 			if (_closed) { _tickSource = 0; return false; }
-			_session.Tick(DateTime.UtcNow);
+			_session.Tick(System.DateTime.UtcNow);
 			if (_session.NeedsTicks) return true;
 			_tickSource = 0;
 			return false;
@@ -276,9 +276,9 @@ internal sealed class ArrangeDisplaysWindow : Window
 		if (key != _scaleKey || _scale <= 0 || visW * _scale > _cw * 0.92 || visH * _scale > _ch * 0.92)
 		{
 			// Fit the host layout first; fall back to the draft when the draft would not fit that scale.
-			_scale = DisplayArrange.Fit(_session.Host ?? layout, _cw, _ch).scale;
+			_scale = DisplayArrange.Fit(_session.Host ?? layout, _cw, _ch).Scale;
 			if (visW * _scale > _cw * 0.92 || visH * _scale > _ch * 0.92)
-				_scale = DisplayArrange.Fit(layout, _cw, _ch).scale;
+				_scale = DisplayArrange.Fit(layout, _cw, _ch).Scale;
 			_scaleKey = key;
 		}
 		// The offsets centre the draft's bounding box in the well. Example: _cw 560, visW 4000,

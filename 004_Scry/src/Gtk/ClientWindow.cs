@@ -105,9 +105,8 @@ internal sealed class ClientWindow : Window
             tokenProvider,
             item => UiDispatcher.Post(() => _ = StartDeviceAsync(item.DeviceId, item.DisplayName, item.Platform)),
             code => UiDispatcher.Post(() => _ = StartSupportAsync(code, "Remote session")),
-            baseUri: null,
-            portalBaseUrl: relayBaseUrl,
-            trackEvent: analytics is null ? null : (evt, props) => analytics.Track(evt, props));
+            relayBaseUrl: relayBaseUrl,
+            track: analytics is null ? null : (evt, props) => analytics.Track(evt, props));
 
         // Restore the last quality preset before the first signaling payload (connect is async,
         // but set it while constructing rather than racing the first connect attempt).
@@ -334,7 +333,7 @@ internal sealed class ClientWindow : Window
         _supportCode = null;
         _targetLabelText = label;
         ResetForConnect(label);
-        var result = await _controller.ConnectAsync(deviceId, platform: platform);
+        var result = await _controller.ConnectAsync(deviceId, hostPlatformHint: platform);
         if (!result.Succeeded)
             ShowError(result.ErrorMessage ?? "Connection failed.");
     }

@@ -364,7 +364,7 @@ internal sealed class DeviceSidebar : Box
                 "It won't be reachable from this list until it re-registers.",
                 "Remove",
                 destructive: true,
-                cancelLabel: "Cancel"))
+                cancelText: "Cancel"))
         {
             return;
         }

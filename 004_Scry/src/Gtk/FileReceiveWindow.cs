@@ -61,7 +61,7 @@ internal sealed class FileReceiveWindow : Window
                 DesktopWindowPlacement.PresentAnchored(
                     window,
                     DesktopWindowPlacement.Anchor.TopRight,
-                    only: false,
-                    defaultWidth: width),
+                    keepAbove: false,
+                    fallbackWidth: width),
             retire: window => window.Retire());
 }

@@ -1,11 +1,11 @@
 using Gtk;
 using BravelyAccountGtk;
-using ScryLinuxHost.Services;
+using Scry.Shared.FileTransfer;
 
 namespace Scry.Gtk;
 
 /// <summary>
-/// Mirrors <see cref="FileTransferService.Incoming"/> onto the main thread and
+/// Mirrors <see cref="FileTransferService.SnapshotIncoming"/> onto the main thread and
 /// keeps one <see cref="HostFileReceiveWindow"/> for the whole batch.
 /// </summary>
 public sealed class HostFileReceivePresenter : IDisposable
@@ -24,7 +24,7 @@ public sealed class HostFileReceivePresenter : IDisposable
     {
         _app = app;
         _engine = engine;
-        _engine.Changed += OnEngineChanged;
+        _engine.TransfersChanged += OnEngineChanged;
     }
 
     /// <summary>
@@ -46,7 +46,7 @@ public sealed class HostFileReceivePresenter : IDisposable
             return;
         }
 
-        var liveIds = _engine.Incoming.Where(i => !i.IsTerminal).Select(i => i.Id).ToArray();
+        var liveIds = _engine.SnapshotIncoming().Where(i => !i.IsTerminal).Select(i => i.Id).ToArray();
         // Ids that finished or vanished are dropped, so the set never grows past the live
         // transfers; an id that turns live again counts as fresh and re-presents the window.
         _presented.IntersectWith(liveIds);
@@ -69,7 +69,7 @@ public sealed class HostFileReceivePresenter : IDisposable
             return;
 
         _disposed = true;
-        _engine.Changed -= OnEngineChanged;
+        _engine.TransfersChanged -= OnEngineChanged;
         // The close is posted like Sync, and any Sync still queued sees _disposed and returns, so
         // the window cannot reopen after this.
         UiDispatcher.Post(() =>

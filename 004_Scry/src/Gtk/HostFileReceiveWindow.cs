@@ -4,6 +4,7 @@ using BravelyAccountGtk;
 using Scry.Core;
 using Scry.ViewModels;
 using Scry.Views;
+using Scry.Shared.FileTransfer;
 using ScryLinuxHost.Services;
 
 namespace Scry.Gtk;
@@ -39,7 +40,7 @@ internal sealed class HostFileReceiveWindow
         panel.MarginBottom = 12;
         panel.SetEmptyHint("Files someone sends you during a session appear here.");
         // Passing no view model binds the panel straight to the transfer service.
-        panel.Bind(engine, viewModel: null);
+        panel.Bind(engine, parent: null);
         scroll.SetChild(panel);
 
         // One scroll widget is reused by every window the ReopeningWindow creates, so received

@@ -67,7 +67,7 @@ internal sealed class InstallTokenSignInPanel : Box
         // Input beyond 1024 characters is not accepted.
         _entry.SetMaxLength(1024);
         // A token is an opaque bearer string: no spellcheck, no emoji.
-        _entry.SetInputPurpose(InputPurpose.Free);
+        _entry.SetInputPurpose(InputPurpose.FreeForm);
         _entry.SetInputHints(InputHints.NoSpellcheck | InputHints.NoEmoji);
         GtkUi.AddInlineCss(_entry, "entry { font-family: 'JetBrains Mono','Cascadia Mono',monospace; }");
         _entry.OnActivate += (_, _) => Submit();

@@ -42,7 +42,7 @@ internal sealed class MainWindow : Window
     private readonly Label _hostStripDetail;
     private readonly Box _hostStripPairing;
     private readonly Label _hostStripCode;
-    private readonly Switch _hostStripSwitch;
+    private readonly global::Gtk.Switch _hostStripSwitch;
     private bool _suppressHostStripSwitch;
     private bool _statusAreaAvailable;
     private bool _statusAreaKnown;
@@ -125,7 +125,7 @@ internal sealed class MainWindow : Window
         _onEmailDownloadLink = onEmailDownloadLink;
         Application = app;
         Title = "Scry";
-        SetHideOnClose(hideOnClose: true);
+        SetHideOnClose(true);
         // Returning false lets the close go ahead; with hide-on-close set, the window is only
         // hidden. Any viewer session is ended first so it does not keep running behind a hidden
         // window.
@@ -218,10 +218,10 @@ internal sealed class MainWindow : Window
         _paned.WideHandle = true;
         _paned.SetStartChild(_sidebarShell);
         _paned.SetResizeStartChild(resize: false);
-        _paned.SetShrinkStartChild(shrink: false);
+        _paned.SetShrinkStartChild(false);
         _paned.SetEndChild(_rightStack);
         _paned.SetResizeEndChild(resize: true);
-        _paned.SetShrinkEndChild(shrink: true);
+        _paned.SetShrinkEndChild(true);
         // 340 matches SidebarWidth. The start child neither resizes nor shrinks, so window resizes
         // go to the right-hand content.
         _paned.SetPosition(340);
@@ -629,7 +629,7 @@ internal sealed class MainWindow : Window
         button.SetChild(box);
         button.OnClicked += async delegate
         {
-            button.SetSensitive(value: false);
+            button.SetSensitive(false);
             label2.SetText("Sending…");
             try
             {
@@ -638,7 +638,7 @@ internal sealed class MainWindow : Window
             finally
             {
                 label2.SetText("Send Diagnostic Report");
-                button.SetSensitive(value: true);
+                button.SetSensitive(true);
             }
         };
         return button;
@@ -704,7 +704,7 @@ internal sealed class MainWindow : Window
         return (outer, stack, idleState, label2, child, label5);
     }
 
-    private (Box strip, Label dot, Label status, Label detail, Box pairingRow, Label pairingCode, Switch share) BuildHostStrip()
+    private (Box strip, Label dot, Label status, Label detail, Box pairingRow, Label pairingCode, global::Gtk.Switch share) BuildHostStrip()
     {
         Box box = GtkUi.Box(Orientation.Vertical);
         box.Hexpand = true;
@@ -764,7 +764,7 @@ internal sealed class MainWindow : Window
         Label label6 = Label.New("Share this machine");
         label6.AddCssClass("value");
         box6.Append(label6);
-        Switch share = Switch.New();
+        global::Gtk.Switch share = global::Gtk.Switch.New();
         share.Valign = Align.Center;
         share.SetTooltipText("Make this machine reachable from your other devices.");
         // Only user flips reach the command; SyncHostStrip suppresses the flips it makes itself.

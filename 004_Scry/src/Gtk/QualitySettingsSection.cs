@@ -14,14 +14,14 @@ namespace Scry.Gtk;
 internal sealed class QualitySettingsSection
 {
     readonly SettingsViewModel _vm;
-    readonly Action _onPresetChanged;
+    readonly System.Action _onPresetChanged;
     public Box Root { get; }
     readonly Label _status;
-    readonly Action _statusChanged;
-    readonly List<Action> _syncs = new();
+    readonly System.Action _statusChanged;
+    readonly List<System.Action> _syncs = new();
     bool _suppress;
 
-    public QualitySettingsSection(SettingsViewModel vm, Action onPresetChanged)
+    public QualitySettingsSection(SettingsViewModel vm, System.Action onPresetChanged)
     {
         _vm = vm;
         _onPresetChanged = onPresetChanged;

@@ -164,7 +164,7 @@ internal sealed class RenameDeviceDialog : Window
         keys.SetPropagationPhase(PropagationPhase.Capture);
         keys.OnKeyPressed += (_, ev) =>
         {
-            if (ev.Keyval != (uint)Key.Escape) return false;
+            if (ev.Keyval != (uint)Gdk.Constants.KEY_Escape) return false;
             if (!_saving) Close();
             return true;
         };

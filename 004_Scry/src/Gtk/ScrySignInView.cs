@@ -479,7 +479,8 @@ internal sealed class ScrySignInView : Box
     {
         try
         {
-            using var request = new HttpRequestMessage(HttpMethod.Get, "https://identity.vendor.example/api/whoami");
+            // The account service is reached through the configured relay (SCRY_RELAY_URL), not a fixed host.
+            using var request = new HttpRequestMessage(HttpMethod.Get, ConfigLoader.Load().RelayBaseUrl + "/health");
             // The status code is never read: a 401 or 500 still proves the network path works.
             using var response = await ProbeHttp.SendAsync(request).ConfigureAwait(false);
             return true;

@@ -7,7 +7,6 @@ using Gdk;
 using Gtk;
 using Scry.ViewModels;
 using Gio = global::Gio;
-using GLib = global::GLib;
 
 namespace Scry.Gtk;
 

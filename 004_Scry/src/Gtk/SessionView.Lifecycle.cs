@@ -22,9 +22,9 @@ internal sealed partial class SessionView
         _firstConnectionArmed = false;
 
         var accountId = TryGetAccountId();
-        bool isFirstConnection = _firstConnection is not null
+        bool isFirstConnection = _firstConnection
             && !string.IsNullOrWhiteSpace(accountId)
-            && !_firstConnection.HasCompleted(accountId);
+            && !FirstConnection.HasCompleted(accountId);
 
         // The analytics event fires once per connect, even when a reconnect re-arms the handler.
         if (!_connectionEstablishedTracked)
@@ -48,10 +48,10 @@ internal sealed partial class SessionView
             return;
         }
 
-        var entitlement = _entitlementReadoutProvider?.Invoke() ?? EntitlementReadout.Paid;
+        var entitlement = _entitlementReadoutProvider?.Invoke() ?? EntitlementReadout.Entitled;
         // Unknown entitlement does not celebrate now; the deferred recheck may still do it once it
         // resolves.
-        if (entitlement == EntitlementReadout.Unknown || entitlement == EntitlementReadout.Paid)
+        if (entitlement == EntitlementReadout.Unknown || entitlement == EntitlementReadout.Entitled)
         {
             ReportFirstFramesWhenTheyArrive(framesAtConnect);
             return;
@@ -78,7 +78,7 @@ internal sealed partial class SessionView
                 if (_offerRaisedForSession) return;
                 // MarkCelebrated returning anything but true means this account was already
                 // celebrated, so nothing is shown.
-                if (_firstConnection?.MarkCelebrated(baId) != true) return;
+                if (!_firstConnection || !FirstConnection.MarkCelebrated(baId)) return;
 
                 _offerRaisedForSession = true;
                 StopUnpaidSessionWatchdog();
@@ -164,10 +164,10 @@ internal sealed partial class SessionView
                         if (token.IsCancellationRequested) return true;
                         if (!_controller.IsConnected || !_hasActiveSession || _offerRaisedForSession) return true;
                         var accountId = TryGetAccountId();
-                        if (_firstConnection is null || string.IsNullOrWhiteSpace(accountId)) return true;
-                        if (_firstConnection.HasCompleted(accountId)) return true;
-                        var entitlement = _entitlementReadoutProvider?.Invoke() ?? EntitlementReadout.Paid;
-                        if (entitlement == EntitlementReadout.Paid) return true;
+                        if (!_firstConnection || string.IsNullOrWhiteSpace(accountId)) return true;
+                        if (FirstConnection.HasCompleted(accountId)) return true;
+                        var entitlement = _entitlementReadoutProvider?.Invoke() ?? EntitlementReadout.Entitled;
+                        if (entitlement == EntitlementReadout.Entitled) return true;
                         // Returning false keeps the loop rechecking every 12 s while entitlement
                         // is still unknown.
                         if (entitlement == EntitlementReadout.Unknown) return false;

@@ -39,7 +39,7 @@ internal sealed partial class SessionView : Box
     private readonly Action? _onUseDifferentAccount;
     private readonly Func<(string Email, string Name)> _clientIdentityProvider;
     private readonly AnalyticsService? _analytics;
-    private readonly FirstConnection? _firstConnection;
+    private readonly bool _firstConnection;
     private readonly Func<string?>? _accountIdProvider;
     private readonly Func<EntitlementReadout>? _entitlementReadoutProvider;
     private readonly Action? _onShowOffer;
@@ -332,7 +332,7 @@ internal sealed partial class SessionView : Box
         ScryLinuxHost.Services.GuiSettingsStore? guiSettings = null,
         Action? onUseDifferentAccount = null,
         AnalyticsService? analytics = null,
-        FirstConnection? firstConnection = null,
+        bool firstConnection = false,
         Func<string?>? accountIdProvider = null,
         Func<EntitlementReadout>? entitlementReadoutProvider = null,
         Action? onShowOffer = null,
@@ -449,7 +449,7 @@ internal sealed partial class SessionView : Box
         {
             var escapeKey = EventControllerKey.New();
             escapeKey.SetPropagationPhase(PropagationPhase.Capture);
-            escapeKey.OnKeyPressed += (_, e) =>
+            escapeKey.OnKeyPressed += (sender, e) =>
             {
                 // GDK keyval for Escape.
                 const uint keyvalEscape = 0xff1b;
@@ -573,7 +573,7 @@ internal sealed partial class SessionView : Box
         // number and returns.
         int start = ++_startGeneration;
 
-        var result = await _controller.ConnectAsync(deviceId, platform: platform);
+        var result = await _controller.ConnectAsync(deviceId, hostPlatformHint: platform);
         // A result for a cancelled or superseded start is dropped, so it can never cover a newer
         // session with an error.
         if (start != _startGeneration || _userInitiatedDisconnect) return;
@@ -817,7 +817,7 @@ internal sealed partial class SessionView : Box
         var clipboard = GetDisplay()?.GetClipboard();
         if (clipboard is null) return;
         _clipboardWatchWired = true;
-        clipboard.OnChanged += (cb, _) => _ = ForwardLocalClipboardAsync(cb);
+        clipboard.OnChanged += (cb, args) => _ = ForwardLocalClipboardAsync(cb);
     }
 
     private async Task ForwardLocalClipboardAsync(Gdk.Clipboard clipboard)

@@ -128,13 +128,13 @@ internal sealed class ViewerControls
         // The chosen display is stored only when a settings store exists. The automatic choice
         // falls back to off without one.
         _resolution = new HostResolutionSession(
-            request: value => _controller.SendHostDisplayRequest(value),
-            screen: () => SessionScreen.Read(_video),
+            send: value => _controller.SendHostDisplayRequest(value),
+            readScreen: () => SessionScreen.Read(_video),
             store: store == null ? null : new HostDisplayChoiceFileStore(),
             automatic: () => HostResolutionAutomatic.Choice(store?.AutomaticResolution == true));
         _arrange = new DisplayArrangeSession(
-            request: value => _controller.SendDisplayArrangeRequest(value),
-            refresh: () => _controller.RequestDisplayInventory());
+            send: value => _controller.SendDisplayArrangeRequest(value),
+            requestInventory: () => _controller.RequestDisplayInventory());
         _quality = LoadSaved();
         _video.SetScalingMode(_quality.ScalingMode);
         // The stats overlay is off unless the store says otherwise, and also when there is no
@@ -986,7 +986,7 @@ internal sealed class ViewerControls
                 HostResolution.Label(choice),
                 current == choice,
                 () => _resolution.Choose(choice),
-                detail: choice == ResolutionChoice.MatchedMonitor ? _resolution.ScreenLabel : null);
+                detail: choice == ResolutionChoice.Match ? _resolution.ScreenLabel : null);
         }
 
         // The text the checkmark alone can't say: what the monitor already is.
@@ -1003,7 +1003,7 @@ internal sealed class ViewerControls
     {
         // The 500 ms screen poll runs while Matched Monitor is desired, so moving
         // the viewer's window across monitors is noticed.
-        var arm = ResolutionShown && _resolution.Desired == ResolutionChoice.MatchedMonitor;
+        var arm = ResolutionShown && _resolution.Desired == ResolutionChoice.Match;
         if (!arm)
         {
             // Disarming removes a live source at once, so no extra tick runs after Matched Monitor
@@ -1026,7 +1026,7 @@ internal sealed class ViewerControls
         {
             // The callback checks the same condition again and stops itself. This covers state
             // changes that no SyncResolution call observed.
-            if (!ResolutionShown || _resolution.Desired != ResolutionChoice.MatchedMonitor)
+            if (!ResolutionShown || _resolution.Desired != ResolutionChoice.Match)
             {
                 _resolutionSource = 0;
                 return false;
@@ -1102,7 +1102,7 @@ internal sealed class ViewerControls
                     case CursorDrawing.Hidden:
                         // The blank cursor is created once and reused, so its instance stays
                         // stable for the change-only check.
-                        cursor = _blankCursor ??= Gdk.Cursor.NewFromName("none");
+                        cursor = _blankCursor ??= Gdk.Cursor.NewFromName("none", null);
                         break;
                     case CursorDrawing.Shape:
                         // The scale k is the on-screen picture width over the host frame width.
@@ -1189,7 +1189,7 @@ internal sealed class ViewerControls
             // pushing it to cw or beyond.
             var hotX = System.Math.Clamp((int)System.Math.Round(shape.HotspotX * cw / (double)full.Width), 0, cw - 1);
             var hotY = System.Math.Clamp((int)System.Math.Round(shape.HotspotY * ch / (double)full.Height), 0, ch - 1);
-            _shapeCursor = Gdk.Cursor.NewFromTexture(texture, hotX, hotY);
+            _shapeCursor = Gdk.Cursor.NewFromTexture(texture, hotX, hotY, null);
             _shapeCursorShape = shape;
             _shapeCursorScale = k;
             return _shapeCursor;

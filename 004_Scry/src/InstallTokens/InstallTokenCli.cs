@@ -17,7 +17,7 @@ namespace Scry.InstallTokens;
 /// family member, or writes into a unit file, so <c>list</c> never prints one.
 /// </para>
 /// </summary>
-internal static class InstallTokenCli
+internal static partial class InstallTokenCli
 {
     public const string Command = "install-token";
 

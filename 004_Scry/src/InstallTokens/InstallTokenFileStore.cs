@@ -4,7 +4,7 @@ namespace Scry.InstallTokens;
 /// <param name="Token">The token, when <see cref="InstallTokenFileStatus.Stored"/>.</param>
 /// <param name="Reason">Why the file was unusable, when it was.</param>
 internal readonly record struct InstallTokenFileRead(
-    InstallTokenFileStatus Status, string? Token, string? Reason)
+    InstallTokenFileStatus Status, string? Token = null, string? Reason = null)
 {
     /// <summary>The status and reason; never the token.</summary>
     public override string ToString() => Reason is not null ? $"{Status} ({Reason})" : Status.ToString();

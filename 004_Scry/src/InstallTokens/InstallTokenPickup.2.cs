@@ -51,12 +51,3 @@ public enum InstallTokenPickupOutcome
     Cancelled,
 }
 
-/// <summary>
-/// The three outcomes possible when a token sign-in arrives after startup.
-/// </summary>
-internal enum LateTokenSignIn
-{
-    LeaveToActivation,
-    AlreadyRouted,
-    Route,
-}

@@ -55,9 +55,10 @@ public sealed partial class XrandrDisplayManager : IDisplayManager
     private static partial Regex MonitorLine();
 }
 
-/// <summary>What this machine is ready to share: screen capture, input and clipboard, and the command that sets them up.</summary>
+/// <summary>What this machine is ready to share: screen capture, input and clipboard, the command that sets them up, the
+/// display backend and whether capture goes through an interactive (Wayland) portal.</summary>
 public sealed record CaptureReadiness(bool CaptureReady, string? CaptureDetail, bool InputReady, string? InputDetail,
-    bool ClipboardReady, string? ClipboardDetail, string? InstallCommand);
+    bool ClipboardReady, string? ClipboardDetail, string? InstallCommand, string Backend = "x11", bool PortalInteractive = false);
 
 /// <summary>
 /// Probes sharing readiness on Linux: capture and input are the host service's (ready while its control socket is up),
@@ -75,7 +76,8 @@ public sealed class CaptureReadinessProbe
             service, service ? null : "The Scry host service isn't running.",
             service, service ? null : "Input control comes with the Scry host service.",
             clipboard, clipboard ? null : $"Install {clipboardTool} to share the clipboard.",
-            service ? null : $"pkexec {Path.Combine(AppContext.BaseDirectory, "Scry.Host")} --install-service");
+            service ? null : $"pkexec {Path.Combine(AppContext.BaseDirectory, "Scry.Host")} --install-service",
+            wayland ? "wayland" : "x11", PortalInteractive: wayland);
     }
 
     private static bool OnPath(string tool) =>

@@ -49,7 +49,7 @@ public sealed class GuiSettingsStore
     public bool IsVerboseDiagnosticsActive => _data.VerboseDiagnostics && _data.DiagnosticsEnabled;
 
     /// <summary>The early-access choice, or, while none was made, whether the installed build is itself a pre-release.</summary>
-    public bool ResolveBetaUpdates(bool installedIsPrerelease) => _data.BetaUpdates ?? installedIsPrerelease;
+    public bool ResolveBetaUpdates(bool? installedIsPrerelease) => _data.BetaUpdates ?? installedIsPrerelease ?? false;
 
     /// <summary>The stored spelling of a quality preset; unknown or empty values read as Balanced.</summary>
     public static string NormalizeQualityPreset(string? raw) =>

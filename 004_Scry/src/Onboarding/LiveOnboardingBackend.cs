@@ -7,6 +7,7 @@ using BravelyAccount.Offer;
 using BravelyAccount.Onboarding;
 using ScryLinuxHost.Services;
 using Scry.Services;
+using AnalyticsService = ScryLinuxHost.Services.AnalyticsService;
 
 namespace Scry.Onboarding;
 

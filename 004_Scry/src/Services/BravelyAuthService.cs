@@ -8,7 +8,7 @@ using System.Diagnostics;
 using System.Text;
 using System.Text.Json;
 using System.Windows;
-using static BravelyAccount.OAuthClient;
+using BravelyAccount.OAuthClient;
 
 namespace Scry.Services;
 

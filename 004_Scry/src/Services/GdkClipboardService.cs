@@ -2,6 +2,7 @@ using System;
 using System.Threading.Tasks;
 using BravelyAccountGtk;
 using Gdk;
+using Scry.Core.Platform;
 using ScryLinuxHost.Services;
 using ScryLinuxHost.Utilities;
 

@@ -21,7 +21,7 @@ namespace Scry.Services;
 public sealed class InputForwarder : IDisposable
 {
     private readonly ScryVideoView _surface;
-    private readonly Gtk.Widget _input;
+    private readonly global::Gtk.Widget _input;
     private readonly ClientSessionController _controller;
     private readonly KeyboardForwarder _keyboard;
     private ScryPoint _lastPointer;
@@ -55,18 +55,18 @@ public sealed class InputForwarder : IDisposable
         _attached = true;
         _input.SetFocusable(true);
 
-        var motion = Gtk.EventControllerMotion.New();
+        var motion = global::Gtk.EventControllerMotion.New();
         motion.OnMotion += (_, e) => OnPointerMoved(e.X, e.Y);
         motion.OnLeave += (_, _) => OnPointerLeft();
         _input.AddController(motion);
 
-        var zoom = Gtk.GestureZoom.New();
+        var zoom = global::Gtk.GestureZoom.New();
         zoom.OnBegin += (_, _) => _pinchStartZoom = _surface.Viewport.Zoom;
         zoom.OnScaleChanged += (sender, e) => OnPinch(sender, e.Scale);
         zoom.OnEnd += (_, _) => OnPinchEnded();
         _input.AddController(zoom);
 
-        var click = Gtk.GestureClick.New();
+        var click = global::Gtk.GestureClick.New();
         // Button 0 makes the gesture react to every mouse button; ButtonOf later keeps only left,
         // middle and right.
         click.SetButton(0);
@@ -74,7 +74,7 @@ public sealed class InputForwarder : IDisposable
         click.OnReleased += (sender, e) => OnReleased(sender, e.X, e.Y);
         _input.AddController(click);
 
-        var scroll = Gtk.EventControllerScroll.New(Gtk.EventControllerScrollFlags.BothAxes);
+        var scroll = global::Gtk.EventControllerScroll.New(global::Gtk.EventControllerScrollFlags.BothAxes);
         scroll.OnScroll += (sender, e) =>
         {
             OnScroll(sender, e.Dx, e.Dy);
@@ -216,7 +216,7 @@ public sealed class InputForwarder : IDisposable
             SendPointer("mouse-move", new { x, y });
     }
 
-    private void OnPressed(Gtk.GestureClick gesture, double px, double py)
+    private void OnPressed(global::Gtk.GestureClick gesture, double px, double py)
     {
         // Focus is grabbed before the frame check, so a click still focuses the surface even
         // before any frame has arrived.
@@ -239,7 +239,7 @@ public sealed class InputForwarder : IDisposable
         _heldButtons.Add(button.Value);
     }
 
-    private void OnReleased(Gtk.GestureClick gesture, double px, double py)
+    private void OnReleased(global::Gtk.GestureClick gesture, double px, double py)
     {
         PointerButton? button = ButtonOf(gesture.GetCurrentButton());
         if (button is null) return;
@@ -265,7 +265,7 @@ public sealed class InputForwarder : IDisposable
             SendPointer("mouse-up", new { x, y, button = WireName(button.Value) });
     }
 
-    private void OnScroll(Gtk.EventControllerScroll scroll, double gtkDx, double gtkDy)
+    private void OnScroll(global::Gtk.EventControllerScroll scroll, double gtkDx, double gtkDy)
     {
         if (!IsFrameReady) return;
 
@@ -380,7 +380,7 @@ public sealed class InputForwarder : IDisposable
     internal static bool IsZoomModifier(Gdk.ModifierType state)
         => (state & Gdk.ModifierType.ControlMask) != 0 && (state & Gdk.ModifierType.AltMask) != 0;
 
-    private void OnPinch(Gtk.GestureZoom gesture, double scale)
+    private void OnPinch(global::Gtk.GestureZoom gesture, double scale)
     {
         ScryPoint anchor;
         // The centre of the pinch fingers is preferred as the anchor; the last pointer and then

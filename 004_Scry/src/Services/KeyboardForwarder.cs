@@ -162,7 +162,7 @@ public sealed class KeyboardForwarder : System.IDisposable
             }
         }
 
-        return Core.KeyDown(code, flags);
+        return Core.KeyDown(code, flags) != KeyboardCore.KeyResult.Unmapped;
     }
 
     private void OnKeyReleased(uint keyval, uint keycode, ModifierType state)

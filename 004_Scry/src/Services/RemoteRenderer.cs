@@ -35,7 +35,7 @@ public class RemoteRenderer
 
     private int _height;
 
-    private StreamQualitySettings.ScalingMode _mode;
+    private Views.VideoScalingMode _mode;
 
     // Raised once per real change of the rendered frame size.
     public event Action? FrameSizeChanged;
@@ -44,7 +44,7 @@ public class RemoteRenderer
 
     public int FrameHeight => _height;
 
-    public StreamQualitySettings.ScalingMode ScalingMode => _mode;
+    public Views.VideoScalingMode ScalingMode => _mode;
 
     public RemoteRenderer()
     {
@@ -92,7 +92,7 @@ public class RemoteRenderer
     /// Once attached to a host, only the mode is recorded and layout is applied via
     /// <see cref="ApplyLayout"/>.
     /// </summary>
-    public void SetScalingMode(StreamQualitySettings.ScalingMode mode)
+    public void SetScalingMode(Views.VideoScalingMode mode)
     {
         _mode = mode;
         // When attached, the image is positioned and sized on the canvas by ApplyLayout. Stretch
@@ -106,19 +106,19 @@ public class RemoteRenderer
         {
             switch (mode)
             {
-                case StreamQualitySettings.ScalingMode.Fit:
+                case Views.VideoScalingMode.Fit:
                     _image.Stretch = Stretch.Uniform;
                     RenderOptions.SetBitmapScalingMode(_image, BitmapScalingMode.HighQuality);
                     break;
-                case StreamQualitySettings.ScalingMode.SharpFit:
+                case Views.VideoScalingMode.SharpFit:
                     _image.Stretch = Stretch.Uniform;
                     RenderOptions.SetBitmapScalingMode(_image, BitmapScalingMode.NearestNeighbor);
                     break;
-                case StreamQualitySettings.ScalingMode.Fill:
+                case Views.VideoScalingMode.Fill:
                     _image.Stretch = Stretch.UniformToFill;
                     RenderOptions.SetBitmapScalingMode(_image, BitmapScalingMode.HighQuality);
                     break;
-                case StreamQualitySettings.ScalingMode.ActualSize:
+                case Views.VideoScalingMode.ActualSize:
                     _image.Stretch = Stretch.None;
                     RenderOptions.SetBitmapScalingMode(_image, BitmapScalingMode.HighQuality);
                     break;
@@ -129,7 +129,7 @@ public class RemoteRenderer
     /// <summary>
     /// Places the frame within <paramref name="rect"/> and selects its scaling filter.
     /// </summary>
-    public void ApplyLayout(Utilities.ViewportTransform.ViewRect rect, bool nearest)
+    public void ApplyLayout(ViewportTransform.ViewRect rect, bool nearest)
     {
         // Negative widths or heights are rejected by WPF, so an empty or inverted rect collapses
         // to zero size.

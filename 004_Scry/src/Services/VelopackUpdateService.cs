@@ -16,7 +16,7 @@ public sealed class VelopackUpdateService : IUpdateProvider
     private readonly UpdateManager? _manager;
 
     /// <param name="channel">Which Velopack channel to read this build's releases from.</param>
-    public VelopackUpdateService(UpdateChannel channel = UpdateChannel.StableOnly)
+    public VelopackUpdateService(UpdateChannel channel = UpdateChannel.Stable)
     {
         Channel = channel;
         // A placeholder feed leaves the manager null, so CanCheckForUpdates is false and every
@@ -33,7 +33,7 @@ public sealed class VelopackUpdateService : IUpdateProvider
         {
             var options = new UpdateOptions
             {
-                ExplicitChannel = channel == UpdateChannel.IncludingBeta ? "linux-beta" : "linux",
+                ExplicitChannel = channel == UpdateChannel.Beta ? "linux-beta" : "linux",
                 AllowVersionDowngrade = false,
             };
 
@@ -78,7 +78,7 @@ public sealed class VelopackUpdateService : IUpdateProvider
     /// (given whether the installed build is a prerelease), else stable only.
     /// </summary>
     public static UpdateChannel ResolveChannel(ScryLinuxHost.Services.GuiSettingsStore settings)
-        => settings.ResolveBetaUpdates(InstalledIsPrerelease()) ? UpdateChannel.IncludingBeta : UpdateChannel.StableOnly;
+        => settings.ResolveBetaUpdates(InstalledIsPrerelease()) ? UpdateChannel.Beta : UpdateChannel.Stable;
 
     /// <inheritdoc />
     public UpdateChannel Channel { get; }

@@ -28,7 +28,7 @@ public static class ViewportTransform
 
     /// <summary>The aspect-fit rect for a container, frame aspect and scaling mode.</summary>
     public static (double Width, double Height) BaseSize(
-        StreamQualitySettings.ScalingMode mode,
+        Views.VideoScalingMode mode,
         double containerWidth,
         double containerHeight,
         int frameWidth,
@@ -48,12 +48,12 @@ public static class ViewportTransform
 
         switch (mode)
         {
-            case StreamQualitySettings.ScalingMode.Fill:
+            case Views.VideoScalingMode.Fill:
                 return wider
                     ? (containerWidth, containerWidth / aspect)
                     : (containerHeight * aspect, containerHeight);
 
-            case StreamQualitySettings.ScalingMode.ActualSize:
+            case Views.VideoScalingMode.ActualSize:
             {
                 // The host frame's physical extent at its own scale; on a DPI-aware host one
                 // frame pixel is `scale` physical pixels, so the virtual rect is pixels/scale.
@@ -410,8 +410,8 @@ public static class ViewportTransform
     public static bool UsesNearestSampling(Inputs input)
     {
         if (!input.HasFrame) return false;
-        if (input.Mode != StreamQualitySettings.ScalingMode.SharpFit &&
-            input.Mode != StreamQualitySettings.ScalingMode.ActualSize)
+        if (input.Mode != Views.VideoScalingMode.SharpFit &&
+            input.Mode != Views.VideoScalingMode.ActualSize)
             return false;
 
         // Nearest only once the drawn rect spans at least the frame's width in physical pixels,
@@ -459,7 +459,7 @@ public static class ViewportTransform
         int FrameWidth,
         int FrameHeight,
         double Scale,
-        StreamQualitySettings.ScalingMode Mode,
+        Views.VideoScalingMode Mode,
         double Zoom = 1.0,
         double PanX = 0,
         double PanY = 0)

@@ -3,6 +3,7 @@ using System.Net.Http;
 using BravelyAccount;
 using BravelyAccount.Diagnostics;
 using BravelyAccount.Offer;
+using Scry.Core.Diagnostics;
 using ScryLinuxHost.Services;
 using ScryLinuxHost.Utilities;
 using Scry.Onboarding;
@@ -71,15 +72,10 @@ public sealed class LiveSettingsBackend : ISettingsBackend
         this.signOut = signOut;
 
         // Uploads authenticate with the account's id token.
-        diagnostics = new DiagnosticUploader(
-            authProvider: () => account.GetIdTokenAsync(),
-            hostStatsProvider: () => null,
-            isEnabled: () => settings.DiagnosticsEnabled,
-            throttle: null,
-            logBuffer: null,
-            httpClient: null,
-            clock: null,
-            analytics: (evt, props) => analytics.Track(evt, props as System.Collections.Generic.IDictionary<string, object?>));
+        diagnostics = ClientDiagnostics.CreateUploader(
+            bearer: () => account.GetIdTokenAsync(),
+            enabled: () => settings.DiagnosticsEnabled,
+            analyticsTrack: (evt, props) => analytics.Track(evt, props as System.Collections.Generic.IDictionary<string, object?>));
     }
 
     public bool SystemHostServiceSupported => this.hostService.IsSupported;

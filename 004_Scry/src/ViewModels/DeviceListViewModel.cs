@@ -993,8 +993,8 @@ public sealed partial class DeviceListViewModel : ObservableObject
             // become Conflict, and every other status is a plain failure.
             return OrderSaveResult.Of(ex.StatusCode switch
             {
-                401 => OrderSaveStatus.AuthRequired,
-                404 or 405 => OrderSaveStatus.Conflict,
+                401 => OrderSaveStatus.Unauthorized,
+                404 or 405 => OrderSaveStatus.NotAvailable,
                 _ => OrderSaveStatus.Failed,
             });
         }

@@ -686,7 +686,7 @@ public sealed partial class SettingsViewModel : ObservableObject
         _backend.PlaneModeEnabled = value;
         // The shared plane-mode status is told only for user changes, after the backend is
         // updated.
-        PlaneModeStatus.Shared.SwitchChanged(value);
+        Scry.Client.PlaneModeStatus.Shared.SwitchChanged(value);
         _backend.Track("settings_plane_mode_changed", new Dictionary<string, object?> { ["enabled"] = value });
     }
 

@@ -5,7 +5,7 @@ using System.Windows.Input;
 using System.Windows.Media.Animation;
 using System.Windows.Threading;
 using Scry.Services;
-using Scry.Services.DisplayArrange;
+using static Scry.Services.DisplayArrange;
 
 namespace Scry.Views;
 

@@ -1,6 +1,7 @@
 using Gtk;
 using BravelyAccountGtk;
 using Scry.Services;
+using Scry.Shared.FileTransfer;
 using ScryLinuxHost.Services;
 
 namespace Scry.Views;
@@ -133,14 +134,14 @@ public sealed class FileTransferPanel : Box
         Append(_rowsScroller);
     }
 
-    public void Bind(FileTransferService engine, Window parent)
+    public void Bind(FileTransferService engine, Window? parent)
     {
         _engine = engine;
         _parentWindow = parent;
         // Engine events may fire off the UI thread, so every refresh and refusal update is posted
         // through the UI dispatcher.
-        engine.Changed += () => UiDispatcher.Post(Refresh);
-        engine.RefusalChanged += reason => UiDispatcher.Post(() => ShowRefusal(reason));
+        engine.TransfersChanged += () => UiDispatcher.Post(Refresh);
+        engine.TransfersChanged += () => { if (engine.LastRefusal is { } reason) UiDispatcher.Post(() => ShowRefusal(reason)); };
         Refresh();
     }
 
@@ -267,8 +268,8 @@ public sealed class FileTransferPanel : Box
         var any = false;
         // Rows are rebuilt from scratch on every change, incoming first and then outgoing, so row
         // order follows the engine's lists.
-        foreach (var item in _engine.Incoming) { _rows.Append(BuildRow(item)); any = true; }
-        foreach (var item in _engine.Outgoing) { _rows.Append(BuildRow(item)); any = true; }
+        foreach (var item in _engine.SnapshotIncoming()) { _rows.Append(BuildRow(item)); any = true; }
+        foreach (var item in _engine.SnapshotOutgoing()) { _rows.Append(BuildRow(item)); any = true; }
         // Empty area gets the viewer-trust / sharer-drop hints; the row scroller appears below
         // them only once transfers exist (plan 07 Stage 12).
         _hint.Visible = !any;
@@ -276,7 +277,7 @@ public sealed class FileTransferPanel : Box
         if (_compact)
         {
             // The "n/5" count tracks the live slots.
-            var live = _engine.Incoming.Concat(_engine.Outgoing).Count(i => !i.IsTerminal);
+            var live = _engine.SnapshotIncoming().Concat(_engine.SnapshotOutgoing()).Count(i => !i.IsTerminal);
             _count.SetText($"{live}/5");
         }
     }
@@ -310,7 +311,7 @@ public sealed class FileTransferPanel : Box
         // An incoming offer that is still pending gets Download or Decline, any other live
         // transfer gets Cancel, and a concluded one gets Remove.
         if (item.Direction == FileTransferService.Direction.Incoming
-            && item.State == FileTransferService.TransferState.Pending)
+            && item.State == FileTransferService.TransferStateKind.Offered)
         {
             var actions = GtkUi.Box(Orientation.Horizontal, 8);
             actions.MarginTop = 4;
@@ -386,23 +387,23 @@ public sealed class FileTransferPanel : Box
         var size = FormatSize(item.Size);
         return item.State switch
         {
-            FileTransferService.TransferState.Pending => item.Direction == FileTransferService.Direction.Incoming
+            FileTransferService.TransferStateKind.Offered => item.Direction == FileTransferService.Direction.Incoming
                 ? $"Offered · {size}" : $"Waiting · {size}",
-            FileTransferService.TransferState.Accepted => $"Accepted · {size}",
-            FileTransferService.TransferState.Sending => $"Sending… {item.Progress:P0}",
-            FileTransferService.TransferState.Opening => $"Preparing… {size}",
-            FileTransferService.TransferState.Receiving => $"Receiving… {item.Progress:P0}",
-            FileTransferService.TransferState.Completed => "Sent",
-            FileTransferService.TransferState.Saved => "Saved",
-            FileTransferService.TransferState.Declined => $"Declined{Suffix("Declined", item.Detail)}",
-            FileTransferService.TransferState.Cancelled => $"Cancelled{Suffix("Cancelled", item.Detail)}",
-            FileTransferService.TransferState.Failed => $"Failed{Suffix("Failed", item.Detail)}",
+            FileTransferService.TransferStateKind.Accepted => $"Accepted · {size}",
+            FileTransferService.TransferStateKind.Sending => $"Sending… {item.Progress:P0}",
+            FileTransferService.TransferStateKind.Saving => $"Preparing… {size}",
+            FileTransferService.TransferStateKind.Receiving => $"Receiving… {item.Progress:P0}",
+            FileTransferService.TransferStateKind.Downloaded => "Sent",
+            FileTransferService.TransferStateKind.Saved => "Saved",
+            FileTransferService.TransferStateKind.Declined => $"Declined{Suffix("Declined", item.DetailReason)}",
+            FileTransferService.TransferStateKind.Cancelled => $"Cancelled{Suffix("Cancelled", item.DetailReason)}",
+            FileTransferService.TransferStateKind.Failed => $"Failed{Suffix("Failed", item.DetailReason)}",
             _ => size
         };
     }
 
     /// <summary>Append a non-empty reason to a terminal label — skips a reason that is just its own label name, which would otherwise read `Failed · Failed`.</summary>
-    private static string Suffix(string prefix, string detail) =>
+    private static string Suffix(string prefix, string? detail) =>
         !string.IsNullOrWhiteSpace(detail) && !string.Equals(prefix, detail, StringComparison.OrdinalIgnoreCase)
             ? $" · {detail}" : string.Empty;
 

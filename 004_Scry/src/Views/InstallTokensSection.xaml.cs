@@ -12,7 +12,7 @@ public partial class InstallTokensSection
     /// </summary>
     private static readonly TimeSpan RefreshFloor = TimeSpan.FromSeconds(2);
 
-    private Services.InstallTokens.IInstallTokenAccount? _account;
+    private IInstallTokenAccount? _account;
     private Func<DateTimeOffset> _now = static () => DateTimeOffset.UtcNow;
     /// <summary>
     /// MinValue makes the first visibility check always count as stale.
@@ -34,7 +34,7 @@ public partial class InstallTokensSection
         };
     }
 
-    internal void Attach(Services.InstallTokens.IInstallTokenAccount account, Func<DateTimeOffset>? now = null)
+    internal void Attach(IInstallTokenAccount account, Func<DateTimeOffset>? now = null)
     {
         _account = account ?? throw new ArgumentNullException(nameof(account));
         if (now != null) _now = now;

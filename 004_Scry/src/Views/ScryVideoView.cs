@@ -105,7 +105,7 @@ public sealed class ScryVideoView : Box
     /// New remote frame on the decode thread: copy into the drawable and redraw. <c>bgra</c>
     /// is BGRA8888 — the verified contract with the in-tree vendored SIPSorceryMedia
     /// (third_party/SIPSorceryMedia.Abstractions; <c>FORCE_BGRA = true</c>) — which is
-    /// Cairo's <c>Format.ARGB32</c> in little-endian memory.
+    /// Cairo's <c>Format.Argb32</c> in little-endian memory.
     /// </summary>
     public void OnVideoFrame(byte[] bgra, int width, int height)
     {
@@ -277,7 +277,7 @@ public sealed class ScryVideoView : Box
     /// </summary>
     private static void Blit(Context cr, SKBitmap bitmap, int pw, int ph, int scale)
     {
-        using (var surface = new ImageSurface(Format.ARGB32, pw, ph))
+        using (var surface = new ImageSurface(Format.Argb32, pw, ph))
         {
             var data = surface.GetData();
             var stride = surface.Stride;

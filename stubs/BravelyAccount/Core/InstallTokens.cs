@@ -96,10 +96,11 @@ internal sealed class InstallTokenStore(IBravelyStorage storage)
         if (entries.Count(e => e.AccountId == account.BravelyAccountId && e.Status(now) == "active") >= MaxActive)
             throw new BravelyApiException(409, "too_many_install_tokens", "Too many active install tokens.");
 
-        var token = "sit_" + Convert.ToBase64String(RandomNumberGenerator.GetBytes(24)).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+        // The client's shapes: "bit_" + 32 base32 characters (its log redaction), ids "itk_…" (its revoke check).
+        var token = "bit_" + string.Concat(RandomNumberGenerator.GetBytes(32).Select(b => "abcdefghijklmnopqrstuvwxyz234567"[b & 31]));
         var entry = new Entry
         {
-            Id = "it_" + Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(8)),
+            Id = "itk_" + Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(8)),
             Hash = Hash(token),
             AccountId = account.BravelyAccountId,
             Email = account.Email,

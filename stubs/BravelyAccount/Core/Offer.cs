@@ -25,33 +25,6 @@ public enum OfferSlot
     ProAnnual,
 }
 
-public static class OfferSlotExtensions
-{
-    /// <summary>The slot as stored and sent (<c>HOOK</c>, <c>GSO</c>, <c>FRONT_LTV</c> ...).</summary>
-    public static string WireValue(this OfferSlot slot) => slot switch
-    {
-        OfferSlot.Hook => "HOOK",
-        OfferSlot.GsoBackup => "GSO",
-        OfferSlot.FrontLtv => "FRONT_LTV",
-        OfferSlot.Monthly => "MONTHLY",
-        OfferSlot.Annual => "ANNUAL",
-        OfferSlot.Lifetime => "LIFETIME",
-        _ => "PRO_ANNUAL",
-    };
-
-    /// <summary>The plan the slot checks out.</summary>
-    public static string PlanToken(this OfferSlot slot) => slot switch
-    {
-        OfferSlot.Hook or OfferSlot.Monthly => "monthly",
-        OfferSlot.GsoBackup or OfferSlot.Annual => "premium_annual",
-        OfferSlot.FrontLtv or OfferSlot.Lifetime => "premium_lifetime",
-        _ => "pro_annual",
-    };
-
-    /// <summary>The slot's analytics name.</summary>
-    public static string TelemetryValue(this OfferSlot slot) => slot.WireValue().ToLowerInvariant();
-}
-
 /// <summary>A bonus that rides a plan (other apps of the suite).</summary>
 public sealed record OfferBonus(string ValuePill, IReadOnlyList<BonusApp> Apps);
 
@@ -105,9 +78,10 @@ public sealed class ResolvedOfferScreens
         SeeOffers,
     }
 
-    public sealed record ChooserDoor(DoorKind Kind, string Label);
+    public sealed record ChooserDoor(DoorKind Kind, string Title);
 
-    public sealed record ExpiryDoor(ExpiryDoorKind Kind, string Label);
+    /// <summary>An expiry-screen door; <see cref="Tag"/> is its small pill text (none when null).</summary>
+    public sealed record ExpiryDoor(ExpiryDoorKind Kind, string Title, string? Tag = null);
 
     public sealed record ChooserScreen(string Headline, string Sub, IReadOnlyList<ChooserDoor> Doors);
 
@@ -165,7 +139,7 @@ public static class OfferScreens
         var expiry = new ResolvedOfferScreens.ExpiryScreen(
             "Your trial has ended",
             $"Add a day to your trial, or pick a plan to keep {name}.",
-            [new(ResolvedOfferScreens.ExpiryDoorKind.Extend, "+24 Hours"), new(ResolvedOfferScreens.ExpiryDoorKind.SeeOffers, "See plans")]);
+            [new(ResolvedOfferScreens.ExpiryDoorKind.Extend, "+24 Hours", "1 time only"), new(ResolvedOfferScreens.ExpiryDoorKind.SeeOffers, "See plans")]);
         var final = offers.Where(c => c.Slot != OfferSlot.Hook).ToList();
         var nudge = new ResolvedOfferScreens.NudgeScreen(
             new ResolvedOfferScreens.NudgeCadence(TimeSpan.FromDays(1), TimeSpan.FromDays(1)),

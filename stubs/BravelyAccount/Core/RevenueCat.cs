@@ -1,5 +1,6 @@
 // Stand-in for the maker's RevenueCat client library, written from this project's calls.
-// Nothing can be bought through this stand-in: every customer it reports has no active entitlement.
+// Nothing can be bought through this stand-in: every customer it reports has no active entitlement (unless a test
+// sets one with RevenueCatClient.SetCustomerInfoForTests).
 using Bravely.RevenueCat.Models;
 
 namespace Bravely.RevenueCat.Models

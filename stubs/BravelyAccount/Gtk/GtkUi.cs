@@ -59,7 +59,9 @@ public static class GtkUi
     {
         string accent = theme.Accent;
         string text = light ? "#18181B" : "#FFFFFF";
+        string surface = light ? "#FFFFFF" : "#18181B";
         return $$"""
+            window, .bravely-screen { background-color: {{surface}}; color: {{text}}; }
             .bravely-title { font-size: 24px; font-weight: 700; color: {{text}}; }
             .bravely-body { color: {{text}}; }
             .muted { opacity: 0.68; }
@@ -67,6 +69,7 @@ public static class GtkUi
             .bravely-error { color: #FF3B30; }
             button.cta-loud, button.bravely-primary { background: {{accent}}; color: #0B0716; font-weight: 700; }
             button.cta-ghost { background: transparent; }
+            button.bravely-provider { background: #2A2A31; color: #FFFFFF; }
             .bravely-card { border: 1px solid alpha({{accent}}, 0.5); border-radius: 10px; padding: 12px; }
             """;
     }

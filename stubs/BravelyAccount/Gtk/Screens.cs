@@ -1,5 +1,6 @@
 // Stand-in for the maker's GTK widget library (BravelyAccountGtk): the account, trial and offer screens as plain GTK widgets,
 // written from this project's calls. They show the words and buttons the app hooks up; what a button does is the app's part.
+using BravelyAccount;
 using BravelyAccount.OAuthClient;
 using BravelyAccount.Offer;
 using BravelyAccount.Onboarding;
@@ -29,6 +30,7 @@ public abstract class BravelyScreen : Box
     protected BravelyScreen() : base(GtkUi.NoArgs)
     {
         GtkUi.ConfigureBox(this, Orientation.Vertical, 0);
+        AddCssClass("bravely-screen");
         Content = GtkUi.Box(Orientation.Vertical, 12);
         Content.Halign = Align.Center;
         Content.Valign = Align.Center;
@@ -178,8 +180,11 @@ public sealed class BravelySignInScreen : BravelyScreen
     public BravelySignInScreen(BravelyProviderButtonStyle style)
     {
         Style = style;
-        ActionButton(_providers, "Continue with Apple", (s, _) => ProviderTapped?.Invoke(s, ProviderHint.Apple));
-        ActionButton(_providers, "Continue with Google", (s, _) => ProviderTapped?.Invoke(s, ProviderHint.Google));
+        foreach (var (label, hint) in new[] { ("Continue with Apple", ProviderHint.Apple), ("Continue with Google", ProviderHint.Google) })
+        {
+            var provider = ActionButton(_providers, label, (s, _) => ProviderTapped?.Invoke(s, hint));
+            if (style.IsDark) provider.AddCssClass("bravely-provider");
+        }
         _email.SetPlaceholderText("you@example.com");
         _email.InputPurpose = InputPurpose.Email;
         _email.OnActivate += (s, _) => TapEmail(s);

@@ -13,7 +13,8 @@ namespace ScryLinuxHost.Agent;
 /// The Agent's session worker, run once the handshake is accepted; owns the socket reader/writer until
 /// the Service closes the socket or the token is cancelled. Announces itself with <c>HELLO</c>, then
 /// answers the Service's requests: START_SESSION / STOP_SESSION / STREAM_SETTINGS / FORCE_KEYFRAME /
-/// FORCE_REINIT_CAPTURE / SET_CURSOR_MODE drive the capture, LIST_DISPLAYS / SWITCH_DISPLAY the display
+/// FORCE_REINIT_CAPTURE / SET_CURSOR_MODE drive the capture, SECOND_CAPTURE_START / _STOP a second capture
+/// of another monitor (slot 2), LIST_DISPLAYS / SWITCH_DISPLAY / DISPLAY_ARRANGE_REQUEST the display
 /// inventory, INPUT_EVENT and CLIPBOARD_SET the user's desktop, HEARTBEAT is acked with the lock state
 /// that <see cref="AgentLogindLockWatcher"/> reports.
 /// </summary>
@@ -22,7 +23,8 @@ namespace ScryLinuxHost.Agent;
 /// stdout with an access-unit delimiter before every frame; each access unit goes to
 /// <see cref="AgentVideoEncoder"/> as one frame. A fresh keyframe is a restart of the child (its stream
 /// opens with an IDR). Input is injected with <c>xdotool</c>, the clipboard is read (polled) and written
-/// with <c>xclip</c>, monitors come from <c>xrandr --listmonitors</c>.
+/// with <c>xclip</c>, monitors come from <c>xrandr --listmonitors</c> and are moved with <c>xrandr</c> too
+/// (<see cref="XrandrPositions"/>).
 /// </remarks>
 public sealed partial class AgentCaptureWorker : IAsyncDisposable
 {
@@ -49,8 +51,15 @@ public sealed partial class AgentCaptureWorker : IAsyncDisposable
     private AgentVideoEncoder? _encoder;
     private Process? _ffmpeg;
     private Task _framePump = Task.CompletedTask;
+    /// <summary>The second capture (slot 2): its child, encoder, monitor and settings.</summary>
+    private Process? _secondFfmpeg;
+    private Task _secondPump = Task.CompletedTask;
+    private AgentVideoEncoder? _secondEncoder;
+    private DisplayInfo? _second;
+    private SecondCaptureStartBody? _secondSettings;
     private IReadOnlyList<DisplayInfo> _displays = Array.Empty<DisplayInfo>();
     private DisplayInfo? _active;
+    private readonly Dictionary<string, string> _monitorIds = new();
     private string? _preferredOutput;
     private int _fps = 30;
     private int _maxDimension = 1920;
@@ -111,12 +120,13 @@ public sealed partial class AgentCaptureWorker : IAsyncDisposable
                 (_fps, _maxDimension, _maxBitrateKbps, _preferredOutput) = (Math.Clamp(start.TargetFps, 1, 60), start.MaxDimension, start.MaxBitrateKbps, start.PreferredOutput);
                 // No CAPTURE_STARTED when the child could not start: the Service's start then times out.
                 if (!await StartCaptureAsync()) break;
-                await SendAsync(MessageTypes.CaptureStarted, new CaptureStartedBody(Constants.BackendX11Grab, _posture, _clipboardAvailable, new[] { WorkerFeatures.TextInput }));
+                await SendAsync(MessageTypes.CaptureStarted, new CaptureStartedBody(Constants.BackendX11Grab, _posture, _clipboardAvailable, new[] { WorkerFeatures.TextInput, WorkerFeatures.SecondDisplay }));
                 await SendInventoryAsync();
                 break;
             case MessageTypes.StopSession:
                 _log.LogInformation("worker: STOP_SESSION reason={Reason} session={Session}", IpcEnvelopeFactory.BodyAs<StopSessionBody>(env).Reason, _sessionId);
                 await StopCaptureAsync();
+                await StopSecondAsync();
                 break;
             case MessageTypes.StreamSettings:
                 var settings = IpcEnvelopeFactory.BodyAs<StreamSettingsBody>(env);
@@ -124,8 +134,23 @@ public sealed partial class AgentCaptureWorker : IAsyncDisposable
                 await RestartAsync();
                 break;
             case MessageTypes.ForceKeyframe:
-                // Slot 2 is the second capture, which this worker does not run.
-                if (IpcEnvelopeFactory.BodyAs<ForceKeyframeBody>(env).Slot is null or 1) await RestartAsync();
+                // Slot 2 is the second capture: a fresh keyframe is a restart of its own child.
+                if (IpcEnvelopeFactory.BodyAs<ForceKeyframeBody>(env).Slot is 2) await RestartSecondAsync();
+                else await RestartAsync();
+                break;
+            case MessageTypes.SecondCaptureStart:
+                var second = IpcEnvelopeFactory.BodyAs<SecondCaptureStartBody>(env);
+                await SendAsync(MessageTypes.SecondCaptureState, await StartSecondAsync(second.Seq, second));
+                break;
+            case MessageTypes.SecondCaptureStop:
+                var stop = IpcEnvelopeFactory.BodyAs<SecondCaptureStopBody>(env);
+                _log.LogInformation("worker: SECOND_CAPTURE_STOP reason={Reason} session={Session}", stop.Reason, _sessionId);
+                await StopSecondAsync();
+                await SendAsync(MessageTypes.SecondCaptureState, new SecondCaptureStateBody(stop.Seq, false, true));
+                break;
+            case MessageTypes.DisplayArrangeRequest:
+                await SendAsync(MessageTypes.DisplayArrangeState, await ArrangeAsync(IpcEnvelopeFactory.BodyAs<DisplayArrangeRequestBody>(env)));
+                await SendInventoryAsync();
                 break;
             case MessageTypes.ForceReinitCapture:
                 await RestartAsync();
@@ -204,37 +229,116 @@ public sealed partial class AgentCaptureWorker : IAsyncDisposable
             _log.LogWarning("worker: no display found on DISPLAY={Display} session={Session}", _display, _sessionId);
             return false;
         }
+        if (StartFfmpeg(d, _fps, _maxDimension, _maxBitrateKbps, _encoder!, main: true) is not var (child, pump)) return false;
+        (_ffmpeg, _framePump) = (child, pump);
+        return true;
+    }
+
+    /// <summary>
+    /// Starts an ffmpeg x11grab child of monitor <paramref name="d"/>, scaled to fit <paramref name="maxDimension"/>
+    /// (0 = native), its stream cut into frames for <paramref name="encoder"/>; null when it could not start.
+    /// Only the main capture's frames feed the stall watchdog.
+    /// </summary>
+    private (Process Child, Task Pump)? StartFfmpeg(DisplayInfo d, int fps, int maxDimension, int? maxBitrateKbps, AgentVideoEncoder encoder, bool main)
+    {
         // Scaled to fit MaxDimension (0 = native), rounded down to even sizes as yuv420p needs.
-        double scale = _maxDimension > 0 ? Math.Min(1.0, (double)_maxDimension / Math.Max(d.Width, d.Height)) : 1.0;
-        int width = (int)(d.Width * scale) & ~1, height = (int)(d.Height * scale) & ~1;
-        string[] bitrate = _maxBitrateKbps is int kbps ? ["-b:v", $"{kbps}k", "-maxrate", $"{kbps}k", "-bufsize", $"{kbps}k"] : [];
+        var (width, height) = Scaled(d, maxDimension);
+        string[] bitrate = maxBitrateKbps is int kbps and > 0 ? ["-b:v", $"{kbps}k", "-maxrate", $"{kbps}k", "-bufsize", $"{kbps}k"] : [];
         var psi = new ProcessStartInfo("ffmpeg") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
         string[] args = ["-hide_banner", "-loglevel", "error", "-nostdin",
-            "-f", "x11grab", "-draw_mouse", _drawPointer ? "1" : "0", "-framerate", Inv(_fps),
+            "-f", "x11grab", "-draw_mouse", _drawPointer ? "1" : "0", "-framerate", Inv(fps),
             "-video_size", $"{d.Width}x{d.Height}", "-i", $"{_display}+{d.X},{d.Y}",
             "-vf", $"scale={width}:{height}", "-c:v", "libx264", "-preset", "ultrafast", "-tune", "zerolatency",
-            "-pix_fmt", "yuv420p", "-g", Inv(_fps * 2), .. bitrate, "-bsf:v", "h264_metadata=aud=insert", "-f", "h264", "-"];
+            "-pix_fmt", "yuv420p", "-g", Inv(fps * 2), .. bitrate, "-bsf:v", "h264_metadata=aud=insert", "-f", "h264", "-"];
         foreach (string arg in args) psi.ArgumentList.Add(arg);
-        try { _ffmpeg = Process.Start(psi)!; }
+        Process child;
+        try { child = Process.Start(psi)!; }
         catch (Exception ex)
         {
             _log.LogError(ex, "worker: cannot start ffmpeg session={Session}", _sessionId);
-            return false;
+            return null;
         }
-        _ffmpeg.ErrorDataReceived += (_, e) => { if (!string.IsNullOrWhiteSpace(e.Data)) _log.LogWarning("worker: ffmpeg: {Line}", e.Data); };
-        _ffmpeg.BeginErrorReadLine();
-        _framePump = PumpFramesAsync(_ffmpeg.StandardOutput.BaseStream, _encoder!, width, height);
-        _log.LogInformation("worker: capture x11grab {Display}+{X},{Y} {SrcW}x{SrcH} -> {W}x{H} H264 @{Fps}fps pointer={Pointer} session={Session}",
-            _display, d.X, d.Y, d.Width, d.Height, width, height, _fps, _drawPointer, _sessionId);
-        return true;
+        child.ErrorDataReceived += (_, e) => { if (!string.IsNullOrWhiteSpace(e.Data)) _log.LogWarning("worker: ffmpeg: {Line}", e.Data); };
+        child.BeginErrorReadLine();
+        var pump = PumpFramesAsync(child.StandardOutput.BaseStream, encoder, width, height, main);
+        _log.LogInformation("worker: capture{Slot} x11grab {Display}+{X},{Y} {SrcW}x{SrcH} -> {W}x{H} H264 @{Fps}fps pointer={Pointer} session={Session}",
+            main ? "" : " (slot 2)", _display, d.X, d.Y, d.Width, d.Height, width, height, fps, _drawPointer, _sessionId);
+        return (child, pump);
+    }
+
+    /// <summary>The capture size of <paramref name="d"/> within <paramref name="maxDimension"/> (0 = native), in even pixels.</summary>
+    private static (int Width, int Height) Scaled(DisplayInfo d, int maxDimension)
+    {
+        double scale = maxDimension > 0 ? Math.Min(1.0, (double)maxDimension / Math.Max(d.Width, d.Height)) : 1.0;
+        return ((int)(d.Width * scale) & ~1, (int)(d.Height * scale) & ~1);
+    }
+
+    /// <summary>
+    /// Starts (or, with <paramref name="settings"/> null, restarts) the second capture of the monitor the Service
+    /// names; the answer is its SECOND_CAPTURE_STATE.
+    /// </summary>
+    private async Task<SecondCaptureStateBody> StartSecondAsync(long seq, SecondCaptureStartBody? settings)
+    {
+        await _captureGate.WaitAsync(_cts.Token);
+        try
+        {
+            settings ??= _secondSettings;
+            await StopSecondLockedAsync();
+            if (settings is null) return new SecondCaptureStateBody(seq, false, false, Detail: "not_running");
+            _displays = await ListDisplaysAsync();
+            if (_displays.FirstOrDefault(d => d.Id == settings.DisplayId) is not { } display)
+                return new SecondCaptureStateBody(seq, false, false, settings.DisplayId, Detail: "no_such_display");
+            _secondEncoder ??= new AgentVideoEncoder(_log, _writer, _sessionId, RestartSecondAsync, _cts.Token, slot: 2);
+            if (StartFfmpeg(display, Math.Clamp(settings.Fps, 1, 60), settings.MaxDimension, settings.MaxBitrateKbps, _secondEncoder, main: false) is not var (child, pump))
+                return new SecondCaptureStateBody(seq, false, false, display.Id, Detail: "ffmpeg");
+            (_secondFfmpeg, _secondPump, _second, _secondSettings) = (child, pump, display, settings);
+            var (width, height) = Scaled(display, settings.MaxDimension);
+            return new SecondCaptureStateBody(seq, true, true, display.Id, width, height);
+        }
+        finally { _captureGate.Release(); }
+    }
+
+    /// <summary>
+    /// A fresh keyframe for the second capture: its child restarted; nothing when none runs. A restart that fails
+    /// is reported unasked (seq 0), so the Service closes the second window.
+    /// </summary>
+    private async Task RestartSecondAsync()
+    {
+        if (_secondFfmpeg is null) return;
+        if (await StartSecondAsync(0, null) is { On: false } state) await SendAsync(MessageTypes.SecondCaptureState, state);
+    }
+
+    private async Task StopSecondAsync()
+    {
+        await _captureGate.WaitAsync();
+        try
+        {
+            await StopSecondLockedAsync();
+            (_second, _secondSettings) = (null, null);
+            if (_secondEncoder is not null) await _secondEncoder.DisposeAsync();
+            _secondEncoder = null;
+        }
+        finally { _captureGate.Release(); }
+    }
+
+    private async Task StopSecondLockedAsync()
+    {
+        if (_secondFfmpeg is not { } child) return;
+        _secondFfmpeg = null;
+        await StopProcessAsync(child, _secondPump);
     }
 
     private async Task StopChildLockedAsync()
     {
         if (_ffmpeg is not { } child) return;
         _ffmpeg = null;
+        await StopProcessAsync(child, _framePump);
+    }
+
+    private static async Task StopProcessAsync(Process child, Task pump)
+    {
         try { child.Kill(); } catch (InvalidOperationException) { /* already exited */ }
-        await _framePump;
+        await pump;
         await child.WaitForExitAsync();
         child.Dispose();
     }
@@ -243,7 +347,7 @@ public sealed partial class AgentCaptureWorker : IAsyncDisposable
     /// Cuts the child's Annex-B stream into access units at each access-unit delimiter (NAL type 9)
     /// and hands every complete one to the encoder; ends when the child's stdout closes.
     /// </summary>
-    private async Task PumpFramesAsync(Stream stdout, AgentVideoEncoder encoder, int width, int height)
+    private async Task PumpFramesAsync(Stream stdout, AgentVideoEncoder encoder, int width, int height, bool main)
     {
         byte[] buf = new byte[1 << 20];
         int len = 0, scan = 0;
@@ -263,9 +367,12 @@ public sealed partial class AgentCaptureWorker : IAsyncDisposable
                     int cut = i > start && buf[i - 1] == 0 ? i - 1 : i;
                     if (cut > start)
                     {
-                        Interlocked.Increment(ref _framesCaptured);
-                        Interlocked.Exchange(ref _lastFrameTicks, Environment.TickCount64);
-                        Interlocked.Exchange(ref _consecutiveStalls, 0);
+                        if (main)
+                        {
+                            Interlocked.Increment(ref _framesCaptured);
+                            Interlocked.Exchange(ref _lastFrameTicks, Environment.TickCount64);
+                            Interlocked.Exchange(ref _consecutiveStalls, 0);
+                        }
                         encoder.OnFrameCaptured(new Scry.Core.Platform.CapturedFrame
                         {
                             Codec = Scry.Core.Platform.VideoCodec.H264, Width = width, Height = height, Payload = buf[start..cut],
@@ -321,13 +428,13 @@ public sealed partial class AgentCaptureWorker : IAsyncDisposable
 
     /// <summary>
     /// Injects one input event on the X display through <c>xdotool</c>; returns null on success, else the
-    /// error. Pointer coordinates are normalized [0, 1] over the captured display; key codes are the wire's
+    /// error. Pointer coordinates are normalized [0, 1] over the captured display (slot 2: the second capture's); key codes are the wire's
     /// Mac virtual key codes, mapped to evdev (X keycode = evdev + 8); scroll deltas are 120-unit notches.
     /// </summary>
     private async Task<string?> InjectAsync(InputEventBody ev)
     {
         var args = new List<string>();
-        if (ev.X is double x && ev.Y is double y && _active is { } d)
+        if (ev.X is double x && ev.Y is double y && (ev.Slot == 2 ? _second : _active) is { } d)
             args.AddRange(["mousemove", Inv(d.X + (int)(Math.Clamp(x, 0, 1) * (d.Width - 1))), Inv(d.Y + (int)(Math.Clamp(y, 0, 1) * (d.Height - 1)))]);
         switch (ev.EventType)
         {
@@ -393,7 +500,8 @@ public sealed partial class AgentCaptureWorker : IAsyncDisposable
     {
         _displays = await ListDisplaysAsync();
         if (!_capturing) _active = ResolveActive();
-        await SendAsync(MessageTypes.DisplayInventory, new DisplayInventoryBody(_active?.Id ?? "", _displays));
+        // Monitors can be arranged once xrandr lists more than one (the whole-screen entry is only added then).
+        await SendAsync(MessageTypes.DisplayInventory, new DisplayInventoryBody(_active?.Id ?? "", _displays, SecondDisplayId: _second?.Id, Arrange: _displays.Count > 1));
     }
 
     /// <summary>The display asked for (by id or output name), else the primary monitor, else the first.</summary>
@@ -402,7 +510,7 @@ public sealed partial class AgentCaptureWorker : IAsyncDisposable
         ?? _displays.FirstOrDefault(d => d.Primary) ?? _displays.FirstOrDefault();
 
     /// <summary>
-    /// The screen's monitors from <c>xrandr --listmonitors</c>, ids "1".."n" in its order, plus the whole
+    /// The screen's monitors from <c>xrandr --listmonitors</c>, ids "1".."n" in the order first seen, plus the whole
     /// screen as <see cref="WholeScreenId"/> when there are several; without xrandr, the one screen from
     /// <c>xdotool getdisplaygeometry</c>.
     /// </summary>
@@ -412,7 +520,7 @@ public sealed partial class AgentCaptureWorker : IAsyncDisposable
         var (exit, output, _) = await RunToolAsync("xrandr", ["--listmonitors"]);
         if (exit == 0)
             foreach (Match m in MonitorLine().Matches(output))
-                list.Add(new DisplayInfo(Inv(list.Count + 1), m.Groups[2].Value, Int(m, 3), Int(m, 4), m.Groups[1].Length > 0, X: Int(m, 5), Y: Int(m, 6)));
+                list.Add(new DisplayInfo(MonitorId(m.Groups[3].Value), m.Groups[3].Value, Int(m, 4), Int(m, 6), m.Groups[2].Length > 0, X: Int(m, 8), Y: Int(m, 9)));
         if (list.Count > 1)
             list.Add(new DisplayInfo(WholeScreenId, "All displays", list.Max(d => d.X + d.Width), list.Max(d => d.Y + d.Height), false));
         else if (list.Count == 0 && await RunToolAsync("xdotool", ["getdisplaygeometry"]) is (0, var geometry, _)
@@ -423,8 +531,20 @@ public sealed partial class AgentCaptureWorker : IAsyncDisposable
         static int Int(Match m, int group) => int.Parse(m.Groups[group].Value, CultureInfo.InvariantCulture);
     }
 
-    /// <summary>One <c>xrandr --listmonitors</c> row, e.g. <c> 0: +*DP-1 1920/527x1080/296+0+0  DP-1</c>.</summary>
-    [GeneratedRegex(@"^\s*\d+: \+?(\*?)(\S+) (\d+)/\d+x(\d+)/\d+\+(-?\d+)\+(-?\d+)", RegexOptions.Multiline)]
+    /// <summary>
+    /// A monitor's id, kept by name for the worker's life: xrandr lists the primary first, so its order changes
+    /// when the monitors are arranged, and the ids the Service and viewer hold must not.
+    /// </summary>
+    private string MonitorId(string name)
+    {
+        lock (_monitorIds) return _monitorIds.TryGetValue(name, out var id) ? id : _monitorIds[name] = Inv(_monitorIds.Count + 1);
+    }
+
+    /// <summary>
+    /// One <c>xrandr --listmonitors</c> row, e.g. <c> 0: +*DP-1 1920/527x1080/296+0+0  DP-1</c>: automatic (+), primary (*),
+    /// name, width/mm x height/mm + x + y, then its outputs.
+    /// </summary>
+    [GeneratedRegex(@"^\s*\d+: (\+?)(\*?)(\S+) (\d+)/(\d+)x(\d+)/(\d+)\+(-?\d+)\+(-?\d+)[ \t]*(.*)$", RegexOptions.Multiline)]
     private static partial Regex MonitorLine();
 
     /// <summary>
@@ -487,6 +607,7 @@ public sealed partial class AgentCaptureWorker : IAsyncDisposable
     {
         _cts.Cancel();
         await StopCaptureAsync();
+        await StopSecondAsync();
         if (_lockWatcher is not null) await _lockWatcher.DisposeAsync();
         _input.Complete();
         _cts.Dispose();

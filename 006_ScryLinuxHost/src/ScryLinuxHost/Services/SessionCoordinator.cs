@@ -4,6 +4,7 @@ using System.Text.Json;
 using Scry.Core.Diagnostics;
 using Scry.Core.Protocol;
 using Scry.Core.Relay;
+using Scry.Shared.Displays;
 using Scry.Shared.FileTransfer;
 using Scry.Shared.Session;
 using ScryLinuxHost.Utilities;
@@ -19,10 +20,11 @@ namespace ScryLinuxHost.Services;
 ///   2. When the viewer is present (system ready / peer_joined) send the offer; apply the answer
 ///      and the viewer's ICE candidates.
 ///   3. While connected: frames of the capture backend go to the video track, viewer input to the
-///      injector, clipboard/display/file events to their platform contracts.
+///      injector, clipboard/display/file events to their platform contracts; a second display and the
+///      display arrangement are in SessionCoordinator.Displays.cs.
 ///   4. EndAsync / EndByHostAsync / a bye or a dead connection: close everything, report the state.
 /// </summary>
-public sealed class SessionCoordinator
+public sealed partial class SessionCoordinator
 {
     public enum State { Idle, Negotiating, Connected, Disconnected, Failed }
 
@@ -101,6 +103,7 @@ public sealed class SessionCoordinator
         _windowMover = windowMover;
         _viewerIdentity = viewerIdentity;
         _hostDisplay = hostDisplayChoices;
+        _secondDisplay = secondDisplay;
         _virtualDisplay = virtualDisplay;
         _arranger = arrangeDisplay;
         _relay = new RelayClient(config.RelayBaseUrl);
@@ -195,6 +198,14 @@ public sealed class SessionCoordinator
 
         _capture.FrameCaptured += OnFrameCaptured;
         if (_cursor is not null) _cursor.ShapeChanged += OnCursorShape;
+        if (_secondDisplay is not null)
+        {
+            _secondDisplay.FrameCaptured += OnSecondFrame;
+            _secondDisplay.Lost += OnSecondLost;
+            _secondDisplay.Resized += OnSecondResized;
+        }
+        if (_displays is not null) _displays.InventoryChanged += OnDisplaysChanged;
+        if (_arranger is not null) _arranger.CapabilityChanged += OnDisplaysChanged;
         _virtualDisplay?.Claim();
         // With backend frames the capture runs from the start; otherwise it starts once the viewer is connected.
         if (useBackendFrames) await StartCaptureAsync().ConfigureAwait(false);
@@ -258,9 +269,12 @@ public sealed class SessionCoordinator
                         await FinishAsync(State.Failed, ev).ConfigureAwait(false);
                     break;
                 case SignalTypes.Answer:
-                    if (root.TryGetProperty("sdp", out var sdpEl) && sdpEl.GetString() is { Length: > 0 } sdp
-                        && pc.setRemoteDescription(new RTCSessionDescriptionInit { type = RTCSdpType.answer, sdp = sdp }) != SetDescriptionResultEnum.OK)
-                        await FinishAsync(State.Failed, "answer rejected").ConfigureAwait(false);
+                    if (root.TryGetProperty("sdp", out var sdpEl) && sdpEl.GetString() is { Length: > 0 } sdp)
+                    {
+                        if (pc.setRemoteDescription(new RTCSessionDescriptionInit { type = RTCSdpType.answer, sdp = sdp }) != SetDescriptionResultEnum.OK)
+                            await FinishAsync(State.Failed, "answer rejected").ConfigureAwait(false);
+                        else _answerArrived?.TrySetResult(true);
+                    }
                     break;
                 case SignalTypes.Ice:
                     if (root.TryGetProperty("candidate", out var cEl) && cEl.GetString() is { Length: > 0 } cand)
@@ -373,16 +387,26 @@ public sealed class SessionCoordinator
     private void OnInputChannelOpen()
     {
         FileTransfer.MarkEnabled();
+        SendHostInfo();
+        SendSystemEvent("client_info_request", null);
+        SendDisplayInventory();
+        _cursor?.SetSending(true);
+    }
+
+    /// <summary>The <c>host_info</c> features this session can honour now.</summary>
+    private void SendHostInfo()
+    {
         var features = new List<string> { HostFeatures.KeyframeRequest, HostFeatures.TextInputV1 };
         if (_cursor?.CanSendShapes == true) features.Add(HostFeatures.CursorUpdate);
         if (_windowMover?.CanMoveWindows == true) features.Add(HostFeatures.MoveWindow);
         if (_displays is IRemoteDisplaySwitcher { SupportsSwitching: true }) features.Add(HostFeatures.DisplaySwitch);
         if (_hostDisplay?.CanChangeMode == true) features.Add(HostFeatures.DisplayModeV1);
         if (_arranger?.CanArrange == true) features.Add(HostFeatures.DisplayArrangeV1);
+        // A second window needs a second monitor to show, or a display this host can add.
+        var canAdd = _secondDisplay?.CanCapture == true && _virtualDisplay?.Available == true;
+        if (_secondDisplay?.CanCapture == true && (RealDisplays().Count >= 2 || canAdd)) features.Add(HostFeatures.SecondDisplayV1);
+        if (canAdd) features.Add(HostFeatures.VirtualDisplayV1);
         SendSystemEvent(HostFeatures.HostInfoEvent, HostFeatures.BuildHostInfo(Constants.Version, "linux", features));
-        SendSystemEvent("client_info_request", null);
-        SendDisplayInventory();
-        _cursor?.SetSending(true);
     }
 
     private void OnInputChannelMessage(RTCDataChannel dc, DataChannelPayloadProtocols protocol, byte[] data)
@@ -394,6 +418,8 @@ public sealed class SessionCoordinator
             var root = doc.RootElement;
             if (!root.TryGetProperty("type", out var typeEl) || typeEl.GetString() is not { } type) return;
             if (type == "system") HandleSystemEvent(root);
+            // The second window asks for its own keyframe with a bare request naming slot 2.
+            else if (type == "request_keyframe" && SecondDisplayWire.SwitchSlot(root) == SecondDisplayWire.SecondSlot) _ = _secondDisplay?.ForceKeyFrameAsync();
             else _input.Handle(type, root.Clone());
         }
         catch (Exception) { /* a malformed message is dropped */ }
@@ -427,8 +453,14 @@ public sealed class SessionCoordinator
                 SendDisplayInventory();
                 break;
             case "display_switch_request":
-                if (payload.TryGetProperty("displayId", out var idEl) && idEl.TryGetInt32(out var displayId))
-                    _ = SwitchDisplayAsync(displayId);
+                if ((payload.TryGetProperty("displayID", out var idEl) || payload.TryGetProperty("displayId", out idEl)) && idEl.TryGetInt32(out var displayId))
+                    _ = SecondDisplayWire.SwitchSlot(payload) == SecondDisplayWire.SecondSlot ? SwitchSecondDisplayAsync(displayId) : SwitchDisplayAsync(displayId);
+                break;
+            case SecondDisplayWire.RequestEvent:
+                HandleSecondDisplayRequest(payload);
+                break;
+            case DisplayArrangeWire.RequestEvent:
+                HandleDisplayArrangeRequest(payload);
                 break;
             case "move_active_window_to_next_display":
                 _ = MoveWindowAsync();
@@ -439,15 +471,16 @@ public sealed class SessionCoordinator
         }
     }
 
+    /// <summary>
+    /// The monitors in the shape the viewer reads (<see cref="Scry.Shared.Displays.SecondDisplayWire.BuildInventory"/>).
+    /// The agent's whole-screen entry is left out: the viewer's layout has no place for an entry that covers the others.
+    /// </summary>
     private void SendDisplayInventory()
     {
         if (_displays is null) return;
-        var list = _displays.Enumerate().Select(d => new Dictionary<string, object?>
-        {
-            ["id"] = d.Id, ["name"] = d.Name, ["width"] = d.Width, ["height"] = d.Height,
-            ["x"] = d.X, ["y"] = d.Y, ["primary"] = d.Primary, ["virtual"] = d.IsVirtual,
-        }).ToList();
-        SendSystemEvent("display_inventory", new Dictionary<string, object?> { ["displays"] = list, ["activeDisplayId"] = _displays.ActiveDisplayId });
+        var inventory = new Scry.Shared.Ipc.DisplayInventoryBody(_displays.ActiveDisplayId ?? 0, _displays.Enumerate()
+            .Where(d => !d.IsWholeScreen).Select(d => new Scry.Shared.Ipc.DisplayInfo(d.Id, d.Name, d.Width, d.Height, d.Primary, X: d.X, Y: d.Y)).ToList());
+        SendSystemEvent("display_inventory", SecondDisplayWire.BuildInventory(inventory, _secondDisplayId, VirtualDisplayId));
     }
 
     private async Task SwitchDisplayAsync(int displayId)
@@ -544,6 +577,17 @@ public sealed class SessionCoordinator
         if (Interlocked.Exchange(ref _captureStarted, 0) == 1)
             try { await _capture.StopAsync().ConfigureAwait(false); } catch { }
         if (_cursor is not null) { _cursor.ShapeChanged -= OnCursorShape; _cursor.SetSending(false); }
+        if (_displays is not null) _displays.InventoryChanged -= OnDisplaysChanged;
+        if (_arranger is not null) _arranger.CapabilityChanged -= OnDisplaysChanged;
+        if (_secondDisplay is not null)
+        {
+            _secondDisplay.FrameCaptured -= OnSecondFrame;
+            _secondDisplay.Lost -= OnSecondLost;
+            _secondDisplay.Resized -= OnSecondResized;
+            if (_secondDisplayId is not null || _secondTrack is not null)
+                try { await _secondDisplay.StopAsync("session_ended").ConfigureAwait(false); } catch { }
+            (_secondDisplayId, _secondTrack, _secondMid, _secondFramesFlow) = (null, null, null, false);
+        }
         if (audio is not null) { audio.FrameReady -= OnAudioFrame; try { audio.Stop(); } catch { } }
         try { _input.ResetModifiers(); } catch { }
         FileTransfer.SessionEnded();
