@@ -88,6 +88,40 @@ public sealed class AgentTests : IDisposable
         Assert.Contains("keycode 38 ", await xev.StandardOutput.ReadToEndAsync());
     }
 
+    [Fact]
+    public async Task SecondCaptureStreamsTheOtherMonitorOnSlotTwo()
+    {
+        string display = StartTwoMonitorXvfb();
+        var (_, reader, writer) = await HandshakeAsync(display);
+        await SendAsync(writer, "SECOND_CAPTURE_START", new SecondCaptureStartBody(7, "2", 10, 0));
+        SecondCaptureStateBody state = IpcEnvelopeFactory.BodyAs<SecondCaptureStateBody>(await NextAsync(reader, "SECOND_CAPTURE_STATE"));
+        Assert.Equal((7L, true, true, "2", 320, 240), (state.Seq, state.On, state.Ok, state.DisplayId, state.Width, state.Height));
+        Assert.Equal(2, IpcEnvelopeFactory.BodyAs<FrameBody>(await NextAsync(reader, "FRAME")).Slot);
+    }
+
+    [Fact]
+    public async Task ArrangeMovesTheMonitorsAndRollsBackWhatTheScreenCannotHold()
+    {
+        string display = StartTwoMonitorXvfb();
+        var (_, reader, writer) = await HandshakeAsync(display);
+        await SendAsync(writer, "DISPLAY_ARRANGE_REQUEST", new DisplayArrangeRequestBody(1, [new(2, 0, 0), new(1, 320, 0)], 2));
+        Assert.True(IpcEnvelopeFactory.BodyAs<DisplayArrangeStateBody>(await NextAsync(reader, "DISPLAY_ARRANGE_STATE")).Ok);
+        Assert.Matches(@"\*B 320/\d+x240/\d+\+0\+0(.|\n)*A 320/\d+x240/\d+\+320\+0", await Start("xrandr", display, "--listmonitors").StandardOutput.ReadToEndAsync());
+        // A stack needs a taller screen than Xvfb's: refused, and the monitors stay where they were.
+        await SendAsync(writer, "DISPLAY_ARRANGE_REQUEST", new DisplayArrangeRequestBody(2, [new(2, 0, 0), new(1, 0, 240)], 2));
+        Assert.Equal("failed", IpcEnvelopeFactory.BodyAs<DisplayArrangeStateBody>(await NextAsync(reader, "DISPLAY_ARRANGE_STATE")).Detail);
+        Assert.Contains("A 320/84x240/64+320+0", await Start("xrandr", display, "--listmonitors").StandardOutput.ReadToEndAsync());
+    }
+
+    /// <summary>An Xvfb 640x240 split into monitors A (left) and B (right); -noreset keeps them as clients come and go.</summary>
+    private string StartTwoMonitorXvfb()
+    {
+        string display = ":" + Start("Xvfb", null, "-displayfd", "1", "-screen", "0", "640x240x24", "-noreset", "-nolisten", "tcp").StandardOutput.ReadLine();
+        Start("xrandr", display, "--setmonitor", "A", "320/84x240/64+0+0", "screen").WaitForExit();
+        Start("xrandr", display, "--setmonitor", "B", "320/84x240/64+320+0", "none").WaitForExit();
+        return display;
+    }
+
     private Process StartAgent(string? session, string? socket, string? secret, string? display = null)
     {
         var psi = new ProcessStartInfo("dotnet") { ArgumentList = { typeof(Program).Assembly.Location }, RedirectStandardOutput = true, RedirectStandardError = true };

@@ -135,8 +135,9 @@ public sealed partial class AgentCaptureWorker : IAsyncDisposable
                 break;
             case MessageTypes.ForceKeyframe:
                 // Slot 2 is the second capture: a fresh keyframe is a restart of its own child.
-                if (IpcEnvelopeFactory.BodyAs<ForceKeyframeBody>(env).Slot is 2) await RestartSecondAsync();
-                else await RestartAsync();
+                int? slot = IpcEnvelopeFactory.BodyAs<ForceKeyframeBody>(env).Slot;
+                if (slot is 2) await RestartSecondAsync();
+                else if (slot is null or 1) await RestartAsync();
                 break;
             case MessageTypes.SecondCaptureStart:
                 var second = IpcEnvelopeFactory.BodyAs<SecondCaptureStartBody>(env);
