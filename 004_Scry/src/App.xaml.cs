@@ -22,7 +22,6 @@ using Scry.Shell;
 using Scry.Shared.State;
 using Scry.Utilities;
 using Scry.Views;
-using DiagnosticLogBuffer = Scry.Shared.Logging.DiagnosticLogBuffer;
 
 namespace Scry
 {
@@ -307,10 +306,10 @@ namespace Scry
                     // window below shows straight away.
                     _ = EnsureAccountAsync();
                     _ = RunLaunchInstallTokenWhenAccountReadyAsync();
-                    _diagnosticUploader = new DiagnosticUploader(
+                    _diagnosticUploader = WpfDiagnostics.CreateUploader(
                         _auth,
-                        activeSessionControllerProvider: () => _clientWindow?.GetActiveSessionController(),
-                        logger: LoggerFactory?.CreateLogger<DiagnosticUploader>());
+                        () => _clientWindow?.GetActiveSessionController(),
+                        LoggerFactory?.CreateLogger<DiagnosticUploader>());
                     var clientWindow = new ClientWindow();
                     _clientWindow = clientWindow;
                     clientWindow.Closed += (_, _) =>
@@ -355,7 +354,7 @@ namespace Scry
                     _ = Task.Run(InitErrorFirehoseAsync);
 
                     _hostControlClient = new HostControlClient(
-                        clientVersion: Constants.Version,
+                        uiVersion: Constants.Version,
                         logger: hostLoggerFactory?.CreateLogger<HostControlClient>());
                     // Re-push every setting the host honours after each (re)connect. Each command is
                     // independent so a failure logs and skips alone.
@@ -406,10 +405,10 @@ namespace Scry
                         _hostControlClient,
                         hostLoggerFactory?.CreateLogger<SharingBannerPresenter>());
                     _updateProvider = CreateUpdateProvider();
-                    _diagnosticUploader = new DiagnosticUploader(
+                    _diagnosticUploader = WpfDiagnostics.CreateUploader(
                         _auth,
-                        activeSessionControllerProvider: () => _clientWindow?.GetActiveSessionController(),
-                        logger: hostLoggerFactory?.CreateLogger<DiagnosticUploader>());
+                        () => _clientWindow?.GetActiveSessionController(),
+                        hostLoggerFactory?.CreateLogger<DiagnosticUploader>());
                     _trayIcon = new TrayIcon(
                         _activation,
                         _device,
@@ -1000,7 +999,7 @@ namespace Scry
             if (_clientWindow is not { } window || _auth is null || _analytics is null)
                 return;
             var view = new AllowConnectView(_auth, _analytics, _hostControlClient);
-            window.ModalHost.ShowSheetAsync(view, dismissable: false);
+            window.ModalHost.ShowSheetAsync(view, dismissOnScrim: false);
         }
 
         /// <summary>

@@ -250,6 +250,11 @@ public sealed class App
             relayBaseUrl: _config.RelayBaseUrl,
             track: (evt, props) => _analytics.Track(evt, props),
             localDeviceId: () => _device.DeviceId);
+        // The account's device changes (presence, rename, removal, order) pushed by the relay re-read the list.
+        var accountEvents = new Scry.Client.AccountEventsClient(_config.RelayBaseUrl);
+        accountEvents.DevicesChanged += () => UiDispatcher.Post(_devices.OnDevicesChangedPush);
+        accountEvents.Start(async _ => await account.GetIdTokenAsync().ConfigureAwait(false) ?? string.Empty);
+        _presenters.Add(accountEvents);
         var main = _main = new MainWindow(gtk, _mainVm, _devices, CopySupportCode);
         main.AttachSessionView(new SessionView(main, main.FileTransfer, account.GetIdTokenAsync,
             () => (account.SignedInEmail ?? string.Empty, _settings.DeviceName ?? _device.DeviceName),
@@ -410,8 +415,14 @@ public sealed class App
     private void ShowSettings()
     {
         if (_settingsBackend is null || _gtk is null) return;
-        _settingsWindow ??= new SettingsWindow(_gtk, new SettingsViewModel(_settingsBackend), _mainVm,
-            _account is { } account ? new InstallTokensViewModel(new AccountInstallTokenService(account)) : null);
+        if (_settingsWindow is null)
+        {
+            var vm = new SettingsViewModel(_settingsBackend);
+            vm.AccountHubRequested += ShowAccountHub;
+            vm.UnlockProRequested += () => ShowOffers(OffersOrigin.Settings);
+            _settingsWindow = new SettingsWindow(_gtk, vm, _mainVm,
+                _account is { } account ? new InstallTokensViewModel(new AccountInstallTokenService(account)) : null);
+        }
         _settingsWindow.Present();
     }
 

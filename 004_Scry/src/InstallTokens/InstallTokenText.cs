@@ -1,6 +1,5 @@
 using System.Net.Http;
 using System.Net.Sockets;
-using Scry.Settings;
 using BravelyAccount;
 
 namespace Scry.InstallTokens;
@@ -246,6 +245,17 @@ internal static class InstallTokenText
         // a network error.
         return IsNetwork(ex) ? NetworkError : Generic;
     }
+
+    /// <summary>The copy without its closing "Try again…" sentence, for a place that shows its own retry.</summary>
+    public static string WithoutTryAgain(string text)
+    {
+        var at = text.LastIndexOf(" Try again", StringComparison.Ordinal);
+        return at > 0 ? text[..at] : text;
+    }
+
+    /// <summary>A message longer than <paramref name="maxChars"/> with each sentence on its own line.</summary>
+    public static string SentencePerLine(string text, int maxChars)
+        => text.Length <= maxChars ? text : text.Replace(". ", ".\n", StringComparison.Ordinal);
 
     public static string ForServerError(int status, string code)
     {

@@ -29,8 +29,11 @@ public enum ActivationResultType { Active, Opened, NoSubscription, AuthRequired,
 /// trial, a purchase or a restore, and tells its readers when the entitlement changes. Every
 /// answer comes from the manager's reads; nothing is granted here.
 /// </summary>
-public sealed class ActivationService : IPaywallProvider
+public sealed class ActivationService : IPaywallProvider, IDisposable
 {
+    private static readonly TimeSpan BackgroundRefreshEvery = TimeSpan.FromMinutes(15);
+    private Timer? _backgroundRefresh;
+
     private static readonly TimeSpan FocusRefreshFloor = TimeSpan.FromSeconds(30);
 
     private readonly string _deviceId;
@@ -144,6 +147,52 @@ public sealed class ActivationService : IPaywallProvider
         EntitlementChanged?.Invoke();
     }
 
+    /// <summary>Re-reads the entitlement every quarter hour while the app runs.</summary>
+    public void StartBackgroundRefresh()
+        => _backgroundRefresh ??= new Timer(_ => _ = RefreshAsync(true), null, BackgroundRefreshEvery, BackgroundRefreshEvery);
+
+    public void StopBackgroundRefresh()
+    {
+        _backgroundRefresh?.Dispose();
+        _backgroundRefresh = null;
+    }
+
+    public void Dispose()
+    {
+        StopBackgroundRefresh();
+        _readLock.Dispose();
+    }
+
+    /// <summary>A confirming read from the server (for a money surface that is open); the answer is also kept.</summary>
+    public async Task<AccessState> ConfirmAccessStateAsync(CancellationToken ct)
+    {
+        await ForceRefreshAllAsync(true, ct, fallbackToCache: true).ConfigureAwait(false);
+        return _access;
+    }
+
+    /// <summary>The account's entitlements in the maker's other apps (none without an account).</summary>
+    public IReadOnlyList<string> CrossAppEntitlements()
+        => (System.Windows.Application.Current as App)?.BravelyAccountObserver?.CrossAppEntitlements() ?? [];
+
+    /// <summary>Checkout for an offer slot: the card the offer screens give that slot.</summary>
+    public Task<ActivationResult> StartCheckoutAsync(string source, OfferSlot slot, CancellationToken ct)
+    {
+        var screens = Scry.Onboarding.ScryPlanScreens.Current(Manager);
+        var card = OfferCards.Build(screens).Offers.FirstOrDefault(c => EqualityComparer<OfferSlot>.Default.Equals(c.Slot, slot));
+        return card is null
+            ? Task.FromResult(new ActivationResult { Type = ActivationResultType.Failed, Message = "That plan isn't offered right now." })
+            : StartOfferPurchaseAsync(source, card, ct);
+    }
+
+    /// <summary>At sign-out: forgets the access read for the previous account.</summary>
+    public Task DeactivateAsync()
+    {
+        _access = AccessState.Unknown;
+        _signature = "";
+        EntitlementChanged?.Invoke();
+        return Task.CompletedTask;
+    }
+
     /// <summary>Asks the account library for the no-card trial, then re-reads.</summary>
     public async Task<TrialGrantResult?> StartNoCardTrialAsync(string attemptId, string? installId, CancellationToken ct)
     {
@@ -199,10 +248,12 @@ public sealed class ActivationService : IPaywallProvider
                 ? new ActivationResult { Type = ActivationResultType.NoSubscription, Message = "There is no subscription on this account to manage." }
                 : new ActivationResult { Type = ActivationResultType.Failed, Message = "Subscription management isn't available right now." });
 
-    /// <summary>Asks the account library to email the download link for <paramref name="platform"/>.</summary>
-    public async Task<DownloadEmailResult> RequestDownloadEmailAsync(DesktopPlatform platform, string context, CancellationToken ct)
+    /// <summary>Asks the account library to email the download link for the platform named <paramref name="platformWire"/> (windows, mac, linux).</summary>
+    public async Task<DownloadEmailResult> RequestDownloadEmailAsync(string platformWire, string context, CancellationToken ct)
     {
         if (Manager is not { } manager || manager.Account is null) return DownloadEmailResult.Unavailable;
+        if (!Enum.TryParse<DesktopPlatform>(platformWire, ignoreCase: true, out var platform) || platform == DesktopPlatform.Unknown)
+            return DownloadEmailResult.Failed;
         return await manager.RequestDownloadEmailAsync(platform, context, ct).ConfigureAwait(false);
     }
 

@@ -255,13 +255,13 @@ public class AnalyticsService {
         // Enum values are sent by name, not number, so dashboards keep working if the enum
         // numbering changes.
         Capture("stream_quality_changed", new Dictionary<string, object?> {
-            ["preset"] = settings.QualityPreset.ToString(),
+            ["preset"] = settings.Preset.ToString(),
             ["max_dimension"] = settings.MaxDimension,
             ["fps"] = settings.Fps,
             ["max_bitrate_bps"] = settings.MaxBitrateBps,
             ["codec"] = settings.Codec.ToString(),
-            ["color"] = settings.Color.ToString(),
-            ["scaling"] = settings.Scaling.ToString(),
+            ["color"] = settings.ColorMode,
+            ["scaling"] = settings.ScalingMode.ToString(),
             ["source"] = source,
         });
     }

@@ -30,7 +30,7 @@ public sealed class HostDeviceService
 
     public string? PairingCode => _file.Read(s => s.PairingCode);
     public bool IsRegistered => _file.Read(s => s.Registered);
-    public bool AnalyticsOptOut => _file.Read(s => s.AnalyticsOptOut);
+    public bool AnalyticsOptOut { get => _file.Read(s => s.AnalyticsOptOut); set => _file.Update(s => s.AnalyticsOptOut = value); }
     public string? OwnerUid => _file.Read(s => s.OwnerUid);
 
     /// <summary>The email of the account this PC is registered to.</summary>
@@ -72,13 +72,41 @@ public sealed class ClientDeviceService
     public string DeviceId => _file.Read(s => s.DeviceId);
     public bool AnalyticsOptOut => _file.Read(s => s.AnalyticsOptOut);
 
-    /// <summary>The signed-in account's email as the account library holds it.</summary>
-    public string? SignedInEmail => (System.Windows.Application.Current as App)?.BravelyAccountObserver?.Manager.Account?.Email;
+    /// <summary>
+    /// The signed-in account's email as the account library holds it, remembered so it still shows
+    /// while the library is loading; <see cref="ClearSignedInUser"/> forgets it at sign-out.
+    /// </summary>
+    public string? SignedInEmail
+    {
+        get
+        {
+            var email = (System.Windows.Application.Current as App)?.BravelyAccountObserver?.Manager.Account?.Email;
+            if (string.IsNullOrWhiteSpace(email)) return _file.Read(s => s.SignedInEmail);
+            if (_file.Read(s => s.SignedInEmail) != email) _file.Update(s => s.SignedInEmail = email);
+            return email;
+        }
+    }
+
+    /// <summary>Remembers who signed in on this PC (set after each sign-in).</summary>
+    public void SetSignedInUser(string uid, string email) => _file.Update(s => { s.SignedInUid = uid; s.SignedInEmail = email; });
+
+    public void ClearSignedInUser() => _file.Update(s => { s.SignedInUid = null; s.SignedInEmail = null; });
+
+    /// <summary>
+    /// The client's identity lives only in <see cref="AppPaths.ClientDeviceFile"/> in this build; an
+    /// install without that file gets one now, so the id is fixed from the first start.
+    /// </summary>
+    public static void MigrateFromLegacyIfNeeded()
+    {
+        if (!File.Exists(AppPaths.ClientDeviceFile)) _ = new ClientDeviceService();
+    }
 
     private sealed class ClientState
     {
         public string DeviceId { get; set; } = "";
         public bool AnalyticsOptOut { get; set; }
+        public string? SignedInEmail { get; set; }
+        public string? SignedInUid { get; set; }
     }
 }
 

@@ -182,7 +182,7 @@ public sealed class DisplayArrangeSession
             if(!undo && draft.SameAs(_host)) return false;
             // The draft is checked against the ids of the latest inventory, so a draft built
             // before the displays changed is caught here.
-            if(Validate(draft,System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(_host.Displays,d=>d.Id)))!=DisplayArrangeValidationError.None)
+            if(Validate(draft,System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(_host.Displays,d=>d.Id)))!=Problem.None)
             {
                 _error="The displays changed. Try again."; // the panel usually already prevented this; a stale click lands here
             }

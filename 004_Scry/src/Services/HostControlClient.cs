@@ -157,7 +157,7 @@ public sealed class HostControlClient : IAsyncDisposable
     /// comes back will pick up the new preference (advertising state is idempotent on replay,
     /// so losing the write is safe from a correctness standpoint).
     /// </summary>
-    public async Task SetAdvertisingAsync(bool enabled, CancellationToken ct)
+    public async Task SetAdvertisingAsync(bool enabled, CancellationToken ct = default)
     {
         // The field is read once into a local, so the check and the write use the same instance
         // even if the run loop swaps or clears _pipe in between.
@@ -201,7 +201,7 @@ public sealed class HostControlClient : IAsyncDisposable
     /// broken write just logs; the service holds the effective value until the next sync
     /// replays it on reconnect.
     /// </summary>
-    public async Task SetHostMicrophoneSharingAsync(bool enabled, CancellationToken ct)
+    public async Task SetHostMicrophoneSharingAsync(bool enabled, CancellationToken ct = default)
     {
         var pipe = _pipe;
         if (pipe is null || !pipe.IsConnected)
@@ -239,7 +239,7 @@ public sealed class HostControlClient : IAsyncDisposable
     /// opening a NEW session keeps whatever the service last held (the next Settings sync replays
     /// the current choice on reconnect).
     /// </summary>
-    public async Task SetHostAudioStreamingAsync(bool enabled, CancellationToken ct)
+    public async Task SetHostAudioStreamingAsync(bool enabled, CancellationToken ct = default)
     {
         var pipe = _pipe;
         if (pipe is null || !pipe.IsConnected)
@@ -274,7 +274,7 @@ public sealed class HostControlClient : IAsyncDisposable
     /// Sends a <c>SetPreferredDisplay</c> envelope over the control pipe. Same fire-and-forget
     /// contract as <see cref="SetAdvertisingAsync"/>.
     /// </summary>
-    public Task SetPreferredDisplayAsync(string deviceName, CancellationToken ct)
+    public Task SetPreferredDisplayAsync(string deviceName, CancellationToken ct = default)
         => SendBodyAsync(HostControlMessage.SetPreferredDisplay,
             new SetPreferredDisplayBody(PreferredDisplay.Normalize(deviceName)), ct);
 
@@ -302,7 +302,7 @@ public sealed class HostControlClient : IAsyncDisposable
     /// body). The split key is <c>HostBar.EndMessageType</c>; the not-connected no-op and
     /// fire-and-forget contract are unchanged.
     /// </summary>
-    public Task EndActiveSessionAsync(CancellationToken ct)
+    public Task EndActiveSessionAsync(CancellationToken ct = default)
         => Scry.Shared.Session.HostBar.EndMessageType(CurrentStatus) == HostControlMessage.StopSupportSession
             ? StopSupportSessionAsync(ct)
             : SendBodyAsync(HostControlMessage.EndActiveSession, new EndActiveSessionBody(), ct);
@@ -515,16 +515,14 @@ public sealed class HostControlClient : IAsyncDisposable
     /// unavailable"). StatusLabel is the user-visible string.
     /// </summary>
     private static HostStatusBody ServiceDownStatus(string label) => new(
-        IsRunning: false,
-        CanAcceptRemoteControl: false,
-        SelectedDisplayDeviceName: null,
-        StreamableDisplayCount: 0,
-        DegradedState: null,
+        Advertising: false,
+        Registered: false,
+        PairingCode: null,
+        ActiveSessionCount: 0,
+        ConnectedClientEmail: null,
         StatusLabel: label,
-        ActiveRemoteClientCount: null,
-        IsCurrentUserActive: false,
-        IsAdvertising: false,
-        IsCurrentlyStreaming: false);
+        AgentSessionId: null,
+        AgentLocked: false);
 
     /// <summary>
     /// Main loop: connect → read until pipe breaks or token cancels → back off → repeat.

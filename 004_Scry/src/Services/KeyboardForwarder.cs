@@ -267,6 +267,9 @@ public sealed class KeyboardForwarder : System.IDisposable
 
     // --- wire bridge -----------------------------------------------------
 
+    /// <summary>The key event's payload as the host reads it (<c>keyCode</c>, <c>modifiers</c>).</summary>
+    internal static object KeyPayload(KeyboardCore.Wire w) => new { keyCode = w.KeyCode, modifiers = w.Modifiers };
+
     private void SendWire(KeyboardCore.Wire w)
     {
         if (_controller is null)
@@ -275,7 +278,7 @@ public sealed class KeyboardForwarder : System.IDisposable
         {
             case "key-down":
             case "key-up":
-                _controller.SendInput(w.Type, new { key_code = w.KeyCode, modifiers = w.Modifiers });
+                _controller.SendInput(w.Type, KeyPayload(w));
                 break;
             case "text-input":
                 _controller.SendInput("text-input", new { text = w.Text! });

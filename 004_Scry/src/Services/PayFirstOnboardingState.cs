@@ -15,6 +15,22 @@ internal sealed class PayFirstOnboardingState
     /// <summary>Account id → stored first-connection marker.</summary>
     public Dictionary<string, string> FirstConnectionAt { get; set; } = new(StringComparer.Ordinal);
 
+    /// <summary>When a checkout was started that has not been confirmed yet (null: none pending).</summary>
+    public DateTimeOffset? PendingPurchaseAt { get; set; }
+
+    /// <summary>The pay-first claim token of the pending checkout, when it gave one.</summary>
+    public string? PendingClaimToken { get; set; }
+
+    public bool HasPendingPurchase => PendingPurchaseAt is not null;
+
+    /// <summary>The purchase is settled: forgets it and saves.</summary>
+    public void ClearPendingPurchase()
+    {
+        PendingPurchaseAt = null;
+        PendingClaimToken = null;
+        Save();
+    }
+
     /// <summary>The stored state; an empty one when the file is missing or unreadable.</summary>
     public static PayFirstOnboardingState Load()
     {

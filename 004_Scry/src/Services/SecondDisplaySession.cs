@@ -301,7 +301,7 @@ public sealed class SecondDisplaySession
             var stable = _settle.Observe(screen, now);
             if (stable == null) return;
             var request = SecondDisplay.BuildOpenRequest(_features,
-                _applied.DisplayId, stable, includePhysical: true);
+                _applied.DisplayId, stable, targetIsVirtual: true);
             if (request == null) return;
             json = request.ToJson();
             // The virtual screen in the request, when present, is what gets recorded, so later
@@ -347,7 +347,7 @@ public sealed class SecondDisplaySession
         // Before the first Tick, _now is zero, so this deadline is just the open timeout counted
         // from zero.
         _deadline = _now + SecondDisplay.OpenTimeout;
-        var request = SecondDisplay.BuildOpenRequest(_features, _picked, screen, includePhysical: false);
+        var request = SecondDisplay.BuildOpenRequest(_features, _picked, screen, targetIsVirtual: false);
         // The screen is recorded only when the send reported success. After a failed send, the
         // next observation can still trigger a request.
         if (request != null && _send(request.ToJson()))

@@ -1119,7 +1119,7 @@ public class SessionController
                 "Session peer versions — host: Scry {HostVersion} ({HostPlatform}); this client: Scry {ClientVersion}",
                 RemoteHostVersion ?? "unknown",
                 RemoteHostPlatform ?? "unknown",
-                Scry.Utilities.Constants.Version);
+                Constants.Version);
         }
         catch
         {

@@ -123,7 +123,7 @@ public class VelopackUpdateProvider : IUpdateProvider
             var version = manager.CurrentVersion;
             // Falls back to the build's own version string when the package reports no current
             // version.
-            return version != null ? version.IsPrerelease : UpdateChannelPolicy.IsPrerelease(Scry.Utilities.Constants.Version);
+            return version != null ? version.IsPrerelease : UpdateChannelPolicy.IsPrerelease(Constants.Version);
         }
         catch (Exception ex)
         {
@@ -380,13 +380,13 @@ public class VelopackUpdateProvider : IUpdateProvider
                         {
                             var choice = UpdateDeferredDialog.Show(
                                 owner: null,
-                                title: "Finish your session to update",
-                                message: "Scry doesn't install updates during an active remote session, " +
+                                headline: "Finish your session to update",
+                                body: "Scry doesn't install updates during an active remote session, " +
                                          "so it never interrupts you mid-screen. End your session now " +
                                          "and Scry will install the update and restart.",
-                                primaryButton: "End session & install",
-                                secondaryButton: "Not now",
-                                isSecondaryDestructive: false);
+                                primaryText: "End session & install",
+                                secondaryText: "Not now",
+                                isError: false);
                             if (choice)
                             {
                                 if (_endActiveSessionsAsync != null)
@@ -432,12 +432,12 @@ public class VelopackUpdateProvider : IUpdateProvider
                     {
                         UpdateDeferredDialog.Show(
                             owner: null,
-                            title: "Couldn't install the update",
-                            message: "Scry couldn't install the downloaded update just now. It will be " +
+                            headline: "Couldn't install the update",
+                            body: "Scry couldn't install the downloaded update just now. It will be " +
                                      "applied the next time Scry restarts.",
-                            primaryButton: "OK",
-                            secondaryButton: null,
-                            isSecondaryDestructive: true);
+                            primaryText: "OK",
+                            secondaryText: null,
+                            isError: true);
                     }
                     return;
                 }
@@ -472,13 +472,13 @@ public class VelopackUpdateProvider : IUpdateProvider
                 {
                     var choice = UpdateDeferredDialog.Show(
                         owner: null,
-                        title: "Finish your session to update",
-                        message: "Scry doesn't install updates during an active remote session, " +
+                        headline: "Finish your session to update",
+                        body: "Scry doesn't install updates during an active remote session, " +
                                  "so it never interrupts you mid-screen. End your session now " +
                                  "and Scry will install the update and restart.",
-                        primaryButton: "End session & install",
-                        secondaryButton: "Not now",
-                        isSecondaryDestructive: false);
+                        primaryText: "End session & install",
+                        secondaryText: "Not now",
+                        isError: false);
 
                     if (!choice)
                     {
@@ -506,11 +506,11 @@ public class VelopackUpdateProvider : IUpdateProvider
                 {
                     UpdateDeferredDialog.Show(
                         owner: null,
-                        title: "Couldn't install the update",
-                        message: "Scry downloaded the update but couldn't pause its background service to install it. Please try again, or restart your PC and retry.",
-                        primaryButton: "OK",
-                        secondaryButton: null,
-                        isSecondaryDestructive: true);
+                        headline: "Couldn't install the update",
+                        body: "Scry downloaded the update but couldn't pause its background service to install it. Please try again, or restart your PC and retry.",
+                        primaryText: "OK",
+                        secondaryText: null,
+                        isError: true);
                     return;
                 }
 
@@ -524,11 +524,11 @@ public class VelopackUpdateProvider : IUpdateProvider
                 _logger?.LogError(ex, "Interactive update install failed");
                 UpdateDeferredDialog.Show(
                     owner: null,
-                    title: "Couldn't install the update",
-                    message: $"Scry {newVersion} was found but couldn't be installed. Please try again later.",
-                    primaryButton: "OK",
-                    secondaryButton: null,
-                    isSecondaryDestructive: true);
+                    headline: "Couldn't install the update",
+                    body: $"Scry {newVersion} was found but couldn't be installed. Please try again later.",
+                    primaryText: "OK",
+                    secondaryText: null,
+                    isError: true);
             }
         }
         catch (Exception ex)
@@ -602,13 +602,13 @@ public class VelopackUpdateProvider : IUpdateProvider
             {
                 var choice = UpdateDeferredDialog.Show(
                     owner: owner,
-                    title: "Finish your session to update",
-                    message: "Scry doesn't install updates during an active remote session, " +
+                    headline: "Finish your session to update",
+                    body: "Scry doesn't install updates during an active remote session, " +
                              "so it never interrupts you mid-screen. End your session now " +
                              "and Scry will install the update and restart.",
-                    primaryButton: "End session & install",
-                    secondaryButton: "Not now",
-                    isSecondaryDestructive: false);
+                    primaryText: "End session & install",
+                    secondaryText: "Not now",
+                    isError: false);
                 if (choice)
                 {
                     if (_endActiveSessionsAsync != null)
@@ -639,12 +639,12 @@ public class VelopackUpdateProvider : IUpdateProvider
             {
                 UpdateDeferredDialog.Show(
                     owner: owner,
-                    title: "Couldn't install the update",
-                    message: "Scry couldn't install the downloaded update just now. It will be applied " +
+                    headline: "Couldn't install the update",
+                    body: "Scry couldn't install the downloaded update just now. It will be applied " +
                              "the next time Scry restarts.",
-                    primaryButton: "OK",
-                    secondaryButton: null,
-                    isSecondaryDestructive: true);
+                    primaryText: "OK",
+                    secondaryText: null,
+                    isError: true);
             }
         }
         catch (Exception ex)

@@ -1,4 +1,5 @@
 using Scry.Core.SelfUpdate;
+using ScryLinuxHost.Services;
 using Velopack;
 using Velopack.Locators;
 
@@ -10,8 +11,8 @@ namespace Scry.Services;
 /// </summary>
 public sealed class VelopackUpdateService : IUpdateProvider
 {
-    /// <summary>This build's Velopack release feed.</summary>
-    public const string FeedUrl = "https://updates.example/appcast/scry-linux/";
+    /// <summary>The Velopack release feed (URL or folder): the <c>updateFeedUrl</c> setting of <see cref="ConfigLoader"/>.</summary>
+    public static string FeedUrl => ConfigLoader.Load().UpdateFeedUrl?.Trim() ?? string.Empty;
 
     private readonly UpdateManager? _manager;
 

@@ -283,8 +283,8 @@ public partial class ClientWindow
         // window is ready.
         bool paywallHold = !_onboardingReady
             || !EnsureOnboardingCurrent()
-            || storageHold == ScryStorageHold.StoreBusy;
-        bool storageUnreadable = !paywallHold && storageHold == ScryStorageHold.StorageUnreadable;
+            || storageHold == ScryStorageHold.Unavailable;
+        bool storageUnreadable = !paywallHold && storageHold == ScryStorageHold.Unreadable;
         bool welcomeNeeded = !paywallHold && !storageUnreadable && !FirstRunDone();
         bool signInNeeded = !paywallHold && !welcomeNeeded && !signedIn;
         bool awaitingConsentConfirm = !paywallHold && !welcomeNeeded && signedIn
@@ -386,7 +386,7 @@ public partial class ClientWindow
         else
             StopNonAnswerRetry();
 
-        if (storageHold == ScryStorageHold.StoreBusy)
+        if (storageHold == ScryStorageHold.Unavailable)
             ArmStorageHoldRetry();
         else
             StopStorageHoldRetry();
@@ -578,7 +578,7 @@ public partial class ClientWindow
             _deviceListView.UpsellRequested += src =>
             {
                 if (src == "connect_attempt")
-                    RaiseMoneyFor(MoneyTrigger.ConnectAttempt);
+                    RaiseMoneyFor(MoneyTrigger.SubsequentConnectAttempt);
                 else
                     ShowInAppOffersSheetAsync(src);
             };
@@ -672,7 +672,7 @@ public partial class ClientWindow
 
     internal void ShowUnlockRowOffers()
     {
-        RaiseMoneyFor(MoneyTrigger.UnlockRowTapped);
+        RaiseMoneyFor(MoneyTrigger.SettingsUnlockRow);
     }
 
     private static void DetachFromParent(System.Windows.FrameworkElement element)
@@ -857,7 +857,7 @@ public partial class ClientWindow
         if (Scry.Services.FirstConnection.ShouldGateConnect(
                 _activation.AccessState, _activation.EntitlementResolved, _auth.BravelyAccountId))
         {
-            RaiseMoneyFor(MoneyTrigger.ConnectAttempt);
+            RaiseMoneyFor(MoneyTrigger.SubsequentConnectAttempt);
             return;
         }
 
@@ -969,8 +969,8 @@ public partial class ClientWindow
                 owner: this,
                 title: "Couldn't start the session",
                 message: $"Scry ran into a problem connecting to {label}. Please try again.",
-                secondaryLabel: null,
-                primaryLabel: "OK");
+                detail: null,
+                buttonText: "OK");
         }
         catch (Exception dialogEx)
         {
@@ -1534,7 +1534,7 @@ public partial class ClientWindow
         Func<CancellationToken, Task<ActivationResult>> operation,
         ActivationLaneMode overlayMode)
     {
-        _overlayHost?.Show(overlayMode, supportsImmediate: overlayMode == ActivationLaneMode.Restore);
+        _overlayHost?.Show(overlayMode);
 
         ActivationResult result;
         try

@@ -472,7 +472,7 @@ public partial class ClientWindow : Window
             || showOffers != _offersMounted
             || goesToOffersPage != _offersDirect)
         {
-            ConfirmEntitlementBehindMoneySurface(OpenMoneySurfaceKind.Trial);
+            ConfirmEntitlementBehindMoneySurface(OpenMoneySurfaceKind.Wall);
         }
 
         UIElement? replacement = showOffers
@@ -510,10 +510,10 @@ public partial class ClientWindow : Window
     {
         // The order is nudge, then sheet, then inline surface. The first one that is open decides
         // the kind.
-        if (_nudgeOpen) return OpenMoneySurfaceKind.TrialNudge;
+        if (_nudgeOpen) return OpenMoneySurfaceKind.SheetOverTheApp;
         if (_offersMountedAsSheet) return ConfirmOnOpenRule.KindFor(BravelyAccount.Onboarding.OffersOrigin.ChipSheet);
         if (_moneySurface != BravelyAccount.Onboarding.MoneySurface.None)
-            return OpenMoneySurfaceKind.Trial;
+            return OpenMoneySurfaceKind.Wall;
         return null;
     }
 
@@ -541,7 +541,7 @@ public partial class ClientWindow : Window
                     if (ModalHost.IsShowing)
                     {
                         _offersMountedAsSheet = false;
-                        ModalHost.Complete(accepted: true);
+                        ModalHost.Complete(true);
                     }
                     RefreshAccountUi();
                 });
@@ -702,7 +702,7 @@ public partial class ClientWindow : Window
         if (_offersMountedAsSheet)
         {
             _offersMountedAsSheet = false;
-            ModalHost.Complete(accepted: false);
+            ModalHost.Complete(false);
             return;
         }
         _offersOpen = false;
@@ -864,7 +864,7 @@ public partial class ClientWindow : Window
     {
         if (_moneyBusy) return;
         SetMoneyBusy(true);
-        _overlayHost?.Show(ActivationLaneMode.Restore, supportsImmediate: true);
+        _overlayHost?.Show(ActivationLaneMode.Restore);
         try
         {
             var token = _overlayHost?.Token ?? CancellationToken.None;
@@ -1004,8 +1004,8 @@ public partial class ClientWindow : Window
         {
             await ModalHost.ShowSheetAsync(
                 new OffersSheet(page),
-                cancellable: true,
-                width: 1268);
+                dismissOnScrim: true,
+                maxWidth: 1268);
         }
         finally
         {
@@ -1055,7 +1055,7 @@ public partial class ClientWindow : Window
                 };
                 _trialNudge.SlotPurchaseRequested += OnMoneySlotPurchaseRequested;
                 // Keep trying closes the sheet without accepting.
-                _trialNudge.KeepTryingRequested += (_, _) => ModalHost.Complete(accepted: false);
+                _trialNudge.KeepTryingRequested += (_, _) => ModalHost.Complete(false);
             }
             _trialNudge.Journey ??= _activation.Journey;
 
@@ -1063,12 +1063,12 @@ public partial class ClientWindow : Window
             _trialNudge.TrialAge = DateTimeOffset.UtcNow - startedAt.Value;
             _trialNudge.Remaining = access.Remaining(DateTimeOffset.UtcNow);
 
-            ConfirmEntitlementBehindMoneySurface(OpenMoneySurfaceKind.TrialNudge);
+            ConfirmEntitlementBehindMoneySurface(OpenMoneySurfaceKind.SheetOverTheApp);
 
             await ModalHost.ShowSheetAsync(
                 new OffersSheet(_trialNudge),
-                cancellable: false,
-                width: 1268);
+                dismissOnScrim: false,
+                maxWidth: 1268);
         }
         finally
         {
@@ -1210,7 +1210,7 @@ public partial class ClientWindow : Window
         _signInScreen.RetryRequested += OnSignInRetryRequested;
         _signInScreen.SignInCancelRequested += OnSignInCancelRequested;
         _signInScreen.ContinueToPlansRequested +=
-            (_, _) => RaiseMoneyFor(MoneyTrigger.SignInResult);
+            (_, _) => RaiseMoneyFor(MoneyTrigger.SignIn);
         _signInScreen.UseDifferentAccountRequested +=
             (_, _) => SignOutAndReturnToSignInAsync();
         SignInHost.Content = _signInScreen;

@@ -701,7 +701,8 @@ public partial class DeviceListView : System.Windows.Controls.UserControl, Syste
         if (string.IsNullOrEmpty(token)) return new DeviceOrderSaveAttempt(401, null);
         // ConfigureAwait(false) because the saver, not this view, consumes the result; Saved and
         // Failed are marshalled back through OnUi.
-        return await _shellRelay.PutDeviceOrderAsync(ids, token, ct).ConfigureAwait(false);
+        try { return new DeviceOrderSaveAttempt(200, await _shellRelay.SaveDeviceOrderAsync(ids, token, ct).ConfigureAwait(false) ?? ids); }
+        catch (ClientRelayClient.RelayRequestException ex) { return new DeviceOrderSaveAttempt(ex.StatusCode, null!); }
     }
 
     private void OnOrderSaved(IReadOnlyList<string> accountOrder)

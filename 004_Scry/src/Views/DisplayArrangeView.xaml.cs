@@ -759,7 +759,7 @@ public partial class DisplayArrangeView : UserControl, ISheetContent, IDisposabl
             double uy = (top - Inset - _offsetY) / _scale + _unitY;
             // Only a drag that passed the slop becomes a drop; a plain click leaves the draft
             // unchanged and only selects.
-            _draft = Arrangement.Drop(_draft, id, ux, uy, SnapUnits);
+            _draft = DisplayArrange.Drop(_draft, id, ux, uy, SnapUnits);
         }
         ResetPointer();
         Render(animate: true);   // settle, or correct a refused drop
@@ -877,7 +877,7 @@ public partial class DisplayArrangeView : UserControl, ISheetContent, IDisposabl
         // Arrow keys are marked handled so they move the tile instead of moving focus.
         e.Handled = true;
 
-        _draft = Arrangement.Nudge(_draft, id, dx, dy, SnapUnits);
+        _draft = Nudge(_draft, id, dx, dy, SnapUnits, SnapUnits);
         Render(animate: true);
         UpdateChrome();
     }

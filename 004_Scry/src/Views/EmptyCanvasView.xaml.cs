@@ -1,6 +1,5 @@
 using System.Windows.Controls;
 using Scry.Services;
-using Scry.Settings;
 
 namespace Scry.Views;
 

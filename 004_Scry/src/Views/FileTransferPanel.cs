@@ -32,6 +32,7 @@ public sealed class FileTransferPanel : Box
     /// <summary>The remote screen has the real cursor (design-07.md §10.4) — the drag affordance steps aside.</summary>
     private bool _suppressed;
     private bool _compact;
+    private FileChooserNative? _chooser;
     private readonly Label _title;
     private readonly Label _count;
     private readonly Label _hint;
@@ -190,10 +191,15 @@ public sealed class FileTransferPanel : Box
         if (_engine is null || !_engine.IsEnabled) return;
         try
         {
-            var dialog = FileDialog.New();
-            dialog.SetTitle("Send a file");
-            // The login UI's ambient parent — the A13 rule for portal requests
-            string? path = (await dialog.OpenAsync(_parentWindow))?.GetPath();
+            string? path;
+            if (!HasFileDialog) path = await ChooseWithNativeAsync("Send a file", FileChooserAction.Open, null);
+            else
+            {
+                var dialog = FileDialog.New();
+                dialog.SetTitle("Send a file");
+                // The login UI's ambient parent — the A13 rule for portal requests
+                path = (await dialog.OpenAsync(_parentWindow))?.GetPath();
+            }
             // A dismissed chooser or a non-local file with no path returns here, and nothing is
             // offered.
             if (string.IsNullOrWhiteSpace(path)) return;
@@ -360,10 +366,15 @@ public sealed class FileTransferPanel : Box
         if (_engine is null) return;
         try
         {
-            var dialog = FileDialog.New();
-            dialog.SetTitle("Save file");
-            dialog.SetInitialName(item.Name);
-            string? path = (await dialog.SaveAsync(_parentWindow))?.GetPath();
+            string? path;
+            if (!HasFileDialog) path = await ChooseWithNativeAsync("Save file", FileChooserAction.Save, item.Name);
+            else
+            {
+                var dialog = FileDialog.New();
+                dialog.SetTitle("Save file");
+                dialog.SetInitialName(item.Name);
+                path = (await dialog.SaveAsync(_parentWindow))?.GetPath();
+            }
             if (string.IsNullOrWhiteSpace(path))
             {
                 // Dismissal declines rather than holding the slot open: a re-offer then carries a
@@ -380,6 +391,30 @@ public sealed class FileTransferPanel : Box
             // with no click response. Declining also stops the sharer's auto-cancel timer.
             try { _engine.DeclineOffer(item.Id, "save_panel_dismissed"); } catch { /* declining itself failed */ }
         }
+    }
+
+    /// <summary>GTK's FileDialog came with 4.10; Debian 12 runs 4.8, which has only the native file chooser.</summary>
+    private static bool HasFileDialog => global::Gtk.Functions.GetMinorVersion() >= 10;
+
+    /// <summary>
+    /// The native file chooser (the portal's when one runs, else GTK's own dialog) for runtimes without FileDialog,
+    /// parented like the FileDialog (the A13 rule). Null when dismissed.
+    /// </summary>
+    private Task<string?> ChooseWithNativeAsync(string title, FileChooserAction action, string? name)
+    {
+        var done = new TaskCompletionSource<string?>();
+        // GTK does not keep a native dialog alive: the field holds it until it answers.
+        var chooser = _chooser = FileChooserNative.New(title, _parentWindow, action, null, null);
+        chooser.Modal = true;
+        if (name is not null) chooser.SetCurrentName(name);
+        chooser.OnResponse += (_, e) =>
+        {
+            done.TrySetResult(e.ResponseId == (int)ResponseType.Accept ? chooser.GetFile()?.GetPath() : null);
+            chooser.Destroy();
+            _chooser = null;
+        };
+        chooser.Show();
+        return done.Task;
     }
 
     private static string StatusLine(FileTransferService.TransferItem item)

@@ -192,8 +192,8 @@ public partial class FileTransferSidebar : UserControl
         inner.Children.Add(headerGrid);
 
         // Progress bar appears only for queued or transferring items; Progress is a 0–1 fraction.
-        if (item.State is FileTransferService.TransferStateKind.Queued
-            or FileTransferService.TransferStateKind.Transferring)
+        if (item.State is FileTransferService.TransferStateKind.Sending
+            or FileTransferService.TransferStateKind.Receiving)
         {
             inner.Children.Add(new ProgressBar
             {
@@ -226,9 +226,9 @@ public partial class FileTransferSidebar : UserControl
                 return dl;
             case FileTransferService.TransferStateKind.Offered:
             case FileTransferService.TransferStateKind.Accepted:
-            case FileTransferService.TransferStateKind.Queued:
-            case FileTransferService.TransferStateKind.Pending:
-            case FileTransferService.TransferStateKind.Transferring:
+            case FileTransferService.TransferStateKind.Sending:
+            case FileTransferService.TransferStateKind.Saving:
+            case FileTransferService.TransferStateKind.Receiving:
                 var cancel = new Button
                 {
                     Content = "\uE711",

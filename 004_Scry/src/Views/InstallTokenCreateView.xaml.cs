@@ -108,8 +108,8 @@ internal partial class InstallTokenCreateView : UserControl
         _token = created.Token;
 
         TokenValue.Text = created.Token;
-        MacLinuxCommand.Text = InstallTokenCopy.MacLinuxCommand(created.Token);
-        WindowsCommand.Text = InstallTokenCopy.WindowsCommand(created.Token);
+        MacLinuxCommand.Text = InstallTokenCopy.UnixInstallCommand(created.Token);
+        WindowsCommand.Text = InstallTokenCopy.WindowsInstallCommand(created.Token);
         ShownOnceNote.Text = InstallTokenCopy.ShownOnceNote(created.MaxUses);
 
         // For example, MaxUses 1 gives "one use" and 5 gives "5 uses".
@@ -117,7 +117,7 @@ internal partial class InstallTokenCreateView : UserControl
         var label = string.IsNullOrWhiteSpace(created.Label) ? string.Empty : " · " + created.Label;
         // Time left is measured from the moment the response arrives, not from when the form was
         // submitted.
-        CreatedSummary.Text = $"Expires in {InstallTokenCopy.Span(created.ExpiresAt - now)} · {uses}{label}";
+        CreatedSummary.Text = $"Expires in {InstallTokenCopy.In(created.ExpiresAt - now)} · {uses}{label}";
 
         FormPanel.Visibility = Visibility.Collapsed;
         CreatedPanel.Visibility = Visibility.Visible;
@@ -167,7 +167,7 @@ internal partial class InstallTokenCreateView : UserControl
         {
             // Only the exception type is logged, so the message never reaches the log.
             DiagnosticLogBuffer.Shared.Warn("InstallTokens", "Creating an install token failed (" + ex.GetType().Name + ")", null);
-            ShowFormError(InstallTokenCopy.ForError(ex));
+            ShowFormError(InstallTokenCopy.ForException(ex));
         }
         finally
         {

@@ -82,7 +82,7 @@ internal sealed class InstallTokenDialog : Window
             // A construction-time throw must not strand a caller with no
             // breadcrumb: log the cause and fail with user language.
             DiagnosticLogBuffer.Shared.Error("InstallTokens", "The Create install token sheet failed to open", ex);
-            ScryDialog.Alert(owner, "Create install token", "That didn't open. Try again.", okText: "OK");
+            ScryDialog.Alert(owner, "Create install token", "That didn't open. Try again.", buttonText: "OK");
         }
     }
 }

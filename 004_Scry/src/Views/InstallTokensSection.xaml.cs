@@ -66,7 +66,7 @@ public partial class InstallTokensSection
         catch (Exception ex)
         {
             Shared.Logging.DiagnosticLogBuffer.Shared.Warn("InstallTokens", $"Listing install tokens failed ({ex.GetType().Name})");
-            ShowStatus(Services.InstallTokens.InstallTokenCopy.WithoutTryAgain(Services.InstallTokens.InstallTokenCopy.ForError(ex)), busy: false, retry: true);
+            ShowStatus(InstallTokenCopy.WithoutTryAgain(InstallTokenCopy.ForException(ex)), busy: false, retry: true);
         }
         finally
         {
@@ -87,7 +87,7 @@ public partial class InstallTokensSection
                 t.Id,
                 string.IsNullOrWhiteSpace(t.Label) ? "Install token" : t.Label,
                 "…" + t.Hint,
-                Services.InstallTokens.InstallTokenCopy.Status(t, now),
+                InstallTokenCopy.Status(t, now),
                 t.Status == "active",
                 CanAct: !_acting))
             .ToList();
@@ -175,7 +175,7 @@ public partial class InstallTokensSection
             // stays as it was.
             _acting = false;
             SetRowsEnabled(true);
-            ShowStatus(Services.InstallTokens.InstallTokenCopy.ForError(ex), false);
+            ShowStatus(InstallTokenCopy.ForException(ex), false);
             return;
         }
         // Cleared before the refresh so ShowTokens rebuilds the rows with CanAct true.

@@ -465,7 +465,7 @@ public partial class SettingsWindow : Window
         {
             // The purchase overlay is only shown for signed-in users. For signed-out users,
             // checkout reports AuthRequired and the message goes to the license label.
-            _overlayHost?.Show(ActivationLaneMode.Purchase, generous: false);
+            _overlayHost?.Show(ActivationLaneMode.Purchase);
         }
 
         string? checkoutStatus = null;
@@ -523,7 +523,7 @@ public partial class SettingsWindow : Window
             {
                 SignInButton.IsEnabled = false;
                 LicenseLabel.Text = "Syncing purchases...";
-                _overlayHost?.Show(ActivationLaneMode.Restore, generous: true);
+                _overlayHost?.Show(ActivationLaneMode.Restore);
                 try
                 {
                     // Restore is cancelled through the same overlay token as checkout. A cancelled
@@ -569,7 +569,7 @@ public partial class SettingsWindow : Window
 
         SyncPurchasesButton.IsEnabled = false;
         LicenseLabel.Text = "Syncing purchases...";
-        _overlayHost?.Show(ActivationLaneMode.Restore, generous: true);
+        _overlayHost?.Show(ActivationLaneMode.Restore);
         try
         {
             var result = await activationService.RestoreAsync("settings_sync_purchases", _overlayHost?.Token ?? CancellationToken.None);
@@ -919,94 +919,26 @@ public partial class SettingsWindow : Window
         _loadingClientForm = true;
         try
         {
-            foreach (var preset in StreamQualitySettings.PresetOptions)
-            {
-                PresetCombo.Items.Add(new ComboBoxItem { Content = StreamQualitySettings.PresetLabelFor(preset), Tag = preset });
-            }
-
-            foreach (var codec in Enum.GetValues<StreamQualitySettings.CodecPreference>())
-            {
-                var label = codec switch
-                {
-                    StreamQualitySettings.CodecPreference.H264 => "H.264 (recommended)",
-                    StreamQualitySettings.CodecPreference.Hevc => "HEVC (experimental)",
-                    StreamQualitySettings.CodecPreference.Av1 => "AV1 (experimental)",
-                    StreamQualitySettings.CodecPreference.Auto => "Auto",
-                    _ => codec.ToString()
-                };
-
-                CodecCombo.Items.Add(new ComboBoxItem { Content = label, Tag = codec });
-            }
-
-            foreach (var dimension in StreamQualitySettings.MaxDimensionOptions)
-            {
-                DimensionCombo.Items.Add(new ComboBoxItem
-                {
-                    Content = StreamQualitySettings.MaxDimensionLabelFor(dimension),
-                    Tag = dimension
-                });
-            }
-
-            foreach (var fps in StreamQualitySettings.FpsOptions)
-            {
-                FpsCombo.Items.Add(new ComboBoxItem
-                {
-                    Content = StreamQualitySettings.FpsLabelFor(fps),
-                    Tag = fps
-                });
-            }
-
-            foreach (var scaling in StreamQualitySettings.ScalingOptions)
-            {
-                ScalingCombo.Items.Add(new ComboBoxItem
-                {
-                    Content = StreamQualitySettings.ScalingLabelFor(scaling),
-                    Tag = scaling
-                });
-            }
-
-            foreach (var level in Enum.GetValues<StreamQualitySettings.H264Level>())
-            {
-                H264LevelCombo.Items.Add(new ComboBoxItem
-                {
-                    Content = LabelForLevel(level),
-                    Tag = level
-                });
-            }
-
-            foreach (var color in Enum.GetValues<StreamQualitySettings.ColorMode>())
-            {
-                ColorCombo.Items.Add(new ComboBoxItem
-                {
-                    Content = LabelForColor(color),
-                    Tag = color
-                });
-            }
+            foreach (var preset in StreamQualityPresets.Selectable)
+                PresetCombo.Items.Add(new ComboBoxItem { Content = preset.DisplayName(), Tag = preset });
+            foreach (var codec in StreamQualitySettings.CodecChoices)
+                CodecCombo.Items.Add(new ComboBoxItem { Content = StreamQualitySettings.CodecLabel(codec), Tag = codec });
+            foreach (var dimension in StreamQualitySettings.CurrentDefault.ResolutionOptions)
+                DimensionCombo.Items.Add(new ComboBoxItem { Content = $"{dimension}p", Tag = dimension });
+            foreach (var fps in StreamQualitySettings.FrameRateChoices)
+                FpsCombo.Items.Add(new ComboBoxItem { Content = $"{fps} fps", Tag = fps });
+            foreach (var scaling in VideoScalingModes.All)
+                ScalingCombo.Items.Add(new ComboBoxItem { Content = scaling.Label(), Tag = scaling });
+            foreach (var level in StreamQualitySettings.H264LevelChoices)
+                H264LevelCombo.Items.Add(new ComboBoxItem { Content = "H.264 " + level, Tag = level });
+            foreach (var color in StreamQualitySettings.ColorModeChoices)
+                ColorCombo.Items.Add(new ComboBoxItem { Content = StreamQualitySettings.ColorModeLabel(color), Tag = color });
         }
         finally
         {
             _loadingClientForm = false;
         }
     }
-
-    private static string LabelForLevel(StreamQualitySettings.H264Level level) =>
-        level switch
-        {
-            StreamQualitySettings.H264Level.Level31 => "H.264 3.1",
-            StreamQualitySettings.H264Level.Level40 => "H.264 4.0",
-            StreamQualitySettings.H264Level.Level42 => "H.264 4.2",
-            StreamQualitySettings.H264Level.Level51 => "H.264 5.1",
-            _ => level.ToString()
-        };
-
-    private static string LabelForColor(StreamQualitySettings.ColorMode color) =>
-        color switch
-        {
-            StreamQualitySettings.ColorMode.Standard420 => "Standard SDR 4:2:0",
-            StreamQualitySettings.ColorMode.Accurate => "Accurate SDR sRGB",
-            StreamQualitySettings.ColorMode.HighDepth => "10-bit Experimental",
-            _ => color.ToString()
-        };
 
     // Load the draft from the live session when connected, else from the persisted defaults,
     // and render every quality control this window owns from it.
@@ -1064,6 +996,9 @@ public partial class SettingsWindow : Window
     /// </summary>
     private static T? TagOf<T>(System.Windows.Controls.ComboBox combo) where T : struct
         => combo.SelectedItem is ComboBoxItem item && item.Tag is T value ? value : null;
+
+    private static string? TagText(System.Windows.Controls.ComboBox combo)
+        => combo.SelectedItem is ComboBoxItem { Tag: string value } ? value : null;
 
     // Requires a signed-in account — signed-out leaves the switch inert.
     private void UpdatePlaneModeGating() =>
@@ -1171,10 +1106,10 @@ public partial class SettingsWindow : Window
     private void CommitQualityFromForm()
     {
         // A preset change re-derives the whole control set before the read-back below.
-        var preset = TagOf<StreamQualitySettings.Preset>(PresetCombo) ?? _draftQuality.QualityPreset;
-        if (preset != _draftQuality.QualityPreset)
+        var preset = TagOf<StreamQualityPreset>(PresetCombo) ?? _draftQuality.Preset;
+        if (preset != _draftQuality.Preset)
         {
-            _draftQuality = _draftQuality.SelectingPreset(preset);
+            _draftQuality = _draftQuality.WithPreset(preset);
             // SelectQualityCombos changes SelectedItem on every combo, and each change raises
             // QualityCombo_SelectionChanged. The flag keeps those events from calling back into
             // CommitQualityFromForm while the preset is being re-derived.
@@ -1200,10 +1135,10 @@ public partial class SettingsWindow : Window
                 Fps = TagOf<int>(FpsCombo) ?? _draftQuality.Fps,
                 MinBitrateBps = TagOf<int>(MinBitrateCombo) ?? _draftQuality.MinBitrateBps,
                 MaxBitrateBps = TagOf<int>(MaxBitrateCombo) ?? _draftQuality.MaxBitrateBps,
-                VideoLevel = TagOf<StreamQualitySettings.H264Level>(H264LevelCombo) ?? _draftQuality.VideoLevel,
-                Codec = TagOf<StreamQualitySettings.CodecPreference>(CodecCombo) ?? _draftQuality.Codec,
-                Color = TagOf<StreamQualitySettings.ColorMode>(ColorCombo) ?? _draftQuality.Color,
-                Scaling = TagOf<StreamQualitySettings.ScalingMode>(ScalingCombo) ?? _draftQuality.Scaling
+                H264Level = TagText(H264LevelCombo) ?? _draftQuality.H264Level,
+                Codec = TagText(CodecCombo) ?? _draftQuality.Codec,
+                ColorMode = TagText(ColorCombo) ?? _draftQuality.ColorMode,
+                ScalingMode = TagOf<VideoScalingMode>(ScalingCombo) ?? _draftQuality.ScalingMode
             }).Normalized();
         }
 
@@ -1267,24 +1202,24 @@ public partial class SettingsWindow : Window
     {
         // SelectByTag leaves a combo's selection unchanged when no item carries the value. After
         // such a miss the combo can show an older choice than the draft holds.
-        SelectByTag(PresetCombo, s.QualityPreset);
+        SelectByTag(PresetCombo, s.Preset);
         SelectByTag(CodecCombo, s.Codec);
         SelectByTag(DimensionCombo, s.MaxDimension);
         SelectByTag(FpsCombo, s.Fps);
-        SelectByTag(ScalingCombo, s.Scaling);
+        SelectByTag(ScalingCombo, s.ScalingMode);
 
         // The bitrate lists depend on the current value, so they are rebuilt on every render
         // rather than filled once. Clearing and refilling raises SelectionChanged, so every caller
         // sets _loadingClientForm first.
-        FillBitrateCombo(MinBitrateCombo, StreamQualitySettings.MinBitrateChoices(s.MinBitrateBps));
-        FillBitrateCombo(MaxBitrateCombo, StreamQualitySettings.MaxBitrateChoices(s.MaxBitrateBps));
+        FillBitrateCombo(MinBitrateCombo, s.MinBitrateOptions);
+        FillBitrateCombo(MaxBitrateCombo, s.MaxBitrateOptions);
         // Selection happens after the refill, because SelectByTag can only match items that
         // already exist in the list.
         SelectByTag(MinBitrateCombo, s.MinBitrateBps);
         SelectByTag(MaxBitrateCombo, s.MaxBitrateBps);
 
-        SelectByTag(H264LevelCombo, s.VideoLevel);
-        SelectByTag(ColorCombo, s.Color);
+        SelectByTag(H264LevelCombo, s.H264Level);
+        SelectByTag(ColorCombo, s.ColorMode);
     }
 
     private static void FillBitrateCombo(System.Windows.Controls.ComboBox combo, IReadOnlyList<int> choices)
@@ -1294,7 +1229,7 @@ public partial class SettingsWindow : Window
         {
             combo.Items.Add(new ComboBoxItem
             {
-                Content = StreamQualitySettings.BitrateLabelFor(bps),
+                Content = StreamQualitySettings.BitrateLabel(bps),
                 Tag = bps
             });
         }
@@ -1358,7 +1293,7 @@ public partial class SettingsWindow : Window
         {
             // ConfigureAwait(true) resumes on the UI thread, which the following UpdateStatus
             // write needs.
-            await _updateService.CheckInteractiveAsync(new Progress<int>(OnUpdateDownloadProgress), isManual: true).ConfigureAwait(true);
+            await _updateService.CheckInteractiveAsync(new Progress<int>(OnUpdateDownloadProgress)).ConfigureAwait(true);
             UpdateStatus.Text = $"Last checked {DateTime.Now:t}";
         }
         catch (Exception ex)
@@ -1633,7 +1568,7 @@ public partial class SettingsWindow : Window
         try
         {
             // This manual check passes isManual false, while the beta toggle's check passes true.
-            await _updateService.CheckInteractiveAsync(new Progress<int>(OnUpdateDownloadProgress), isManual: false);
+            await _updateService.CheckInteractiveAsync(new Progress<int>(OnUpdateDownloadProgress));
             UpdateStatus.Text = $"Last checked {DateTime.Now:t}";
         }
         catch (Exception ex)

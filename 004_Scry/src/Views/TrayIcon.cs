@@ -27,7 +27,7 @@ public class TrayIcon : IDisposable
     private readonly IPaywallProvider _activation;
     private readonly HostDeviceService _device;
     private readonly AnalyticsService _analytics;
-    private readonly LanvabexAuthService _auth;
+    private readonly BravelyAuthService _auth;
     private readonly HostControlClient? _hostControlClient;
     private readonly IUpdateProvider? _updater;
     private readonly ILogger<TrayIcon>? _logger;
@@ -45,7 +45,7 @@ public class TrayIcon : IDisposable
     private static readonly Dictionary<ThemeBrushes.HeaderStatus, Drawing.Icon> _iconCache = new();
 
     public TrayIcon(IPaywallProvider activation, HostDeviceService device,
-        AnalyticsService analytics, LanvabexAuthService auth,
+        AnalyticsService analytics, BravelyAuthService auth,
         HostControlClient? hostControlClient = null,
         IUpdateProvider? updater = null,
         ILogger<TrayIcon>? logger = null)
@@ -66,6 +66,8 @@ public class TrayIcon : IDisposable
             Icon = CurrentStateIcon(),
             ContextMenu = BuildContextMenu(),
         };
+        // A notify icon made in code (not placed in XAML) is shown once created.
+        _taskbarIcon.ForceCreate(enablesEfficiencyMode: false);
 
         // Suppress the tray tooltip by cancelling it on PreviewTrayToolTipOpen.
         _taskbarIcon.PreviewTrayToolTipOpen += (_, e) => { e.Handled = true; };
@@ -247,7 +249,7 @@ public class TrayIcon : IDisposable
         // say "online", so force offline when not signed in.
         var status = ThemeBrushes.NormalizeHeader(_hostControlClient?.CurrentStatus.StatusLabel);
         // An empty or whitespace account id is treated the same as being signed out.
-        if (!_auth.IsSignedIn || string.IsNullOrWhiteSpace(_auth.LanvabexAccountId))
+        if (!_auth.IsSignedIn || string.IsNullOrWhiteSpace(_auth.BravelyAccountId))
             status = ThemeBrushes.HeaderStatus.Offline;
         return status;
     }
@@ -467,7 +469,7 @@ public class TrayIcon : IDisposable
     /// <summary>Shows a tray balloon notification. Best-effort.</summary>
     public void ShowBalloon(string title, string message)
     {
-        try { _taskbarIcon?.ShowBalloonTip(title, message, BalloonIcon.Info); }
+        try { _taskbarIcon?.ShowNotification(title, message, H.NotifyIcon.Core.NotificationIcon.Info); }
         catch { /* swallow — toast is best-effort */ }
     }
 
@@ -536,14 +538,14 @@ public class TrayIcon : IDisposable
             _auth,
             _hostControlClient,
             updater,
-            onOpenSettings: () => ShowSettings(),
-            onOpenClient: () => (System.Windows.Application.Current as App)?.ShowClientWindow(),
+            openSettings: () => ShowSettings(),
+            openClient: () => (System.Windows.Application.Current as App)?.ShowClientWindow(),
             // "Get help now" routes like an app open; "Invite someone" opens
             // the support-session surface.
-            onSupport: () => RouteAppOpen(),
-            onInvite: () => (System.Windows.Application.Current as App)?.ShowSupportSession(),
+            routeAppOpen: () => RouteAppOpen(),
+            openSupport: () => (System.Windows.Application.Current as App)?.ShowSupportSession(),
             // Join-a-session route, kept separate from onSupport.
-            onJoin: () => (System.Windows.Application.Current as App)?.ShowJoinSession());
+            openJoin: () => (System.Windows.Application.Current as App)?.ShowJoinSession());
 
         // Clear our pointer when the popover closes so the next click opens fresh,
         // and stamp the close time for the re-open suppression.

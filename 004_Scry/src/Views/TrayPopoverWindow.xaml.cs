@@ -100,7 +100,7 @@ public partial class TrayPopoverWindow : Window
         }
         else
         {
-            _ = Dispatcher.BeginInvoke(Refresh);
+            Dispatcher.BeginInvoke(Refresh);
         }
     }
 

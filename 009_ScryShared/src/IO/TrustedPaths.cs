@@ -151,7 +151,7 @@ public static class ScryKnownPaths
 public static class TrustedPaths
 {
 	public static TrustedDirectory KnownFolder(Environment.SpecialFolder folder, string label, params string[] segments) =>
-		DirectoryUnderRoot(Environment.GetFolderPath(folder), label, segments);
+		DirectoryUnderRoot(Environment.GetFolderPath(folder, Environment.SpecialFolderOption.DoNotVerify), label, segments);
 
 	public static TrustedDirectory DirectoryUnderRoot(string root, string label, params string[] segments)
 	{

@@ -39,7 +39,7 @@ public sealed class ModifierKeyLedger
             int mask = 0;
             foreach (string code in _held)
             {
-                mask |= KeyTable.ModifierBit(code);
+                mask |= KeyTable.Bit(KeyTable.FamilyOf(code));
             }
             return mask;
         }
@@ -52,7 +52,7 @@ public sealed class ModifierKeyLedger
     public Change Apply(string code, bool isDown, int flags)
     {
         // A key with no modifier bit changes nothing by itself. Only the flags are reconciled.
-        int bit = KeyTable.ModifierBit(code);
+        int bit = KeyTable.Bit(KeyTable.FamilyOf(code));
         if (bit == 0)
         {
             return Reconcile(flags);
@@ -150,7 +150,7 @@ public sealed class ModifierKeyLedger
     /// <summary>
     /// Whether a modifier of the given bit is currently held.
     /// </summary>
-    public bool Holds(int bit) => _held.Any(k => KeyTable.ModifierBit(k) == bit);
+    public bool Holds(int bit) => _held.Any(k => KeyTable.Bit(KeyTable.FamilyOf(k)) == bit);
 
     /// <summary>Seeds the ledger without producing a change.</summary>
     internal void Add(string code)

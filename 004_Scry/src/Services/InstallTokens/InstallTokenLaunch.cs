@@ -19,6 +19,13 @@ internal static class InstallTokenArgs
             : null;
         return new InstallTokenLaunch(found.Present, found.Token, problem, found.Remaining);
     }
+
+    /// <summary>The arguments without any install token (never reads standard input).</summary>
+    public static string[] Strip(IEnumerable<string>? args)
+        => InstallTokenArguments.Extract((args ?? []).ToList(), () => null).Remaining.ToArray();
+
+    /// <summary>The arguments with an install token's value masked, for logs.</summary>
+    public static IReadOnlyList<string> RedactForLog(IEnumerable<string> args) => InstallTokenArguments.Redact(args.ToList());
 }
 
 /// <summary>Where a launch leaves its install token for the app to pick up.</summary>
