@@ -162,7 +162,7 @@ public class SessionController
     private readonly Stopwatch _inputClock = Stopwatch.StartNew();
 
     private int? _nativeFitTarget;
-    private readonly NativeFitThrottle _nativeFit = new(3840);
+    private readonly NativeFitThrottle _nativeFit = new();
     private int _viewerLongEdge;
     private System.Threading.Timer? _nativeFitTimer;
 
@@ -364,7 +364,7 @@ public class SessionController
                     matched = _videoNegotiatedPayloadTypes.Contains(pt);
             };
 
-            var signalingUrl = RelayClient.BuildSignalingUrl(sessionId, "client", token, code);
+            var signalingUrl = ClientRelayClient.BuildSignalingUrl(ConfigLoader.Load().RelayBaseUrl, sessionId, "client", token, code);
             var ws = new ClientWebSocket();
             var signalCts = new CancellationTokenSource();
             if (!AdoptSignaling(connId, ws, signalCts))
@@ -402,7 +402,7 @@ public class SessionController
             if (ex is System.Net.Http.HttpRequestException)
                 return ConnectResult.SetupFailure(SessionLifecycle.SetupFailure.Unreachable);
             return ConnectResult.SetupFailure(buildingPeer
-                ? SessionLifecycle.SetupFailure.Media
+                ? SessionLifecycle.SetupFailure.Setup
                 : SessionLifecycle.SetupFailure.Server);
         }
     }
@@ -487,7 +487,7 @@ public class SessionController
 
     private void SendStreamSettingsOverSignaling(string eventName)
     {
-        var payload = EffectiveStreamSettings.SignalingPayload;
+        var payload = EffectiveStreamSettings.SignalingPayload();
         payload["type"] = "system";
         payload["event"] = eventName;
         SendSignal(payload);
@@ -2273,7 +2273,7 @@ public class SessionController
     }
 
     internal void BeginDisplayArrangeConnectionForTests(string? deviceId)
-        => Arrange.BeginConnection(deviceId, forSupport: false);
+        => Arrange.BeginConnection(deviceId, support: false);
 
     internal void NoteDisplayArrangeSessionStateForTests(SessionState state)
         => NoteDisplayArrangeSessionState(state);
@@ -2358,7 +2358,7 @@ public class SessionController
 
     public event Action<string?>? SasFailed;
 
-    public void SendSas() => SendInput("send-sas", new EmptyPayload());
+    public void SendSas() => SendInput("send-sas", new { });
 
     internal bool TryHandleInputFlatMessage(string? type, JsonElement root)
     {
@@ -3136,11 +3136,11 @@ public class SessionController
             // drop. "failed" and "closed" are final and reported as hard.
             case RTCIceConnectionState.disconnected:
 
-                LifecycleDispatch(new SessionLifecycle.IceDropped(connId, HardFailure: false));
+                LifecycleDispatch(new SessionLifecycle.IceDropped(connId, Failed: false));
                 break;
             case RTCIceConnectionState.failed:
             case RTCIceConnectionState.closed:
-                LifecycleDispatch(new SessionLifecycle.IceDropped(connId, HardFailure: true));
+                LifecycleDispatch(new SessionLifecycle.IceDropped(connId, Failed: true));
                 break;
         }
     }
@@ -3267,7 +3267,7 @@ public class SessionController
         }
         _activeSessionId = sessionId;
         LifecycleDispatch(new SessionLifecycle.SessionCreated(connId, sessionId));
-        LifecycleDispatch(new SessionLifecycle.IceConnected(connId, ViaRelay: false));
+        LifecycleDispatch(new SessionLifecycle.IceConnected(connId, Relayed: false));
         LifecycleDispatch(new SessionLifecycle.FrameDecoded(connId));
     }
 
@@ -3418,7 +3418,7 @@ public class SessionController
         int index, System.Net.IPEndPoint remote, uint timestamp, byte[] frame, VideoFormat format)
     {
         var mid = MidForStream(index);
-        switch (_videoRouter.RouteFrame(mid, isFirstVideoLine: index == 0, now: _inputClock.Elapsed))
+        switch (_videoRouter.RouteFrame(mid, firstVideoLine: index == 0, now: _inputClock.Elapsed))
         {
             case SecondVideoRouter.Route.Main:
                 OnVideoFrameReceivedHandler(remote, timestamp, frame, format);
@@ -3728,8 +3728,8 @@ public class SessionController
     /// one is known. Until then the plain settings apply.
     /// </summary>
     public StreamQualitySettings EffectiveStreamSettings =>
-        _streamSettings.QualityPreset == StreamQualitySettings.Preset.NativeFit && _nativeFitTarget is { } maxDimension
-            ? _streamSettings.WithNativeFitTarget(maxDimension)
+        _streamSettings.Preset == StreamQualityPreset.NativeFit && _nativeFitTarget is { } maxDimension
+            ? _streamSettings with { MaxDimension = maxDimension }
             : _streamSettings;
 
     /// <summary>
@@ -3740,12 +3740,12 @@ public class SessionController
     {
         _streamSettings = HostSettingsStore.DefaultStreamQuality.Normalized();
         _nativeFitTarget = null;
-        _nativeFit.Reset(_streamSettings.MaxDimension);
-        if (_streamSettings.QualityPreset == StreamQualitySettings.Preset.NativeFit && _viewerLongEdge > 0)
+        _nativeFit.Reset();
+        if (_streamSettings.Preset == StreamQualityPreset.NativeFit && _viewerLongEdge > 0)
         {
             var target = StreamQualitySettings.NormalizedViewerLongEdge(_viewerLongEdge);
             _nativeFitTarget = target;
-            _nativeFit.Reset(target);
+            _nativeFit.Reset();
         }
         AckShowCursor = null;
         _statsPrevious = null;
@@ -3754,7 +3754,7 @@ public class SessionController
         _lastFrameWidth = 0;
         _lastFrameHeight = 0;
         var effective = EffectiveStreamSettings;
-        StreamSettingsStatusChanged?.Invoke(effective.PresetLabel + ": " + effective.Summary + ".");
+        StreamSettingsStatusChanged?.Invoke(effective.Preset.DisplayName() + ": " + effective.Summary + ".");
     }
 
     /// <summary>
@@ -3766,22 +3766,22 @@ public class SessionController
     {
         var previous = _streamSettings;
         _streamSettings = next.Normalized();
-        if (previous.DiffersOnlyInScaling(_streamSettings))
+        if ((previous with { ScalingMode = _streamSettings.ScalingMode }) == _streamSettings)
         {
             StreamSettingsStatusChanged?.Invoke("Saved " + _streamSettings.Summary + ".");
             return false;
         }
-        if (_streamSettings.QualityPreset == StreamQualitySettings.Preset.NativeFit)
+        if (_streamSettings.Preset == StreamQualityPreset.NativeFit)
         {
-            if (previous.QualityPreset != StreamQualitySettings.Preset.NativeFit || _nativeFitTarget is null)
+            if (previous.Preset != StreamQualityPreset.NativeFit || _nativeFitTarget is null)
             {
-                _nativeFit.Reset(_streamSettings.MaxDimension);
+                _nativeFit.Reset();
                 _nativeFitTarget = null;
                 if (_viewerLongEdge > 0)
                 {
                     var target = StreamQualitySettings.NormalizedViewerLongEdge(_viewerLongEdge);
                     _nativeFitTarget = target;
-                    _nativeFit.Reset(target);
+                    _nativeFit.Reset();
                 }
             }
         }
@@ -3800,17 +3800,17 @@ public class SessionController
     {
         if (longEdge <= 0) return;
         _viewerLongEdge = longEdge;
-        if (_streamSettings.QualityPreset != StreamQualitySettings.Preset.NativeFit) return;
+        if (_streamSettings.Preset != StreamQualityPreset.NativeFit) return;
         if (!IsConnected) return;
         var target = StreamQualitySettings.NormalizedViewerLongEdge(longEdge);
-        if (_nativeFit.Offer(target, _inputClock.Elapsed) is { } due)
+        if (_nativeFit.Offer(target, DateTime.UtcNow) is { } due)
         {
             SendNativeFit(due);
             return;
         }
         if (_nativeFit.HeldDueAt is { } dueAt)
         {
-            var wait = dueAt - _inputClock.Elapsed;
+            var wait = dueAt - DateTime.UtcNow;
             if (wait < TimeSpan.Zero) wait = TimeSpan.Zero;
             var timer = _nativeFitTimer ??= new System.Threading.Timer(
                 _ => NativeFitDue(), null,
@@ -3826,8 +3826,8 @@ public class SessionController
     /// </summary>
     private void NativeFitDue()
     {
-        if (_streamSettings.QualityPreset != StreamQualitySettings.Preset.NativeFit || !IsConnected) return;
-        if (_nativeFit.Due(_inputClock.Elapsed) is { } target)
+        if (_streamSettings.Preset != StreamQualityPreset.NativeFit || !IsConnected) return;
+        if (_nativeFit.Due(DateTime.UtcNow) is { } target)
             SendNativeFit(target);
     }
 
@@ -3911,8 +3911,8 @@ public class SessionController
             RemoteCursorChanged?.Invoke();
         }
 
-        var status = EffectiveStreamSettings.AckStatus(accepted, notes,
-            Int(payload, "maxDimension"), Int(payload, "fps"), Int(payload, "maxBitrateBps"));
+        var status = StreamQualityStatus.Ack(EffectiveStreamSettings, accepted, notes,
+            Int(payload, "maxDimension"), Int(payload, "fps"), Int(payload, "maxBitrateBps"), EffectiveStreamSettings.H264Level);
         StreamSettingsStatusChanged?.Invoke(status);
     }
 
@@ -3967,16 +3967,16 @@ public class SessionController
     {
         var (lost, received) = _lossCounter.Snapshot();
         var sample = new ConnectionStats.Sample(
-            Now: _inputClock.Elapsed,
-            InboundBytes: Interlocked.Read(ref _inboundVideoBytes),
+            At: _inputClock.Elapsed,
+            BytesReceived: Interlocked.Read(ref _inboundVideoBytes),
             FramesDecoded: Interlocked.Read(ref _framesDecoded),
-            PacketsLost: lost,
             PacketsReceived: received,
-            RttMs: ReadRoundTripMs(),
-            Codec: _negotiatedVideoCodec == "unknown" ? null : _negotiatedVideoCodec,
+            PacketsExpected: received + lost,
+            RoundTripMs: ReadRoundTripMs(),
+            CodecMime: _negotiatedVideoCodec == "unknown" ? null : _negotiatedVideoCodec,
             FrameWidth: _lastFrameWidth,
             FrameHeight: _lastFrameHeight,
-            UsingRelay: (_planeModeActiveForSession || _transportRelayStateKnown)
+            Relayed: (_planeModeActiveForSession || _transportRelayStateKnown)
                 ? (bool?)(_planeModeActiveForSession || _activeTransportIsRelayed)
                 : null);
         var rows = ConnectionStats.Rows(_statsPrevious, sample);

@@ -16,9 +16,12 @@ public static class WpfDiagnostics
     {
         var env = new Environment();
         logger?.LogDebug("Diagnostic uploader ready ({Kind} {Version})", env.ClientKind, env.ClientVersion);
-        return new DiagnosticUploader(new Auth(auth), new Stats(activeSessionController), env, new Blob(), () => HostSettingsStore.DiagnosticsEnabled,
+        var uploader = new DiagnosticUploader(new Auth(auth), new Stats(activeSessionController), env, new Blob(), () => HostSettingsStore.DiagnosticsEnabled,
             new DiagnosticThrottle(() => env.ThrottleFilePath, env.WriteSecure, env.Read),
             identityBaseUrl: ConfigLoader.Load().RelayBaseUrl);
+        // The money screens' "Report a problem" link sends the same manual report as Settings.
+        BravelyAccount.Diagnostics.WpfManualReport.Sender = async ct => { await uploader.UploadManualAsync(ct).ConfigureAwait(true); return true; };
+        return uploader;
     }
 
     private sealed class Auth(BravelyAuthService auth) : IDiagnosticAuth
