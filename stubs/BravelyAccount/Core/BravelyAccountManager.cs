@@ -172,8 +172,8 @@ public sealed class BravelyAccountManager : INotifyPropertyChanged, IAsyncDispos
     public TrialStatus? Trial => null;
 
     /// <summary>
-    /// Reads the account's access: Paid while it holds an entitlement, otherwise None (no plan, and
-    /// no trial to start). Answers for a signed-out manager too.
+    /// Reads the account's access: Paid while it holds an entitlement; a signed-in account without one is
+    /// offered a trial (which <see cref="StartNoCardTrialAsync"/> then refuses), a signed-out one None.
     /// </summary>
     public Task<AccessState> ReadAccessAsync(BravelyEntitlementReadKind kind = BravelyEntitlementReadKind.Current,
         CancellationToken ct = default)
@@ -182,7 +182,7 @@ public sealed class BravelyAccountManager : INotifyPropertyChanged, IAsyncDispos
         var held = Account is null ? [] : Entitlements;
         Access = held.Count > 0
             ? new AccessState(AccessStateKind.Paid, held.Select(e => e.ExpiresAt).Max())
-            : new AccessState(AccessStateKind.None);
+            : new AccessState(Account is null ? AccessStateKind.None : AccessStateKind.TrialAvailable);
         return Task.FromResult(Access);
     }
 
