@@ -17,9 +17,10 @@ public enum AuthProviderHint
 }
 
 /// <summary>The outcome of a sign-in: the account's uid and email on success, the message to show otherwise.</summary>
-public sealed record AuthResult(bool Succeeded, string? Uid, string? Email, string? ErrorMessage)
+public sealed record AuthResult(bool Succeeded, string? Uid, string? Email, string? ErrorMessage, bool NeedsConsentConfirm = false)
 {
-    public static AuthResult Success(string uid, string? email) => new(true, uid, email, null);
+    /// <summary>A sign-in; <paramref name="needsConsentConfirm"/> when the app must show its consent step first.</summary>
+    public static AuthResult Success(string uid, string? email, bool needsConsentConfirm = false) => new(true, uid, email, null, needsConsentConfirm);
 
     public static AuthResult Fail(string message) => new(false, null, null, message);
 }

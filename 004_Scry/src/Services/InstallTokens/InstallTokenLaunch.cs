@@ -33,7 +33,27 @@ internal interface IInstallTokenStore
 {
     /// <summary>Leaves <paramref name="token"/> in the store; false with <paramref name="problem"/> when it could not.</summary>
     bool TryWrite(string token, out string problem);
+#if WINDOWS
+
+    // What the WPF client's sign-in coordinator polls (InstallTokenSignInCoordinator).
+    bool Exists();
+
+    /// <summary>Removes the file; true when it is gone.</summary>
+    bool Delete();
+
+    /// <summary>Tells one version of the file from another (null when there is none).</summary>
+    string? Identity();
+
+    InstallTokenFileRead Read();
+#endif
 }
+#if WINDOWS
+
+/// <summary>What the token file held when polled.</summary>
+internal enum InstallTokenFileState { None, Busy, Refused, Stored }
+
+internal readonly record struct InstallTokenFileRead(InstallTokenFileState State, string? Token = null, string? Reason = null);
+#endif
 
 /// <summary>The token file of the signed-in user (<see cref="Scry.InstallTokens.InstallTokenFile.DefaultPath"/>).</summary>
 internal static class InstallTokenFile
@@ -56,5 +76,37 @@ internal static class InstallTokenFile
                 return false;
             }
         }
+#if WINDOWS
+
+        public bool Exists() => File.Exists(path);
+
+        public bool Delete()
+        {
+            try { File.Delete(path); }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
+            return !File.Exists(path);
+        }
+
+        public string? Identity() => File.Exists(path) ? $"{new FileInfo(path).Length}:{File.GetLastWriteTimeUtc(path).Ticks}" : null;
+
+        /// <summary>A file still being written (locked) is Busy; a link, an empty or oversized file is refused.</summary>
+        public InstallTokenFileRead Read()
+        {
+            var info = new FileInfo(path);
+            if (!info.Exists) return new(InstallTokenFileState.None);
+            if (info.LinkTarget is not null) return new(InstallTokenFileState.Refused, null, "it is a link");
+            if (info.Length > 4096) return new(InstallTokenFileState.Refused, null, "it is too large");
+            string text;
+            try
+            {
+                using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read);
+                text = new StreamReader(stream).ReadToEnd();
+            }
+            catch (IOException) { return new(InstallTokenFileState.Busy); }
+            catch (UnauthorizedAccessException) { return new(InstallTokenFileState.Refused, null, "it could not be read"); }
+            var token = Scry.InstallTokens.InstallTokenFile.FirstLine(text).Trim();
+            return token.Length == 0 ? new(InstallTokenFileState.Refused, null, "it is empty") : new(InstallTokenFileState.Stored, token);
+        }
+#endif
     }
 }
