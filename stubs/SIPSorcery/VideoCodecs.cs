@@ -71,6 +71,7 @@ namespace SIPSorceryMedia.Encoders
         private (int W, int H, VideoPixelFormatsEnum Pixels, VideoCodecsEnum Codec) _encodeShape;
         private VideoCodecsEnum _decodeCodec;
         private long _decodedFrames;
+        private byte[]? _decodeSps;
         private bool _restartEncoder;
         private bool _disposed;
 
@@ -120,7 +121,12 @@ namespace SIPSorceryMedia.Encoders
             lock (this)
             {
                 ObjectDisposedException.ThrowIf(_disposed, this);
-                if (_decoder is null || _decodeCodec != codec || _decoder.HasExited)
+                // A new H.264 sequence header (the sender changed the picture size) starts a fresh process: ffmpeg
+                // would scale every later picture to the first one's size.
+                var sps = codec == VideoCodecsEnum.H264 ? SequenceParameterSet(encodedSample) : null;
+                bool newSequence = sps is not null && _decodeSps is not null && !sps.AsSpan().SequenceEqual(_decodeSps);
+                if (sps is not null) _decodeSps = sps;
+                if (_decoder is null || _decodeCodec != codec || _decoder.HasExited || newSequence)
                 {
                     _decoder?.Dispose();
                     _decoder = new CodecProcess(DecodeArgs(codec), CodecProcess.ReadBmp);
@@ -177,6 +183,18 @@ namespace SIPSorceryMedia.Encoders
             "-f", codec switch { VideoCodecsEnum.H264 => "h264", VideoCodecsEnum.VP8 => "ivf", _ => throw new NotSupportedException($"Video codec {codec} is not supported.") },
             "-i", "pipe:0", "-pix_fmt", "bgra", "-f", "image2pipe", "-vcodec", "bmp", "-flush_packets", "1", "pipe:1",
         ];
+
+        /// <summary>The sequence parameter set NAL unit of an Annex B access unit, or null when it has none.</summary>
+        private static byte[]? SequenceParameterSet(byte[] unit)
+        {
+            for (int i = 0; i + 3 < unit.Length; i++)
+            {
+                if (unit[i] != 0 || unit[i + 1] != 0 || unit[i + 2] != 1 || (unit[i + 3] & 0x1F) != 7) continue;
+                int end = unit.AsSpan(i + 3).IndexOf([(byte)0, (byte)0, (byte)1]);
+                return unit[(i + 3)..(end < 0 ? unit.Length : i + 3 + end)];
+            }
+            return null;
+        }
 
         /// <summary>The IVF file header; the picture size comes from the first frame when it is a keyframe.</summary>
         private static byte[] IvfHeader(byte[] frame)

@@ -32,7 +32,8 @@ public sealed class OnboardingTests
 
         Assert.IsType<OfferPurchaseOutcome.Failed>(purchase);
         Assert.False(opened);
-        Assert.False(trial.Granted);
+        Assert.True(TrialChooserPolicy.TryNowAvailable(access));
+        Assert.Null(trial); // refused: the chooser shows its "couldn't start" line instead of rerouting
         Assert.False(access.IsCovered);
         Assert.False(backend.IsPro);
         Assert.Equal(MoneySurface.TrialOptions, MoneySurfaceRouter.For(access));

@@ -27,7 +27,8 @@ public sealed class SettingsTests
         var settings = new GuiSettingsStore(Path.Combine(dir, "gui-settings.json"));
         var readiness = new CaptureReadinessProbe();
         var backend = new LiveSettingsBackend(settings, new AutostartManager(), device, new EntitlementService(analytics), account,
-            new SessionSupervisor(device, settings, readiness, config.RelayBaseUrl, account.GetIdTokenAsync), new HostServiceControl(),
+            new SessionSupervisor(device, settings, readiness, config.RelayBaseUrl, account.GetIdTokenAsync, new HostControlClient("1.0.0")),
+            new HostServiceControl(),
             new HostControlClient("1.0.0"), analytics, new ErrorFirehoseService(), new XrandrDisplayManager(), readiness,
             new SignOutSequence([("sign the account out", account.SignOutAsync)]));
         return (new SettingsViewModel(backend), account);

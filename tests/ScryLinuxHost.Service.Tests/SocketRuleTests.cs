@@ -10,7 +10,7 @@ namespace ScryLinuxHost.Service.Tests;
 public class SocketRuleTests
 {
     /// <summary>A HostRuntime whose socket dir is a fresh temp dir (as the non-root fallback would be).</summary>
-    private static HostRuntime Runtime()
+    internal static HostRuntime Runtime()
     {
         var runtime = new HostRuntime(NullLogger<HostRuntime>.Instance);
         typeof(HostRuntime).GetField("_socketDir", BindingFlags.NonPublic | BindingFlags.Instance)!
@@ -18,7 +18,7 @@ public class SocketRuleTests
         return runtime;
     }
 
-    private static async Task<(IpcFrameReader, IpcFrameWriter, Socket)> ConnectAsync(AgentSocketListener listener, string sessionId)
+    internal static async Task<(IpcFrameReader, IpcFrameWriter, Socket)> ConnectAsync(AgentSocketListener listener, string sessionId)
     {
         var sock = new Socket(AddressFamily.Unix, SocketType.Stream, ProtocolType.Unspecified);
         await sock.ConnectAsync(new UnixDomainSocketEndPoint(listener.SocketPathFor(sessionId)));
@@ -26,7 +26,7 @@ public class SocketRuleTests
         return (new IpcFrameReader(stream), new IpcFrameWriter(stream), sock);
     }
 
-    private static async Task<IpcEnvelope> ReadAsync(IpcFrameReader reader)
+    internal static async Task<IpcEnvelope> ReadAsync(IpcFrameReader reader)
     {
         using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(10));
         return (await reader.ReadAsync(timeout.Token)).Item1;

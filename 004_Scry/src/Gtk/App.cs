@@ -202,7 +202,12 @@ public sealed class App
         var prefs = new OnboardingPreferences();
         var firehose = new ErrorFirehoseService();
         firehose.Attach(account.Storage);
-        _supervisor = new SessionSupervisor(_device, _settings, readiness, _config.RelayBaseUrl, account.GetIdTokenAsync);
+        _supervisor = new SessionSupervisor(_device, _settings, readiness, _config.RelayBaseUrl, account.GetIdTokenAsync, _control);
+        // The host service registers this machine at the relay with the signed-in account's credential.
+        _control.CredentialSource = async () => await account.GetIdTokenAsync().ConfigureAwait(false) is { Length: > 0 } token
+            ? new ScryLinuxHost.Shared.Ipc.PushCredentialBody("account", token, string.Empty, account.SignedInUid ?? string.Empty,
+                account.SignedInEmail ?? string.Empty)
+            : null;
         if (account.SignedInUid is { } uid)
         {
             _analytics.AccountId = uid;
@@ -231,7 +236,7 @@ public sealed class App
         _installToken = new InstallTokenSignIn(() => account.IsSignedIn, _onboarding.SignInWithInstallTokenAsync,
             LoggerFactory?.CreateLogger<InstallTokenSignIn>());
         _installToken.Busy += busy => UiDispatcher.Post(() => gate.SetInstallTokenBusy(busy));
-        _installToken.SignedIn += () => UiDispatcher.Post(() => { gate.ShowInstallTokenSignedIn(); _ = RouteSignedInAsync(); });
+        _installToken.SignedIn += () => UiDispatcher.Post(() => { gate.ShowInstallTokenSignedIn(); _control.PushCredential(); _ = RouteSignedInAsync(); });
         _installToken.Message += message => UiDispatcher.Post(() => gate.ShowSignInMessage(message));
         gate.InstallTokenCancelRequested += () => _installToken.Poller.CancelByPerson();
 
@@ -273,7 +278,7 @@ public sealed class App
                 : account.Access.IsCovered || _entitlement.IsPro ? EntitlementReadout.Entitled : EntitlementReadout.NotEntitled,
             onShowOffer: () => ShowOffers(OffersOrigin.Corridor),
             connectAllowedProvider: () => !FirstConnection.ShouldGateConnect(account.Access, account.HasResolvedAccessVerdict, account.SignedInUid),
-            onOpenQualitySettings: () => ShowSettings()));
+            onOpenQualitySettings: () => { ShowSettings(); _settingsWindow?.ShowQualityTab(); }));
         main.OnSeePlans = () => ShowOffers(OffersOrigin.Corridor);
 
         var trialChip = new TrialChipPresenter(_onboarding);
@@ -304,7 +309,7 @@ public sealed class App
     private void WireGate(OnboardingFlowWindow gate)
     {
         gate.GetStartedRequested += () => gate.ShowSurface(OnboardingFlowWindow.Surface.SignIn);
-        gate.SignedIn += (_, _) => _ = RouteSignedInAsync();
+        gate.SignedIn += (_, _) => { _control.PushCredential(); _ = RouteSignedInAsync(); };
         gate.ContinueToPlansRequested += () => gate.ShowSurface(OnboardingFlowWindow.Surface.TrialChooser);
         gate.Entitled += ShowMain;
         gate.KeepTryingRequested += ShowMain;
@@ -403,6 +408,8 @@ public sealed class App
     {
         _gate?.Hide();
         _main?.Present();
+        // The chip's own rechecks run only while it shows: the settled standing is what first shows it.
+        _main?.TrialChipRecheckRequested?.Invoke(TrialChipCheck.Settled);
     }
 
     private void ReturnToSignIn()

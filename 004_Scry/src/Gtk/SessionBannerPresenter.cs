@@ -88,8 +88,9 @@ public sealed class ServiceSessionBannerPresenter : IDisposable
         OnStatusChanged();
     }
 
+    /// <summary>A support session's guest gets the supervisor's bar (<see cref="SharingBannerPresenter"/>), not a second one.</summary>
     internal static bool ShouldShow(bool connected, ScryLinuxHost.Shared.Ipc.HostStatusBody status)
-        => connected && (status?.ViewerConnected ?? false);
+        => connected && (status?.ViewerConnected ?? false) && status.SessionKind != "support";
 
     private void OnStatusChanged()
     {

@@ -7,8 +7,9 @@ namespace Scry.Services;
 /// <summary>
 /// The Linux client of the host service's control socket (<c>host-control.sock</c>, served by the service's
 /// ControlSocketListener). It says <c>ControlHello</c>, keeps the latest <see cref="HostStatusBody"/>, passes on the
-/// file offers the service pushes and sends the GUI's commands (advertising, end session, microphone, preferred
-/// display, file answers). It reconnects on its own; commands made while away are the wishes sent on the next connect.
+/// file offers the service pushes and sends the GUI's commands (advertising with the account's credential, support
+/// sessions, end session, microphone, preferred display, file answers). It reconnects on its own; commands made while
+/// away are the wishes sent on the next connect.
 /// </summary>
 public sealed class HostControlClient : IDisposable
 {
@@ -55,6 +56,9 @@ public sealed class HostControlClient : IDisposable
 
     public string? RunningServiceVersion => _latest?.ServiceVersion;
 
+    /// <summary>The signed-in account's credential for the service (<c>PUSH_CREDENTIAL</c>); null while signed out.</summary>
+    public Func<Task<PushCredentialBody?>>? CredentialSource { get; set; }
+
     /// <summary>
     /// The socket path the service listens on: /run/scry when the service runs as root, else its fallback under
     /// $XDG_RUNTIME_DIR (or the temp dir). The first candidate that exists, else the root path.
@@ -76,8 +80,16 @@ public sealed class HostControlClient : IDisposable
     public void SetAdvertising(bool enabled)
     {
         lock (_gate) _wantAdvertising = enabled;
+        if (enabled) PushCredential();
         Send("SET_ADVERTISING", new SetAdvertisingBody(enabled));
     }
+
+    /// <summary>Hands the service the signed-in account's credential, with which it registers this machine at the relay.</summary>
+    public void PushCredential() => _ = PushCredentialAsync();
+
+    /// <summary>Asks the service to host the support session the app created at the relay (its host seat, capture and input).</summary>
+    public void StartSupportSession(string sessionId, string idToken) =>
+        Send("StartSupportSession", new Scry.Shared.Ipc.StartSupportSessionBody(idToken, sessionId));
 
     public void SetHostMicrophone(bool enabled)
     {
@@ -116,6 +128,19 @@ public sealed class HostControlClient : IDisposable
             return;
         }
         _ = SendAsync(writer, type, body);
+    }
+
+    private async Task PushCredentialAsync()
+    {
+        try
+        {
+            if (CredentialSource is { } source && await source().ConfigureAwait(false) is { } credential)
+                Send("PUSH_CREDENTIAL", credential);
+        }
+        catch (Exception ex)
+        {
+            _log?.LogDebug(ex, "control socket: no credential to push");
+        }
     }
 
     private async Task SendAsync<T>(IpcFrameWriter writer, string type, T body)
@@ -179,7 +204,9 @@ public sealed class HostControlClient : IDisposable
         }
         IsConnected = true;
         _log?.LogInformation("control socket: connected");
-        // The service forgets a client's wishes with its connection, so they are said again on each connect.
+        // The account's newest credential on each connect (the service may have started without one); the service
+        // forgets a client's wishes with its connection, so they are said again on each connect.
+        await PushCredentialAsync().ConfigureAwait(false);
         if (advertising is { } a) await SendAsync(writer, "SET_ADVERTISING", new SetAdvertisingBody(a)).ConfigureAwait(false);
         if (microphone is { } m) await SendAsync(writer, "SET_HOST_MICROPHONE", new SetHostMicrophoneBody(m)).ConfigureAwait(false);
         if (display.Set) await SendAsync(writer, "SET_PREFERRED_DISPLAY", new SetPreferredDisplayBody(display.Id)).ConfigureAwait(false);

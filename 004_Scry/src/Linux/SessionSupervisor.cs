@@ -1,7 +1,6 @@
 using System.Net.Http.Headers;
-using System.Net.WebSockets;
-using System.Text;
 using System.Text.Json;
+using Scry.Services;
 using ScryLinuxHost.Utilities;
 
 namespace ScryLinuxHost.Services;
@@ -16,8 +15,8 @@ public sealed record SupportSessionInfo(string SessionId, string JoinCode, doubl
 
 /// <summary>
 /// The client's side of hosting: the status snapshot of this machine and the support sessions it offers. Capture and
-/// input belong to the system host service; a support session here is the code at the relay and the signaling seat
-/// that tells when the guest comes and goes.
+/// input belong to the system host service: a support session here is the code at the relay, handed to the service to
+/// host (its host seat), whose status tells when the guest comes and goes.
 /// </summary>
 public sealed class SessionSupervisor : IDisposable
 {
@@ -26,17 +25,21 @@ public sealed class SessionSupervisor : IDisposable
     private readonly CaptureReadinessProbe _readiness;
     private readonly string _relayBaseUrl;
     private readonly Func<Task<string?>> _token;
+    private readonly HostControlClient _control;
     private readonly HttpClient _http = new() { Timeout = TimeSpan.FromSeconds(15) };
-    private CancellationTokenSource? _support;
+    private string? _supportSessionId;
+    private bool _guestSeen;
 
     public SessionSupervisor(HostDeviceService device, GuiSettingsStore settings, CaptureReadinessProbe readiness,
-        string relayBaseUrl, Func<Task<string?>> tokenProvider)
+        string relayBaseUrl, Func<Task<string?>> tokenProvider, HostControlClient control)
     {
         _device = device;
         _settings = settings;
         _readiness = readiness;
         _relayBaseUrl = relayBaseUrl.TrimEnd('/');
         _token = tokenProvider;
+        _control = control;
+        _control.StatusChanged += OnControlStatusChanged;
     }
 
     public event Action? SupportGuestConnected;
@@ -54,10 +57,12 @@ public sealed class SessionSupervisor : IDisposable
     public void RestartAudioCapture() =>
         DiagnosticLogBuffer.Shared.Add("info", "audio", "Host microphone choice changed; the host service restarts its capture");
 
-    /// <summary>Asks the relay for a support code and takes the host's signaling seat; throws InvalidOperationException with words for the user.</summary>
+    /// <summary>Asks the relay for a support code and the host service to host it; throws InvalidOperationException with words for the user.</summary>
     public async Task<SupportSessionInfo> StartSupportSessionAsync()
     {
         var token = await _token().ConfigureAwait(false) ?? throw new InvalidOperationException("Sign in to start a session.");
+        if (!_control.IsConnected)
+            throw new InvalidOperationException("Scry's host service isn't running on this machine.");
         using var request = new HttpRequestMessage(HttpMethod.Post, _relayBaseUrl + "/v1/support-sessions");
         request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
         using var response = await _http.SendAsync(request).ConfigureAwait(false);
@@ -68,55 +73,40 @@ public sealed class SessionSupervisor : IDisposable
         var info = new SupportSessionInfo(root.GetProperty("sessionId").GetString()!, root.GetProperty("code").GetString()!,
             root.TryGetProperty("expiresAt", out var exp) && exp.ValueKind == JsonValueKind.Number ? exp.GetDouble() : null);
         StopSupportSession();
-        var cts = _support = new CancellationTokenSource();
-        _ = WatchAsync(info, token, cts);
+        _guestSeen = false;
+        _supportSessionId = info.SessionId;
+        _control.StartSupportSession(info.SessionId, token);
         return info;
     }
 
     /// <summary>Ends the support session from this side (the guest is dropped).</summary>
     public void EndSupportSessionByHost() => StopSupportSession();
 
+    /// <summary>Ends the support session: the service ends the session it hosts for it.</summary>
     public void StopSupportSession()
     {
-        var cts = Interlocked.Exchange(ref _support, null);
-        if (cts is null) return;
-        cts.Cancel();
+        if (Interlocked.Exchange(ref _supportSessionId, null) is null) return;
+        _control.EndSession();
         SupportSessionEnded?.Invoke();
     }
 
-    private async Task WatchAsync(SupportSessionInfo info, string token, CancellationTokenSource cts)
+    private void OnControlStatusChanged()
     {
-        var ct = cts.Token;
-        var ws = _relayBaseUrl.Replace("https://", "wss://").Replace("http://", "ws://");
-        using var socket = new ClientWebSocket();
-        try
+        if (_supportSessionId is not { } id) return;
+        var guest = _control.IsConnected && _control.LatestStatus?.SessionKind == "support";
+        if (guest && !_guestSeen)
         {
-            await socket.ConnectAsync(new Uri($"{ws}/v1/signal/{Uri.EscapeDataString(info.SessionId)}?token={Uri.EscapeDataString(token)}&role=host"), ct)
-                .ConfigureAwait(false);
-            var buffer = new byte[16 * 1024];
-            while (!ct.IsCancellationRequested)
-            {
-                var read = await socket.ReceiveAsync(buffer, ct).ConfigureAwait(false);
-                if (read.MessageType == WebSocketMessageType.Close) break;
-                using var doc = JsonDocument.Parse(Encoding.UTF8.GetString(buffer, 0, read.Count));
-                var evt = doc.RootElement.TryGetProperty("event", out var e) ? e.GetString() : null;
-                if (evt == "peer_joined") SupportGuestConnected?.Invoke();
-                else if (evt is "peer_left" or "replaced") break;
-            }
+            _guestSeen = true;
+            SupportGuestConnected?.Invoke();
         }
-        catch (OperationCanceledException) { return; }
-        catch (Exception ex)
-        {
-            DiagnosticLogBuffer.Shared.Add("warn", "support", "Support session signaling ended", ex);
-        }
-        // The guest left (or the seat was lost) while the session was still ours: it has ended.
-        if (!ct.IsCancellationRequested && Interlocked.CompareExchange(ref _support, null, cts) == cts)
+        // The guest left (or the service went away) while the session was still ours: it has ended.
+        else if (!guest && _guestSeen && Interlocked.CompareExchange(ref _supportSessionId, null, id) == id)
             SupportSessionEnded?.Invoke();
     }
 
     public void Dispose()
     {
-        _support?.Cancel();
+        _control.StatusChanged -= OnControlStatusChanged;
         _http.Dispose();
     }
 }

@@ -18,7 +18,9 @@ public sealed record HostStatusBody(
     [property: JsonPropertyName("serviceVersion")] string? ServiceVersion = null,
     [property: JsonPropertyName("rejectedDeviceId")] string? RejectedDeviceId = null,
     [property: JsonPropertyName("viewerConnected")] bool ViewerConnected = false,
-    [property: JsonPropertyName("hostAudio")] string? HostAudio = null);
+    [property: JsonPropertyName("hostAudio")] string? HostAudio = null,
+    // "support" while a support session's guest is connected, "own" for any other viewer, null with no viewer.
+    [property: JsonPropertyName("sessionKind")] string? SessionKind = null);
 
 public sealed record SetAdvertisingBody(
     [property: JsonPropertyName("enabled")] bool Enabled);

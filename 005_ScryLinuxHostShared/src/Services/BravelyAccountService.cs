@@ -157,18 +157,20 @@ public sealed class BravelyAccountService : IAsyncDisposable
     /// <summary>Whether a purchase has reached the account yet (a fresh read finds it paid).</summary>
     public Task<bool> PollActivationAsync(CancellationToken ct = default) => RefreshIsProAsync(ct);
 
+    /// <summary>Asks for the no-card trial, then re-reads; null when none was granted (the account isn't already entitled either).</summary>
     public async Task<TrialGrantResult?> StartNoCardTrialAsync(CancellationToken ct = default)
     {
         var result = await Manager.StartNoCardTrialAsync(ct).ConfigureAwait(false);
         await Manager.ReadAccessAsync(BravelyEntitlementReadKind.StartNoCardTrialReread, ct).ConfigureAwait(false);
-        return result;
+        return result.Granted || result.AlreadyEntitled ? result : null;
     }
 
+    /// <summary>Asks to extend the no-card trial, then re-reads; null when it wasn't extended.</summary>
     public async Task<TrialExtensionResult?> ExtendNoCardTrialAsync(CancellationToken ct = default)
     {
         var result = await Manager.ExtendNoCardTrialAsync(ct).ConfigureAwait(false);
         await Manager.ReadAccessAsync(BravelyEntitlementReadKind.ExtendTrialReread, ct).ConfigureAwait(false);
-        return result;
+        return result.Extended ? result : null;
     }
 
     public Task<PayFirstClaimResult> ConsumeClaimAsync(string claimToken, CancellationToken ct = default)

@@ -7,8 +7,10 @@ namespace Scry.Shared.Ipc;
 
 public sealed record SetAdvertisingBody([property: JsonPropertyName("enabled")] bool Enabled);
 
-// The user's ID token from embedded sign-in, handed host → agent on the pipe.
-public sealed record StartSupportSessionBody([property: JsonPropertyName("idToken")] string IdToken);
+// The user's ID token from embedded sign-in, handed host → agent on the pipe. On Linux the app has already created
+// the session at the relay and names it in sessionId; the service only hosts it.
+public sealed record StartSupportSessionBody([property: JsonPropertyName("idToken")] string IdToken,
+    [property: JsonPropertyName("sessionId")] string? SessionId = null);
 public sealed record SupportSessionStartedBody(
     [property: JsonPropertyName("sessionId")] string? SessionId,
     [property: JsonPropertyName("joinCode")] string? JoinCode,

@@ -1,5 +1,5 @@
 // Stand-in for the maker's account and billing library (access, trial and routing rules), written from this
-// project's calls. The stand-in's own reads are unpaid (AccessStateKind.None, no trial granted); the rules
+// project's calls. The stand-in's own reads are unpaid (TrialAvailable when signed in, no trial granted); the rules
 // below are plain logic over whatever AccessState they are given.
 namespace BravelyAccount
 {

@@ -425,6 +425,17 @@ public sealed partial class SessionCoordinator
         catch (Exception) { /* a malformed message is dropped */ }
     }
 
+    /// <summary>
+    /// Sends the host's new clipboard text, as the agent reports it, to the viewer; the viewer's own
+    /// text coming back from the agent is not echoed.
+    /// </summary>
+    public void OnHostClipboardChanged(string text)
+    {
+        if (string.IsNullOrEmpty(text) || text == _lastClipboard) return;
+        _lastClipboard = text;
+        SendSystemEvent("clipboard_update", new Dictionary<string, object?> { ["text"] = text });
+    }
+
     private void HandleSystemEvent(JsonElement payload)
     {
         var ev = payload.TryGetProperty("event", out var evEl) ? evEl.GetString() : null;
@@ -449,6 +460,9 @@ public sealed partial class SessionCoordinator
             case "request_keyframe":
                 _ = _capture.ForceKeyFrameAsync();
                 break;
+            case "stream_settings_update":
+                _ = ApplyStreamSettingsAsync(StreamSettingsWire.SettingsOf(payload));
+                break;
             case "display_inventory_request":
                 SendDisplayInventory();
                 break;
@@ -469,6 +483,24 @@ public sealed partial class SessionCoordinator
                 _ = ApplyHostDisplayAsync(payload);
                 break;
         }
+    }
+
+    /// <summary>
+    /// The viewer's quality choice: the capture takes its frame rate, size and bitrates (a running
+    /// capture is re-sent them through the codec switch) and the viewer is told the values in force.
+    /// The agent always draws the pointer into the video.
+    /// </summary>
+    private async Task ApplyStreamSettingsAsync(JsonElement settings)
+    {
+        int? Int(string name) => settings.TryGetProperty(name, out var el) && el.TryGetInt32(out var v) ? v : null;
+        _capture.TargetFps = Int("fps") ?? _capture.TargetFps;
+        _capture.MaxDimension = Int("maxDimension") ?? _capture.MaxDimension;
+        _capture.MaxBitrateKbps = Int("maxBitrateBps") / 1000 ?? _capture.MaxBitrateKbps;
+        _capture.MinBitrateKbps = Int("minBitrateBps") / 1000 ?? _capture.MinBitrateKbps;
+        if (Volatile.Read(ref _captureStarted) == 1)
+            await _capture.SwitchCodecAsync(_capture.Codec).ConfigureAwait(false);
+        SendSystemEvent(StreamSettingsWire.AckEvent, StreamSettingsWire.BuildAck(true, Array.Empty<string>(), _capture.TargetFps,
+            _capture.MaxDimension ?? 0, (_capture.MaxBitrateKbps ?? 0) * 1000, pointerInVideo: true));
     }
 
     /// <summary>

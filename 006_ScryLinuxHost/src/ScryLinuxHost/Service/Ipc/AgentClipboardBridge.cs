@@ -17,6 +17,9 @@ public sealed class AgentClipboardBridge : IClipboardService, IDisposable
     private volatile string? _latest;
     private readonly object _gate = new();
 
+    /// <summary>Raised with each new clipboard text the bound agent reports.</summary>
+    public event Action<string>? Updated;
+
     public AgentClipboardBridge(IAgentSessionController? controller)
     {
         BindController(controller);
@@ -52,6 +55,7 @@ public sealed class AgentClipboardBridge : IClipboardService, IDisposable
                     // Holds the last text from any bound controller; a rebind does not clear it,
                     // so reads return the old session's text until a new update arrives.
                     _latest = text;
+                    Updated?.Invoke(text);
                 };
                 controller.ClipboardUpdated += _clipboardHandler;
             }

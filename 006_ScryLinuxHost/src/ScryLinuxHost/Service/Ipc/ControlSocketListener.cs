@@ -229,6 +229,17 @@ public sealed class ControlSocketListener
                         }
                         break;
                     }
+                    case "StartSupportSession":
+                    {
+                        // The app created the support session at the relay; the service hosts it.
+                        var body = IpcEnvelopeFactory.BodyAs<Scry.Shared.Ipc.StartSupportSessionBody>(env);
+                        _log.LogInformation("control socket: <- StartSupportSession session={Session} (token elided)", body.SessionId);
+                        if (peerUid is { } supportUid && !string.IsNullOrEmpty(body.SessionId))
+                            _presence.StartSupportSession(supportUid, body.SessionId, body.IdToken);
+                        else
+                            _log.LogWarning("control socket: StartSupportSession ignored (no verified caller or session)");
+                        break;
+                    }
                     case "HOST_FILE_DECLINE":
                     {
                         var body = IpcEnvelopeFactory.BodyAs<HostFileDeclineBody>(env);
