@@ -2,6 +2,7 @@ using System.IO.Pipes;
 using System.Runtime.Versioning;
 using Microsoft.Extensions.Logging;
 using Scry.Host.Relay;
+using Scry.Shared.FileTransfer;
 using Scry.Shared.Ipc;
 
 namespace Scry.Host;
@@ -10,7 +11,8 @@ namespace Scry.Host;
 /// The control pipe (<c>scry-host-control-v1</c>, SYSTEM + signed-in users, one client at a time)
 /// through which the user's app drives the service: after ControlHello it gets HostStatus pushes;
 /// it can switch advertising, host audio / microphone and the preferred display, start and stop a
-/// support session, and end the active session.
+/// support session, and end the active session. Incoming files of the session come as HostFileReceiveSnapshot
+/// pushes; the app's receive window answers with resolve (save path or decline), cancel and dismiss.
 /// </summary>
 [SupportedOSPlatform("windows")]
 public sealed class IpcServer(ILogger<IpcServer> log, HostSupervisor supervisor, AgentManagerAdapter agents)
@@ -23,6 +25,7 @@ public sealed class IpcServer(ILogger<IpcServer> log, HostSupervisor supervisor,
     {
         supervisor.StatusChanged += PushStatus;
         supervisor.SupportSessionEnded += reason => Push(HostControlMessage.SupportSessionEnded, new SupportSessionEndedBody(reason));
+        supervisor.HostFileReceiveSnapshotChanged += PushFileReceive;
         supervisor.PreferredDisplayChangedByViewer += name =>
         {
             if (name is not null) Push(HostControlMessage.PreferredDisplayChanged, new PreferredDisplayChangedBody(name));
@@ -62,6 +65,7 @@ public sealed class IpcServer(ILogger<IpcServer> log, HostSupervisor supervisor,
             case HostControlMessage.ControlHello:
                 log.LogInformation("Control client connected (ui {Version})", IpcEnvelopeFactory.BodyAs<ControlHelloBody>(envelope).UiVersion);
                 PushStatus();
+                PushFileReceive(supervisor.GetHostFileReceiveSnapshot());
                 break;
             case HostControlMessage.SetAdvertising:
                 await supervisor.Advertising.SetEnabledAsync(IpcEnvelopeFactory.BodyAs<SetAdvertisingBody>(envelope).Enabled).ConfigureAwait(false);
@@ -96,6 +100,17 @@ public sealed class IpcServer(ILogger<IpcServer> log, HostSupervisor supervisor,
             case HostControlMessage.EndActiveSession:
                 await supervisor.EndActiveSessionAsync().ConfigureAwait(false);
                 break;
+            case HostControlMessage.HostFileReceiveResolve:
+                var resolve = IpcEnvelopeFactory.BodyAs<HostFileReceiveResolveBody>(envelope);
+                supervisor.ResolveHostFileReceive(resolve.FileId, resolve.SavePath, resolve.DeclineReason);
+                break;
+            case HostControlMessage.HostFileReceiveCancel:
+                var cancel = IpcEnvelopeFactory.BodyAs<HostFileReceiveCancelBody>(envelope);
+                supervisor.CancelHostFileReceive(cancel.FileId, cancel.Reason);
+                break;
+            case HostControlMessage.HostFileReceiveDismiss:
+                supervisor.DismissHostFileReceive(IpcEnvelopeFactory.BodyAs<HostFileReceiveDismissBody>(envelope).FileId);
+                break;
             default:
                 log.LogDebug("Control pipe: {Type} not handled", envelope.Type);
                 break;
@@ -111,6 +126,10 @@ public sealed class IpcServer(ILogger<IpcServer> log, HostSupervisor supervisor,
             transport is not null && agents.IsSessionLocked(transport.SessionId),
             supervisor.SupportGuestConnected, supervisor.ViewerConnected, supervisor.SessionKind));
     }
+
+    private void PushFileReceive(IReadOnlyList<FileTransferService.TransferItem> items) =>
+        Push(HostControlMessage.HostFileReceiveSnapshot, new HostFileReceiveSnapshotBody(items.Select(i => new HostFileReceiveItemBody(
+            i.Id, i.Name, i.Size, HostFileReceiveState.ToToken(i.State), i.Progress, i.DetailReason ?? "")).ToList()));
 
     private void Push<T>(string type, T body)
     {
