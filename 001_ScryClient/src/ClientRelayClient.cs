@@ -238,6 +238,5 @@ public sealed class ClientRelayClient
     public sealed class RelayRequestException(int statusCode, string body) : Exception($"relay {statusCode}: {body}")
     {
         public int StatusCode { get; } = statusCode;
-        public string Body { get; } = body;
     }
 }

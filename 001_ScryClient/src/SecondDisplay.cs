@@ -56,7 +56,6 @@ public static class SecondDisplay
     public const string Feature = "second_display_v1";
     public const string VirtualFeature = "virtual_display_v1";
     public const string RequestEvent = "second_display_request";
-    public const string StateEvent = "second_display_state";
 
     /// <summary>The slot the second window's picture and input ride; slot 1 is the main window.</summary>
     public const int Slot = 2;

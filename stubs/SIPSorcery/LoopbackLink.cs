@@ -4,7 +4,7 @@
 // Wire: frames of [type:1][length:4, big-endian][body].
 //   DcOpen    [id:2][label, UTF-8]                      DcClose [id:2]
 //   DcMessage [id:2][payload protocol (PPID):1][data]
-//   Video / Audio [stream index:1][seq:2][timestamp:4][ssrc:4][payload type:1][duration:4][frame]
+//   Video / Audio [stream index:1][seq:2][timestamp:4][ssrc:4][payload type:1][frame]
 //   Rtcp      [media type:1][stream index:1][PSFB type:1][sender ssrc:4][media ssrc:4]
 //   Ping / Pong (empty): the connectivity check timed into ChecklistEntry.
 using System.Net;

@@ -71,17 +71,15 @@ namespace SIPSorceryMedia.Abstractions
     /// <summary>An encoded audio frame received on an audio stream.</summary>
     public class EncodedAudioFrame
     {
-        public EncodedAudioFrame(int index, AudioFormat audioFormat, uint durationMilliSeconds, byte[] encodedAudio)
+        public EncodedAudioFrame(int index, AudioFormat audioFormat, byte[] encodedAudio)
         {
             Index = index;
             AudioFormat = audioFormat;
-            DurationMilliSeconds = durationMilliSeconds;
             EncodedAudio = encodedAudio;
         }
 
         public int Index { get; }
         public AudioFormat AudioFormat { get; }
-        public uint DurationMilliSeconds { get; }
         public byte[] EncodedAudio { get; }
     }
 

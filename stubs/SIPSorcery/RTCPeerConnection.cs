@@ -92,7 +92,6 @@ public class MediaStreamTrack
         MediaStreamStatusEnum streamStatus = MediaStreamStatusEnum.SendRecv)
     {
         Kind = kind;
-        IsRemote = isRemote;
         Capabilities = capabilities;
         StreamStatus = streamStatus;
         Ssrc = isRemote ? 0 : (uint)Random.Shared.Next(1, int.MaxValue);
@@ -104,7 +103,6 @@ public class MediaStreamTrack
     }
 
     public SDPMediaTypesEnum Kind { get; }
-    public bool IsRemote { get; }
     public List<SDPAudioVideoMediaFormat> Capabilities { get; set; }
     public MediaStreamStatusEnum StreamStatus { get; set; }
     public uint Ssrc { get; set; }
@@ -158,8 +156,7 @@ public class MediaStream
             _timestamp += durationRtpUnits;
         }
         RtcpSession.Ssrc = track.Ssrc;
-        _pc.SendFrame(type, [(byte)Index, (byte)(seq >> 8), (byte)seq, .. BE(ts), .. BE(track.Ssrc), (byte)Negotiated[0].ID,
-            .. BE(durationRtpUnits), .. frame]);
+        _pc.SendFrame(type, [(byte)Index, (byte)(seq >> 8), (byte)seq, .. BE(ts), .. BE(track.Ssrc), (byte)Negotiated[0].ID, .. frame]);
     }
 
     internal static byte[] BE(uint v) => [(byte)(v >> 24), (byte)(v >> 16), (byte)(v >> 8), (byte)v];
@@ -563,7 +560,7 @@ public class RTCPeerConnection : RTPSession, IDisposable
                 {
                     SequenceNumber = (ushort)(body[1] << 8 | body[2]), Timestamp = U32(body, 3), SyncSource = U32(body, 7), PayloadType = body[11],
                 };
-                var frame = body[16..];
+                var frame = body[12..];
                 stream.RtcpSession.PacketsReceivedCount++;
                 stream.RtcpSession.OctetsReceivedCount += (uint)frame.Length;
                 var format = stream.Negotiated.Concat(stream.RemoteTrack?.Capabilities ?? []).FirstOrDefault(f => f.ID == header.PayloadType)
@@ -577,8 +574,7 @@ public class RTCPeerConnection : RTPSession, IDisposable
                 else
                 {
                     var af = format.ToAudioFormat();
-                    var ms = af.RtpClockRate > 0 ? (uint)(U32(body, 12) * 1000L / af.RtpClockRate) : 0;
-                    OnAudioFrameReceived?.Invoke(new EncodedAudioFrame(index, af, ms, frame));
+                    OnAudioFrameReceived?.Invoke(new EncodedAudioFrame(index, af, frame));
                 }
                 break;
             }

@@ -36,13 +36,6 @@ public sealed class OnboardingPreferences
 
     public void MarkCompleted() => Change(d => d.OnboardingCompleted = true);
 
-    public void SetPendingPurchase(string claimToken, string? provisionalId, string? offerSlot) => Change(d =>
-    {
-        d.PendingClaimToken = claimToken;
-        d.PendingProvisionalId = provisionalId;
-        d.PendingOfferSlot = offerSlot;
-    });
-
     public void ClearPendingPurchase() => Change(d => d.PendingClaimToken = d.PendingProvisionalId = d.PendingOfferSlot = null);
 
     /// <summary>Records that <paramref name="accountId"/> signed in here; true when it had not before.</summary>

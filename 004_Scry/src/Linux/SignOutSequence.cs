@@ -9,8 +9,6 @@ public sealed class SignOutSequence(IReadOnlyList<(string What, Func<Task> Step)
 {
     private int _running;
 
-    public bool IsRunning => Volatile.Read(ref _running) != 0;
-
     /// <summary>Runs every step; the first failure is thrown after the rest have run. A second call while one runs does nothing.</summary>
     public async Task RunAsync(string surface, CancellationToken ct = default)
     {

@@ -16,9 +16,6 @@ public static class HostResolutionAutomatic
 /// </summary>
 public sealed class HostResolutionSession(Func<HostResolution.Request, bool> send, IHostResolutionStore store)
 {
-    private string? _deviceId;
-    private HostResolution.Choice? _automatic;
-
     public HostResolution.Choice Desired { get; private set; } = HostResolution.Choice.Host;
     public IReadOnlyCollection<string>? Features { get; private set; }
     public HostResolution.State? Applied { get; private set; }
@@ -26,8 +23,6 @@ public sealed class HostResolutionSession(Func<HostResolution.Request, bool> sen
     /// <summary>A connection to <paramref name="deviceId"/> (null for a support session) starts: its remembered choice applies.</summary>
     public void BeginConnection(string? deviceId, HostResolution.Choice? automatic)
     {
-        _deviceId = deviceId;
-        _automatic = automatic;
         Desired = HostResolution.LoadChoice(deviceId, store, automatic);
         BeginSession();
     }
@@ -49,14 +44,6 @@ public sealed class HostResolutionSession(Func<HostResolution.Request, bool> sen
     }
 
     public void OnState(HostResolution.State state) => Applied = state;
-
-    /// <summary>The viewer picks a resolution for this device: remembered and sent.</summary>
-    public bool Choose(HostResolution.Choice choice)
-    {
-        Desired = choice;
-        HostResolution.SaveChoice(choice, _deviceId, store);
-        return HostResolution.BuildRequest(choice, off: false, PrimaryScreen(), Features) is { } request && send(request);
-    }
 
     /// <summary>This PC's main screen in pixels, for Match.</summary>
     private static HostResolution.ClientScreen? PrimaryScreen()

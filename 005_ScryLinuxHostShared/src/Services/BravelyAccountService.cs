@@ -63,18 +63,14 @@ public sealed class BravelyAccountService : IAsyncDisposable
 
     private const string LibVersion = "1.0.0";
 
-    private BravelyAccountService(BravelyAccountManager manager, IBravelyStorage storage, string deviceId)
+    private BravelyAccountService(BravelyAccountManager manager, IBravelyStorage storage)
     {
         Manager = manager;
         Storage = storage;
-        DeviceId = deviceId;
     }
 
     public BravelyAccountManager Manager { get; }
     public IBravelyStorage Storage { get; }
-
-    /// <summary>This machine's device id, tied to sign-ins made here.</summary>
-    public string DeviceId { get; }
 
     public bool IsSignedIn => Manager.Account is not null;
     public string? SignedInEmail => Manager.Account?.Email;
@@ -97,7 +93,7 @@ public sealed class BravelyAccountService : IAsyncDisposable
         await manager.EnsureInstallIdAsync(ct).ConfigureAwait(false);
         await manager.RestoreWithResultAsync(ct).ConfigureAwait(false);
         await manager.ReadAccessAsync(BravelyEntitlementReadKind.ColdStart, ct).ConfigureAwait(false);
-        return new BravelyAccountService(manager, storage, deviceId);
+        return new BravelyAccountService(manager, storage);
     }
 
     public async Task<AuthResult> SignInAsync(AuthProviderHint provider, CancellationToken ct = default)

@@ -46,14 +46,6 @@ namespace BravelyAccount
         ContentHandoff = App,
     }
 
-    /// <summary>The short names of <see cref="BravelyLaunchRoute"/> the library used before.</summary>
-    public static class LaunchRoute
-    {
-        public const BravelyLaunchRoute App = BravelyLaunchRoute.App;
-        public const BravelyLaunchRoute Hold = BravelyLaunchRoute.Hold;
-        public const BravelyLaunchRoute MoneySurface = BravelyLaunchRoute.MoneySurface;
-    }
-
     public static class BravelyLaunchRouter
     {
         public static bool IsHold(BravelyLaunchRoute route) => route == BravelyLaunchRoute.Hold;

@@ -1,6 +1,6 @@
 // Stand-in for the maker's account library (the account manager), written from this project's calls.
 // Sign-in is local: an email signs in without a server, and the session persists in IBravelyStorage.
-// Billing answers unpaid: the account has no entitlements unless a test sets them.
+// Billing answers unpaid: the account has no entitlements.
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
@@ -206,12 +206,6 @@ public sealed class BravelyAccountManager : INotifyPropertyChanged, IAsyncDispos
         ct.ThrowIfCancellationRequested();
         return Task.FromResult(new PayFirstClaimResult(false, Account is null ? "not_signed_in" : "claim_not_found", null));
     }
-
-    /// <summary>
-    /// For tests only: give the signed-in account these entitlements (the local stand-in never grants
-    /// any by itself).
-    /// </summary>
-    public void SetEntitlementsForTests(IEnumerable<BravelyEntitlement> entitlements) => Entitlements = entitlements.ToList();
 
     public async Task EnsureInstallIdAsync(CancellationToken ct = default)
     {

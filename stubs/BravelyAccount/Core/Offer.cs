@@ -177,15 +177,6 @@ public static class OfferCards
 /// <summary>The fixed plan catalogue of the suite.</summary>
 public static class BravelyOffer
 {
-    /// <summary>The three plan rows of <paramref name="slug"/>.</summary>
-    public static IReadOnlyList<OfferSlotCopy> Slots(string appName, string slug, AppValueType valueType, bool showGuarantee)
-    {
-        var copies = OfferCardSet.Copies(OfferCatalogue.Cards(slug));
-        return showGuarantee
-            ? copies.Select(c => c with { Detail = (c.Detail is null ? "" : c.Detail + " · ") + "30-day money-back guarantee" }).ToList()
-            : copies;
-    }
-
     /// <summary>The suite's other apps that come with the premium plans of <paramref name="slug"/>.</summary>
     public static IReadOnlyList<BonusApp> BonusApps(string slug)
         => OfferCatalogue.SuiteApps.Where(a => !string.Equals(a.Slug, slug, StringComparison.OrdinalIgnoreCase)).ToList();
@@ -254,9 +245,6 @@ public sealed record PayFirstClaimResult(bool Bound, string? NotBoundReason, str
 {
     public static PayFirstClaimResult Recoverable(string message) => new(false, null, message);
 }
-
-/// <summary>A pay-first checkout could not be created.</summary>
-public class PayFirstCheckoutException(string message) : Exception(message);
 
 /// <summary>Which money window layout is showing (sizes the window).</summary>
 public enum OfferWindowStep

@@ -67,8 +67,6 @@ public sealed record ExperienceStep(string Id, ExperienceStepKind Kind, string T
     public string? Ask { get; init; }
     public CrossDeviceTarget Target { get; init; }
     public string? Context { get; init; }
-    public bool AutoCompleteOnDownload { get; init; }
-    public string? PermissionId { get; init; }
     public AnchorRef? Spotlight { get; init; }
     /// <summary>The signal (<see cref="OnboardingSignals.Fire"/>) that completes a guided step.</summary>
     public string? Action { get; init; }
@@ -76,10 +74,10 @@ public sealed record ExperienceStep(string Id, ExperienceStepKind Kind, string T
 
     public static ExperienceStep CrossDevice(string id, string title, CrossDeviceTarget target, string context,
         bool autoCompleteOnDownload = true)
-        => new(id, ExperienceStepKind.CrossDevice, title) { Target = target, Context = context, AutoCompleteOnDownload = autoCompleteOnDownload };
+        => new(id, ExperienceStepKind.CrossDevice, title) { Target = target, Context = context };
 
     public static ExperienceStep Permission(string id, string title, string permission)
-        => new(id, ExperienceStepKind.Permission, title) { PermissionId = permission };
+        => new(id, ExperienceStepKind.Permission, title);
 
     public static ExperienceStep Guided(string id, string title, string ask, AnchorRef spotlight, string action, bool required = true)
         => new(id, ExperienceStepKind.Guided, title) { Ask = ask, Spotlight = spotlight, Action = action, Required = required };
@@ -225,7 +223,6 @@ public interface IOnboardingHost
 public enum OnboardingRunOutcome
 {
     Completed,
-    FreeClaim,
     Dismissed,
 }
 

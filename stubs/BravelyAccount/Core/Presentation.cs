@@ -114,8 +114,6 @@ public sealed class BravelySurfaceImpression
 {
     private int _fired;
 
-    public bool HasFired => Volatile.Read(ref _fired) != 0;
-
     /// <summary>On the first call only: runs <paramref name="onShown"/> and emits through <paramref name="journey"/>.</summary>
     public void Fire(BravelyJourney? journey, Action? onShown, Action<BravelyJourney> emit)
     {

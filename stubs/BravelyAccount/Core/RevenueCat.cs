@@ -1,6 +1,5 @@
 // Stand-in for the maker's RevenueCat client library, written from this project's calls.
-// Nothing can be bought through this stand-in: every customer it reports has no active entitlement (unless a test
-// sets one with RevenueCatClient.SetCustomerInfoForTests).
+// Nothing can be bought through this stand-in: every customer it reports has no active entitlement.
 using Bravely.RevenueCat.Models;
 
 namespace Bravely.RevenueCat.Models
@@ -36,7 +35,6 @@ namespace Bravely.RevenueCat
     public sealed class RevenueCatClient(string publicKey, string appSlug) : IDisposable
     {
         private readonly object _gate = new();
-        private CustomerInfo? _testCustomer;
         private bool _disposed;
 
         public string PublicKey { get; } = publicKey;
@@ -61,7 +59,7 @@ namespace Bravely.RevenueCat
         public Task LogOutAsync(CancellationToken ct = default)
         {
             ct.ThrowIfCancellationRequested();
-            lock (_gate) { CurrentAppUserId = null; _testCustomer = null; }
+            lock (_gate) { CurrentAppUserId = null; }
             return Task.CompletedTask;
         }
 
@@ -73,22 +71,12 @@ namespace Bravely.RevenueCat
             return Task.CompletedTask;
         }
 
-        /// <summary>
-        /// For tests only: report <paramref name="customer"/> (for example one with an active
-        /// entitlement) from now on, and raise <see cref="CustomerInfoUpdated"/> with it.
-        /// </summary>
-        public void SetCustomerInfoForTests(CustomerInfo customer)
-        {
-            lock (_gate) { _testCustomer = customer; }
-            CustomerInfoUpdated?.Invoke(this, customer);
-        }
-
         public void Dispose() => _disposed = true;
 
         private void Publish()
         {
             CustomerInfo info;
-            lock (_gate) { info = _testCustomer ?? new CustomerInfo(CurrentAppUserId, []); }
+            lock (_gate) { info = new CustomerInfo(CurrentAppUserId, []); }
             CustomerInfoUpdated?.Invoke(this, info);
         }
     }

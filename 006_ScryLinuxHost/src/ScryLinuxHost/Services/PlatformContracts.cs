@@ -12,14 +12,12 @@ public interface IScreenCaptureBackend : IAsyncDisposable
     event Action<CapturedFrame>? FrameCaptured;
     event Action<int>? CaptureStalled;
     string CaptureBackend { get; }
-    CaptureGeometry Geometry { get; }
     VideoCodec Codec { get; }
     CaptureWatchdogStats CaptureStats { get; }
     int TargetFps { get; set; }
     int? MaxDimension { get; set; }
     int? MaxBitrateKbps { get; set; }
     int? MinBitrateKbps { get; set; }
-    bool CanEncode(VideoCodec codec);
     Task StartAsync(VideoCodec codec = VideoCodec.H264);
     Task StopAsync();
     Task ForceKeyFrameAsync();
@@ -41,7 +39,6 @@ public interface IInputInjector
 public interface IInputConsent
 {
     event Action<string>? InputRefused;
-    void ResetRefusal();
 }
 
 /// <summary>Cursor shapes of the shared desktop.</summary>
@@ -117,7 +114,6 @@ public sealed record HostDisplayApplyResult(HostDisplayState State, bool Changed
 public interface IHostDisplayModes
 {
     bool CanChangeMode { get; }
-    bool FollowsCaptureItself { get; }
     event Action<HostDisplayApplyResult>? RestoredWithoutRequest;
     event Action? CapabilityChanged;
     Task<HostDisplayApplyResult> ApplyAsync(HostDisplayRequest request, CancellationToken ct = default);
@@ -185,8 +181,6 @@ public interface ISecondDisplaySource
 public interface IVirtualDisplaySource : IDisposable
 {
     bool Available { get; }
-    event Action? AvailabilityChanged;
-    int? DisplayId { get; }
     Task<VirtualDisplayResult> EnsureAsync(int width, int height, CancellationToken ct = default);
     Task ReleaseAsync(VirtualDisplayRelease how);
     void Claim();

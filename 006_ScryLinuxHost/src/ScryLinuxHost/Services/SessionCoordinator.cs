@@ -117,8 +117,6 @@ public sealed partial class SessionCoordinator
     public event Action<string>? UnexpectedSessionDeath;
     public event Action<SessionReport>? SessionReported;
 
-    public State CurrentState => _state;
-
     private void SetState(State next, string? message = null)
     {
         lock (_sync)

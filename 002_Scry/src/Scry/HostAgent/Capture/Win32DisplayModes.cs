@@ -14,11 +14,10 @@ public sealed class Win32DisplayModes : IHostDisplaySystem, IDisplayPositionSyst
     public enum ApplyResult { Applied, NoSuchMode, Refused }
 
     private const int ENUM_CURRENT_SETTINGS = -1;
-    private const int ENUM_REGISTRY_SETTINGS = -2;
     private const uint CDS_UPDATEREGISTRY = 0x1, CDS_NORESET = 0x10000000, CDS_SET_PRIMARY = 0x10;
     private const int DISP_CHANGE_SUCCESSFUL = 0;
     private const uint DM_POSITION = 0x20, DM_BITSPERPEL = 0x40000, DM_PELSWIDTH = 0x80000, DM_PELSHEIGHT = 0x100000,
-        DM_DISPLAYFLAGS = 0x200000, DM_DISPLAYFREQUENCY = 0x400000;
+        DM_DISPLAYFREQUENCY = 0x400000;
     private const uint DM_INTERLACED = 0x2;
 
     public HostDisplayModeInfo? CurrentMode(string device) =>

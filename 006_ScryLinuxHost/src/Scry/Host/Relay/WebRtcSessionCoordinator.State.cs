@@ -3,5 +3,5 @@ namespace Scry.Host.Relay;
 public partial class WebRtcSessionCoordinator
 {
     /// <summary>Where the session stands, reported through <see cref="StateChanged"/>.</summary>
-    public enum State { Idle, Negotiating, Connected, Ending, Ended, Error }
+    public enum State { Idle, Negotiating, Connected, Ended, Error }
 }

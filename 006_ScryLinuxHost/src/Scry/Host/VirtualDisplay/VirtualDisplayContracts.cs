@@ -5,7 +5,6 @@ namespace Scry.Host.VirtualDisplay;
 /// <summary>Creating and removing the virtual display device (<see cref="WindowsVirtualDisplayPlatform"/>).</summary>
 public interface IVirtualDisplayPlatform
 {
-    string InfPath { get; }
     VirtualDisplayFacts Facts();
     /// <summary>Creates the display at <paramref name="first"/>; null on success, else what went wrong.</summary>
     string? Create(PixelSize first);
