@@ -113,6 +113,34 @@ public sealed class AgentTests : IDisposable
         Assert.Contains("A 320/84x240/64+320+0", await Start("xrandr", display, "--listmonitors").StandardOutput.ReadToEndAsync());
     }
 
+    [Fact]
+    public async Task AudioStartWithoutAPulseServerAnswersCaptureFailed()
+    {
+        var (_, reader, writer) = await HandshakeAsync(pulse: "unix:/nonexistent/pulse/native");
+        await SendAsync(writer, "AUDIO_START", new AudioStartBody());
+        Assert.NotEmpty(IpcEnvelopeFactory.BodyAs<AudioCaptureFailedBody>(await NextAsync(reader, "AUDIO_CAPTURE_FAILED")).Reason);
+    }
+
+    [Fact]
+    public async Task AudioStartStreamsATonePlayedIntoTheDefaultSinkAsOpusFrames()
+    {
+        // A private PulseAudio whose only (so default) sink is a null sink, with a 440 Hz tone played into it.
+        string socket = _socketPath + ".pulse", server = "unix:" + socket;
+        Start("pulseaudio", null, "-n", "--daemonize=no", "--exit-idle-time=-1", "--use-pid-file=no", "--log-level=error",
+            "-L", "module-null-sink", "-L", $"module-native-protocol-unix auth-anonymous=1 socket={socket}");
+        for (int i = 0; i < 100 && !File.Exists(socket); i++) await Task.Delay(100);
+        Start("ffmpeg", null, "-loglevel", "error", "-nostdin", "-re", "-f", "lavfi", "-i", "sine=frequency=440", "-f", "pulse", "-server", server, "default");
+        var (_, reader, writer) = await HandshakeAsync(pulse: server);
+        await SendAsync(writer, "AUDIO_START", new AudioStartBody());
+        Assert.Equal("system", IpcEnvelopeFactory.BodyAs<AudioSourceBody>(await NextAsync(reader, "AUDIO_SOURCE")).Source);
+        // Opus frames of silence are a few bytes; the tone's are far longer. 500 frames are 10 s.
+        int size = 0;
+        for (int i = 0; i < 500 && size < 40; i++) size = (await ReadUntilAsync(reader, "AUDIO_FRAME")).Payload.Length;
+        Assert.True(size >= 40, $"only silent frames ({size} bytes)");
+        await SendAsync(writer, "AUDIO_STOP", new AudioStopBody());
+        await NextAsync(reader, "AUDIO_STOPPED");
+    }
+
     /// <summary>An Xvfb 640x240 split into monitors A (left) and B (right); -noreset keeps them as clients come and go.</summary>
     private string StartTwoMonitorXvfb()
     {
@@ -122,10 +150,10 @@ public sealed class AgentTests : IDisposable
         return display;
     }
 
-    private Process StartAgent(string? session, string? socket, string? secret, string? display = null)
+    private Process StartAgent(string? session, string? socket, string? secret, string? display = null, string? pulse = null)
     {
         var psi = new ProcessStartInfo("dotnet") { ArgumentList = { typeof(Program).Assembly.Location }, RedirectStandardOutput = true, RedirectStandardError = true };
-        foreach (var (name, value) in new[] { ("SCRY_AGENT_SESSION_ID", session), ("SCRY_AGENT_SOCKET", socket), ("SCRY_AGENT_BOOT_SECRET", secret), ("DISPLAY", display) })
+        foreach (var (name, value) in new[] { ("SCRY_AGENT_SESSION_ID", session), ("SCRY_AGENT_SOCKET", socket), ("SCRY_AGENT_BOOT_SECRET", secret), ("DISPLAY", display), ("PULSE_SERVER", pulse) })
         {
             if (value is null) psi.Environment.Remove(name);
             else psi.Environment[name] = value;
@@ -137,9 +165,9 @@ public sealed class AgentTests : IDisposable
     }
 
     /// <summary>Starts the agent and plays the Service's side: AgentHello, AuthChallenge, AuthProof, then AuthAccepted or AuthRejected.</summary>
-    private async Task<(Process Agent, IpcFrameReader Reader, IpcFrameWriter Writer)> HandshakeAsync(string? display = null, bool challenge = true, byte[]? agentSecret = null)
+    private async Task<(Process Agent, IpcFrameReader Reader, IpcFrameWriter Writer)> HandshakeAsync(string? display = null, bool challenge = true, byte[]? agentSecret = null, string? pulse = null)
     {
-        Process agent = StartAgent("s1", _socketPath, HandshakeCrypto.ToHex(agentSecret ?? _secret), display);
+        Process agent = StartAgent("s1", _socketPath, HandshakeCrypto.ToHex(agentSecret ?? _secret), display, pulse);
         _stream = new NetworkStream(await _listener.AcceptAsync().WaitAsync(Limit), ownsSocket: true);
         var (reader, writer) = (new IpcFrameReader(_stream), new IpcFrameWriter(_stream));
         AgentHelloBody hello = IpcEnvelopeFactory.BodyAs<AgentHelloBody>(await NextAsync(reader, "AgentHello"));
@@ -205,5 +233,6 @@ public sealed class AgentTests : IDisposable
         _stream?.Dispose();
         _listener.Dispose();
         File.Delete(_socketPath);
+        File.Delete(_socketPath + ".pulse");
     }
 }

@@ -15,8 +15,8 @@ namespace ScryLinuxHost.Agent;
 /// answers the Service's requests: START_SESSION / STOP_SESSION / STREAM_SETTINGS / FORCE_KEYFRAME /
 /// FORCE_REINIT_CAPTURE / SET_CURSOR_MODE drive the capture, SECOND_CAPTURE_START / _STOP a second capture
 /// of another monitor (slot 2), LIST_DISPLAYS / SWITCH_DISPLAY / DISPLAY_ARRANGE_REQUEST the display
-/// inventory, INPUT_EVENT and CLIPBOARD_SET the user's desktop, HEARTBEAT is acked with the lock state
-/// that <see cref="AgentLogindLockWatcher"/> reports.
+/// inventory, INPUT_EVENT and CLIPBOARD_SET the user's desktop, AUDIO_START / AUDIO_STOP the sound,
+/// HEARTBEAT is acked with the lock state that <see cref="AgentLogindLockWatcher"/> reports.
 /// </summary>
 /// <remarks>
 /// Capture is an <c>ffmpeg</c> x11grab child of the user's <c>$DISPLAY</c> writing H.264 Annex-B to
@@ -172,6 +172,13 @@ public sealed partial class AgentCaptureWorker : IAsyncDisposable
                 break;
             case MessageTypes.InputEvent:
                 _input.Enqueue(IpcEnvelopeFactory.BodyAs<InputEventBody>(env));
+                break;
+            case MessageTypes.AudioStart:
+                await StartAudioAsync();
+                break;
+            case MessageTypes.AudioStop:
+                await StopAudioAsync();
+                await SendAsync(MessageTypes.AudioStopped, new AudioStoppedBody());
                 break;
             case MessageTypes.ClipboardSet:
                 string text = IpcEnvelopeFactory.BodyAs<ClipboardSetBody>(env).Text;
@@ -589,9 +596,9 @@ public sealed partial class AgentCaptureWorker : IAsyncDisposable
     }
 
     /// <summary>Failures (the Service gone) are logged at debug; the reader sees the closed socket.</summary>
-    private async Task SendAsync<T>(string type, T body)
+    private async Task SendAsync<T>(string type, T body, ReadOnlyMemory<byte> payload = default)
     {
-        try { await _writer.WriteAsync(IpcEnvelopeFactory.Build(type, body, _sessionId), ct: _cts.Token); }
+        try { await _writer.WriteAsync(IpcEnvelopeFactory.Build(type, body, _sessionId), payload, _cts.Token); }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
             _log.LogDebug(ex, "worker: send {Type} failed session={Session}", type, _sessionId);
@@ -609,6 +616,7 @@ public sealed partial class AgentCaptureWorker : IAsyncDisposable
         _cts.Cancel();
         await StopCaptureAsync();
         await StopSecondAsync();
+        await StopAudioAsync();
         if (_lockWatcher is not null) await _lockWatcher.DisposeAsync();
         _input.Complete();
         _cts.Dispose();
