@@ -3,6 +3,7 @@ using BravelyAccount.Offer;
 using BravelyAccount.Onboarding;
 using Scry.Onboarding;
 using Scry.Services;
+using Scry.ViewModels;
 using ScryLinuxHost.Services;
 
 namespace Scry.Tests;
@@ -37,5 +38,26 @@ public sealed class OnboardingTests
         Assert.False(access.IsCovered);
         Assert.False(backend.IsPro);
         Assert.Equal(MoneySurface.TrialOptions, MoneySurfaceRouter.For(access));
+    }
+
+    [Fact]
+    public async Task UnpaidAccountPastItsFirstConnectionIsShownTheOffersInsteadOfASession()
+    {
+        var dir = Directory.CreateTempSubdirectory("scry-connect-gate-").FullName;
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", dir);
+        var account = await BravelyAccountService.CreateAsync("device-1");
+        EmailSignIn.Offer($"gate-{Guid.NewGuid():N}@example.com");
+        Assert.True((await account.SignInAsync(AuthProviderHint.Email)).Succeeded);
+        await account.Manager.ReadAccessAsync();
+        var device = new HostDeviceItem { DeviceId = "device-2", DisplayName = "Desk", Platform = "linux" };
+        var started = 0;
+        var offers = 0;
+
+        App.JoinDevice(account, device, _ => started++, () => offers++);
+        Assert.True(FirstConnection.MarkCelebrated(account.SignedInUid!)); // what the session view records on the first frame
+        App.JoinDevice(account, device, _ => started++, () => offers++);
+
+        Assert.Equal(1, started);
+        Assert.Equal(1, offers);
     }
 }

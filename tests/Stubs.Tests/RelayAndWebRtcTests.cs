@@ -9,7 +9,7 @@ using SIPSorcery.Net;
 
 namespace Stubs.Tests;
 
-/// <summary>Issue 5's done-conditions: a host device registers through <see cref="RelayClient"/> and shows present, and two
+/// <summary>A host device registers through <see cref="RelayClient"/> and shows present, and two
 /// stand-in WebRTC peers negotiate through the relay's signaling socket, then pass a data-channel message and a video frame.</summary>
 public sealed class RelayAndWebRtcTests(RelayFixture relay) : IClassFixture<RelayFixture>
 {

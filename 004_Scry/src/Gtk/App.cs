@@ -250,7 +250,8 @@ public sealed class App
             hostServiceInstalled: () => _hostService.IsInstalled);
         _devices = new DeviceListViewModel(
             async () => await account.GetIdTokenAsync().ConfigureAwait(false) ?? string.Empty,
-            onJoinDevice: item => UiDispatcher.Post(() => _main?.StartDeviceSession(item.DeviceId, item.DisplayName, item.Platform)),
+            onJoinDevice: item => UiDispatcher.Post(() => JoinDevice(account, item,
+                start => _main?.StartDeviceSession(start.DeviceId, start.DisplayName, start.Platform), () => ShowOffers(OffersOrigin.InAppLock))),
             onJoinSupport: code => UiDispatcher.Post(() => _main?.StartSupportSession(code, "Remote session")),
             relayBaseUrl: _config.RelayBaseUrl,
             track: (evt, props) => _analytics.Track(evt, props),
@@ -277,7 +278,7 @@ public sealed class App
             entitlementReadoutProvider: () => !account.HasResolvedAccessVerdict ? EntitlementReadout.Unknown
                 : account.Access.IsCovered || _entitlement.IsPro ? EntitlementReadout.Entitled : EntitlementReadout.NotEntitled,
             onShowOffer: () => ShowOffers(OffersOrigin.Corridor),
-            connectAllowedProvider: () => !FirstConnection.ShouldGateConnect(account.Access, account.HasResolvedAccessVerdict, account.SignedInUid),
+            connectAllowedProvider: () => ConnectAllowed(account),
             onOpenQualitySettings: () => { ShowSettings(); _settingsWindow?.ShowQualityTab(); }));
         main.OnSeePlans = () => ShowOffers(OffersOrigin.Corridor);
 
@@ -305,6 +306,19 @@ public sealed class App
             EndSession: () => UiDispatcher.Post(_mainVm.EndHostedSession)));
         tray.RegisteredChanged += () => UiDispatcher.Post(() => main.SetStatusAreaAvailable(tray.IsRegistered));
     }
+
+    /// <summary>
+    /// A device-list connect: once the first-connection rule gates the account (unpaid, its first connection had), the
+    /// offers open instead of a session, as <see cref="SessionView"/>'s Try again does.
+    /// </summary>
+    internal static void JoinDevice(BravelyAccountService account, HostDeviceItem item, Action<HostDeviceItem> startSession, Action showOffers)
+    {
+        if (ConnectAllowed(account)) startSession(item);
+        else showOffers();
+    }
+
+    private static bool ConnectAllowed(BravelyAccountService account) =>
+        !FirstConnection.ShouldGateConnect(account.Access, account.HasResolvedAccessVerdict, account.SignedInUid);
 
     private void WireGate(OnboardingFlowWindow gate)
     {

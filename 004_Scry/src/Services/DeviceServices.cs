@@ -93,7 +93,7 @@ public sealed class ClientDeviceService
     public void ClearSignedInUser() => _file.Update(s => { s.SignedInUid = null; s.SignedInEmail = null; });
 
     /// <summary>
-    /// The client's identity lives only in <see cref="AppPaths.ClientDeviceFile"/> in this build; an
+    /// The client's identity lives only in <see cref="AppPaths.ClientDeviceFile"/>; an
     /// install without that file gets one now, so the id is fixed from the first start.
     /// </summary>
     public static void MigrateFromLegacyIfNeeded()

@@ -1210,7 +1210,7 @@ public partial class ClientWindow : Window
         _signInScreen.RetryRequested += OnSignInRetryRequested;
         _signInScreen.SignInCancelRequested += OnSignInCancelRequested;
         _signInScreen.ContinueToPlansRequested +=
-            (_, _) => RaiseMoneyFor(MoneyTrigger.SignIn);
+            (_, _) => RaiseMoneyFor(MoneyTrigger.ContinueToPlans);
         _signInScreen.UseDifferentAccountRequested +=
             (_, _) => SignOutAndReturnToSignInAsync();
         SignInHost.Content = _signInScreen;

@@ -173,8 +173,8 @@ public sealed class BravelyAccountService : IAsyncDisposable
         => Manager.ConsumeClaimAsync(claimToken, ct);
 
     /// <summary>
-    /// Opens the checkout for a plan. The account library in this build has no checkout to hand out, so it answers
-    /// that checkout isn't available (the purchase stays unmade).
+    /// Opens the checkout for a plan. The account library hands out no checkout, so it answers that checkout isn't
+    /// available (the purchase stays unmade).
     /// </summary>
     public Task<CheckoutResult> OpenCheckoutAsync(string planToken, CancellationToken ct = default)
     {
@@ -190,7 +190,7 @@ public sealed class BravelyAccountService : IAsyncDisposable
     /// <summary>The customer-portal page for managing a subscription; none without a subscription.</summary>
     public Task<string?> GetSubscriptionPortalUrlAsync(CancellationToken ct = default) => Task.FromResult<string?>(null);
 
-    /// <summary>Emails a download link for another platform; this build has no mail service, so nothing is sent.</summary>
+    /// <summary>Emails a download link for another platform; the account library sends no mail, so nothing is sent.</summary>
     public Task<bool> RequestDownloadEmailAsync(string platform, string context, CancellationToken ct = default) => Task.FromResult(false);
 
     public async Task<IReadOnlyList<string>> GetAccountEntitlementLookupKeysAsync(CancellationToken ct = default)

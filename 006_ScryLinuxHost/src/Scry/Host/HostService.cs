@@ -79,7 +79,7 @@ public static class Program
 {
     public static async Task Main(string[] args)
     {
-        // The relay is a setting: SCRY_RELAY_URL (runs point it at the stand-in), else the code's address.
+        // The relay is a setting: SCRY_RELAY_URL, else the built-in address.
         if (Environment.GetEnvironmentVariable("SCRY_RELAY_URL") is { Length: > 0 } relay) RelayConstants.RelayBaseUrl = relay;
         var builder = Microsoft.Extensions.Hosting.Host.CreateApplicationBuilder(args);
         builder.Services.AddWindowsService(o => o.ServiceName = "ScryHost");

@@ -66,6 +66,7 @@ public sealed partial class SessionCoordinator
     private bool _ended;
     private bool _everConnected;
     private bool _endedByHost;
+    private bool _viewerSaidBye;
     private DateTime? _connectedAtUtc;
     private long _framesSent;
     private long _lastFrameTicks;
@@ -139,7 +140,7 @@ public sealed partial class SessionCoordinator
         lock (_sync)
         {
             _sessionId = sessionId;
-            _offerSent = _ended = _everConnected = _endedByHost = false;
+            _offerSent = _ended = _everConnected = _endedByHost = _viewerSaidBye = false;
             _framesSent = 0;
             _captureStarted = 0;
         }
@@ -284,6 +285,7 @@ public sealed partial class SessionCoordinator
                         });
                     break;
                 case SignalTypes.Bye:
+                    _viewerSaidBye = true;
                     await FinishAsync(State.Disconnected, root.TryGetProperty("reason", out var rEl) ? rEl.GetString() ?? "bye" : "bye").ConfigureAwait(false);
                     break;
             }
@@ -638,7 +640,7 @@ public sealed partial class SessionCoordinator
         SetState(final, reason);
         var connectedFor = _connectedAtUtc is { } at ? DateTime.UtcNow - at : TimeSpan.Zero;
         try { SessionReported?.Invoke(new SessionReport(_sessionId!, reason, connectedFor, Interlocked.Read(ref _framesSent), _capture.CaptureBackend)); } catch { }
-        if (wasConnected && !_endedByHost && final != State.Idle && reason is not ("ended" or "viewer left" or "bye"))
+        if (wasConnected && !_endedByHost && final != State.Idle && !_viewerSaidBye && reason is not ("ended" or "viewer left"))
             try { UnexpectedSessionDeath?.Invoke(reason); } catch { }
     }
 }
