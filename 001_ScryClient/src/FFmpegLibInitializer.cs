@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Runtime.ExceptionServices;
+using System.Runtime.InteropServices;
 using SIPSorceryMedia.FFmpeg;
 
 namespace Scry.Client;
@@ -62,16 +63,16 @@ internal static class FFmpegLibInitializer
     {
         var baseDir = AppContext.BaseDirectory;
 
-        // Bundled runtime folders come first, x64 before arm64, then the app folder, then APPDIR,
+        // Bundled runtime folders come first, the one matching the process architecture, then the app folder, then APPDIR,
         // then system folders.
         var x64 = Path.Combine(baseDir, "runtimes", "linux-x64", "native");
-        if (Directory.Exists(x64) && HasAvcodec(x64))
+        if (RuntimeInformation.ProcessArchitecture == Architecture.X64 && Directory.Exists(x64) && HasAvcodec(x64))
         {
             return x64;
         }
 
         var arm64 = Path.Combine(baseDir, "runtimes", "linux-arm64", "native");
-        if (Directory.Exists(arm64) && HasAvcodec(arm64))
+        if (RuntimeInformation.ProcessArchitecture == Architecture.Arm64 && Directory.Exists(arm64) && HasAvcodec(arm64))
         {
             return arm64;
         }
