@@ -209,9 +209,9 @@ internal sealed class FfmpegProcessDecoder : IDisposable
             {
                 return null;
             }
-            // Stdout is read to the end before waiting, so a full output pipe cannot stall the
+            // Stdout is read while waiting, so a full output pipe cannot stall the
             // child and turn the wait into a timeout.
-            string output = probe.StandardOutput.ReadToEnd();
+            Task<string> outputTask = probe.StandardOutput.ReadToEndAsync();
             // A hung probe is abandoned after 10 seconds instead of blocking CanDecode
             // indefinitely.
             if (!probe.WaitForExit(10_000))
@@ -226,6 +226,7 @@ internal sealed class FfmpegProcessDecoder : IDisposable
                 }
                 return null;
             }
+            string output = outputTask.GetAwaiter().GetResult();
             return probe.ExitCode == 0 ? output : null;
         }
         catch
