@@ -345,7 +345,13 @@ public sealed partial class SecondDisplaySession
 			bool firstOk = !_stateOk;
 			_stateOk = true;
 			// The actual on-ness of each swap: what the control-window button follows.
+			int? previous = SecondDisplayId;
 			SecondDisplayId = state.DisplayId ?? SecondDisplayId;
+			// A switch is also done once a showing reading names a different second display.
+			if (_switchingSince is not null && SecondDisplayId is not null && SecondDisplayId != previous)
+			{
+				_switchingSince = null;
+			}
 			// ...and what a later reconnect re-opens - the real slot, after a switch,
 			// not the id the first open asked for.
 			if (SecondDisplayId is int id)

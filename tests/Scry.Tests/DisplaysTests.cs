@@ -60,4 +60,32 @@ public sealed class DisplaysTests
         Assert.True(arrange.CanUndo);
         Assert.Equal("", arrange.Error);
     }
+
+    [Fact]
+    public void SecondDisplaySwitchIsDoneOnTheHostsShowingReadingForTheNewDisplay()
+    {
+        var now = DateTime.UtcNow;
+        var body = new DisplayInventoryBody(1, [new DisplayInfo(1, "a", 1280, 800, true), new DisplayInfo(2, "b", 1280, 800, false), new DisplayInfo(3, "c", 1280, 800, false)]);
+        RemoteDisplay[] displays = [new(1, "a", 1280, 800), new(2, "b", 1280, 800), new(3, "c", 1280, 800)];
+        Scry.Client.SecondDisplayState Showing(int id) => ClientSecondDisplay.ParseState(
+            Wire(SecondDisplayWire.BuildState(new HostSecondState(true, true, id, "1", 1280, 800, 1280, 800)), SecondDisplayWire.StateEvent))!;
+        var pills = new List<string>();
+        var second = new SecondDisplaySession(_ => true, () => null);
+        second.Pill += pills.Add;
+        second.Begin();
+        second.SetConnected(true);
+        second.OnHostInfo([HostFeatures.SecondDisplayV1], now);
+        second.OnInventory(displays, 1, ClientSecondDisplay.ParseInventory(Wire(SecondDisplayWire.BuildInventory(body, null), "display_inventory")));
+        Assert.True(second.Open(now));
+        second.OnState(Showing(2));
+        Assert.True(second.SwitchTo(3, now));
+
+        // The showing reading for display 3 comes before the inventory that names it.
+        second.OnState(Showing(3));
+        second.OnInventory(displays, 1, ClientSecondDisplay.ParseInventory(Wire(SecondDisplayWire.BuildInventory(body, 3), "display_inventory")));
+        second.Tick(now + ClientSecondDisplay.OpenTimeout);
+
+        Assert.Equal((false, 3), (second.Switching, second.SecondDisplayId));
+        Assert.DoesNotContain("Couldn't switch displays right now.", pills);
+    }
 }
