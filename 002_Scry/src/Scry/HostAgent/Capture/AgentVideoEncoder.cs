@@ -142,9 +142,11 @@ public sealed class AgentVideoEncoder : IDisposable
     private readonly ILogger? _logger;
     /// <summary>
     /// Fixed at construction; when H.264 cannot be built this stays H264 while frames go out as
-    /// VP8, so CodecName reports H264.
+    /// VP8.
     /// </summary>
     private readonly VideoCodecsEnum _codec;
+    // True only when the H.264 backend was built at construction; CodecName reports from it.
+    private readonly bool _h264Built;
     private readonly Func<IH264Backend>? _h264Factory;
     private readonly Func<long> _clockMs;
 
@@ -215,6 +217,7 @@ public sealed class AgentVideoEncoder : IDisposable
                 try
                 {
                     _h264Encoder = CreateH264Backend();
+                    _h264Built = true;
                     _logger?.LogInformation(
                         "AgentVideoEncoder constructed (codec=H264, max={Max}bps, fps={Fps}, maxDim={Dim})",
                         Math.Max(2_500_000L, _maxBitrateBps),
@@ -248,10 +251,10 @@ public sealed class AgentVideoEncoder : IDisposable
     {
         var backend = _h264Factory!();
         var avg = Math.Max(2_500_000L, _maxBitrateBps);
-        // Worked numbers: a 1 Mbps setting raises avg to 2.5 Mbps, passed as 1,875,000 average,
-        // 2,000,000 minimum and 2,500,000 maximum.
+        // Worked numbers: a 1 Mbps setting raises avg to 2.5 Mbps, passed as 2,500,000 average,
+        // 1,875,000 minimum and 2,500,000 maximum.
         var min = (long)(avg * 0.75);
-        backend.SetBitrate(min, minBitrate: 2_000_000, maxBitrate: avg);
+        backend.SetBitrate(avg, minBitrate: min, maxBitrate: avg);
         return backend;
     }
 
@@ -580,7 +583,7 @@ public sealed class AgentVideoEncoder : IDisposable
     public bool TryClaimFaultReport() =>
         IsFaulted && Interlocked.Exchange(ref _faultReported, 1) == 0;
 
-    public string CodecName => _codec == VideoCodecsEnum.H264 ? "H264" : "VP8";
+    public string CodecName => _h264Built ? "H264" : "VP8";
 
     public int TargetFps => _targetFps;
 
