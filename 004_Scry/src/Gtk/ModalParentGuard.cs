@@ -16,13 +16,23 @@ internal static class ModalParentGuard
     ArgumentNullException.ThrowIfNull(parent);
     ArgumentNullException.ThrowIfNull(onParentHidden);
 
-    // The handler stays attached for the parent's lifetime, so every later unmap of the parent
-    // runs it again.
-    parent.OnUnmap += (_, _) =>
+    // The handler runs once and is then removed; it is also removed if the dialog is destroyed first.
+    void OnParentUnmap(object sender, EventArgs args)
     {
+      parent.OnUnmap -= OnParentUnmap;
+      dialog.OnDestroy -= OnDialogDestroy;
       onParentHidden();
       // Close can fail when the dialog is already being torn down; that failure is swallowed.
       try { dialog.Close(); } catch { /* teardown */ }
-    };
+    }
+
+    void OnDialogDestroy(object sender, EventArgs args)
+    {
+      parent.OnUnmap -= OnParentUnmap;
+      dialog.OnDestroy -= OnDialogDestroy;
+    }
+
+    parent.OnUnmap += OnParentUnmap;
+    dialog.OnDestroy += OnDialogDestroy;
   }
 }
