@@ -229,9 +229,9 @@ internal sealed class ScrySignInView : Box
             _isTokenSigningIn = false;
         }
 
-        // These two outcomes route forward exactly as the shown code lists them: the field is
-        // cleared, the screen locks, and SignedIn fires with true.
-        if (result.Outcome is InstallTokenSignInOutcome.SignedIn or InstallTokenSignInOutcome.Cancelled)
+        // Only a completed sign-in routes forward: the field is cleared, the screen locks, and
+        // SignedIn fires with true.
+        if (result.Outcome is InstallTokenSignInOutcome.SignedIn)
         {
             _tokenPanel.ClearField();
             ShowSignedInRouting();
@@ -252,6 +252,9 @@ internal sealed class ScrySignInView : Box
                 break;
             case InstallTokenSignInOutcome.RecoveryRequired:
                 // RecoveryRequired shows no error on the panel and keeps the typed token.
+                break;
+            case InstallTokenSignInOutcome.Cancelled:
+                // Cancelling means "back to the buttons", with no error shown.
                 break;
             default:
                 _tokenPanel.ErrorMessage = result.Message;
