@@ -213,11 +213,11 @@ internal sealed class UpdateDialog : Window
         // Continuations run asynchronously so awaiting code doesn't run inside the GTK click
         // handler.
         TaskCompletionSource<bool> tcs = new(TaskCreationOptions.RunContinuationsAsynchronously);
-        Post(() =>
+        UiDispatcher.Post(() =>
         {
             // A dialog already closed answers decline at once instead of showing a prompt nobody
             // sees.
-            if (Dismissed)
+            if (_closed)
             {
                 tcs.TrySetResult(false);
                 return;
@@ -242,9 +242,9 @@ internal sealed class UpdateDialog : Window
     public Task<bool> AskDeferredAsync()
     {
         TaskCompletionSource<bool> tcs = new(TaskCreationOptions.RunContinuationsAsynchronously);
-        Post(() =>
+        UiDispatcher.Post(() =>
         {
-            if (Dismissed)
+            if (_closed)
             {
                 tcs.TrySetResult(false);
                 return;
