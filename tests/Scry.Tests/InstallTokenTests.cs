@@ -137,6 +137,31 @@ public sealed class InstallTokenTests
         Assert.False(File.Exists(path));
     }
 
+    [Fact]
+    public async Task CancelStillReachesAPollThatIsRedeemingWhenCheckNowIsPressed()
+    {
+        var path = Path.Combine(TempDir(), "install-token");
+        InstallTokenFile.Write(path, "bit_slow");
+        var redeeming = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        // A slow server: the redeem answers only when it is cancelled, as the account service does.
+        async Task<InstallTokenSignInResult> SlowServer(string token, CancellationToken ct)
+        {
+            redeeming.TrySetResult();
+            await Task.Delay(Timeout.Infinite, ct).ContinueWith(_ => { });
+            return new InstallTokenSignInResult(InstallTokenSignInOutcome.Cancelled);
+        }
+        var poller = new InstallTokenPoller(new InstallTokenPickup(path, () => false, SlowServer, (_, _) => { }),
+            () => false, () => DateTimeOffset.UtcNow, (_, _) => { });
+
+        var polling = poller.TickAsync();
+        await redeeming.Task;
+        Assert.Equal(InstallTokenPickupOutcome.AlreadyRunning, (await poller.CheckNowAsync("person")).Outcome);
+
+        Assert.True(poller.CancelByPerson());
+        Assert.Equal(InstallTokenPickupOutcome.Cancelled, (await polling).Outcome);
+        Assert.False(File.Exists(path));
+    }
+
     private sealed class Unreachable : IInstallTokenService
     {
         private static Task<T> Fail<T>() => Task.FromException<T>(new HttpRequestException("unreachable"));

@@ -174,12 +174,18 @@ internal sealed class InstallTokenPoller
         var cts = new CancellationTokenSource();
         try
         {
+            bool owns;
             lock (_gate)
             {
-                // Each run clears the previous person-cancel flag, so an earlier cancel cannot
-                // mark this check.
-                _current = cts;
-                _cancelledByPerson = false;
+                // Each run that takes the empty slot clears the previous person-cancel flag, so an
+                // earlier cancel cannot mark this check. A run finding another check's source leaves
+                // it and its flag alone, so a cancel still reaches that check.
+                owns = _current is null;
+                if (owns)
+                {
+                    _current = cts;
+                    _cancelledByPerson = false;
+                }
             }
 
             InstallTokenPickupResult result;
@@ -192,12 +198,12 @@ internal sealed class InstallTokenPoller
             finally
             {
                 // Before anything after the check resumes, so a cancel cannot race the disposal.
-                lock (_gate) { _current = null; }
+                lock (_gate) { if (owns) { _current = null; } }
             }
 
             // Copied under the lock once _current is cleared, so no later cancel can change it.
             bool cancelledByPerson;
-            lock (_gate) { cancelledByPerson = _cancelledByPerson; }
+            lock (_gate) { cancelledByPerson = owns && _cancelledByPerson; }
 
             switch (result.Outcome)
             {
