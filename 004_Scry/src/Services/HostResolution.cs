@@ -314,6 +314,8 @@ public static class HostResolution
 
     public static State? ParseState(string? json)
     {
+        if (json is null) return null;
+
         try
         {
             using var doc = JsonDocument.Parse(json);
