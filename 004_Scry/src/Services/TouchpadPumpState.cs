@@ -103,10 +103,11 @@ public sealed class TouchpadPumpState
     /// <summary>Call after each pump: the pump exists to chase pan clamping, which has not ended while a gesture still owns the surface.</summary>
     public void AfterUpdate(TimeSpan now)
     {
-        // An active gesture is never timed out here. Only a report that ends it, or a later idle
-        // check once it is inactive, stops the pump.
-        if (!_active && now - _lastReport > IdleTimeout)
+        // An active gesture is timed out here as well: a dead channel sends no report that ends
+        // it, so only the idle window can.
+        if (now - _lastReport > IdleTimeout)
         {
+            _active = false;
             Stop();
         }
     }
