@@ -13,7 +13,7 @@ internal static class SessionStateProbe
 {
     private const int WTS_CURRENT_SERVER_HANDLE = 0;
     private const int WTS_CURRENT_SESSION = -1;
-    private const int WTSSessionInfoEx = 26;
+    private const int WTSSessionInfoEx = 25;
 
     [DllImport("wtsapi32.dll", EntryPoint = "WTSQuerySessionInformationW", CharSet = CharSet.Unicode, SetLastError = true)]
     private static extern bool WTSQuerySessionInformationW(
