@@ -56,6 +56,20 @@ public sealed class DevicesTests(RelayFixture relay) : IClassFixture<RelayFixtur
     }
 
     [Fact]
+    public async Task AFirstReadThatFailsShowsTheFailedStateAndNotTheEmptyPromise()
+    {
+        var closed = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        closed.Start();
+        var unreachable = $"http://127.0.0.1:{((System.Net.IPEndPoint)closed.LocalEndpoint).Port}";
+        closed.Stop();
+        var vm = new DeviceListViewModel(() => Task.FromResult(Account), relayBaseUrl: unreachable, scheduler: new AtOnce());
+
+        await vm.RefreshAsync();
+
+        Assert.Equal((true, false), (vm.LoadFailed, vm.ShowEmptyState));
+    }
+
+    [Fact]
     public async Task RenamingADeviceTheAccountNoLongerHoldsSaysSo()
     {
         var vm = new DeviceListViewModel(() => Task.FromResult("other@example.com"), relayBaseUrl: relay.BaseUrl);

@@ -171,7 +171,7 @@ public sealed partial class DeviceListViewModel : ObservableObject
     /// device is listed and no error is shown (Principle 3 and section
     /// 24.5).</summary>
     public bool ShowEmptyState =>
-        !IsLoading && !HasDevices && ErrorMessage == null;
+        !IsLoading && !HasDevices && ErrorMessage == null && !LoadFailed;
 
     /// <summary>True once the device list has been read from the relay at
     /// least once.</summary>
