@@ -660,8 +660,10 @@ public sealed partial class PayFirstOnboardingViewModel : ObservableObject
         BuildPermissionRows();
         // When no kept feature needs readiness, the permissions step is skipped entirely, and Back
         // from the tour never shows an empty S8.
-        if (PermissionRows.Count == 0) { Go(Step.S9Tour); return; }
-        Go(Step.S8Permissions);
+        if (PermissionRows.Count == 0) { Go(Step.S9Tour); }
+        else { Go(Step.S8Permissions); }
+        // The finished Activating step is not a place to go back to.
+        if (_history.Count > 0 && _history[^1] == Step.S7Activating) { _history.RemoveAt(_history.Count - 1); }
     }
 
     // -- Capability steps + hub ------------------------------------------------------
@@ -792,11 +794,20 @@ public sealed partial class PayFirstOnboardingViewModel : ObservableObject
         // checkout creation fails or throws.
         _backend.Track("annual_upsell_opened",
             new Dictionary<string, object?> { ["source"] = "account_hub" });
-        var result = await _backend.CreatePayFirstCheckoutSessionAsync(OfferSlot.Annual, new Dictionary<string, string>
+        var url = "https://vendor.example/scry";
+        try
         {
-            ["platform"] = "linux", ["surface"] = "account_hub_upsell",
-        }).ConfigureAwait(true);
-        _backend.OpenSystemBrowser(result.Succeeded ? result.CheckoutUrl! : "https://vendor.example/scry");
+            var result = await _backend.CreatePayFirstCheckoutSessionAsync(OfferSlot.Annual, new Dictionary<string, string>
+            {
+                ["platform"] = "linux", ["surface"] = "account_hub_upsell",
+            }).ConfigureAwait(true);
+            if (result.Succeeded && !string.IsNullOrWhiteSpace(result.CheckoutUrl)) { url = result.CheckoutUrl!; }
+        }
+        catch (Exception)
+        {
+            // Fall back to the landing page.
+        }
+        _backend.OpenSystemBrowser(url);
     }
 
     /// <summary>Hub 'Finish' → onboarding_completed { method, source: "hub" }, then complete.</summary>
