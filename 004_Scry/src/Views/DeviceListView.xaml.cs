@@ -80,6 +80,8 @@ public partial class DeviceListView : System.Windows.Controls.UserControl, Syste
     private Window? _hostWindow;
     private HostControlClient? _hostControl;
     private bool _disposed;
+    /// <summary>Bumped each time the list is cleared for sign-out; a read started before that applies nothing.</summary>
+    private int _readGeneration;
 
     public DeviceListView(ClientDeviceService device, ActivationService activation, AnalyticsService analytics, BravelyAuthService auth)
     {
@@ -227,6 +229,7 @@ public partial class DeviceListView : System.Windows.Controls.UserControl, Syste
     public void StopLiveUpdatesAndClear()
     {
         StopLiveUpdates();
+        _readGeneration++;
         CancelDrag(); // a gesture in progress is cancelled like every other mid-gesture clear
         // Cleared after CancelDrag, which would otherwise have applied that held read to a list
         // that is being emptied.
@@ -389,6 +392,7 @@ public partial class DeviceListView : System.Windows.Controls.UserControl, Syste
     /// returning success.</summary>
     private async Task<bool> RunReadAsync(DeviceListReadTrigger trigger)
     {
+        var generation = _readGeneration;
         if (DeviceListReadPolicy.ShowsSpinner(trigger))
         {
             LoadingPanel.Visibility = Visibility.Visible;
@@ -406,8 +410,9 @@ public partial class DeviceListView : System.Windows.Controls.UserControl, Syste
         // Nothing ever fills the shared list (ApplyRead sets it empty), so its empty label is
         // shown after any completed fetch, good or failed.
         EmptySharedLabel.Visibility = Visibility.Visible;
-        // The window may have closed during the await; a torn-down view applies nothing.
-        if (_disposed) return false;
+        // The window may have closed, or the list been cleared for sign-out, during the await; such a
+        // read applies nothing.
+        if (_disposed || generation != _readGeneration) return false;
 
         if (list.ErrorMessage is not null) { ShowReadFailure(trigger, list); return false; }
 
