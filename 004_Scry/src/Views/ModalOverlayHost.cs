@@ -96,7 +96,18 @@ public sealed class ModalOverlayHost
             Content = content,
             DismissOnScrim = dismissOnScrim,
             MaxWidth = maxWidth,
-            Complete = confirmed => tcs.TrySetResult(confirmed ? SheetResult<T>.Ok(resultSelector()) : SheetResult<T>.Cancel()),
+            Complete = confirmed =>
+            {
+                try
+                {
+                    tcs.TrySetResult(confirmed ? SheetResult<T>.Ok(resultSelector()) : SheetResult<T>.Cancel());
+                }
+                catch (Exception ex)
+                {
+                    tcs.TrySetException(ex);
+                    throw;
+                }
+            },
         };
         Enqueue(sheet);
         return tcs.Task;
