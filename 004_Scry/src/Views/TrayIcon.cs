@@ -368,7 +368,9 @@ public class TrayIcon : IDisposable
                 new Uri("pack://application:,,,/Resources/ScryLogo.png", UriKind.Absolute));
             if (resInfo?.Stream is { } s)
             {
-                using (s) return new Drawing.Bitmap(s);
+                using (s)
+                using (var src = new Drawing.Bitmap(s))
+                    return new Drawing.Bitmap(src);
             }
         }
         catch
