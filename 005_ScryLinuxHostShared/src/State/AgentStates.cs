@@ -13,9 +13,9 @@ namespace ScryLinuxHost.Shared.State
             switch (current)
             {
                 case AgentPhase.Starting:
-                    // In Starting, HandshakeOk moves to HandshakePending; a second HandshakeOk
+                    // In Starting, SocketConnected moves to HandshakePending; a HandshakeOk
                     // there moves to Idle.
-                    if (ev == AgentEvent.HandshakeOk)
+                    if (ev == AgentEvent.SocketConnected)
                     {
                         return new AgentTransition(AgentPhase.HandshakePending, AgentSideEffect.None);
                     }
