@@ -254,6 +254,10 @@ public sealed class AgentManagerAdapter : IAgentManager, ISecureAgentManager, ID
             // wait, and otherwise the timeout ends it.
             if (t is not null)
             {
+                lock (_stateLock)
+                {
+                    if (_currentSessionId != resolvedSessionId.Value) return;
+                }
                 ready.TrySetResult(t);
             }
         }
@@ -265,7 +269,7 @@ public sealed class AgentManagerAdapter : IAgentManager, ISecureAgentManager, ID
         {
             lock (_stateLock)
             {
-                if (_currentAdapter is { } existing)
+                if (_currentAdapter is { } existing && _currentSessionId == resolvedSessionId.Value)
                 {
                     return existing;
                 }
