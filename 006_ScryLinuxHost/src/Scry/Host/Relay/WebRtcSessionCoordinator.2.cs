@@ -338,7 +338,8 @@ public partial class WebRtcSessionCoordinator
                 // instance and the failed one is aborted and disposed.
                 try { candidate.Abort(); } catch { }
                 try { candidate.Dispose(); } catch { }
-                if (attempt >= maxConnectAttempts || signalCtsLocal.Token.IsCancellationRequested)
+                if (signalCtsLocal.Token.IsCancellationRequested) return;
+                if (attempt >= maxConnectAttempts)
                 {
                     _logger?.LogError(ex, "Signaling WS connect failed after {Attempts} attempts", attempt);
                     await FailSessionAsync($"signal connect failed: {ex.Message}");
