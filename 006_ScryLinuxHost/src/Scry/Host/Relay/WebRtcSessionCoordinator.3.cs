@@ -275,7 +275,9 @@ public partial class WebRtcSessionCoordinator
         catch { }
         _fileIoUserToken = null;
 
-        var sessionId = _agentTransport.SessionId;
+        var transport = _agentTransport;
+        if (transport is null) return false;
+        var sessionId = transport.SessionId;
         try
         {
             _fileIoUserToken = Wts.QueryUserAccessToken(sessionId);
