@@ -451,7 +451,7 @@ public sealed class AgentScreenCaptureBridge : IScreenCaptureBackend, IAsyncDisp
         await controller.SendCursorModeAsync(_drawPointer, _sendCursorUpdates).ConfigureAwait(false);
         await controller.SendStreamSettingsAsync(
             TargetFps,
-            MaxDimension.GetValueOrDefault(),
+            MaxDimension ?? 1920,
             MaxBitrateKbps,
             MinBitrateKbps).ConfigureAwait(false);
 
