@@ -561,7 +561,7 @@ public sealed class AgentSessionController : IAgentSessionController, IDisposabl
         // Only while this flag is set is a CAPTURE_STARTED taken as the answer. Otherwise the read
         // loop treats it as stale.
         _captureStartPending = true;
-        _captureStartedTcs = tcs;
+        Interlocked.Exchange(ref _captureStartedTcs, tcs)?.TrySetCanceled();
         try
         {
             await _writer.WriteAsync(IpcEnvelopeFactory.Build("START_SESSION",
@@ -573,9 +573,9 @@ public sealed class AgentSessionController : IAgentSessionController, IDisposabl
         }
         catch (Exception ex)
         {
+            if (Interlocked.CompareExchange(ref _captureStartedTcs, null, tcs) != tcs) return null;
             _captureStartPending = false;
             _capturing = false;
-            _captureStartedTcs = null;
             // The generation is bumped again on failure so nothing accepted in between is
             // forwarded once a later start succeeds.
             System.Threading.Interlocked.Increment(ref _captureGeneration);
@@ -594,9 +594,9 @@ public sealed class AgentSessionController : IAgentSessionController, IDisposabl
         }
         catch (OperationCanceledException)
         {
+            if (Interlocked.CompareExchange(ref _captureStartedTcs, null, tcs) != tcs) return null;
             _captureStartPending = false;
             _capturing = false;
-            _captureStartedTcs = null;
             System.Threading.Interlocked.Increment(ref _captureGeneration);
             _log.LogWarning("coordinator: START_SESSION timed out (no CAPTURE_STARTED) session={Session}", SessionId);
             return null;
