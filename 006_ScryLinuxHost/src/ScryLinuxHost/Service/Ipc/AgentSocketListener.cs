@@ -307,7 +307,7 @@ public sealed class AgentSocketListener
             var verified = HandshakeCrypto.VerifyProof(
                 _runtime.BootSecret,
                 challenge,
-                helloBody.SessionId,
+                session.SessionId,
                 helloBody.AgentPid,
                 helloBody.AgentVersion,
                 HandshakeCrypto.FromHex(proofBody.HmacHex));
