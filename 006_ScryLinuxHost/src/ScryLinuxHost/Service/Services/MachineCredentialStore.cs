@@ -240,6 +240,14 @@ public sealed class MachineCredentialStore
             : Path.Combine(Path.GetTempPath(), "scry-run");
         var dir = Path.Combine(baseDir, "scry");
         Directory.CreateDirectory(dir);
+        if (OperatingSystem.IsLinux() || OperatingSystem.IsMacOS())
+        {
+            // Changing the mode only succeeds for the owner, so this throws when another user
+            // created either directory.
+            const UnixFileMode ownerOnly = UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute;
+            if (string.IsNullOrEmpty(runtime)) File.SetUnixFileMode(baseDir, ownerOnly);
+            File.SetUnixFileMode(dir, ownerOnly);
+        }
         _log.LogWarning("machine-cred: {Root} not writable (not root?); dev fallback {Dir}", RootStateDir, dir);
         return Path.Combine(dir, CredFileName);
     }
