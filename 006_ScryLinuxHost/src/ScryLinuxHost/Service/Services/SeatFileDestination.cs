@@ -55,8 +55,9 @@ public static class SeatFileDestination
                     // Both $HOME and ${HOME} are expanded. Any value that is still relative after
                     // expansion is skipped, and the loop keeps scanning later lines.
                     value = value.Replace("$HOME", home).Replace("${HOME}", home);
-                    if (!string.IsNullOrWhiteSpace(value) && Path.IsPathRooted(value))
-                        return value;
+                    if (!string.IsNullOrWhiteSpace(value) && Path.IsPathRooted(value)
+                        && IsUnderHome(home, value))
+                        return Path.GetFullPath(value);
                 }
         }
         catch { /* fall through to the XDG default */ }
@@ -97,6 +98,14 @@ public static class SeatFileDestination
         }
         // Names are unique only at check time; nothing reserves the returned path.
         return Path.Combine(dir, $"{stem} ({Guid.NewGuid():N}){ext}");
+    }
+
+    private static bool IsUnderHome(string home, string path)
+    {
+        var root = Path.GetFullPath(home).TrimEnd(Path.DirectorySeparatorChar);
+        var full = Path.GetFullPath(path);
+        return full == root
+            || full.StartsWith(root + Path.DirectorySeparatorChar, StringComparison.Ordinal);
     }
 
     private static IEnumerable<string> SafeReadPasswd()
