@@ -268,8 +268,19 @@ public sealed class VirtualDisplayService : IDisposable
 
         VirtualDisplayStateBody? placed = null;
         if (forced)
-            placed = await c.AddVirtualDisplayAsync(new VirtualDisplayAddBody(0, "place", hex, fit.Value.Width, fit.Value.Height), PlaceTimeout, ct)
-                .ConfigureAwait(false);
+        {
+            try
+            {
+                placed = await c.AddVirtualDisplayAsync(new VirtualDisplayAddBody(0, "place", hex, fit.Value.Width, fit.Value.Height), PlaceTimeout, ct)
+                    .ConfigureAwait(false);
+            }
+            catch
+            {
+                // A cancelled or failed place still puts the connector back.
+                RestoreKernel(connector.Card, connector.Name, previousForce);
+                throw;
+            }
+        }
         // An answer that claims success without an output name counts as a failure, because a held
         // display must be able to name its output for cleanup.
         if (placed?.Ok != true || placed.Output == null || placed.Output.Length == 0)
@@ -416,7 +427,13 @@ public sealed class VirtualDisplayService : IDisposable
             var cleanup = CleanupFor(current.Output, current.ScreenWidth, current.ScreenHeight,
                                      current.ScreenWidthMm, current.ScreenHeightMm) with { Reason = reason };
             if (c != null)
-                answered = await c.RemoveVirtualDisplayAsync(cleanup with { Settle = true }, StageTimeout).ConfigureAwait(false);
+            {
+                try
+                {
+                    answered = await c.RemoveVirtualDisplayAsync(cleanup with { Settle = true }, StageTimeout).ConfigureAwait(false);
+                }
+                catch (Exception ex) { log.LogDebug(ex, "virtual display: remove request not sent"); }
+            }
             // The worker did not hear: keep the cleanup for the next one.
             if (answered == null)
                 lock (gate) pendingCleanup = cleanup;
