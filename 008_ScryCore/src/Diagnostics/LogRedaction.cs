@@ -66,7 +66,7 @@ public static partial class LogRedaction
     [System.Text.RegularExpressions.GeneratedRegex(@"\b\d{1,3}\.\d{1,3}\.\d{1,3}\.\d{1,3}(:\d{1,5})?\b")]
     private static partial System.Text.RegularExpressions.Regex Ipv4Regex();
 
-    [System.Text.RegularExpressions.GeneratedRegex(@"\b(?:[A-Fa-f0-9]{1,4}:){2,}[A-Fa-f0-9]{1,4}\b")]
+    [System.Text.RegularExpressions.GeneratedRegex(@"\b(?!\d{1,2}:\d{2}:\d{2}\b(?!:))(?:[A-Fa-f0-9]{1,4}:){2,}[A-Fa-f0-9]{1,4}\b")]
     private static partial System.Text.RegularExpressions.Regex Ipv6Regex();
 
     /// <summary>
