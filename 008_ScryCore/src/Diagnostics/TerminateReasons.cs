@@ -1,3 +1,5 @@
+using System.Text.RegularExpressions;
+
 namespace Scry.Core.Diagnostics;
 
 /// <summary>
@@ -41,13 +43,13 @@ public static class TerminateReasons
         }
 
         string lower = raw.ToLowerInvariant();
-        if (lower.Contains("ice"))
+        if (Regex.IsMatch(lower, "(?<![a-z])ice(?![a-z])"))
         {
             return IceFailed;
         }
 
         // The order of these checks decides the token. A message with both "signal" and "closed"
-        // maps to PeerClosedUnexpectedly, and any text containing "ice" wins before all later
+        // maps to PeerClosedUnexpectedly, and any text containing the word "ice" wins before all later
         // checks.
         if (lower.Contains("bye") || lower.Contains("peer left") || lower.Contains("peer_left") || lower.Contains("signal closed") || lower.Contains("closed"))
         {
