@@ -25,6 +25,14 @@ public sealed class RelayAndWebRtcTests(RelayFixture relay) : IClassFixture<Rela
     }
 
     [Fact]
+    public async Task PresenceConnectsAfterACredentialProviderThatFailedOnce()
+    {
+        var (client, device) = await OnlineHostAsync(providerFailsFirst: true);
+        Assert.Equal("online", await StatusAsync(device.DeviceId));
+        client.ClosePresence();
+    }
+
+    [Fact]
     public async Task PeersNegotiateThroughSignalingAndPassDataAndVideo()
     {
         var (hostRelay, device) = await OnlineHostAsync();
@@ -78,14 +86,16 @@ public sealed class RelayAndWebRtcTests(RelayFixture relay) : IClassFixture<Rela
         hostRelay.ClosePresence();
     }
 
-    private async Task<(RelayClient Client, CachedDevice Device)> OnlineHostAsync()
+    private async Task<(RelayClient Client, CachedDevice Device)> OnlineHostAsync(bool providerFailsFirst = false)
     {
         var client = new RelayClient(relay.BaseUrl, () => _account, "linux");
         var device = await client.RegisterDeviceIfNeededAsync(string.Empty, "test-host", _account);
         var connected = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
         client.PresenceStateChanged += (state, _) => { if (state == RelayClient.PresenceState.Connected) connected.TrySetResult(); };
-        client.OpenPresence(device.DeviceId, "test-host",
-            () => Task.FromResult<RelayCredential?>(RelayCredential.ForDevice(device.DeviceId, device.RegistrationToken)));
+        var asked = 0;
+        client.OpenPresence(device.DeviceId, "test-host", () => providerFailsFirst && asked++ == 0
+            ? Task.FromException<RelayCredential?>(new HttpRequestException("relay unreachable"))
+            : Task.FromResult<RelayCredential?>(RelayCredential.ForDevice(device.DeviceId, device.RegistrationToken)));
         await connected.Task.WaitAsync(Wait);
         return (client, device);
     }

@@ -286,10 +286,19 @@ public sealed class RelayClient
         // close stops here.
         if (_deviceId is null || _presenceCredentialProvider is null) return;
         SetState(PresenceState.Connecting);
+        var cts = new CancellationTokenSource();
+        _presenceCts = cts;
 
-        // Asked on every attempt, so a reconnect uses the latest credential; a null or blank token
-        // counts as a failed attempt and backs off.
-        var credential = await _presenceCredentialProvider();
+        // Asked on every attempt, so a reconnect uses the latest credential; a null or blank token,
+        // or a provider that throws, counts as a failed attempt and backs off.
+        RelayCredential? credential;
+        try { credential = await _presenceCredentialProvider(); }
+        catch (Exception e)
+        {
+            _log?.Invoke("relay: presence credential provider threw: " + e.Message);
+            credential = null;
+        }
+        if (cts.IsCancellationRequested || _deviceId is null) return;
         if (credential is null || string.IsNullOrWhiteSpace(credential.Token))
         {
             SetState(PresenceState.Error, "relay credential unavailable");
@@ -302,7 +311,6 @@ public sealed class RelayClient
         // Without this, a 403 upgrade can't be told apart from a dropped connection — the heal
         // branch below needs the HTTP status of the failed handshake.
         ws.Options.CollectHttpResponseDetails = true;
-        var cts = new CancellationTokenSource();
         try
         {
             // Bound the entire connect (TCP + TLS + HTTP Upgrade) so an unresponsive relay can't
@@ -317,6 +325,11 @@ public sealed class RelayClient
             ws.Dispose();
             SetState(PresenceState.Error, "presence connect timed out");
             ScheduleReconnect();
+            return;
+        }
+        catch (Exception) when (cts.IsCancellationRequested)
+        {
+            ws.Dispose();
             return;
         }
         catch (Exception ex)
@@ -337,7 +350,13 @@ public sealed class RelayClient
             return;
         }
 
-        // The socket and its CTS are published only after a successful handshake, so the
+        if (cts.IsCancellationRequested)
+        {
+            ws.Dispose();
+            return;
+        }
+
+        // The socket is published only after a successful handshake, so the
         // ReferenceEquals checks never match a socket that failed to connect.
         _presenceWs = ws;
         _presenceCts = cts;
