@@ -179,7 +179,9 @@ public sealed class HostDisplayEngine
         }
         // changed is reset so the answer reports only what this switch did to the screen.
         changed = false;
-        return Describe(newDevice, MatchClient(client, newDevice), ReasonRequest);
+        string? detail = MatchClient(client, newDevice);
+        if (detail is null) { lastClient = client; }
+        return Describe(newDevice, detail, ReasonRequest);
     }
 
     /// <summary>
