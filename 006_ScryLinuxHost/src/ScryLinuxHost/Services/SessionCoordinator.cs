@@ -500,7 +500,7 @@ public sealed partial class SessionCoordinator
         if (Volatile.Read(ref _captureStarted) == 1)
             await _capture.SwitchCodecAsync(_capture.Codec).ConfigureAwait(false);
         SendSystemEvent(StreamSettingsWire.AckEvent, StreamSettingsWire.BuildAck(true, Array.Empty<string>(), _capture.TargetFps,
-            _capture.MaxDimension ?? 0, (_capture.MaxBitrateKbps ?? 0) * 1000, pointerInVideo: true));
+            _capture.MaxDimension ?? 1920, (_capture.MaxBitrateKbps ?? 0) * 1000, pointerInVideo: true));
     }
 
     /// <summary>
