@@ -49,7 +49,7 @@ internal static class GtkAccessibility
             value));
 
     public static void SetExpanded(Widget widget, bool expanded) => WithValue(
-        GValueSize,
+        GTypeInt,
         value => SetInt(value, expanded ? 1 : 0),
         value => UpdateStateValue(
             widget.Handle.DangerousGetHandle(),
