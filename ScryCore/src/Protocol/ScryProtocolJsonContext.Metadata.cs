@@ -7,7 +7,7 @@ namespace Scry.Core.Protocol
     using global::System.Text.Json.Serialization;
     using global::System.Text.Json.Serialization.Metadata;
 
-    // The pieces of the context that neither ScryProtocolJsonContext.cs nor .2.cs holds: the default
+    // The pieces of the context that neither ScryProtocolJsonContext.cs nor ScryProtocolJsonContext.Resolver.cs holds: the default
     // options, the encoded key names the direct-write handlers use, ClipboardUpdateEvent's metadata,
     // and metadata for the remaining listed types, built by System.Text.Json's reflection resolver
     // under this context's options.
