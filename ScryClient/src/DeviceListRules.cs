@@ -127,7 +127,7 @@ public static class DeviceListRules
 
     /// <summary>
     /// Move an id within an id list to <paramref name="newIndex"/>; null when the id is
-    /// unknown or the move changes nothing (device_list.rs:1247 <c>move_device_in_order</c>).
+    /// unknown or the move changes nothing (device_list.rs <c>move_device_in_order</c>).
     /// </summary>
     public static List<string>? MoveTo(IReadOnlyList<string> ids, string id, int newIndex)
     {

@@ -18,7 +18,7 @@ public readonly record struct OrderSaveResult(OrderSaveStatus Status, IReadOnlyL
 /// bounded background retry.
 /// </summary>
 /// <remarks>
-/// Native order manager (device_list.rs:723-1112). It owns only the dirty order, the
+/// Native order manager (device_list.rs). It owns only the dirty order, the
 /// version counter, and the debounce/retry timers — the row data, dialog and network stay
 /// with the caller. Every decision runs in lock steps: a superseded send exits without
 /// firing <see cref="Saved"/> or <see cref="Failed"/>, and a failed settle that no longer
@@ -26,7 +26,7 @@ public readonly record struct OrderSaveResult(OrderSaveStatus Status, IReadOnlyL
 /// </remarks>
 public sealed class DeviceOrderSaver : IDisposable
 {
-    /// <summary>The debounce window and the retry ladder (device_list.rs:724, 731).</summary>
+    /// <summary>The debounce window and the retry ladder (device_list.rs).</summary>
     public static readonly TimeSpan Debounce = TimeSpan.FromMilliseconds(800);
 
     /// <summary>
@@ -39,7 +39,7 @@ public sealed class DeviceOrderSaver : IDisposable
         TimeSpan.FromSeconds(8),
     };
 
-    /// <summary>The native failure sentence (device_list.rs:736-739).</summary>
+    /// <summary>The native failure sentence (device_list.rs).</summary>
     public const string FailureText = "Couldn't save the new order. Check your connection.";
 
     private readonly IDeviceListScheduler _scheduler;
@@ -98,7 +98,7 @@ public sealed class DeviceOrderSaver : IDisposable
     /// <summary>
     /// Mark an order dirty and (re)wait out <see cref="Debounce"/>. Resubmitting before the
     /// wait ends restarts it and abandons whatever earlier attempt was waiting or retrying
-    /// (the latest order wins, device_list.rs:841-850). Synchronous — returning means the
+    /// (the latest order wins, device_list.rs). Synchronous — returning means the
     /// state changes and the timer are done; the actual PUT runs off the thread that fired
     /// this when the debounce elapses.
     /// </summary>
@@ -126,7 +126,7 @@ public sealed class DeviceOrderSaver : IDisposable
 
     /// <summary>Drop the dirty order and its pending work without firing anything — the
     /// caller has confirmed the host's order independently (the saved poll that finally
-    /// shows the dragged order, device_list.rs:1727-1743).</summary>
+    /// shows the dragged order, device_list.rs).</summary>
     public void ClearDirty()
     {
         lock (_gate)
@@ -177,14 +177,14 @@ public sealed class DeviceOrderSaver : IDisposable
         if (result.Status is OrderSaveStatus.Unauthorized)
         {
             // An unauthorized answer gets one more try with a renewed token
-            // (the outer `while` on Rust device_list.rs:868).
+            // (the outer `while` on Rust device_list.rs).
             result = await PutOnceAsync(order, renewToken: true).ConfigureAwait(false);
         }
 
         bool thisSend, give_up;
         IReadOnlyList<string> settled;
         // Settle under the save version as a lock step — a superseded send or an abandoned
-        // save exits with no event and no timer (native save epoch/abandon, main.rs:1266-1270).
+        // save exits with no event and no timer (native save epoch/abandon, main.rs).
         lock (_gate)
         {
             // The version is rechecked after the await: a newer submit during the PUT wins and

@@ -4,7 +4,7 @@ namespace Scry.Client;
 
 /// <summary>The lifecycle as a pure transition function.</summary>
 ///
-/// This is the exact port of internal/agent/session_lifecycle.go (SPEC §16.2.1) — constants, emitted
+/// This is the exact port of internal/agent/session_lifecycle.go — constants, emitted
 /// analytics field sets and their order, and failure tones identical everywhere. It never sleeps,
 /// dials, or logs: a caller folds transitions and executes the returned effects. Go's `for !aborted()
 /// { select { ticker/sig/timerCh } }` is its loop body, run once per input.
@@ -31,7 +31,7 @@ internal static class SessionLifecycle
 
     /// <summary>
     /// 1, 2, 4, 8, 15s by attempt number. Exposed so the same rule runs in CI and in the binary the
-    /// fleet shipped (SPEC §16.7).
+    /// fleet shipped.
     /// </summary>
     public static double BackoffSeconds(int attemptsSoFar)
     {
@@ -210,7 +210,7 @@ internal static class SessionLifecycle
 
     private static LifecycleState OnSignalClosed(LifecycleState s, double now, List<LifecycleEffect> fx)
     {
-        // One death produces exactly one attempt, whichever signal saw it (SPEC §16.2.4).
+        // One death produces exactly one attempt, whichever signal saw it.
         if (s.Phase == LifecyclePhase.Rebuilding) return s;
         if (!s.Rebuildable) return Fail(s, SessionFailure.Of(s.EverConnected ? FailureKey.Lost : FailureKey.Error), now, fx);
         return EnterRebuilding(s, "signal_closed", now, fx);
@@ -236,7 +236,7 @@ internal static class SessionLifecycle
         LifecycleState s, Displaced e, double now, List<LifecycleEffect> fx)
     {
         // The message's session may legitimately be blank; only a different known one means another
-        // replica of the host already holds the offer (SPEC §16.2.5).
+        // replica of the host already holds the offer.
         if (!string.IsNullOrEmpty(e.SessionId) &&
             !string.Equals(e.SessionId, s.SessionId, StringComparison.Ordinal)) return s;
         return Fail(s with { HostLeftAt = ImmutableArray<double>.Empty },
@@ -265,7 +265,7 @@ internal static class SessionLifecycle
         if (s.Phase == LifecyclePhase.Rebuilding) return s;
         if (s.Phase == LifecyclePhase.Connected && s.FirstFrameRebuildInFlight) return s;
         // Live recovery already has a live session; a signaling hiccup while it is still finding its
-        // way back must not end a session that may yet come back on its own (SPEC §16.2.3).
+        // way back must not end a session that may yet come back on its own.
         if (s.Phase == LifecyclePhase.Recovering) return s;
         return Fail(s, e.Failure, now, fx);
     }
@@ -300,8 +300,7 @@ internal static class SessionLifecycle
         // Only the first frame after a clock start matters. FrameSeen is reset only when a new
         // attempt starts.
         if (s.FrameSeen) return s;
-        // A pill only over a session that was already running; the first session shows no staged story
-        // (SPEC §16.2.2).
+        // A pill only over a session that was already running; the first session shows no staged story.
         if (s.Phase == LifecyclePhase.Connected && s.FirstFrameStage > 0) ClearPill(s, fx);
         return s with
         {
@@ -315,7 +314,7 @@ internal static class SessionLifecycle
     private static LifecycleState OnTick(
         LifecycleState s, Tick e, double now, List<LifecycleEffect> fx)
     {
-        // Every clock the four states keep, in arming order — first due wins (SPEC §16.2.1).
+        // Every clock the four states keep, in arming order — first due wins.
         switch (s.Phase)
         {
             case LifecyclePhase.Connecting:
@@ -335,7 +334,7 @@ internal static class SessionLifecycle
                 if (!s.Rebuildable) return Fail(s, SessionFailure.Of(FailureKey.Lost), now, fx);
                 return EnterRebuilding(s, "ice_disconnected", now, fx);
             case LifecyclePhase.Rebuilding:
-                // Backoff is checked before attempt expiry (SPEC §16.2.4).
+                // Backoff is checked before attempt expiry.
                 if (s.BackoffDueAt is { } backoff)
                 {
                     if (CeilingReached(s, now)) return Fail(s, SessionFailure.Of(FailureKey.Lost), now, fx);
@@ -354,7 +353,7 @@ internal static class SessionLifecycle
     private static LifecycleState TickConnected(
         LifecycleState s, Tick e, double now, List<LifecycleEffect> fx)
     {
-        // Stability: sustained direct media ends the episode (SPEC §16.2.4).
+        // Stability: sustained direct media ends the episode.
         if (s.StableDueAt is { } stable && now >= stable)
         {
             // Attempts returns to zero only after 30s of stability, so the next episode's first
@@ -362,7 +361,7 @@ internal static class SessionLifecycle
             s = s with { StableDueAt = null, EpisodeStartedAt = null, Attempts = 0 };
         }
 
-        // The keyframe retry (SPEC §16.2.3).
+        // The keyframe retry.
         if (s.KeyframeRetryDueAt is { } retry && now >= retry)
         {
             // The retry is sent only if no frame arrived since the in-place recovery.
@@ -375,7 +374,7 @@ internal static class SessionLifecycle
 
         if (s.FrameSeen || s.FirstFrameClockAt is not { } clock) return s;
 
-        // The no-first-frame ladder, one stage per failure shape (SPEC §16.2.2).
+        // The no-first-frame ladder, one stage per failure shape.
         double age = now - clock;
         // The fail check runs first. With sparse ticks one tick can also cross several stages; at
         // age 16 stages one through four all run in the same call.
@@ -477,7 +476,7 @@ internal static class SessionLifecycle
             IceUp = false,
             FrameSeen = false,
             NegotiatedCodec = NegotiatedCodecs.Unknown,
-            // The fresh peer may relay even where the old one was direct (SPEC §16.2.4).
+            // The fresh peer may relay even where the old one was direct.
             DirectConnectedAt = null,
         };
         // The codec hint is null here, unlike the first-frame rebuild, so a plain rebuild keeps
@@ -574,8 +573,8 @@ internal static class SessionLifecycle
     // MARK: codec fallback
 
     /// <summary>
-    /// The decodable codec the agent should ask for instead of the one that is negotiated, or null
-    /// (SPEC §13.5). Shared by the stage-three request and the stage-four rebuild, so both ask for the
+    /// The decodable codec the agent should ask for instead of the one that is negotiated, or null.
+    /// Shared by the stage-three request and the stage-four rebuild, so both ask for the
     /// same thing.
     /// </summary>
     internal static string? OtherDecodableCodec(LifecycleState s)
@@ -588,7 +587,7 @@ internal static class SessionLifecycle
         return (other == NegotiatedCodecs.Vp8 ? s.CanDecodeVp8 : s.CanDecodeH264) ? other : null;
     }
 
-    /// <summary>The on-wire token for a negotiated codec (SPEC §λ.7).</summary>
+    /// <summary>The on-wire token for a negotiated codec.</summary>
     internal static string WireCodec(string codec) => codec.ToUpperInvariant();
 
     internal static string NormalizeCodec(string? codec) => codec?.Trim().ToLowerInvariant() switch

@@ -59,7 +59,7 @@ internal sealed class ClientWindow : Window
     private readonly Box _proRequiredOverlay;
     private readonly Label _proRequiredAccountLabel;
     private readonly Box _inputPendingPill;
-    // Step 15 recovery + secure-desktop chrome — all overlaid on the video.
+    // Recovery + secure-desktop chrome — all overlaid on the video.
     private readonly Box _recoveryPill;
     private readonly Label _recoveryPillLabel;
     private readonly Box _secureDesktopBanner;
@@ -201,7 +201,7 @@ internal sealed class ClientWindow : Window
         _inputPendingPill.Visible = false;
         overlay.AddOverlay(_inputPendingPill);
 
-        // Step 15: Reconnecting pill + Windows secure-desktop banner. Both overlaid on the video;
+        // Reconnecting pill + Windows secure-desktop banner. Both overlaid on the video;
         // the banner tells the user why the video froze while UAC/lock runs on the host.
         (_recoveryPill, _recoveryPillLabel) = BuildRecoveryPill();
         _recoveryPill.Visible = false;
@@ -255,7 +255,7 @@ internal sealed class ClientWindow : Window
 
         _forwarder = new InputForwarder(_video, _controller);
         _forwarder.Attach();
-        // Step 10a polish: file transfer — outbound picker + progress + quarantined receives.
+        // File transfer — outbound picker + progress + quarantined receives.
         _fileTransfer.Bind(_controller.FileTransfer, this);
         _fileTransfer.EnableSendActions();
         try

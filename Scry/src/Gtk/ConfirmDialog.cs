@@ -98,7 +98,7 @@ internal sealed class ConfirmDialog : global::Gtk.Window
         };
 
         // The dialog is modal, so its lifetime is strictly subordinate to the
-        // window it was raised against (#60). If that parent is destroyed
+        // window it was raised against. If that parent is destroyed
         // while the awaiter is still waiting on us — a failed connection
         // closed it mid-dispatch — tear the dialog down too, and settle the
         // task as Interrupted so the awaiter acts on a veto instead of

@@ -1,7 +1,7 @@
 namespace Scry.Gtk;
 
 /// <summary>
-/// The one create-on-demand-and-reuse slot both session presenters use for a host bar (#1415):
+/// The one create-on-demand-and-reuse slot both session presenters use for a host bar:
 /// create a bar, drive it visible, remember it as the current one, reuse it on later state pushes,
 /// then tear it down and forget it. What differs per presenter — how the bar is built and wired to
 /// its End action, and how it retires — comes in as delegates; the slot keeps only the shared

@@ -64,14 +64,14 @@ public sealed class SharingBannerPresenter : IDisposable
 /// <summary>
 /// The service-mode facade of <see cref="SharingBannerPresenter"/>: build it over a
 /// <see cref="Scry.Services.HostControlClient"/> when this desk runs a support session
-/// in the detached helper (#659) — so a connected viewer reaches the operator as
+/// in the detached helper — so a connected viewer reaches the operator as
 /// the same red bar + End control as in-process sessions. Held for the desk's lifetime,
 /// like the presenter, so it subscribes once.
 /// </summary>
 public sealed class ServiceSessionBannerPresenter : IDisposable
 {
     private readonly Scry.Services.HostControlClient _control;
-    // One slot holds the single red bar (#884) — the same factory as the
+    // One slot holds the single red bar — the same factory as the
     // in-process presenter, so the same look and End wiring.
     private readonly HostBarSlot<SharingBannerWindow> _bar;
     private bool _disposed;

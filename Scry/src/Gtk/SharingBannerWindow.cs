@@ -91,7 +91,7 @@ internal sealed class SharingBannerWindow : Window
     /// <summary>
     /// The session banner's slot for the desk's host surfaces — its one creation site, shared
     /// by the in-process presenter and the ServiceSessionBannerPresenter so the End wiring and
-    /// markup live once (#1415). Each supplies only its own "End" action.
+    /// markup live once. Each supplies only its own "End" action.
     /// </summary>
     internal static HostBarSlot<SharingBannerWindow> SessionSlot(Application app, Action onEnd)
     {
@@ -105,7 +105,7 @@ internal sealed class SharingBannerWindow : Window
     }
 
     /// <summary>
-    /// End the host bar (#1241): hide it, then free its widgets from an idle callback, so the
+    /// End the host bar: hide it, then free its widgets from an idle callback, so the
     /// native surface isn't destroyed on the same dispatcher pass that hid the window.
     /// </summary>
     public void Retire()

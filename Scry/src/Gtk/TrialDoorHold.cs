@@ -6,14 +6,14 @@ using ScryLinuxHost.Services;
 namespace Scry.Gtk;
 
 /// <summary>
-/// Applies the first-run session gate to the shared chooser's trial doors (#1702).
+/// Applies the first-run session gate to the shared chooser's trial doors.
 /// <see cref="Apply"/> decides a door's resting state on every gate-bearing re-render: enabled
 /// only while <see cref="TrialChooserPolicy.CanStartPurchase"/> AND the gate is armed. While a door
-/// sits waiting for its session, a CSS class dims it (#1944).
+/// sits waiting for its session, a CSS class dims it.
 /// </summary>
 internal static class TrialDoorHold
 {
-    /// <summary>CSS class marking a door that sits waiting for its session (#1944).</summary>
+    /// <summary>CSS class marking a door that sits waiting for its session.</summary>
     internal const string WaitingClass = "trial-door-waiting";
 
     /// <summary>Styles a door in the waiting state: dimmed.</summary>

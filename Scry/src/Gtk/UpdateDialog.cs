@@ -5,7 +5,7 @@ namespace Scry.Gtk;
 
 /// <summary>
 /// The one "check for updates" dialog every desk surface routes to — Settings' button and the
-/// tray's right-click "Check for updates" item both (#734). A transient, non-modal window styled
+/// tray's right-click "Check for updates" item both. A transient, non-modal window styled
 /// like the rest of the desk owns the whole flow: a busy "Checking for updates…" while Velopack
 /// probes, then — depending on what's there — OK on an error, "Up to date" when current,
 /// "Update available" with an Install button, then a busy "Downloading…" / "Installing…".
@@ -236,7 +236,7 @@ internal sealed class UpdateDialog : Window
     }
 
     /// <summary>
-    /// The deferring prompt (#734): an update is ready but a remote-support session is live.
+    /// The deferring prompt: an update is ready but a remote-support session is live.
     /// Same Install/Later choice, but it explains the wait — "End session &amp; install" resolves true.
     /// </summary>
     public Task<bool> AskDeferredAsync()

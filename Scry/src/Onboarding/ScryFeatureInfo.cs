@@ -1,12 +1,12 @@
 namespace Scry.Onboarding;
 
 /// <summary>
-/// Consumer-voice presentation per guidance 10.14 — copy lives here, not in ViewModels
-/// (PR-B-3 decision #2), so any surface (Settings page, onboarding, a future Linux Client)
+/// Consumer-voice presentation — copy lives here, not in ViewModels,
+/// so any surface (Settings page, onboarding, a future Linux Client)
 /// resolves the SAME strings from the SAME feature identity without duplicating them.
 /// <para>
 /// Every <see cref="ScryFeature"/> member needs a deliberately ADDED case in each
-/// switch below (guidance 10.13) — a missing member compiles to the controlled
+/// switch below — a missing member compiles to the controlled
 /// <see cref="ScryFeature.ToString"/> fallback, which is a defect, not a default.
 /// </para>
 /// </summary>
@@ -21,7 +21,7 @@ public static class ScryFeatureInfo
         [.. ((ScryFeature[])System.Enum.GetValues(typeof(ScryFeature)))];
 
     /// <summary>The stable consumer-protocol wire value — what travels to hosts so a
-    /// host can match by identity rather than by member-NAME spelling (PR-B-v2 RC-0).
+    /// host can match by identity rather than by member-NAME spelling.
     /// These strings ARE the wire contract: changing one is a protocol-version break.</summary>
     public static string RawValue(this ScryFeature feature) => feature switch
     {

@@ -281,8 +281,8 @@ public sealed class HostControlClient : IAsyncDisposable
     /// <summary>
     /// Sends a <c>StartSupportSession</c> envelope carrying the tech's verified Firebase ID token
     /// (<paramref name="idToken"/>) to the service, which forwards it to SignalR over the existing
-    /// agent connection and so determines which website user gets the resulting handshake invite
-    /// (Context.md §2). Fire-and-forget per the same fire-and-forget contract as
+    /// agent connection and so determines which website user gets the resulting handshake invite.
+    /// Fire-and-forget per the same fire-and-forget contract as
     /// <see cref="SetAdvertisingAsync"/>: a disconnected pipe logs and returns, and the tech-code
     /// window's status drives animate any error response the service sends back (unknown/expired/
     /// blocked code, etc.).
@@ -297,7 +297,7 @@ public sealed class HostControlClient : IAsyncDisposable
     /// <c>StopSupportSession</c> envelope (so the service-side wire contract is unchanged
     /// and the chat window keeps working exactly as before), while any OTHER session kind
     /// -- terminal, file transfer, or a support session that elevated its screen share via
-    /// the offered button (#77) -- sends <c>EndActiveSession</c>, which the service tears
+    /// the offered button -- sends <c>EndActiveSession</c>, which the service tears
     /// down the same way regardless of kind (SupportSessionController.StopAsync ignores the
     /// body). The split key is <c>HostBar.EndMessageType</c>; the not-connected no-op and
     /// fire-and-forget contract are unchanged.
@@ -399,7 +399,7 @@ public sealed class HostControlClient : IAsyncDisposable
     public event Action<HostFileReceiveSnapshotBody>? HostFileReceiveSnapshotReceived;
 
     /// <summary>
-    /// #75 (tray picker rework): the service confirms the host-wide preferred-display choice --
+    /// The service confirms the host-wide preferred-display choice --
     /// the SERVICE is the authority, this fires when it accepts a selection
     /// (<see cref="PreferredDisplayChangedBody"/>), carrying the SAME grouped/sanitized pushed
     /// state label a manual Settings applier shows. Idempotent: a selection matching the current
@@ -596,7 +596,7 @@ public sealed class HostControlClient : IAsyncDisposable
                 attempt = 0;
                 _consecutiveConnectFailures = 0;
                 _selfHealAttempted = false; // a later outage gets its own one-shot heal attempt
-                _untrustedServerLogged = false; // re-arm the one-shot (audit S2): a transient late-race verification failure must not silence a recovered service forever
+                _untrustedServerLogged = false; // re-arm the one-shot: a transient late-race verification failure must not silence a recovered service forever
                 _log?.LogInformation("HostControlClient connected to {Pipe}", PipeName);
 
                 // The hello must be the first frame after the identity check and before any read.

@@ -14,12 +14,12 @@ namespace Scry.Services;
 /// tests exact).
 ///
 /// The states match the Electron/Swift shells; the *mechanisms* differ and are deliberately not
-/// copied (see src/Scry.Services/SESSION_WINDOW_SPEC.md preamble): a trouble watchdog with
+/// copied: a trouble watchdog with
 /// hysteresis does not exist here. ICE DISCONNECTED/FAILED is the ICE trigger for recovery.
 /// RTP silence and dropped frames are diagnostic counters, never triggers.
 ///
-/// Every guard mirrors the platforms' guards; comments cite Electron/Swift line numbers, the spec
-/// §10 rule and the test IDs (e.g. <c>ST-03</c>) those lines were written against.
+/// Every guard mirrors the platforms' guards; comments cite the test IDs (e.g. <c>ST-03</c>)
+/// they were written against.
 /// </summary>
 public static class SessionLifecycle
 {
@@ -32,9 +32,9 @@ public static class SessionLifecycle
     public const long ConnectTimeoutMs = 30_000;
     /// <summary>How long a drop waits for the host to come back before a rebuild (NET-06) — 7s.</summary>
     public const long WaitMs = 7_000;
-    /// <summary>Ceiling for one rebuild attempt (§6.1) — 12s.</summary>
+    /// <summary>Ceiling for one rebuild attempt — 12s.</summary>
     public const long AttemptMs = 12_000;
-    /// <summary>Total recovery budget per episode (§6.1, ST-09, RST-04) — 120s.</summary>
+    /// <summary>Total recovery budget per episode (ST-09, RST-04) — 120s.</summary>
     public const long CeilingMs = 120_000;
     /// <summary>An in-place recovery that holds this long ends the episode (Swift stableResetSeconds, ST-05).</summary>
     public const long StableMs = 30_000;
@@ -42,31 +42,31 @@ public static class SessionLifecycle
     public const long FlapMs = 6_000;
     /// <summary>Consecutive flaps before the client forces relay-only for the rest of the session (NET-07).</summary>
     public const int FlapLimit = 2;
-    /// <summary>Host takeover/recovery window for correlating HOST_LEFT (spec §7.2 → Swift, CTRL-05).</summary>
+    /// <summary>Host takeover/recovery window for correlating HOST_LEFT (Swift, CTRL-05).</summary>
     public const long TakeoverWindowMs = 12_000;
     /// <summary>Three HOST_LEFT frames inside the window look like takeover contention (CTRL-05).</summary>
     public const int TakeoverLimit = 3;
-    /// <summary>Re-request a keyframe ~1.5s into a recovery if no frame has decoded (WebSafariApp §5.4).</summary>
+    /// <summary>Re-request a keyframe ~1.5s into a recovery if no frame has decoded.</summary>
     public const long KeyframeRetryMs = 1_500;
-    /// <summary>Minimum gap between network-up rebuild kicks (WebSafariApp §5.4, ST-14).</summary>
+    /// <summary>Minimum gap between network-up rebuild kicks (ST-14).</summary>
     public const long NetworkKickMinMs = 2_000;
-    /// <summary>First-frame ladder steps, <see cref="State.FirstFrameClockStart"/>-relative (WebSafariApp §5.3).</summary>
+    /// <summary>First-frame ladder steps, <see cref="State.FirstFrameClockStart"/>-relative.</summary>
     public const long FirstFramePillMs = 3_000;
     public const long FirstFrameKeyframeMs = 5_000;
-    /// <summary>10s: offer the other codec when the host has both (WebSafariApp §5.3).</summary>
+    /// <summary>10s: offer the other codec when the host has both.</summary>
     public const long FirstFrameCodecMs = 10_000;
     public const long FirstFrameRebuildMs = 15_000;
-    /// <summary>27s: give up, log <c>black_screen_recovery_failed</c> and show the error card (WebSafariApp §5.3).</summary>
+    /// <summary>27s: give up, log <c>black_screen_recovery_failed</c> and show the error card.</summary>
     public const long FirstFrameFailMs = 27_000;
 
     public const string CodecH264 = "H264";
     public const string CodecVp8 = "VP8";
     public const string CodecUnknown = "unknown";
 
-    /// <summary>The close reason a host sends when the user stops sharing their screen (signal-vocab spec).</summary>
+    /// <summary>The close reason a host sends when the user stops sharing their screen.</summary>
     public const string ByeReasonSharingStopped = "sharing_stopped";
 
-    /// <summary>Backoffs between rebuild attempts (spec §6.1; shared so app.js and tests agree).</summary>
+    /// <summary>Backoffs between rebuild attempts (shared so app.js and tests agree).</summary>
     public static readonly long[] BackoffMs = { 1000, 2000, 4000, 8000, 15000 };
 
     // ------------------------------------------------------------------
@@ -146,12 +146,12 @@ public static class SessionLifecycle
         /// <summary>Last reported ICE agent state: true for connected/completed.</summary>
         public bool IceConnected { get; init; }
         public bool EverConnected { get; init; }
-        /// <summary>Clock tick of the session's first ready step; duration_ms base (spec §11).</summary>
+        /// <summary>Clock tick of the session's first ready step; duration_ms base.</summary>
         public long SessionStartedAt { get; init; }
         public int Reconnects { get; init; }
 
         /// <summary>Set by terminal verdicts (host ended, displaced, replaced, contested); transport
-        /// events are ignored while it holds — the Swift #8 terminal latch (SE-18).</summary>
+        /// events are ignored while it holds — the Swift terminal latch (SE-18).</summary>
         public bool Latch { get; init; }
 
         /// <summary>Connecting — now + 30s (ST-03).</summary>
@@ -175,14 +175,14 @@ public static class SessionLifecycle
         public long? DirectConnectedAt { get; init; }
         /// <summary>Recent HOST_LEFT timestamps for takeover contention (CTRL-05).</summary>
         public IReadOnlyList<long> HostLeftAt { get; init; } = Array.Empty<long>();
-        /// <summary>Connected — one keyframe retry ~1.5s into recovery (WebSafariApp §5.4).</summary>
+        /// <summary>Connected — one keyframe retry ~1.5s into recovery.</summary>
         public long? KeyframeRetryAt { get; init; }
         /// <summary>Frames decoded when the recovery started — the retry's "is decode progressing" base.</summary>
         public long FramesAtRecovery { get; init; }
         public long LastFrames { get; init; }
 
         /// <summary>The terminal first-frame latch: once a frame decodes, the ladder stops
-        /// (Swift <c>hasReceivedFrame</c>, RTCSessionMonitor.swift:202).</summary>
+        /// (Swift <c>hasReceivedFrame</c>, RTCSessionMonitor.swift).</summary>
         public bool HasFrame { get; init; }
 
         /// <summary>The first-frame ladder's clock start — any of the three connect triggers, or
@@ -194,8 +194,8 @@ public static class SessionLifecycle
         /// <summary>0 = nothing happened; 1 = pill at 3s fired; 2 = keyframe at 5s fired;
         /// 3 = codec switch at 10s fired; 4 = rebuild at 15s fired.</summary>
         public int FirstFrameStep { get; init; }
-        /// <summary>The 15s rebuild fires at most once per ladder (Swift FirstFrameRebuildCoordinator.swift:
-        /// 261-284). Consumed even on the silent abort — a failed rebuild must not re-fire on the
+        /// <summary>The 15s rebuild fires at most once per ladder (Swift FirstFrameRebuildCoordinator.swift).
+        /// Consumed even on the silent abort — a failed rebuild must not re-fire on the
         /// next tick.</summary>
         public bool FirstFrameRebuildUsed { get; init; }
         /// <summary>A 15s rebuild is negotiating right now: drops, signal closes and host-left
@@ -205,10 +205,10 @@ public static class SessionLifecycle
         /// <summary>The host's last reported codec, normalized (<see cref="NormalizeCodec"/>).
         /// Captured only from the host's own declaration — the decoded frame's codec is
         /// deliberately NOT sampled: a renegotiation can change the container while the frame in
-        /// hand was decoded before it (native #299, spec §7.4 rule 6).</summary>
+        /// hand was decoded before it.</summary>
         public string Codec { get; init; } = CodecUnknown;
         /// <summary>The host's PREFERRED_CODECS ∩ device-decodable set has both codecs, so the
-        /// 10s mitigation may offer "try the other one" (spec §7.4 rule 2: rebuild-only).</summary>
+        /// 10s mitigation may offer "try the other one" (rebuild-only).</summary>
         public bool CanDecodeOther { get; init; }
 
         /// <summary>Set at the 5s ladder step with no frame yet — marks a user cancel as a
@@ -262,7 +262,7 @@ public static class SessionLifecycle
     public sealed record CodecNegotiated(int ConnId, string Codec, bool CanDecodeOther) : Event;
     /// <summary>The session observed a decoded frame (WebRTC inbound-rtp framesDecoded and
     /// currentFrameId both rose this sample) — NOT a weak first-decode edge: the web shell's one,
-    /// app.js:772. Cancels the watchdog and the first-frame ladder; the sticky
+    /// in app.js. Cancels the watchdog and the first-frame ladder; the sticky
     /// <see cref="State.HasFrame"/> latch makes repeats free, which is why no per-platform
     /// once-flag is carried.</summary>
     public sealed record FrameDecoded(int ConnId) : Event;
@@ -272,7 +272,7 @@ public static class SessionLifecycle
     /// <summary>The shell has usable network or reconnected it (pathMonitor satisfied) — kicks a
     /// waiting rebuild backoff early (NET-06, ST-14).</summary>
     public sealed record NetworkUsable : Event;
-    /// <summary>The ~1s watchdog sample (spec §8): FramesDecoded from <c>framesDecoded</c>/
+    /// <summary>The ~1s watchdog sample: FramesDecoded from <c>framesDecoded</c>/
     /// <c>currentFrameId</c>; VideoPackets the cumulative video RTP packets received (>0 = the
     /// 5s keyframe request counts as a PLI).</summary>
     public sealed record Tick(long FramesDecoded, long VideoPackets) : Event;
@@ -289,10 +289,9 @@ public static class SessionLifecycle
     public abstract record Effect;
     /// <summary>HTTP/socket/tokens → POST /control → wss://…/signal. <c>attempt = ConnId</c>
     /// becomes the created WebRtcSession's <c>generation</c>, its single stale guard,
-    /// already tested at 38 call sites (Swift sessionDeps + webSafariApp §10 constraint 8).
+    /// already tested at 38 call sites (Swift sessionDeps).
     /// <paramref name="ConnId"/> is the port's own monotonic attempt id — Electron's numbering is
-    /// the shell's business and never enters the module. Session ids are never logged
-    /// (SESSION_WINDOW_SPEC §7.6, C_RECON.md §1.8 info-redaction rule).</summary>
+    /// the shell's business and never enters the module. Session ids are never logged.</summary>
     public sealed record StartConnection(int ConnId, bool RelayOnly, string? PreferCodec, bool IsRebuild) : Effect;
     /// <summary>Close the attempt's WebRtcSession; <c>sendBye</c> also posts the session end
     /// (ownCloseCode done) without waiting for the transport to notice.</summary>
@@ -302,17 +301,17 @@ public static class SessionLifecycle
     /// only then is the <c>pli</c> mitigation left out.</summary>
     public sealed record RequestKeyframe(string Reason, bool Pli) : Effect;
     /// <summary>PATCH/renegotiate to the other codec — a RE-NEGOTIATION, never an in-place switch
-    /// (spec §7.4: the receiver pipeline is built-per-SPS/PPS with no mid-stream switch). If that
-    /// renegotiation hangs or fails, the escalation is the ordinary TEARDOWN + REBUILD (spec §6.4):
+    /// (the receiver pipeline is built-per-SPS/PPS with no mid-stream switch). If that
+    /// renegotiation hangs or fails, the escalation is the ordinary TEARDOWN + REBUILD:
     /// the 15s rebuild (<see cref="State.FirstFrameRebuildUsed"/> flips, the codec rides
     /// PREFER_CODECS) is what makes the switch land.</summary>
     public sealed record SwitchCodec(string Codec, string Reason) : Effect;
     /// <summary>Window banner. <c>null</c> clears.</summary>
     public sealed record Pill(string? Text) : Effect;
     /// <summary>An analytics event (Swift AnalyticsClient.event names/props,
-    /// instrumentation.md §10) — always attributed: role=client, kind, session_id.</summary>
+    /// instrumentation.md) — always attributed: role=client, kind, session_id.</summary>
     public sealed record Track(string Name, IReadOnlyDictionary<string, object?> Props) : Effect;
-    /// <summary>Bearer token refused — clear the stale token and stay signed out (spec §5.7, SIG-06 → ST-09).</summary>
+    /// <summary>Bearer token refused — clear the stale token and stay signed out (SIG-06 → ST-09).</summary>
     public sealed record SignInExpired : Effect;
     /// <summary>Device bug report for an unexpected failure — only failed-tone verdicts that carry
     /// a diagnostic (<c>connect_failed</c>, <c>ice_failed</c>, <c>frame_stall</c>) report; sign-in,

@@ -2,7 +2,7 @@ namespace Scry.ViewModels;
 
 /// <summary>
 /// One row in the desktop RC-5 My Account Hub — an application as
-/// <c>GET /me</c> reports it (Plan §5). Owned rows surface "Manage", Available
+/// <c>GET /me</c> reports it. Owned rows surface "Manage", Available
 /// rows are informational (Scry's Entitlements enum has no FreeTrial member).
 /// </summary>
 public sealed class AccountHubRow

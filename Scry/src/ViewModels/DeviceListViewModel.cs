@@ -82,7 +82,7 @@ public sealed partial class DeviceListViewModel : ObservableObject
     /// Every string the surface renders, in one place so the breadth test
     /// can fail on the placeholder tokens and on an empty promise and an
     /// error with no action. Loading, failed, and empty are different
-    /// states with different next steps (Principle 3 and section 24.5).
+    /// states with different next steps.
     /// </summary>
     public const string LoadingText = "Loading your computers…";
     public const string LoadFailedTitle = "Couldn't load your computers";
@@ -112,7 +112,7 @@ public sealed partial class DeviceListViewModel : ObservableObject
     /// True while the Pair a Machine entry area is open. There is exactly
     /// one place this can be toggled from — inside DeviceListControl — so
     /// the pair-a-machine entry point can never again be defined in two
-    /// views (ticket 0018 §2).
+    /// views.
     /// </summary>
     [ObservableProperty]
     private bool _isPairingCodeEntryVisible;
@@ -146,7 +146,7 @@ public sealed partial class DeviceListViewModel : ObservableObject
     /// or relocate). A relay read that resolves while this is set stages
     /// in <see cref="_heldRead"/> instead of rebuilding, because a rebuild
     /// under the drag's source or target row would destroy the row and
-    /// cancel the gesture (spec §6.7 item 6). End-gesture releases it.
+    /// cancel the gesture. End-gesture releases it.
     /// </summary>
     private bool _dragInProgress;
 
@@ -168,8 +168,7 @@ public sealed partial class DeviceListViewModel : ObservableObject
     public bool HasDevices => Devices.Count > 0;
 
     /// <summary>The empty promise shows only when nothing is loading, no
-    /// device is listed and no error is shown (Principle 3 and section
-    /// 24.5).</summary>
+    /// device is listed and no error is shown.</summary>
     public bool ShowEmptyState =>
         !IsLoading && !HasDevices && ErrorMessage == null && !LoadFailed;
 
@@ -178,7 +177,7 @@ public sealed partial class DeviceListViewModel : ObservableObject
     public bool HasLoadedOnce { get; private set; }
 
     /// <summary>Clock reading of the last accepted read — the single
-    /// freshness measure (device-selection spec §5). Null before the first
+    /// freshness measure. Null before the first
     /// read and after a reset.</summary>
     public DateTimeOffset? LastSuccessfulReadAt { get; private set; }
 
@@ -193,7 +192,7 @@ public sealed partial class DeviceListViewModel : ObservableObject
     /// <summary>
     /// Whether the loaded list is the one that earns its place: loaded,
     /// fine, and nowhere to go but here. The sidebar corridor's single
-    /// visibility fact (device-selection spec §4).
+    /// visibility fact.
     /// </summary>
     public bool ShowCorridor =>
         HasLoadedOnce && !LoadFailed && !HasOtherComputer;
@@ -347,7 +346,7 @@ public sealed partial class DeviceListViewModel : ObservableObject
 
                     // A gesture is open: stage the data, leave the tree
                     // alone. The held read is drained at gesture-end so a
-                    // rebuild can never land on a live drag (spec §6.7).
+                    // rebuild can never land on a live drag.
                     if (_dragInProgress)
                         _heldRead = result;
                     else
@@ -379,8 +378,8 @@ public sealed partial class DeviceListViewModel : ObservableObject
         {
             // Order matters: the stale-generation check comes first,
             // then the remembered demands, then completing — so a waiter
-            // never resumes while _loadInFlight is still true (Round 5
-            // blocker B2). A remembered demand from before a reset is
+            // never resumes while _loadInFlight is still true.
+            // A remembered demand from before a reset is
             // discarded; serving it would relist for whoever has signed
             // in since.
             if (generation != _accountGeneration)
@@ -538,11 +537,11 @@ public sealed partial class DeviceListViewModel : ObservableObject
         return true;
     }
 
-    /// <summary>Own-change confirmation (ticket 0027 acceptance 7): after a
+    /// <summary>Own-change confirmation: after a
     /// successful save, wait out any in-flight GET and take a fresh one so
     /// the user sees the server's settlement, not a request-shape echo.
     /// The ordering that makes the wait itself work lives in
-    /// LoadDevicesCoreAsync's finally (Round 5 blocker B2): completing
+    /// LoadDevicesCoreAsync's finally: completing
     /// before clearing _loadInFlight was a self-inflicted deadlock no
     /// threading change could have dodged.</summary>
     private async Task RereadAfterOwnChangeAsync(CancellationToken cancellationToken = default)
@@ -577,8 +576,8 @@ public sealed partial class DeviceListViewModel : ObservableObject
     }
 
     /// <summary>
-    /// The interim-state freshness rule, named and pure. Negotiated
-    /// 0027 §7 note 1: the <b>relay row's</b> answer is the heartbeat TTL,
+    /// The interim-state freshness rule, named and pure.
+    /// The <b>relay row's</b> answer is the heartbeat TTL,
     /// not this client's uptime, so it can read <b>offline</b> for a
     /// freshly-launched client — and, because the native client's
     /// heartbeat runs on Task.Delay and freezes during machine suspend,
@@ -596,8 +595,7 @@ public sealed partial class DeviceListViewModel : ObservableObject
     /// an absent fetch stamp (relay unreachable) or no standing denial
     /// vouches; a heartbeat-confirmed fetch vouches unconditionally; and
     /// the vouch ends once the relay row has been denying for 30 seconds
-    /// or more (boundary: exactly 30 s is outside). Negotiated 0027 §7
-    /// note 1.
+    /// or more (boundary: exactly 30 s is outside).
     /// </summary>
     public static bool LocalVouchIsValid(bool advertising, DateTimeOffset? lastFetchAt,
         bool lastFetchConfirmedLocal, DateTimeOffset? relayDeniedSince)
@@ -810,7 +808,7 @@ public sealed partial class DeviceListViewModel : ObservableObject
             // rather than queued, so the counter may not move. That is why a missing row only
             // counts as gone when a read was actually applied.
             await LoadDevicesAsync(userInitiated: false);
-            // Counter, not references (Round 9 audit cond. 2): the read
+            // Counter, not references: the read
             // may have been queued and served after the wait settles with
             // identical content, so ReferenceEquals would false-positive
             // "no longer on your account" and latch the error line for the
@@ -827,7 +825,7 @@ public sealed partial class DeviceListViewModel : ObservableObject
         }
     }
 
-    /// <summary>§1 receive seam: the account's devices changed elsewhere;
+    /// <summary>Receive seam: the account's devices changed elsewhere;
     /// reuses the ordinary serialized read already used for failure
     /// recovery.</summary>
     public void OnDevicesChangedPush() => LoadDevicesCoreAsync(userInitiated: false, queueWhenBusy: true, CancellationToken.None);
@@ -839,8 +837,8 @@ public sealed partial class DeviceListViewModel : ObservableObject
     public void OnDeviceRegistered(string deviceId)
         => _settleLadder.Start(deviceId);
 
-    /// <summary>Window activation is the existing data-surface cadence
-    /// (ticket 0027 acceptance 9): re-entry reads only when the last read
+    /// <summary>Window activation is the existing data-surface cadence:
+    /// re-entry reads only when the last read
     /// is stale.</summary>
     public void OnWindowFocused()
     {
@@ -885,7 +883,7 @@ public sealed partial class DeviceListViewModel : ObservableObject
     }
 
     // ================================================================
-    // Drag-to-reorder (spec §6.6) and its keyboard / §6.7 cooperation.
+    // Drag-to-reorder and its keyboard / gesture-latch cooperation.
     // ================================================================
 
     public bool CanReorder => Devices.Count >= 2;
@@ -911,7 +909,7 @@ public sealed partial class DeviceListViewModel : ObservableObject
     /// the instant it is known, the row tree is rebuilt from the last
     /// accepted read so the change is visible before the network is
     /// involved, and the newest dirty order becomes the one debounce
-    /// intent — no timer, save, or read here (§6.6). Returns false, and
+    /// intent — no timer, save, or read here. Returns false, and
     /// changes nothing, when the rule would not hold.
     /// </summary>
     public bool MoveTo(string deviceId, int newIndex)
@@ -945,7 +943,7 @@ public sealed partial class DeviceListViewModel : ObservableObject
         return string.Empty;
     }
 
-    /// <summary>Gesture-begin latch (spec §6.7 item 6): relay data may
+    /// <summary>Gesture-begin latch: relay data may
     /// stage while the gesture is open, but nothing rebuilds the tree.</summary>
     public void BeginDrag() => _dragInProgress = true;
 
@@ -1002,7 +1000,7 @@ public sealed partial class DeviceListViewModel : ObservableObject
 
     /// <summary>Save accepted (200): the relay's stored order becomes the
     /// accepted baseline, and the ordinary own-change wait/fresh-read path
-    /// confirms the server's answer (design §6.6 bullet 8).</summary>
+    /// confirms the server's answer.</summary>
     private void OnOrderSaved(IReadOnlyList<string> kept, int count)
     {
         // The saver calls back off the UI thread, so every state change goes through UiPost.
@@ -1026,7 +1024,7 @@ public sealed partial class DeviceListViewModel : ObservableObject
 
     /// <summary>A failed save raises the error and marks the failure; the
     /// next accepted read drops the unsaved order, so the rows return to
-    /// the order the relay actually holds (§6.6 bullet 9).</summary>
+    /// the order the relay actually holds.</summary>
     private void OnOrderSaveFailed()
     {
         RunOnUi(() =>
@@ -1061,8 +1059,8 @@ public sealed partial class DeviceListViewModel : ObservableObject
 
     /// <summary>
     /// Resolves what the Codes box holds. A host's own code hands off to
-    /// the support session rather than being offered as a host entry
-    /// (architecture.md 10.15.11); anything else is asked of the relay,
+    /// the support session rather than being offered as a host entry;
+    /// anything else is asked of the relay,
     /// and a recognised support code with no live session behind it is
     /// <b>named</b> rather than left to time out in the background.
     /// </summary>
@@ -1096,8 +1094,8 @@ public sealed partial class DeviceListViewModel : ObservableObject
             // is stale (observed after an auth-service redeploy while the
             // session stayed alive). One forced refresh and one retry
             // converts the stale set into a success or a genuine sign-in
-            // error, instead of an indefinite "Sign in" state (negotiation
-            // §3, response to blocker 2). The retry's answer is accepted
+            // error, instead of an indefinite "Sign in" state.
+            // The retry's answer is accepted
             // unconditionally — a second stale set or any other status is
             // reported against the retried result, never re-retried.
             if (result.Status == ResolveSupportStatus.AuthRequired && _forcedTokenProvider is not null)
@@ -1174,7 +1172,7 @@ public sealed partial class DeviceListViewModel : ObservableObject
     /// <summary>Toggles the pair-a-machine entry area. From the sidebar's
     /// "Pair a Machine" row this calls straight through here and never
     /// touches the session card, so that control can never leak out
-    /// around the sidebar (ticket 0018 §2).</summary>
+    /// around the sidebar.</summary>
     [RelayCommand]
     private void ShowPairingCodeEntry()
     {
@@ -1196,7 +1194,7 @@ public sealed partial class DeviceListViewModel : ObservableObject
 
     /// <summary>
     /// Shortens a raw label for storage and display: trims whitespace and
-    /// caps at <see cref="MaxDeviceLabelLength"/> (ticket 0024 rule 2, via
+    /// caps at <see cref="MaxDeviceLabelLength"/> (via
     /// the shared pure rule), returning null for empty input, which reads
     /// as "revert to automatic naming".
     /// </summary>
@@ -1208,8 +1206,8 @@ public sealed partial class DeviceListViewModel : ObservableObject
     }
 
     /// <summary>
-    /// Renames a device and re-reads the list on success (ticket 0024
-    /// rule 4), so the view shows the server's answer rather than a guess.
+    /// Renames a device and re-reads the list on success,
+    /// so the view shows the server's answer rather than a guess.
     /// Returns null on success or when nothing changed, and the user-facing
     /// failure text otherwise.
     /// </summary>
@@ -1273,7 +1271,7 @@ public sealed partial class DeviceListViewModel : ObservableObject
 
     /// <summary>
     /// The remove confirmation's title: names the exact device being
-    /// removed (§2.5 discipline: the title and the outcome must agree on
+    /// removed (the title and the outcome must agree on
     /// the name).
     /// </summary>
     public static string RemoveTitle(string displayName) =>

@@ -6,8 +6,8 @@ namespace Scry.ViewModels;
 /// <summary>
 /// One row in the consumer-native feature toggle list. The ViewModel-local
 /// presentation carrier — view components bind to this, never to
-/// <see cref="ScryFeature"/> directly (PR-B-3 decision #2: copy lives on ScryFeature
-/// itself, ViewModels stay as raw-data carriers per PR-B-1).
+/// <see cref="ScryFeature"/> directly (copy lives on ScryFeature
+/// itself, ViewModels stay as raw-data carriers).
 /// </summary>
 public sealed partial class FeatureToggle : ObservableObject
 {

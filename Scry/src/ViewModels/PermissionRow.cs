@@ -8,8 +8,8 @@ namespace Scry.ViewModels;
 /// presentation carrier for <c>PermissionsPage.axaml</c>). Exactly two instances exist,
 /// one per <see cref="ScryFeatureInfo.RequiresReadiness"/> feature (<see cref="ScryFeature.ScreenCapture"/>,
 /// <see cref="ScryFeature.RemoteInput"/>), built by <c>PermissionsViewModel</c> from a
-/// fresh <c>ReadinessProbe.Probe</c> at Step-3 entry (decision §7 #2). Copy resolves via
-/// the Step-2 <see cref="ScryFeature"/> accessors — no hardcoded duplicate strings.
+/// fresh <c>ReadinessProbe.Probe</c> on entering the Permissions step. Copy resolves via
+/// the <see cref="ScryFeature"/> accessors — no hardcoded duplicate strings.
 /// </summary>
 public sealed partial class PermissionRow : ObservableObject
 {

@@ -239,7 +239,7 @@ public sealed partial class SettingsViewModel : ObservableObject
 
     [ObservableProperty] private bool _deviceNameDirty;
 
-    // ── Diagnostics (#367) ──────────────────────────────────────────────────────
+    // ── Diagnostics ─────────────────────────────────────────────────────────────
 
     [ObservableProperty] private bool _isSendingDiagnostics;
     [ObservableProperty] private string? _diagnosticCode;
@@ -295,7 +295,7 @@ public sealed partial class SettingsViewModel : ObservableObject
         AccountHubRequested?.Invoke();
     }
 
-    // ── Privacy & Diagnostics (issue #354, B3) ────────────────────────────────
+    // ── Privacy & Diagnostics ─────────────────────────────────────────────────
 
     private readonly ISettingsBackend _backend;
 
@@ -589,7 +589,7 @@ public sealed partial class SettingsViewModel : ObservableObject
         RefreshProState();
     }
 
-    // ── Advanced (#364) ─────────────────────────────────────────────────────────
+    // ── Advanced ────────────────────────────────────────────────────────────────
 
     [ObservableProperty] private bool _captureReady;
     [ObservableProperty] private string _captureReadinessBackend = string.Empty;

@@ -199,7 +199,7 @@ public partial class DeviceListView : System.Windows.Controls.UserControl, Syste
         return await _auth.GetIdTokenAsync().ConfigureAwait(true);
     }
 
-    // ---- M9 item 2 lifecycle ----
+    // ---- Live-update lifecycle ----
     private void EnsureLiveUpdates()
     {
         // Gated so repeated shell passes or reads never start a second socket, and nothing starts
@@ -1130,7 +1130,7 @@ public partial class DeviceListView : System.Windows.Controls.UserControl, Syste
     private void ConnectShared_Click(object sender, RoutedEventArgs e) => ShowPaywall("trusted_sharing");
     private void ShowPaywall(string upsellSource) => UpsellRequested?.Invoke(upsellSource);
 
-    // ---- M9 item 1: Join by code + Allow Connect panels ----
+    // ---- Join by code + Allow Connect panels ----
     public void OpenJoinSheet() => JoinWithCode_Click(this, new RoutedEventArgs());
 
     public void OpenJoinSheet(string prefill)

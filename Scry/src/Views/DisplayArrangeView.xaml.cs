@@ -144,7 +144,7 @@ public partial class DisplayArrangeView : UserControl, ISheetContent, IDisposabl
         Dispatcher.BeginInvoke(new Action(Refresh));
 
     /// <summary>
-    /// Takes the host's layout on screen unless a drag is in flight (§3), then redraws.
+    /// Takes the host's layout on screen unless a drag is in flight, then redraws.
     /// </summary>
     /// <remarks>
     /// Driven by the session, and BeginInvoked: Changed fires on whatever thread the
@@ -153,7 +153,7 @@ public partial class DisplayArrangeView : UserControl, ISheetContent, IDisposabl
     /// <para>A manual refresh only retargets what is on screen when its frame differs —
     /// adopting the same frame it already shows must not discard an unsent draft. The
     /// one exception is <b>settlement</b>: after an Apply, the session waits for the
-    /// host to report the frame it drove and confirms a tick later (§2), and on a
+    /// host to report the frame it drove and confirms a tick later, and on a
     /// healthy system that frame is exactly what was sent.</para>
     ///
     /// <para>So the frame is retargeted when the <i>settled</i> host frame — the one
@@ -168,7 +168,7 @@ public partial class DisplayArrangeView : UserControl, ISheetContent, IDisposabl
         bool applying = _session.Applying;
 
         // The session ends while the panel is still open when the host window is
-        // destroyed or its displays cannot be read (§7). There is nothing honest to
+        // destroyed or its displays cannot be read. There is nothing honest to
         // draw; closing is the clean outcome.
         if (!applying && !_session.Available) { Close(); return; }
 
@@ -219,7 +219,7 @@ public partial class DisplayArrangeView : UserControl, ISheetContent, IDisposabl
     /// <summary>
     /// Apply is offered only when the arrangement actually changed — and not while the
     /// session is between sending a layout and the host reporting it back, since
-    /// changing it then would race the in-flight one (§2). Undo is offered for as
+    /// changing it then would race the in-flight one. Undo is offered for as
     /// long as the session can revert, and removed rather than greyed out otherwise, so
     /// there is no control that looks available and does nothing.
     /// </summary>
@@ -290,7 +290,7 @@ public partial class DisplayArrangeView : UserControl, ISheetContent, IDisposabl
     /// change and Apply stays meaningful — this is not the immediate monitor action
     /// the settings host also carries. It cannot be one: the arrangement pipeline
     /// holds monitors surgically, and re-running monitor setup closes every other
-    /// visible surface (§8).
+    /// visible surface.
     /// </remarks>
     private void MakeMain(int id)
     {
@@ -331,7 +331,7 @@ public partial class DisplayArrangeView : UserControl, ISheetContent, IDisposabl
 
     private void OnWindowSizeChanged(object sender, SizeChangedEventArgs e) => FitToWindow();
 
-    /// <summary>The panel grows with the window instead of sitting at 360×175 (§7).</summary>
+    /// <summary>The panel grows with the window instead of sitting at 360×175.</summary>
     private void FitToWindow()
     {
         // Before layout the window reports zero width; sizing is skipped until it has a real one.
@@ -386,7 +386,7 @@ public partial class DisplayArrangeView : UserControl, ISheetContent, IDisposabl
     // ---- Rendering.
 
     /// <summary>
-    /// Rebuilds the tiles from the draft — called on every documented event (§4).
+    /// Rebuilds the tiles from the draft — called on every documented event.
     /// <paramref name="animate"/> is off while dragging, so a frame arriving from the
     /// host mid-drag cannot tween under the pointer; motion follows
     /// <see cref="SystemParameters.ClientAreaAnimation"/>.
@@ -623,7 +623,7 @@ public partial class DisplayArrangeView : UserControl, ISheetContent, IDisposabl
         root.PreviewMouseLeftButtonDown += (_, e) =>
         {
             // A press on the bar, or in the top strip of the main display, drags the
-            // main-display handoff (§6); anywhere else on the tile moves it.
+            // main-display handoff; anywhere else on the tile moves it.
             BeginPointer(id, e.GetPosition(Stage),
                 onBar: e.OriginalSource is System.Windows.DependencyObject src && IsInside(src, bar)
                     || IsInBarZone(id, e.GetPosition(root)));
@@ -675,7 +675,7 @@ public partial class DisplayArrangeView : UserControl, ISheetContent, IDisposabl
 
     /// <summary>
     /// What counts as a grab on a main display's bar. The handoff is meant to be
-    /// dragged onto the display that should take over (§6); the bar is a thin target
+    /// dragged onto the display that should take over; the bar is a thin target
     /// to hit, so the whole top strip of its own tile grabs it too.
     /// </summary>
     private bool IsInBarZone(int id, Point inTile) =>
@@ -855,7 +855,7 @@ public partial class DisplayArrangeView : UserControl, ISheetContent, IDisposabl
         return null;
     }
 
-    // ---- The keyboard path of §4: the selected display is movable without a
+    // ---- The keyboard path: the selected display is movable without a
     //      pointer. The direction keys are spatial — the display under the selection
     //      slides that way — and Nudge corrects the layout, so a move that would have
     //      opened a seam simply stops at the edge of the overlap.

@@ -7,7 +7,7 @@ using ScryLinuxHost.Services;
 namespace Scry.Views;
 
 /// <summary>
-/// The file-transfer panel for the session window's left rail (plan 06 Stage 7; design-07.md §3.4).
+/// The file-transfer panel for the session window's left rail.
 /// Compact row list — one row per transfer: name, direction/size, measured progress, cancel /
 /// download / dismiss. Stays hidden while capability is off (A19); a concluded row can be removed
 /// from the list.
@@ -29,7 +29,7 @@ public sealed class FileTransferPanel : Box
     private FileTransferService? _engine;
     /// <summary>The session window — the parent handle for the chooser/save portals (the A13 rule).</summary>
     private Window? _parentWindow;
-    /// <summary>The remote screen has the real cursor (design-07.md §10.4) — the drag affordance steps aside.</summary>
+    /// <summary>The remote screen has the real cursor — the drag affordance steps aside.</summary>
     private bool _suppressed;
     private bool _compact;
     private FileChooserNative? _chooser;
@@ -45,7 +45,7 @@ public sealed class FileTransferPanel : Box
     /// <summary>The session window the save/send portals parent to (the A13 rule) — the drop-copy affordance's show/hide gate.</summary>
     internal Window? ParentWindow => _parentWindow;
 
-    /// <summary>Set the portal parent window — called by the session window when the affordance mounts (plan 07 Stage 11).</summary>
+    /// <summary>Set the portal parent window — called by the session window when the affordance mounts.</summary>
     public void SetParentWindow(Window parent) => _parentWindow = parent;
 
     public FileTransferPanel() : base(GtkUi.NoArgs)
@@ -150,7 +150,7 @@ public sealed class FileTransferPanel : Box
     public void SetEmptyHint(string text) => _hint.SetText(text);
 
     /// <summary>
-    /// Turn the panel into the compact send-capability rail (design-07.md §10.4 replaces the
+    /// Turn the panel into the compact send-capability rail (it replaces the
     /// drifted full panel in embedded layouts): offer-only send-capable viewers get it at all —
     /// Send stays the subsetted default state, not a horizontal-mode feature.
     /// </summary>
@@ -175,7 +175,7 @@ public sealed class FileTransferPanel : Box
 
     /// <summary>
     /// True hides this panel's own rail entirely — the viewer moved its send entry points onto the
-    /// Remote Event cards (plan 06 Stage 7; design-07.md §3.4, A19).
+    /// Remote Event cards (A19).
     /// </summary>
     public void SetSuppressed(bool suppressed)
     {
@@ -277,7 +277,7 @@ public sealed class FileTransferPanel : Box
         foreach (var item in _engine.SnapshotIncoming()) { _rows.Append(BuildRow(item)); any = true; }
         foreach (var item in _engine.SnapshotOutgoing()) { _rows.Append(BuildRow(item)); any = true; }
         // Empty area gets the viewer-trust / sharer-drop hints; the row scroller appears below
-        // them only once transfers exist (plan 07 Stage 12).
+        // them only once transfers exist.
         _hint.Visible = !any;
         _rowsScroller.Visible = any;
         if (_compact)
@@ -378,7 +378,7 @@ public sealed class FileTransferPanel : Box
             if (string.IsNullOrWhiteSpace(path))
             {
                 // Dismissal declines rather than holding the slot open: a re-offer then carries a
-                // SERVER-chosen ulid (the viewer's client prefix rule — docs/law.md, wire.md "Offered").
+                // SERVER-chosen ulid (the viewer's client prefix rule).
                 _engine.DeclineOffer(item.Id, "save_panel_dismissed");
                 return;
             }

@@ -8,13 +8,13 @@ using Scry.Services;
 namespace Scry.Views;
 
 /// <summary>
-/// The remote-desktop canvas (plan 04 Stage 5; design.md §3.5, §6; plan 03 Stage 7 finish). Pure
+/// The remote-desktop canvas. Pure
 /// presentation: a <see cref="DrawingArea"/> blits remote frames on Skia's CPU raster backend —
 /// the <see cref="VideoScalingMode"/> viewport math is SkiaSharp's via a Cairo-surface conversion
 /// in the draw func, no Linux GPU is assumed (REAL-5), and decode already lands BGRA
 /// (SIPSorceryMedia <c>FORCE_BGRA</c>), so upload is a straight copy into a retained bitmap.
 /// Remote Cursor (<see cref="Cursor"/> / <see cref="CursorImage"/>) and the trap-aware
-/// <see cref="PointerCapture"/> are real since plan 03 Stage 7 (Variations A–C).
+/// <see cref="PointerCapture"/> are real (Variations A–C).
 /// </summary>
 public sealed class ScryVideoView : Box
 {
@@ -42,13 +42,12 @@ public sealed class ScryVideoView : Box
         _canvas.SetDrawFunc(Draw);
         Append(_canvas);
 
-        // Cursor/zoom/trap changes need no real decode work — just a repaint (plan 03 Stage 7;
-        // design.local-controls.md §§9–10).
+        // Cursor/zoom/trap changes need no real decode work — just a repaint.
         Viewport.Changed += () => _canvas.QueueDraw();
 
         // A frame-backing switch (the remote desktop being replaced) must not leave a still image
         // flashing under the next session before the first frame lands — release at unrealize
-        // (the window closed, design.local-controls.md §7.1).
+        // (the window closed).
         OnUnrealize += (_, _) =>
         {
             // All three bitmaps are released when the widget is unrealized, so a later realize
@@ -71,14 +70,13 @@ public sealed class ScryVideoView : Box
     /// <summary>
     /// Raised on the UI thread exactly when a copied frame's dimensions differ from the
     /// previously rendered ones — older hosts ignore the `rendered_resolution` field, so
-    /// frame geometry is the only change signal Scale to Fit retunes on (plan 04 §15.3,
-    /// design.md §6.3).
+    /// frame geometry is the only change signal Scale to Fit retunes on.
     /// </summary>
     public event Action? FrameSizeChanged;
 
     // ── Viewport (identity/cursor/zoom/trap) — shared with the macOS client via ScryLinuxClient ──
 
-    /// <summary>Display viewport state: overflow mode, cursor identity, zoom_display, trap latch (plan 03 Stage 7; design.local-controls.md §§8–10).</summary>
+    /// <summary>Display viewport state: overflow mode, cursor identity, zoom_display, trap latch.</summary>
     public ViewportState Viewport { get; } = new();
 
     /// <summary>The wrapping drawing surface (scroll wrappers/output monitor read it).</summary>
@@ -92,8 +90,7 @@ public sealed class ScryVideoView : Box
 
     /// <summary>
     /// The remote picture's painted rectangle in surface points — the coordinate space
-    /// <see cref="CursorImage"/> and <see cref="PointerCapture"/> work in (plan 03 Stage 7;
-    /// design.local-controls.md §8).
+    /// <see cref="CursorImage"/> and <see cref="PointerCapture"/> work in.
     /// </summary>
     public ScryRect PictureRect() =>
         Viewport.Rect(SurfaceWidth, SurfaceHeight, _width, _height, DeviceScale);
@@ -241,7 +238,7 @@ public sealed class ScryVideoView : Box
                             (float)((rect.X + rect.Width) * scale),
                             (float)((rect.Y + rect.Height) * scale));
                         // Nearest when at least one source pixel per device pixel: crisp at 1:1,
-                        // smooth below (design.local-controls.md §5.1).
+                        // smooth below.
                         var nearest = UsesNearest(Viewport.Mode, rect.Width, scale, _width);
                         // Clip to the backing so a Cairo-device-scaled 1:1 source rect can never
                         // re-enter the control viewport.

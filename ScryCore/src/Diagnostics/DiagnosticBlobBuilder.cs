@@ -18,8 +18,8 @@ public static class DiagnosticBlobBuilder
     private const string EntryName = "diagnostic.json";
 
     /// <summary>
-    /// Builds the complete zip blob for the on-demand / automatic-export ring-buffer upload
-    /// (item 4). Trims the oldest <see cref="DiagnosticLogEntry"/>s (10% per pass) until the
+    /// Builds the complete zip blob for the on-demand / automatic-export ring-buffer upload.
+    /// Trims the oldest <see cref="DiagnosticLogEntry"/>s (10% per pass) until the
     /// finished zip fits <paramref name="maxZipBytes"/> — the runtime trim that bounds the
     /// upload. UTF-8 throughout.
     /// </summary>

@@ -2,7 +2,7 @@ namespace Scry.Core.Diagnostics;
 
 /// <summary>
 /// Host-side snapshot for a diagnostics bundle. Carries no user identifiers, credentials,
-/// clipboard contents, or mouse coordinates (matches host spec §10 story 2).
+/// clipboard contents, or mouse coordinates.
 /// </summary>
 public sealed record DiagnosticHostStats(
     string SessionId,

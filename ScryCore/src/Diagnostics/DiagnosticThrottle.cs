@@ -5,7 +5,7 @@ using System.Text.Json;
 namespace Scry.Core.Diagnostics;
 
 /// <summary>
-/// Per-terminate-reason throttle policy for uploads (host spec §1 bullet 3, §10 user story 9).
+/// Per-terminate-reason throttle policy for uploads.
 /// At most one upload per (reason) per <see cref="Window"/>. A repeated upload inside the
 /// window is suppressed by callers.
 ///

@@ -3,8 +3,8 @@ using System.Text.RegularExpressions;
 namespace Scry.Core.Diagnostics;
 
 /// <summary>
-/// Canonical stable tokens for the <c>terminate_reason</c> diagnostics field
-/// (host spec §1 bullet 2, §10 user story 8). These are value-tokens, not
+/// Canonical stable tokens for the <c>terminate_reason</c> diagnostics field.
+/// These are value-tokens, not
 /// English prose — every emitter must use the constants below.
 ///
 /// Back-compat: code paths that only have a free-text message ("Bye" /

@@ -1,6 +1,6 @@
 namespace Scry.Core.Protocol;
 /// <summary>
-/// FT-2.6 §5.3 — size-cap gate. Direct path: no cap. Relayed path (TURN): receiver MUST
+/// Size-cap gate. Direct path: no cap. Relayed path (TURN): receiver MUST
 /// refuse sends of 2 GB or more BEFORE issuing an
 /// <c>accept</c>, so the sender gets <c>size_exceeded</c> without a wasted transfer.
 /// </summary>

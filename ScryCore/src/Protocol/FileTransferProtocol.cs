@@ -2,7 +2,7 @@ using System.Buffers.Binary;
 using System.Text;
 namespace Scry.Core.Protocol;
 /// <summary>
-/// FT-2.1 §5.4.2 — `file_slots` payload: `{inflight: string[], max: int}`.
+/// `file_slots` payload: `{inflight: string[], max: int}`.
 /// `inflight` is the list of `file_id`s currently holding (or queued for) a receive slot.
 /// </summary>
 /// <param name="Inflight">File ids holding or queued for a receive slot.</param>
@@ -11,7 +11,7 @@ public sealed record FileSlotsEvent(
     [property: System.Text.Json.Serialization.JsonPropertyName("inflight")] IReadOnlyList<string> Inflight,
     [property: System.Text.Json.Serialization.JsonPropertyName("max")] int Max);
 /// <summary>
-/// FT-2.4 §6.6 — 12-byte header that prefixes each binary frame on the `file` data channel.
+/// 12-byte header that prefixes each binary frame on the `file` data channel.
 /// Layout (little-endian):
 /// </summary>
 /// <remarks>

@@ -2,10 +2,10 @@ using System.Text.Json.Serialization;
 
 namespace Scry.Core.Protocol;
 
-// ── File transfer C→S control messages (Phase 4.5, Slices G + H) ─────────
+// ── File transfer C→S control messages ───────────────────────────────────
 
 /// <summary>
-/// TO-phone ONLY (Slice H). Offer a file to a specific slot. The Android
+/// TO-phone ONLY. Offer a file to a specific slot. The Android
 /// FileReceiveManager replies with FILE_ACCEPT or FILE_DECLINE keyed by
 /// fileId === sha256 hex (see routing note on TS command.ts
 /// FileOfferMessage).

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 
 // One place for what the customer is told when the display arrangement is
-// refused, done setting up or has made the settings app open to finish (#2083).
+// refused, done setting up or has made the settings app open to finish.
 // The codes cross two processes - the page reads what the service sends - so a
 // renamed code here gets an explained failure in the browser instead of a toast
 // it cannot turn into words: BuildState keeps exactly these codes on the wire.

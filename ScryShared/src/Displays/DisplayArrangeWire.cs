@@ -5,7 +5,7 @@ using System.Linq;
 using System.Text;
 using System.Text.Json;
 
-// What the customer drags on their screen (#2083). The plan is pure: the other
+// What the customer drags on their screen. The plan is pure: the other
 // PC's real layout comes in as plain displays, the customer's drag as a request,
 // and what comes out is positions relative to the main display whose slot
 // around 0,0 stays where it is. The boundary refuses overlap or a break
@@ -15,7 +15,7 @@ namespace Scry.Shared.Displays;
 
 public sealed record DisplayArrangePlan(IReadOnlyList<ArrangePlacement> Real, int MainId, ArrangePlacement? Ours);
 
-// What the strip puts on the wire and the service reads back (#2083). One
+// What the strip puts on the wire and the service reads back. One
 // pointer-up is one event in each direction, sharing the inventory's rules: a
 // frozen frame passes through untouched, a breath is no news, and either side
 // ignoring the event leaves the other waiting rather than failing.
@@ -24,7 +24,7 @@ public static class DisplayArrangeWire
     public const string RequestEvent = "display_arrange_request";
     public const string StateEvent = "display_arrange_state";
 
-    // One value both walls share (#2083): how far a position may reach either
+    // One value both walls share: how far a position may reach either
     // way before the request is refused as malformed, so every place drawn
     // sits where a 16-bit layout can say it.
     public const int MaxCoordinate = 32768;
@@ -34,7 +34,7 @@ public static class DisplayArrangeWire
     /// </summary>
     public static readonly TimeSpan ApplyTimeout = TimeSpan.FromSeconds(10);
 
-    // The Scry_Display boundaries stay a distinct check on the agent (#2083),
+    // The Scry_Display boundaries stay a distinct check on the agent,
     // but its refusal code is the one thing the two of them must agree on: a
     // code the strip cannot echo reads as nothing came back and floats back over
     // the canvas. Defined once, so the alias behind the literal sits in one
@@ -43,7 +43,7 @@ public static class DisplayArrangeWire
 
     // One event off the wire into its request, or null when it is none. A bad
     // value anywhere after the marker hands back a malformed request rather than
-    // text cut where the bad place began — service-to-agent editing (#2083): one
+    // text cut where the bad place began — service-to-agent editing: one
     // refusal whatever order the wrongness arrives in.
     public static DisplayArrangeRequest ParseRequest(JsonElement payload)
     {
@@ -82,7 +82,7 @@ public static class DisplayArrangeWire
 
     // Why the service will not send the event, or null when it will. Ownership
     // first and ahead of the state, so a support session still gets the Run-as-
-    // user text and never "only Mac" (#2083).
+    // user text and never "only Mac".
     public static string ServiceRefusal(bool ownDevice, bool onUserDesktop, bool agentConnected,
         bool scryDisplayExists = false)
     {
@@ -93,7 +93,7 @@ public static class DisplayArrangeWire
         return !onUserDesktop || !agentConnected ? ScryDisplayRefusal : null;
     }
 
-    // Places a canvas may sit at, and where the failure says why (#2083): overlap
+    // Places a canvas may sit at, and where the failure says why: overlap
     // and a break apart, both in the customer's own layout with the display still
     // right in front of them. Anything else, the displays changed since the layout
     // was drawn, so the canvas refetches rather than refusing a move the customer
@@ -147,8 +147,8 @@ public static class DisplayArrangeWire
         return !Connected(rects) ? DisplayArrangeDetail.Apart : null;
     }
 
-    // The displays as the strip drew them, which is what the customer dragged
-    // (#2083): relative to the main slot's window, then brought to 0,0 so they
+    // The displays as the strip drew them, which is what the customer dragged:
+    // relative to the main slot's window, then brought to 0,0 so they
     // meet where the current layout meets it. The main keeps its window; every
     // other slot moves by whole physical pixels.
     public static DisplayArrangePlan Plan(DisplayArrangeRequest request, IReadOnlyList<ArrangeDisplay> real,
@@ -167,7 +167,7 @@ public static class DisplayArrangeWire
         if (ours is { } o)
         {
             // The rightmost corner keeps driving the reverse, so the panel's own
-            // screen vanishes against that edge whatever the new main is (#2083):
+            // screen vanishes against that edge whatever the new main is:
             // to the right of whatever is furthest right, its top lined up there.
             var sizes = real.ToDictionary(d => d.Id);
             // Ties on the right edge go to the topmost display, so the anchor is the same
@@ -197,13 +197,13 @@ public static class DisplayArrangeWire
             .ToList();
     }
 
-    // Whether the strip is wanted for the active window (#2083), so a support
+    // Whether the strip is wanted for the active window, so a support
     // session can never be offered the repair to begin with.
     public static bool Listed(bool ownDevice, bool onUserDesktop, int realDisplayCount, bool agentConnected,
         bool scryDisplayExists = false) =>
         ownDevice && onUserDesktop && realDisplayCount >= 2 && agentConnected && !scryDisplayExists;
 
-    // The outcome the strip knows what to do with (#2083). A failure names a
+    // The outcome the strip knows what to do with. A failure names a
     // reason it can turn into words itself, so it returns to the same layout with
     // the display still in place; the code travels inside the answer the strip
     // already waits on, so no other event handshake is opened just for this.
@@ -226,8 +226,8 @@ public static class DisplayArrangeWire
     // setting lands: a WARN line when the OS refused (support will ask "what did
     // you do" and have something to answer with), an INFO line when it took.
     // What changed, not the access token that asked for it: that is a live
-    // remote-control credential, and customer logs eventually reach an LLM
-    // (#2083). Only the codes the boundary returns ride along, never a reason
+    // remote-control credential, and customer logs eventually reach an LLM.
+    // Only the codes the boundary returns ride along, never a reason
     // text that could carry what the OS said.
     public static string LogLine(DisplayArrangePlan plan, IReadOnlyList<ArrangePlacement>? applied,
         bool ok, string detail, TimeSpan elapsed)

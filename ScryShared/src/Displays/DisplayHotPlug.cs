@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using Scry.Shared.Ipc;
 
-// What the channel does about Scry's own screen changing under it (#2075). The
+// What the channel does about Scry's own screen changing under it. The
 // channel is single-stream with the newest frame winning (WT-24), so a screen
 // whose picture stops, or a socket still reading a display that was just taken
 // away, turns into a session that plays nobody at all until it is reconnected.
@@ -41,7 +41,7 @@ public static class DisplayHotPlug
         return new Decision(connected.Count > 0 ? connected[0].Id : null);
     }
 
-    // The poll: is what is connected still what the service last sent (#2075)?
+    // The poll: is what is connected still what the service last sent?
     // WT-24 only reacts to an actual WM_DISPLAYCHANGE, so a screen turned off
     // and back at the same mode, or the active display drifting to another one,
     // is news to nobody else. A null lastSent means nothing was ever sent, so
@@ -69,7 +69,7 @@ public static class DisplayHotPlug
     }
 
     // Where the active display sits, from the inventory the service sends
-    // itself (#2087): that list carries the same Scry panels the agent's own
+    // itself: that list carries the same Scry panels the agent's own
     // walk filters out, whose id the desktop side never reports. The agent's
     // enumeration catches up with a layout change from its next paint check on,
     // which is the direction that is ordinary; the poll only falls silent over

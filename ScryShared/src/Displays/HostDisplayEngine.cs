@@ -23,8 +23,8 @@ public sealed record HostDisplayOutcome(
 
 /// <summary>
 /// The host side of display management: matching the host's monitor mode to what the
-/// client's screen asks for, and putting it back once it is over (SPEC.md, Host display
-/// management). Nothing here knows a transport, a window or the clock.
+/// client's screen asks for, and putting it back once it is over.
+/// Nothing here knows a transport, a window or the clock.
 /// </summary>
 public sealed class HostDisplayEngine
 {
@@ -209,8 +209,7 @@ public sealed class HostDisplayEngine
 
     /// <summary>
     /// The answer, from whatever the screen is now. The device's scale is the whole
-    /// conversion: the physical mode over it gives the logical size (SPEC.md, HiDPI by
-    /// construction).
+    /// conversion: the physical mode over it gives the logical size.
     /// </summary>
     public HostDisplayOutcome Describe(string device, string? detail, string reason)
     {

@@ -6,7 +6,7 @@ namespace Scry.Shared.FileTransfer;
 
 /// <summary>
 /// Platform-neutral, frame-driven manager for the bidirectional file transfer
-/// protocol (see specs/features/file-transfer/design.md §5.3 / §8.4).
+/// protocol.
 ///
 /// All state is touched only inside a single private lock (<c>_gate</c>).  The
 /// public API accepts the inbound JSON payload through <see cref="IFileControlReader"/>
@@ -65,7 +65,7 @@ public sealed class FileTransferService
     ///
     /// <c>iPadScry.ConnectionService</c> assigns this to route the I/O onto its
     /// existing serial file executor (so file writes stay serialized with one
-    /// another and with receive-pipeline delivery), closing the §8.9.3 / §16
+    /// another and with receive-pipeline delivery), closing the
     /// latency hazard: those operations otherwise ran ON the WebRTC native input
     /// thread and could stall it on slow storage. ConnectionService invokes this
     /// hook AFTER releasing <c>_gate</c>, so a dispatched action can never hold
@@ -92,7 +92,7 @@ public sealed class FileTransferService
     /// no hook installed the wrapped action's <c>try/catch</c> runs inline on the
     /// calling thread (exactly the historical inline behaviour); once
     /// ConnectionService installs the dispatch hook it serializes onto its file
-    /// executor (§8.9.3). Used for cleanup-type I/O (deleting an orphaned
+    /// executor. Used for cleanup-type I/O (deleting an orphaned
     /// <c>.part</c>, closing a handle) where a failure must not break the path.
     /// </summary>
     private void RunIoBestEffort(Action io) { try { RunIo(io); } catch { } }
@@ -246,7 +246,7 @@ public sealed class FileTransferService
     private int InFlightOutgoingLocked() => _outgoing.Count(i => !i.IsTerminal);
     private int InFlightIncomingLocked() => _incoming.Count(i => !i.IsTerminal);
 
-    // ── Send side (design §5.3 — send) ────────────────────────────────────────
+    // ── Send side ─────────────────────────────────────────────────────────────
 
     /// <summary>
     /// Offers a file to the peer. Returns false when not enabled or a sync
@@ -302,7 +302,7 @@ public sealed class FileTransferService
 
                 // Check transport-aware size limit.
                 // Derive pathType from the live transport; "stricter wins" is applied
-                // here (relayed is always the stricter tier per design §5.3 / §9.6).
+                // here (relayed is always the stricter tier).
                 var pathType = wiring.IsRelayed() ? "relayed" : "direct";
                 // The cap is applied to the path at offer time. A later switch to relayed is
                 // handled by TransportPathChanged.
@@ -338,7 +338,7 @@ public sealed class FileTransferService
                 var slot = NextOutgoingSlotLocked();
 
                 // Create item and state.
-                // OfferedPathType is stored so AcceptOffer applies the §5.3 stricter rule
+                // OfferedPathType is stored so AcceptOffer applies the stricter rule
                 // regardless of the receiver's own connection path. Capture the current
                 // transport path once; `stricter` in AcceptOffer picks up any increase.
                 var item = new MutableItem
@@ -366,7 +366,7 @@ public sealed class FileTransferService
                 _hashToFileId[fileIdHash] = fileId;
 
                 // Send file_offer.
-                // pathType travels to the receiver so AcceptOffer can apply the §5.3
+                // pathType travels to the receiver so AcceptOffer can apply the
                 // stricter rule: stricter(senderPath, myPath) = relayed when either is relayed.
                 var offerPayload = new Dictionary<string, object?>
                 {
@@ -578,7 +578,7 @@ public sealed class FileTransferService
                     return;
                 }
 
-                // Stricter-wins relay-tier re-check (§5.3 / §9.6).
+                // Stricter-wins relay-tier re-check.
                 // Senders check at offer time using their own transport; the receiver
                 // must enforce the stricter tier using both ends' paths known now.
                 // e.g. sender DTLS, receiver TURN → item.OfferedPathType = "direct",
@@ -1527,7 +1527,7 @@ public sealed class FileTransferService
 
     /// <summary>
     /// Any non-terminal item the peer didn't list is cancelled with
-    /// <see cref="FileTransferReasons.Disconnected"/> (§5.3).
+    /// <see cref="FileTransferReasons.Disconnected"/>.
     /// </summary>
     private void OnSlots(IFileControlReader r)
     {
@@ -1569,9 +1569,7 @@ public sealed class FileTransferService
 
     /// <summary>
     /// Sends a <c>file_slots</c> reconcile message to the peer. The host calls this
-    /// on every data-channel open so both sides agree on which transfers are in-flight
-    /// (see design §5.3: "Each side, on data-channel open, sends the set of its
-    /// non-terminal fileIds").
+    /// on every data-channel open so both sides agree on which transfers are in-flight.
     /// </summary>
     public void SendSlotReconcile()
     {
@@ -1663,7 +1661,7 @@ public sealed class FileTransferService
                     var partPath = st.PartPath;
                     // File deletion is file I/O → dispatched via RunIoBestEffort
                     // (this is the per-chunk hot path — off the input thread
-                    // when ConnectionService installs the hook, §8.9.3).
+                    // when ConnectionService installs the hook).
                     RunIoBestEffort(() => SafeDelete(partPath));
                     item.State = TransferStateKind.Failed;
                     item.DetailReason = "Transfer failed.";
@@ -1681,7 +1679,7 @@ public sealed class FileTransferService
 
                 // File write — dispatched via RunIo so ConnectionService writes
                 // it on the serial file executor instead of the WebRTC native
-                // input thread (design §8.9.3 / §16). Captures an inline write
+                // input thread. Captures an inline write
                 // failure, mirroring FinalizeReceive's moveError pattern: a
                 // dispatched action that fails without throwing simply writes
                 // nothing (WrittenBytes/AckedThrough below stay un-updated).
@@ -1785,7 +1783,7 @@ public sealed class FileTransferService
         }
     }
 
-    // ── Relay-cap refusal (design §9.6) ──────────────────────────────────────
+    // ── Relay-cap refusal ────────────────────────────────────────────────────
 
     /// <summary>
     /// Called by the host/iPad when the transport path changes (e.g. falls back
@@ -1872,7 +1870,7 @@ public sealed class FileTransferService
                 while (st.SentBytes < st.Size)
                 {
                     // A chunk the peer won't be able to buffer is worse than a
-                    // deferred one (see design §5.4) — checked before reading so
+                    // deferred one — checked before reading so
                     // nothing is consumed for a chunk we don't intend to send yet.
                     if (wiring.BufferedAmount() > 8388608UL)
                     {
@@ -2203,7 +2201,7 @@ public sealed class FileTransferService
 
         /// <summary>
         /// Path type at the time the offer was sent ("direct" or "relayed").
-        /// Stored so AcceptOffer can apply the §5.3 stricter-wins re-check
+        /// Stored so AcceptOffer can apply the stricter-wins re-check
         /// regardless of the receiver's own path.
         /// </summary>
         public required string OfferedPathType { get; init; }

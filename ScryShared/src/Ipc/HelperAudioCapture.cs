@@ -5,7 +5,7 @@ namespace Scry.Shared.Ipc;
 
 /// <summary>
 /// The helper's side of host audio: WASAPI capture whose audible output follows
-/// the negotiated <see cref="HostAudioPlan"/> (issue #27).
+/// the negotiated <see cref="HostAudioPlan"/>.
 /// </summary>
 /// <remarks>
 /// A capturer is single-use: it is DISPOSED on every stop and on every failure,

@@ -3,7 +3,7 @@ namespace Scry.Shared.Ipc;
 /// <summary>
 /// Owns the helper's audio capture for ONE session and reconciles it against a
 /// mid-session change of the SERVICE's audio preferences, without bouncing the
-/// session (issue #27).
+/// session.
 /// </summary>
 /// <remarks>
 /// <para>

@@ -168,7 +168,7 @@ public partial class WebRtcSessionCoordinator
             var nowTick = Environment.TickCount;
             // Signed subtraction wraps correctly when Environment.TickCount rolls over, so the
             // interval stays valid across the wrap. A tick value of 0 doubles as "never forced",
-            // and line 165 lets that first request through regardless of the interval.
+            // and the rate-limit check below lets that first request through regardless of the interval.
             var sinceLast = nowTick - _lastForcedKeyframeTickMs;
             // Under loss, forced keyframes are rate-limited harder — each
             // one is a burst the lossy path has to carry.
@@ -222,7 +222,7 @@ public partial class WebRtcSessionCoordinator
             _logger?.LogInformation(
                 "OnIceCandidate {Candidate} (mid={Mid}, mLine={MLine})",
                 cand.candidate, cand.sdpMid, cand.sdpMLineIndex);
-            // Null candidates, which mark the end of gathering, are skipped at line 208. An empty
+            // Null candidates, which mark the end of gathering, are skipped at the top of this handler. An empty
             // sdpMid is sent instead of null.
             SendSignal(new
             {
@@ -323,7 +323,7 @@ public partial class WebRtcSessionCoordinator
             if (signalCtsLocal.Token.IsCancellationRequested) return;
             var candidate = new ClientWebSocket();
             // _signalWs is set before ConnectAsync so a teardown during the connect can dispose
-            // the pending socket. Line 304 checks the cancellation token before every attempt.
+            // the pending socket. The top of the loop checks the cancellation token before every attempt.
             _signalWs = candidate;
             try
             {

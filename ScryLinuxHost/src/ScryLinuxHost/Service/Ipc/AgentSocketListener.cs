@@ -314,7 +314,7 @@ public sealed class AgentSocketListener
 
             if (!verified)
             {
-                // Per plan §8 anti-hijack #2: an HMAC mismatch MUST be
+                // An HMAC mismatch MUST be
                 // logged with the session id of the conflicting handshake.
                 _log.LogWarning(
                     "agent socket: REJECT session={Session} pid={Pid} — {Reason}",

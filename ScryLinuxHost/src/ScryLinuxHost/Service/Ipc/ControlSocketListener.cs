@@ -8,7 +8,7 @@ using ScryLinuxHost.Shared.Ipc;
 namespace ScryLinuxHost.Service.Ipc;
 
 /// <summary>
-/// scryhost's control channel (doc 10 §6): a Unix socket the GUI connects to and exchanges
+/// scryhost's control channel: a Unix socket the GUI connects to and exchanges
 /// <c>ControlHello</c> / <c>PUSH_CREDENTIAL</c> / <c>SET_ADVERTISING</c> / <c>HOST_STATUS</c> through.
 /// </summary>
 /// <remarks>
@@ -204,7 +204,7 @@ public sealed class ControlSocketListener
                     }
                     case "HOST_FILE_ACCEPT" when peerUid is { } fileUid:
                     {
-                        // doc 10 §6.2: the GUI's "download" answer to a file offer. Without a
+                        // The GUI's "download" answer to a file offer. Without a
                         // verified caller it falls through to the ignored branch below.
                         var body = IpcEnvelopeFactory.BodyAs<HostFileAcceptBody>(env);
                         _log.LogInformation(
@@ -400,7 +400,7 @@ public sealed class ControlSocketListener
     }
 
     /// <summary>
-    /// doc 10 §6.2 <c>HOST_FILE_OFFER</c>/<c>HOST_FILE_UPDATE</c> — announces the verified
+    /// <c>HOST_FILE_OFFER</c>/<c>HOST_FILE_UPDATE</c> — announces the verified
     /// caller's incoming transfers (<see cref="HostPresenceService.IncomingFiles"/>) and reports
     /// their state changes to this connection only.
     /// </summary>

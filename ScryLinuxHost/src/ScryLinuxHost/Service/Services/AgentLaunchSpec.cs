@@ -5,7 +5,7 @@ public readonly record struct PasswdEntry(string Name, uint Uid, uint Gid, strin
 
 /// <summary>
 /// Pure argv/env construction for the per-login agents. Kept free of process-spawning
-/// and I/O so the parity-critical shape can be unit-tested (§2.13 bar: exact shape,
+/// and I/O so the parity-critical shape can be unit-tested (exact shape,
 /// not just "looks right").
 /// </summary>
 public static class AgentLaunchSpec

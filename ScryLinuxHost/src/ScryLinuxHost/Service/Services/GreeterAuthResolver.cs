@@ -2,10 +2,10 @@ namespace ScryLinuxHost.Service.Services;
 
 /// <summary>
 /// The greeter agent's X display-manager authentication, resolved. Pins
-/// WorkerProbeSpec.DmCredentialCandidates (LAW 18): the probe found the credential
+/// WorkerProbeSpec.DmCredentialCandidates: the probe found the credential
 /// gate matters exactly when the greeter X server is up, so the candidate paths must
 /// be resolved and their readability PROVEN, not assumed — this is that proof, in
-/// pure testable form (designspec §6.3 / §6.4). Resolution accepts, in order:
+/// pure testable form. Resolution accepts, in order:
 ///   1. the logind launcher's advertised Xauthority (logind sessions, e.g. GDM in usage)
 ///   2. LightDM greeter   - /var/run/lightdm/root/:N
 ///   3. GDM greeter       - /run/user/&lt;uid of gdm&gt;/gdm/Xauthority
