@@ -504,9 +504,9 @@ internal sealed class MainWindow : Window
 
     public void ToggleSidebar()
     {
-        bool flag = !_sidebarShell.Visible;
-        _sidebarShell.Visible = flag;
-        if (flag)
+        bool showSidebar = !_sidebarShell.Visible;
+        _sidebarShell.Visible = showSidebar;
+        if (showSidebar)
         {
             _paned.SetPosition(340);
         }
@@ -549,18 +549,18 @@ internal sealed class MainWindow : Window
         box.MarginBottom = 14;
         // CanTarget is false so the toast never takes clicks away from the session view under it.
         box.CanTarget = false;
-        Box box2 = GtkUi.Box(Orientation.Horizontal, 10);
-        box2.MarginStart = 14;
-        box2.MarginEnd = 14;
-        box2.MarginTop = 10;
-        box2.MarginBottom = 10;
+        Box content = GtkUi.Box(Orientation.Horizontal, 10);
+        content.MarginStart = 14;
+        content.MarginEnd = 14;
+        content.MarginTop = 10;
+        content.MarginBottom = 10;
         Label label = Label.New("✓");
         GtkUi.AddInlineCss(label, "label { color: #34C759; }");
-        box2.Append(label);
-        Label label2 = Label.New("Your session is ready.");
-        label2.AddCssClass("value");
-        box2.Append(label2);
-        box.Append(box2);
+        content.Append(label);
+        Label message = Label.New("Your session is ready.");
+        message.AddCssClass("value");
+        content.Append(message);
+        box.Append(content);
         return box;
     }
 
@@ -576,25 +576,25 @@ internal sealed class MainWindow : Window
         button.Hexpand = true;
         button.Halign = Align.Start;
         button.SetTooltipText("Settings");
-        Box box2 = GtkUi.Box(Orientation.Horizontal, 6);
-        box2.Append(Image.NewFromIconName("emblem-system-symbolic"));
+        Box settingsContent = GtkUi.Box(Orientation.Horizontal, 6);
+        settingsContent.Append(Image.NewFromIconName("emblem-system-symbolic"));
         Label label = Label.New("Settings");
         label.Halign = Align.Start;
-        box2.Append(label);
-        button.SetChild(box2);
+        settingsContent.Append(label);
+        button.SetChild(settingsContent);
         button.OnClicked += delegate
         {
             _vm.OpenSettingsCommand.Execute(null);
         };
         box.Append(button);
-        Button button2 = A11y.IconButton("view-refresh-symbolic", "Refresh devices");
-        button2.AddCssClass("flat");
-        button2.Valign = Align.Center;
-        button2.OnClicked += delegate
+        Button refreshButton = A11y.IconButton("view-refresh-symbolic", "Refresh devices");
+        refreshButton.AddCssClass("flat");
+        refreshButton.Valign = Align.Center;
+        refreshButton.OnClicked += delegate
         {
             _deviceVm.RefreshCommand.Execute(null);
         };
-        box.Append(button2);
+        box.Append(refreshButton);
         return box;
     }
 
@@ -622,22 +622,22 @@ internal sealed class MainWindow : Window
         Label label = Label.New("🐞");
         label.Valign = Align.Center;
         box.Append(label);
-        Label label2 = Label.New("Send Diagnostic Report");
-        label2.Wrap = true;
-        label2.Halign = Align.Start;
-        box.Append(label2);
+        Label captionLabel = Label.New("Send Diagnostic Report");
+        captionLabel.Wrap = true;
+        captionLabel.Halign = Align.Start;
+        box.Append(captionLabel);
         button.SetChild(box);
         button.OnClicked += async delegate
         {
             button.SetSensitive(false);
-            label2.SetText("Sending…");
+            captionLabel.SetText("Sending…");
             try
             {
                 await App.SendDiagnosticReportInteractiveAsync(this);
             }
             finally
             {
-                label2.SetText("Send Diagnostic Report");
+                captionLabel.SetText("Send Diagnostic Report");
                 button.SetSensitive(true);
             }
         };
@@ -664,30 +664,30 @@ internal sealed class MainWindow : Window
         label.AddCssClass("h2");
         label.Halign = Align.Center;
         idleColumn.Append(label);
-        Label label2 = Label.New("Select a Mac, PC, or shared device from the sidebar to start a Scry session.");
-        label2.AddCssClass("muted");
-        label2.Wrap = true;
-        label2.MaxWidthChars = 46;
-        label2.Justify = Justification.Center;
-        label2.Halign = Align.Center;
-        idleColumn.Append(label2);
-        Box child = CenteredColumn(out Box connectedColumn);
-        Label label3 = Label.New("●");
-        GtkUi.AddInlineCss(label3, "label { color: #34C759; font-size: 28px; }");
-        label3.Halign = Align.Center;
-        connectedColumn.Append(label3);
-        Label label4 = Label.New("Someone is connected");
-        label4.AddCssClass("h2");
-        label4.Halign = Align.Center;
-        connectedColumn.Append(label4);
-        Label label5 = Label.New(string.Empty);
-        label5.AddCssClass("value");
-        label5.Halign = Align.Center;
-        connectedColumn.Append(label5);
-        Label label6 = Label.New("This machine is being viewed or controlled.");
-        label6.AddCssClass("muted");
-        label6.Halign = Align.Center;
-        connectedColumn.Append(label6);
+        Label idleDetail = Label.New("Select a Mac, PC, or shared device from the sidebar to start a Scry session.");
+        idleDetail.AddCssClass("muted");
+        idleDetail.Wrap = true;
+        idleDetail.MaxWidthChars = 46;
+        idleDetail.Justify = Justification.Center;
+        idleDetail.Halign = Align.Center;
+        idleColumn.Append(idleDetail);
+        Box connectedState = CenteredColumn(out Box connectedColumn);
+        Label connectedDot = Label.New("●");
+        GtkUi.AddInlineCss(connectedDot, "label { color: #34C759; font-size: 28px; }");
+        connectedDot.Halign = Align.Center;
+        connectedColumn.Append(connectedDot);
+        Label connectedTitle = Label.New("Someone is connected");
+        connectedTitle.AddCssClass("h2");
+        connectedTitle.Halign = Align.Center;
+        connectedColumn.Append(connectedTitle);
+        Label connectedEmail = Label.New(string.Empty);
+        connectedEmail.AddCssClass("value");
+        connectedEmail.Halign = Align.Center;
+        connectedColumn.Append(connectedEmail);
+        Label connectedNote = Label.New("This machine is being viewed or controlled.");
+        connectedNote.AddCssClass("muted");
+        connectedNote.Halign = Align.Center;
+        connectedColumn.Append(connectedNote);
         Button button = Button.NewWithLabel("End session");
         button.Halign = Align.Center;
         button.MarginTop = 8;
@@ -698,10 +698,10 @@ internal sealed class MainWindow : Window
         };
         connectedColumn.Append(button);
         stack.AddChild(idleState);
-        stack.AddChild(child);
+        stack.AddChild(connectedState);
         stack.SetVisibleChild(idleState);
         outer.Append(stack);
-        return (outer, stack, idleState, label2, child, label5);
+        return (outer, stack, idleState, idleDetail, connectedState, connectedEmail);
     }
 
     private (Box strip, Label dot, Label status, Label detail, Box pairingRow, Label pairingCode, global::Gtk.Switch share) BuildHostStrip()
@@ -711,42 +711,42 @@ internal sealed class MainWindow : Window
         box.Visible = false;
         box.AddCssClass("scry-host-strip");
         GtkUi.AddInlineCss(box, "box.scry-host-strip { background-color: #18181B; }");
-        Box box2 = GtkUi.Box(Orientation.Horizontal, 16);
-        box2.MarginStart = 14;
-        box2.MarginEnd = 14;
-        box2.MarginTop = 8;
-        box2.MarginBottom = 8;
-        Box box3 = GtkUi.Box(Orientation.Horizontal, 8);
-        box3.Hexpand = true;
+        Box stripRow = GtkUi.Box(Orientation.Horizontal, 16);
+        stripRow.MarginStart = 14;
+        stripRow.MarginEnd = 14;
+        stripRow.MarginTop = 8;
+        stripRow.MarginBottom = 8;
+        Box statusGroup = GtkUi.Box(Orientation.Horizontal, 8);
+        statusGroup.Hexpand = true;
         Label label = Label.New("●");
         label.Valign = Align.Start;
-        box3.Append(label);
-        Box box4 = GtkUi.Box(Orientation.Vertical, 2);
-        box4.Hexpand = true;
-        Label label2 = Label.New(string.Empty);
-        label2.AddCssClass("value");
-        label2.Halign = Align.Start;
-        label2.Wrap = true;
-        label2.Xalign = 0f;
-        box4.Append(label2);
-        Label label3 = Label.New(string.Empty);
-        label3.AddCssClass("muted");
-        label3.Halign = Align.Start;
-        label3.Wrap = true;
-        label3.Xalign = 0f;
-        label3.Visible = false;
-        box4.Append(label3);
-        box3.Append(box4);
-        box2.Append(box3);
-        Box box5 = GtkUi.Box(Orientation.Horizontal, 8);
-        box5.Valign = Align.Center;
-        Label label4 = Label.New("Pairing code");
-        label4.AddCssClass("muted");
-        box5.Append(label4);
-        Label label5 = Label.New(string.Empty);
-        label5.AddCssClass("code-mono");
-        label5.Selectable = true;
-        box5.Append(label5);
+        statusGroup.Append(label);
+        Box statusLines = GtkUi.Box(Orientation.Vertical, 2);
+        statusLines.Hexpand = true;
+        Label status = Label.New(string.Empty);
+        status.AddCssClass("value");
+        status.Halign = Align.Start;
+        status.Wrap = true;
+        status.Xalign = 0f;
+        statusLines.Append(status);
+        Label detail = Label.New(string.Empty);
+        detail.AddCssClass("muted");
+        detail.Halign = Align.Start;
+        detail.Wrap = true;
+        detail.Xalign = 0f;
+        detail.Visible = false;
+        statusLines.Append(detail);
+        statusGroup.Append(statusLines);
+        stripRow.Append(statusGroup);
+        Box pairingRow = GtkUi.Box(Orientation.Horizontal, 8);
+        pairingRow.Valign = Align.Center;
+        Label pairingCaption = Label.New("Pairing code");
+        pairingCaption.AddCssClass("muted");
+        pairingRow.Append(pairingCaption);
+        Label pairingCode = Label.New(string.Empty);
+        pairingCode.AddCssClass("code-mono");
+        pairingCode.Selectable = true;
+        pairingRow.Append(pairingCode);
         Button button = Button.NewWithLabel("Copy");
         button.AddCssClass("flat");
         button.SetTooltipText("Copy pairing code");
@@ -757,13 +757,13 @@ internal sealed class MainWindow : Window
                 OnPairingCodeCopied?.Invoke();
             }
         };
-        box5.Append(button);
-        box2.Append(box5);
-        Box box6 = GtkUi.Box(Orientation.Horizontal, 8);
-        box6.Valign = Align.Center;
-        Label label6 = Label.New("Share this machine");
-        label6.AddCssClass("value");
-        box6.Append(label6);
+        pairingRow.Append(button);
+        stripRow.Append(pairingRow);
+        Box shareRow = GtkUi.Box(Orientation.Horizontal, 8);
+        shareRow.Valign = Align.Center;
+        Label shareCaption = Label.New("Share this machine");
+        shareCaption.AddCssClass("value");
+        shareRow.Append(shareCaption);
         global::Gtk.Switch share = global::Gtk.Switch.New();
         share.Valign = Align.Center;
         share.SetTooltipText("Make this machine reachable from your other devices.");
@@ -775,11 +775,11 @@ internal sealed class MainWindow : Window
                 _vm.ToggleSharingCommand.Execute(share.Active);
             }
         };
-        box6.Append(share);
-        box2.Append(box6);
-        box.Append(box2);
+        shareRow.Append(share);
+        stripRow.Append(shareRow);
+        box.Append(stripRow);
         box.Append(Separator.New(Orientation.Horizontal));
-        return (box, label, label2, label3, box5, label5, share);
+        return (box, label, status, detail, pairingRow, pairingCode, share);
     }
 
     /// <summary>
@@ -823,13 +823,13 @@ internal sealed class MainWindow : Window
             _hostStripDetail.SetText(hostQuickStatus.Detail);
         }
 
-        string text = HostStripDotColor(hostQuickStatus.Sharing, hostQuickStatus.StatusLine);
+        string dotColor = HostStripDotColor(hostQuickStatus.Sharing, hostQuickStatus.StatusLine);
         // Inline CSS is added only when the colour changes, so repeated syncs do not stack
         // identical providers on the dot.
-        if (text != _hostStripDotColor)
+        if (dotColor != _hostStripDotColor)
         {
-            _hostStripDotColor = text;
-            GtkUi.AddInlineCss(_hostStripDot, "label { color: " + text + "; }");
+            _hostStripDotColor = dotColor;
+            GtkUi.AddInlineCss(_hostStripDot, "label { color: " + dotColor + "; }");
         }
 
         _hostStripPairing.Visible = hostQuickStatus.PairingCode.Length > 0;
@@ -875,25 +875,25 @@ internal sealed class MainWindow : Window
         Box corridor = BuildCorridor();
         corridor.Visible = false;
         box.Append(corridor);
-        Box box2 = GtkUi.Box(Orientation.Vertical, 8);
-        box2.MarginTop = 8;
-        box2.Visible = false;
-        Label label2 = Label.New("Connect to someone else's machine with a code they share.");
-        label2.AddCssClass("muted");
-        label2.Wrap = true;
-        label2.Halign = Align.Start;
-        box2.Append(label2);
+        Box joinForm = GtkUi.Box(Orientation.Vertical, 8);
+        joinForm.MarginTop = 8;
+        joinForm.Visible = false;
+        Label joinHint = Label.New("Connect to someone else's machine with a code they share.");
+        joinHint.AddCssClass("muted");
+        joinHint.Wrap = true;
+        joinHint.Halign = Align.Start;
+        joinForm.Append(joinHint);
         Entry joinEntry = new();
         joinEntry.SetPlaceholderText("Enter code (e.g. ABCD-2345)");
         joinEntry.Hexpand = true;
         joinEntry.WidthChars = 8;
-        box2.Append(joinEntry);
+        joinForm.Append(joinEntry);
         Button button = Button.NewWithLabel("Join");
         button.AddCssClass("cta-default");
-        box2.Append(button);
-        WireJoinEntry(box2, joinEntry, button);
-        box.Append(box2);
-        return (box, deviceList, label, corridor, box2, joinEntry);
+        joinForm.Append(button);
+        WireJoinEntry(joinForm, joinEntry, button);
+        box.Append(joinForm);
+        return (box, deviceList, label, corridor, joinForm, joinEntry);
     }
 
     private async Task ConfirmAndRemoveDeviceAsync(HostDeviceItem item)
@@ -1073,12 +1073,12 @@ internal sealed class MainWindow : Window
             _deviceVm.ShowPairingCodeEntryCommand.Execute(null);
         };
         box.Append(button);
-        Button button2 = SidebarRowButton("Get a code for someone to join…", "avatar-default-symbolic");
-        button2.OnClicked += delegate
+        Button startSupport = SidebarRowButton("Get a code for someone to join…", "avatar-default-symbolic");
+        startSupport.OnClicked += delegate
         {
             _vm.StartSupportSessionCommand.Execute(null);
         };
-        box.Append(button2);
+        box.Append(startSupport);
         Label sessionPasswordError = Label.New(string.Empty);
         sessionPasswordError.AddCssClass("error-text");
         sessionPasswordError.Wrap = true;
@@ -1086,50 +1086,50 @@ internal sealed class MainWindow : Window
         sessionPasswordError.MarginTop = 6;
         sessionPasswordError.Visible = false;
         box.Append(sessionPasswordError);
-        Box box2 = GtkUi.Box(Orientation.Vertical, 10);
-        box2.MarginTop = 10;
-        box2.Visible = false;
+        Box activeSupport = GtkUi.Box(Orientation.Vertical, 10);
+        activeSupport.MarginTop = 10;
+        activeSupport.Visible = false;
         Label label = Label.New("Share this code");
         label.AddCssClass("muted");
         label.Halign = Align.Start;
-        box2.Append(label);
-        Label label2 = Label.New(string.Empty);
-        label2.AddCssClass("code-mono");
-        label2.Halign = Align.Start;
-        box2.Append(label2);
-        Label label3 = Label.New("Giving this code gives permission to another user to connect for the next 15 minutes. DO NOT GIVE TO SOMEONE YOU DON'T TRUST. WHEN IN DOUBT, DON'T PROCEED.");
-        label3.AddCssClass("value");
-        GtkUi.AddInlineCss(label3, "label { color: #FF9500; }");
-        label3.Wrap = true;
-        label3.Halign = Align.Start;
-        box2.Append(label3);
-        Label value = Label.New(string.Empty);
-        value.AddCssClass("muted");
-        value.Wrap = true;
-        value.Halign = Align.Start;
-        box2.Append(value);
-        Label value2 = Label.New("Waiting for someone to join…");
-        value2.AddCssClass("muted");
-        value2.Halign = Align.Start;
-        box2.Append(value2);
-        Box box3 = GtkUi.Box(Orientation.Horizontal, 8);
-        Button button3 = Button.NewWithLabel("Copy code");
-        button3.AddCssClass("flat");
-        button3.OnClicked += delegate
+        activeSupport.Append(label);
+        Label joinCode = Label.New(string.Empty);
+        joinCode.AddCssClass("code-mono");
+        joinCode.Halign = Align.Start;
+        activeSupport.Append(joinCode);
+        Label trustWarning = Label.New("Giving this code gives permission to another user to connect for the next 15 minutes. DO NOT GIVE TO SOMEONE YOU DON'T TRUST. WHEN IN DOUBT, DON'T PROCEED.");
+        trustWarning.AddCssClass("value");
+        GtkUi.AddInlineCss(trustWarning, "label { color: #FF9500; }");
+        trustWarning.Wrap = true;
+        trustWarning.Halign = Align.Start;
+        activeSupport.Append(trustWarning);
+        Label noClaimsCaption = Label.New(string.Empty);
+        noClaimsCaption.AddCssClass("muted");
+        noClaimsCaption.Wrap = true;
+        noClaimsCaption.Halign = Align.Start;
+        activeSupport.Append(noClaimsCaption);
+        Label waitingLabel = Label.New("Waiting for someone to join…");
+        waitingLabel.AddCssClass("muted");
+        waitingLabel.Halign = Align.Start;
+        activeSupport.Append(waitingLabel);
+        Box supportActions = GtkUi.Box(Orientation.Horizontal, 8);
+        Button copyCodeButton = Button.NewWithLabel("Copy code");
+        copyCodeButton.AddCssClass("flat");
+        copyCodeButton.OnClicked += delegate
         {
             _onCopySupportCode();
         };
-        box3.Append(button3);
-        Button button4 = Button.NewWithLabel("Stop");
-        button4.AddCssClass("flat");
-        button4.OnClicked += delegate
+        supportActions.Append(copyCodeButton);
+        Button stopButton = Button.NewWithLabel("Stop");
+        stopButton.AddCssClass("flat");
+        stopButton.OnClicked += delegate
         {
             _vm.StopSupportSessionCommand.Execute(null);
         };
-        box3.Append(button4);
-        box2.Append(box3);
-        box.Append(box2);
-        return (box, button2, sessionPasswordError, box2, label2, value);
+        supportActions.Append(stopButton);
+        activeSupport.Append(supportActions);
+        box.Append(activeSupport);
+        return (box, startSupport, sessionPasswordError, activeSupport, joinCode, noClaimsCaption);
     }
 
     private static Button SidebarRowButton(string text, string iconName)
@@ -1158,21 +1158,21 @@ internal sealed class MainWindow : Window
         Box box = GtkUi.Box(Orientation.Vertical, 4);
         box.AddCssClass("card");
         box.Visible = false;
-        Box box2 = GtkUi.Box(Orientation.Vertical, 4);
-        box2.MarginStart = 12;
-        box2.MarginEnd = 12;
-        box2.MarginTop = 18;
-        box2.MarginBottom = 18;
+        Box content = GtkUi.Box(Orientation.Vertical, 4);
+        content.MarginStart = 12;
+        content.MarginEnd = 12;
+        content.MarginTop = 18;
+        content.MarginBottom = 18;
         Label label = Label.New("⚠  Clipboard sync unavailable");
         label.AddCssClass("value");
         label.Halign = Align.Start;
         label.Wrap = true;
-        box2.Append(label);
-        Label label2 = Label.New("Copy and paste with your other devices needs one more step on this machine.");
-        label2.AddCssClass("muted");
-        label2.Wrap = true;
-        label2.Halign = Align.Start;
-        box2.Append(label2);
+        content.Append(label);
+        Label explanation = Label.New("Copy and paste with your other devices needs one more step on this machine.");
+        explanation.AddCssClass("muted");
+        explanation.Wrap = true;
+        explanation.Halign = Align.Start;
+        content.Append(explanation);
         Button button = Button.NewWithLabel("Set it up");
         button.AddCssClass("flat");
         button.Halign = Align.Start;
@@ -1180,8 +1180,8 @@ internal sealed class MainWindow : Window
         {
             _vm.OpenSettingsCommand.Execute(null);
         };
-        box2.Append(button);
-        box.Append(box2);
+        content.Append(button);
+        box.Append(content);
         return box;
     }
 
@@ -1267,13 +1267,13 @@ internal sealed class MainWindow : Window
     {
         UiDispatcher.Post(delegate
         {
-            bool flag = _vm.HasConnectedClient || (_vm.SupportSessionActive && _vm.SupportGuestConnected);
-            if (flag && !_wasHosting && !_viewerSessionActive)
+            bool isHosting = _vm.HasConnectedClient || (_vm.SupportSessionActive && _vm.SupportGuestConnected);
+            if (isHosting && !_wasHosting && !_viewerSessionActive)
             {
                 _deviceVm.SelectedDevice = null;
             }
 
-            _wasHosting = flag;
+            _wasHosting = isHosting;
         });
     }
 
@@ -1342,11 +1342,11 @@ internal sealed class MainWindow : Window
         label.Wrap = true;
         label.Halign = Align.Start;
         _loadFailedBox.Append(label);
-        Label label2 = Label.New("Check your connection and try again.");
-        label2.AddCssClass("muted");
-        label2.Wrap = true;
-        label2.Halign = Align.Start;
-        _loadFailedBox.Append(label2);
+        Label loadFailedDetail = Label.New("Check your connection and try again.");
+        loadFailedDetail.AddCssClass("muted");
+        loadFailedDetail.Wrap = true;
+        loadFailedDetail.Halign = Align.Start;
+        _loadFailedBox.Append(loadFailedDetail);
         Button button = Button.NewWithLabel("Try again");
         button.AddCssClass("flat");
         button.AddCssClass("accent");
