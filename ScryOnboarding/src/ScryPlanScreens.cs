@@ -77,7 +77,7 @@ public static class ScryPlanScreens
     /// The hand-wired builtin voices and links — fetched copy uses these as the offline fallback.
     /// </summary>
     public static OfferScreensBuiltin Builtin { get; } = OfferScreensBuiltin.Desktop(
-        appyJr:                "Scry",
+        appName:               "Scry",
         slug:                  ScryOnboarding.AppSlug,
         valueType:             AppValueType.Gain,
         showAlreadyPaidLink:   true,

@@ -449,11 +449,11 @@ public class VelopackUpdateProvider : IUpdateProvider
             }
 
             var newVersion = DisplayVersion(updateInfo.TargetFullRelease.Version.ToString());
-            var msg2 = "A new version of Scry is available:\n\n" +
+            var confirmMessage = "A new version of Scry is available:\n\n" +
                       $"    Current: {AppVersion.Current}\n" +
                       $"    Available: {newVersion}\n\n" +
                       "Download and install now? The app will restart automatically.";
-            if (!ScryDialog.Confirm(null, "Update available", msg2, "Download & install", "Cancel"))
+            if (!ScryDialog.Confirm(null, "Update available", confirmMessage, "Download & install", "Cancel"))
             {
                 return;
             }

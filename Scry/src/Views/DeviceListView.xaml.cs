@@ -1044,11 +1044,11 @@ public partial class DeviceListView : System.Windows.Controls.UserControl, Syste
             if (string.IsNullOrEmpty(token)) { SetErrorLine("Sign in again to remove devices."); return; }
             await _listService.RemoveAsync(device.DeviceId, token);
         }
-        catch (Exception e0)
+        catch (Exception ex)
         {
             DiagnosticLogBuffer.Shared.Warn(nameof(DeviceListView),
-                "RemoveDevice: relay delete threw; showing the error line", e0);
-            var status = RelayHttpException.StatusOf(e0);
+                "RemoveDevice: relay delete threw; showing the error line", ex);
+            var status = RelayHttpException.StatusOf(ex);
             // A 404 means the device is already gone, so the list is refreshed before the error
             // line is set.
             if (status == 404) await ReadAsync(DeviceListReadTrigger.OwnChange); // already gone — refresh quietly

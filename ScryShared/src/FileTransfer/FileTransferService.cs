@@ -1210,9 +1210,9 @@ public sealed class FileTransferService
                 // The transfer fails only if it is still registered, complete was announced, and
                 // bytes are still short. A transfer that finalized or was cleaned up in the
                 // meantime is left alone.
-                if (_receiveStates.TryGetValue(fileId, out var state2)
-                    && state2.PendingCompleteSha is not null
-                    && state2.WrittenBytes < state2.Size)
+                if (_receiveStates.TryGetValue(fileId, out var receiveState)
+                    && receiveState.PendingCompleteSha is not null
+                    && receiveState.WrittenBytes < receiveState.Size)
                 {
                     shouldFail = true;
                 }
@@ -2054,7 +2054,7 @@ public sealed class FileTransferService
                 bool done;
                 lock (_gate)
                 {
-                    if (!_sendStates.TryGetValue(fileId, out var state2) || state2.Cancelled)
+                    if (!_sendStates.TryGetValue(fileId, out var sendState) || sendState.Cancelled)
                     {
                         return;
                     }

@@ -58,9 +58,9 @@ public sealed record OfferSetupSnapshot(string Name, IReadOnlyList<ResolvedOffer
 public sealed record OfferScreensBuiltin(string AppName, string Slug, AppValueType ValueType, bool ShowAlreadyPaidLink,
     string? TermsUri, string? PrivacyUri, string? SupportUri, bool PreselectProduct)
 {
-    public static OfferScreensBuiltin Desktop(string appyJr, string slug, AppValueType valueType, bool showAlreadyPaidLink = false,
+    public static OfferScreensBuiltin Desktop(string appName, string slug, AppValueType valueType, bool showAlreadyPaidLink = false,
         string? termsUri = null, string? privacyUri = null, string? supportUri = null, bool preselectProduct = false)
-        => new(appyJr, slug, valueType, showAlreadyPaidLink, termsUri, privacyUri, supportUri, preselectProduct);
+        => new(appName, slug, valueType, showAlreadyPaidLink, termsUri, privacyUri, supportUri, preselectProduct);
 }
 
 /// <summary>The offer screens of one app, resolved from its built-ins and any remote setup.</summary>
