@@ -1,7 +1,0 @@
-using Avalonia.Controls;
-
-namespace Scry.Views;
-
-public partial class PayFirstOnboardingWindow : Window
-{
-}
