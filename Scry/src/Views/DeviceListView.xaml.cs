@@ -797,7 +797,7 @@ public partial class DeviceListView : System.Windows.Controls.UserControl, Syste
         ApplyLocalOrder(device, DeviceOrder.MoveToSlot(ids, device.DeviceId, slot), ids, viaKeyboardOrMenu: false);
         // A drag commit ends up selecting the row just moved.
         var moved = DisplayedDevices.FirstOrDefault(d => d.DeviceId == device.DeviceId);
-        if (moved is not null && MineList.SelectedItem != (object)moved) MineList.SelectedItem = moved;
+        if (moved is not null && MineList.SelectedItem != moved) MineList.SelectedItem = moved;
     }
 
     /// <summary>Capture stolen or cancelled mid-gesture: restore the resting treatment WITHOUT committing.
@@ -948,7 +948,7 @@ public partial class DeviceListView : System.Windows.Controls.UserControl, Syste
         if (!device.IsOnline)
         {
             // Selecting first keeps the detail view on this device while the re-read runs.
-            if (MineList.SelectedItem != (object)device) MineList.SelectedItem = device;
+            if (MineList.SelectedItem != device) MineList.SelectedItem = device;
             await ReadAsync(DeviceListReadTrigger.ConnectToOffline);
             // The device is looked up again because the read replaced the row objects.
             var fresh = FindDevice(device.DeviceId);
@@ -956,7 +956,7 @@ public partial class DeviceListView : System.Windows.Controls.UserControl, Syste
             device = fresh; // hand off with the fresh snapshot
         }
         // Keep the app's selection on the device we are connecting, then hand off.
-        if (MineList.SelectedItem != (object)device) MineList.SelectedItem = device;
+        if (MineList.SelectedItem != device) MineList.SelectedItem = device;
         ConnectRequested?.Invoke(device);
     }
 
