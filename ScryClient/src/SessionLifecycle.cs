@@ -37,8 +37,7 @@ internal static class SessionLifecycle
     {
         // Clamps to the table: a negative count gives 1s, 0 gives 1s, 3 gives 8s, and 4 or more
         // all give 15s.
-        int index = Math.Min(Math.Max(attemptsSoFar, 0), Backoff.Length - 1);
-        return Backoff[index];
+        return Backoff[Math.Min(Math.Max(attemptsSoFar, 0), Backoff.Length - 1)];
     }
 
     /// <summary>Fold one input into the state, returning the new state and the effects to execute.</summary>

@@ -1019,8 +1019,7 @@ internal sealed class ClientWindow : Window
         pill.Halign = Align.Center;
         pill.Valign = Align.Start;
         pill.MarginTop = 12;
-        var label = Label.New("Connecting input…");
-        pill.Append(label);
+        pill.Append(Label.New("Connecting input…"));
         return pill;
     }
 

@@ -100,7 +100,7 @@ internal sealed class InstallTokenDialog : Window
         AddRow(grid, 0, "Expires", _expires);
 
         // Whole numbers from 1 to 25, starting at 1.
-        _uses = SpinButton.NewWithRange(1, 25, 1);
+        _uses = SpinButton.NewWithRange(InstallTokenText.MinUses, InstallTokenText.MaxUses, 1);
         _uses.SetValue(1);
         _uses.SetDigits(0);
         _uses.SetNumeric(true);
@@ -109,7 +109,7 @@ internal sealed class InstallTokenDialog : Window
 
         _label = Entry.New();
         _label.SetPlaceholderText("The computer's name");
-        _label.SetMaxLength(64);
+        _label.SetMaxLength(InstallTokenText.MaxLabelLength);
         _label.Hexpand = true;
         // Enter here creates the token as Create would; CreateAsync's guard keeps that to one
         // request.
@@ -422,8 +422,7 @@ internal sealed class InstallTokenDialog : Window
         button.AddCssClass(loud ? "cta-loud" : "cta-ghost");
         button.AddCssClass("settings-control");
         button.Valign = Align.Center;
-        var label = Label.New(text);
-        button.SetChild(label);
+        button.SetChild(Label.New(text));
         return button;
     }
 

@@ -208,8 +208,7 @@ internal sealed partial class SessionView
         pill.Halign = Align.Center;
         pill.Valign = Align.Start;
         pill.MarginTop = 12;
-        var label = Label.New("Connecting input…");
-        pill.Append(label);
+        pill.Append(Label.New("Connecting input…"));
         return pill;
     }
 

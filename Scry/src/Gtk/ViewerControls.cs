@@ -560,8 +560,7 @@ internal sealed class ViewerControls
         {
             foreach (var fps in StreamQualitySettings.FrameRateChoices)
             {
-                var value = fps;
-                submenu.AddItem($"{fps} fps", fps == _quality.Fps, () => Apply(_quality.WithFps(value)));
+                submenu.AddItem($"{fps} fps", fps == _quality.Fps, () => Apply(_quality.WithFps(fps)));
             }
         });
         page.AddSubmenu("Viewer Scaling", submenu =>
@@ -580,8 +579,7 @@ internal sealed class ViewerControls
     {
         foreach (var mode in VideoScalingModes.All)
         {
-            var value = mode;
-            page.AddItem(VideoScalingModes.Label(mode), mode == _video.ScalingMode, () => SetScaling(value));
+            page.AddItem(VideoScalingModes.Label(mode), mode == _video.ScalingMode, () => SetScaling(mode));
         }
     }
 

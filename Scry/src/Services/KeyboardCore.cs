@@ -157,8 +157,7 @@ public sealed class KeyboardCore
       // modifiers so no key is left under a modifier that is already gone.
       foreach (var code in _heldKeys.ToList())
       {
-         var keyCode = KeyTable.WireCode(code, host);
-         if (keyCode is { } wire)
+         if (KeyTable.WireCode(code, host) is { } wire)
             _send(new Wire("key-up", wire));
       }
 
@@ -166,8 +165,7 @@ public sealed class KeyboardCore
 
       foreach (var code in _ledger.ReleaseAll())
       {
-         var keyCode = KeyTable.WireCode(code, host);
-         if (keyCode is { } wire)
+         if (KeyTable.WireCode(code, host) is { } wire)
             _send(new Wire("key-up", wire));
       }
 
@@ -215,8 +213,7 @@ public sealed class KeyboardCore
       {
          foreach (var code in keys)
          {
-            var keyCode = KeyTable.WireCode(code, host);
-            if (keyCode is { } wire)
+            if (KeyTable.WireCode(code, host) is { } wire)
                _send(new Wire("key-up", wire));
          }
       };

@@ -2612,8 +2612,7 @@ public class SessionController
         _sessionDisplaced = after.Latch;
         foreach (var fx in effects)
         {
-            var effect = fx;
-            _lcWork.Enqueue(() => ExecuteLifecycleEffect(effect));
+            _lcWork.Enqueue(() => ExecuteLifecycleEffect(fx));
         }
         if (before.Phase != after.Phase)
             _lcWork.Enqueue(() => PublishLifecyclePhase(after));

@@ -286,8 +286,7 @@ namespace ScryLinuxHost.Shared.Ipc
         public async Task<(IpcEnvelope Envelope, byte[] Payload)> ReadAsync(CancellationToken ct = default)
         {
             var (json, payload) = await IpcFraming.ReadFrameAsync(_stream, ct).ConfigureAwait(false);
-            var envelope = IpcEnvelopeFactory.Deserialize(json);
-            return (envelope, payload);
+            return (IpcEnvelopeFactory.Deserialize(json), payload);
         }
     }
 

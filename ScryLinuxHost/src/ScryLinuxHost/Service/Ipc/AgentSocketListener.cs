@@ -72,8 +72,7 @@ public sealed class AgentSocketListener
     /// </summary>
     public string SocketPathFor(string sessionId)
     {
-        var dir = _runtime.ResolveSocketDir();
-        return Path.Combine(dir, Constants.AgentSocketName(_runtime.BootId, sessionId));
+        return Path.Combine(_runtime.ResolveSocketDir(), Constants.AgentSocketName(_runtime.BootId, sessionId));
     }
 
     /// <summary>
