@@ -144,7 +144,7 @@ internal sealed class MainWindow : Window
         {
             Hexpand = false,
             Vexpand = true,
-            WidthRequest = 160
+            WidthRequest = SidebarMinWidth
         };
         scrolledWindow.SetPolicy(PolicyType.Never, PolicyType.Automatic);
         Box box = GtkUi.Box(Orientation.Vertical, 6);
@@ -222,9 +222,9 @@ internal sealed class MainWindow : Window
         _paned.SetEndChild(_rightStack);
         _paned.SetResizeEndChild(resize: true);
         _paned.SetShrinkEndChild(true);
-        // 340 matches SidebarWidth. The start child neither resizes nor shrinks, so window resizes
+        // The start child neither resizes nor shrinks, so window resizes
         // go to the right-hand content.
-        _paned.SetPosition(340);
+        _paned.SetPosition(SidebarWidth);
         _rootOverlay = new global::Gtk.Overlay
         {
             Hexpand = true,
@@ -461,7 +461,7 @@ internal sealed class MainWindow : Window
         if (!_sidebarShell.Visible)
         {
             _sidebarShell.Visible = true;
-            _paned.SetPosition(340);
+            _paned.SetPosition(SidebarWidth);
         }
 
         _rightStack.SetVisibleChild(_hostStatusPanel);
@@ -508,7 +508,7 @@ internal sealed class MainWindow : Window
         _sidebarShell.Visible = showSidebar;
         if (showSidebar)
         {
-            _paned.SetPosition(340);
+            _paned.SetPosition(SidebarWidth);
         }
     }
 
@@ -1052,7 +1052,7 @@ internal sealed class MainWindow : Window
         if (!_sidebarShell.Visible)
         {
             _sidebarShell.Visible = true;
-            _paned.SetPosition(340);
+            _paned.SetPosition(SidebarWidth);
         }
 
         if (!_deviceVm.IsPairingCodeEntryVisible)

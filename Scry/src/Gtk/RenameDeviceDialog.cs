@@ -82,8 +82,7 @@ internal sealed class RenameDeviceDialog : Window
         originalRow.Append(originalValue);
         content.Append(originalRow);
 
-        // Matches the 64 passed to TruncateLabel below; change both together.
-        _entry = new Entry { MaxLength = 64 };
+        _entry = new Entry { MaxLength = DeviceListRules.MaxLabelUnits };
         _entry.SetText(currentLabel ?? string.Empty);
         _entry.SetPlaceholderText(originalName);
         A11y.SetLabel(_entry, "Friendly name");
@@ -98,7 +97,7 @@ internal sealed class RenameDeviceDialog : Window
             // TruncateLabel may count differently from the entry's MaxLength, so over-long text
             // can still get in; when the truncated length already equals the raw length there is
             // nothing to do.
-            if (DeviceListRules.TruncateLabel(raw, 64).Length == raw.Length) return;
+            if (DeviceListRules.TruncateLabel(raw, DeviceListRules.MaxLabelUnits).Length == raw.Length) return;
             trimQueued = true;
             // Trimming is deferred to idle rather than done inside the notify handler, where
             // SetText would raise text notify again while it is still being handled. The text is
@@ -107,7 +106,7 @@ internal sealed class RenameDeviceDialog : Window
             {
                 trimQueued = false;
                 var now = _entry.GetText();
-                var trimmed = DeviceListRules.TruncateLabel(now, 64);
+                var trimmed = DeviceListRules.TruncateLabel(now, DeviceListRules.MaxLabelUnits);
                 if (trimmed.Length != now.Length)
                 {
                     _entry.SetText(trimmed);

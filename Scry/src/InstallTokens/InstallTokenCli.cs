@@ -161,7 +161,7 @@ internal static partial class InstallTokenCli
                 // A missing value, a value with a sign or separator, and a count outside 1 to 25
                 // all give the same message, so usesText is only read once missing is false.
                 if (missingUses || !int.TryParse(usesText, NumberStyles.None, CultureInfo.InvariantCulture, out int count)
-                    || count is < 1 or > 25)
+                    || count is < InstallTokenText.MinUses or > InstallTokenText.MaxUses)
                 {
                     return Fail("--uses must be a number from 1 to 25.", out error);
                 }
@@ -181,7 +181,7 @@ internal static partial class InstallTokenCli
                 }
 
                 string trimmed = labelText!.Trim();
-                if (trimmed.Length > 64)
+                if (trimmed.Length > InstallTokenText.MaxLabelLength)
                 {
                     return Fail("--label can be at most 64 characters.", out error);
                 }

@@ -123,11 +123,11 @@ internal sealed class InstallTokensViewModel
         // Checked before the busy test, so bad input is reported even while another action runs.
         if (expiryIndex < 0 || expiryIndex >= InstallTokenText.ExpiryChoices.Count)
             return new(null, "Choose an expiry between 10 minutes and 7 days.");
-        if (uses is < 1 or > 25)
+        if (uses is < InstallTokenText.MinUses or > InstallTokenText.MaxUses)
             return new(null, "Choose between 1 and 25 uses.");
 
         var trimmed = label?.Trim();
-        if (trimmed is not null && trimmed.Length > 64)
+        if (trimmed is not null && trimmed.Length > InstallTokenText.MaxLabelLength)
             return new(null, "That label can't be used. Keep it to 64 characters.");
         if (IsBusy)
             return new(null, null);

@@ -643,7 +643,7 @@ public static class SessionLifecycle
             message = err.Message.Trim();
             // Host-supplied text is trimmed and cut to 512 characters before it reaches the card;
             // a blank message falls back to the built-in copy.
-            if (message.Length > 512) message = message.Substring(0, 512);
+            if (message.Length > Scry.Client.SessionStrings.HostMessageMaxLength) message = message.Substring(0, Scry.Client.SessionStrings.HostMessageMaxLength);
         }
 
         return err.Code switch

@@ -38,7 +38,7 @@ internal partial class InstallTokenCreateView : UserControl
         }
 
         // Uses run from 1 to 25; SetForm clamps to the same range, so index = uses - 1.
-        for (var uses = 1; uses <= 25; uses++)
+        for (var uses = Scry.InstallTokens.InstallTokenText.MinUses; uses <= Scry.InstallTokens.InstallTokenText.MaxUses; uses++)
         {
             UsesChoice.Items.Add(new ComboBoxItem
             {
@@ -82,7 +82,7 @@ internal partial class InstallTokenCreateView : UserControl
             }
         }
         // A value of 0 or below selects 1, and a value above 25 selects 25.
-        UsesChoice.SelectedIndex = Math.Clamp(uses, 1, 25) - 1;
+        UsesChoice.SelectedIndex = Math.Clamp(uses, Scry.InstallTokens.InstallTokenText.MinUses, Scry.InstallTokens.InstallTokenText.MaxUses) - 1;
         LabelBox.Text = label ?? string.Empty;
     }
 

@@ -201,7 +201,7 @@ public static class SecondDisplayWire
         if (slot.ValueKind != JsonValueKind.Number || !slot.TryGetDouble(out var value)) return null;
         // Any other number, including 1.5 or 0, yields null.
         return value == 1 ? 1
-            : value == 2 ? 2
+            : value == SecondSlot ? SecondSlot
             : null;
     }
 
@@ -216,7 +216,7 @@ public static class SecondDisplayWire
             ["message"] = message
         };
         // Slot 1 is left out, so a failure without a slot field reads as the main window's.
-        if (slot == 2) body["slot"] = 2;
+        if (slot == SecondSlot) body["slot"] = SecondSlot;
         return body;
     }
 }

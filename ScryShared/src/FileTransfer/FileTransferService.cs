@@ -271,7 +271,7 @@ public sealed class FileTransferService
 
                 // The limit is 5 non-terminal outgoing items. Terminal rows that are still
                 // displayed do not count.
-                if (InFlightOutgoingLocked() >= 5)
+                if (InFlightOutgoingLocked() >= FileTransferProtocol.Limits.MaxInFlightPerSide)
                 {
                     LastRefusal = "Remove a file to add another (max 5).";
                     mutated = true; // KU6: every non-false return fires TransfersChanged.
@@ -526,7 +526,7 @@ public sealed class FileTransferService
             .Select(i => i.Slot)
             .ToHashSet();
 
-        for (var slot = 0; slot < 5; slot++)
+        for (var slot = 0; slot < FileTransferProtocol.Limits.MaxInFlightPerSide; slot++)
         {
             if (!usedSlots.Contains(slot))
             {
@@ -905,7 +905,7 @@ public sealed class FileTransferService
 
                 // This limit of 5 mirrors the sender's own limit. Offers beyond it are declined
                 // and never appear in the incoming lane.
-                if (InFlightIncomingLocked() >= 5)
+                if (InFlightIncomingLocked() >= FileTransferProtocol.Limits.MaxInFlightPerSide)
                 {
                     var wiring = _wiring;
                     if (wiring is null) { return; }
@@ -1100,7 +1100,7 @@ public sealed class FileTransferService
                 // value (-1) gives 0.
                 var ackedBytes = Math.Min(
                     st.Size,
-                    (ackedThrough + 1L) * 16384L);
+                    (ackedThrough + 1L) * FileTransferProtocol.Limits.ChunkBytes);
 
                 // Progress is reported only for a transfer that has been accepted or is already
                 // sending. A late flow message after completion, decline or cancel therefore
@@ -1590,7 +1590,7 @@ public sealed class FileTransferService
             wiring.SendControl("file_slots", new Dictionary<string, object?>
             {
                 ["inflight"] = inflight,
-                ["max"] = 5,
+                ["max"] = FileTransferProtocol.Limits.MaxInFlightPerSide,
             });
         }
     }
@@ -1651,7 +1651,7 @@ public sealed class FileTransferService
                 }
 
                 // Validate payload size.
-                if (payload.Count > 16384
+                if (payload.Count > FileTransferProtocol.Limits.ChunkBytes
                     || st.WrittenBytes + payload.Count > st.Size)
                 {
                     // Oversized or overflow chunk → abort.
@@ -1863,7 +1863,7 @@ public sealed class FileTransferService
                     return;
                 }
 
-                var buf = new byte[16384];
+                var buf = new byte[FileTransferProtocol.Limits.ChunkBytes];
                 // The loop sends chunks until the whole size is sent, or until the channel backs
                 // up, a read fails, or a send fails. SentBytes and NextChunkIndex persist across
                 // pumps, so a resumed pump continues where the last one stopped.
@@ -1881,7 +1881,7 @@ public sealed class FileTransferService
                     // Every chunk is 16384 bytes except possibly the last. For example, a
                     // 40000-byte file is sent as 16384, 16384 and 7232.
                     var toRead = (int)Math.Min(
-                        16384L,
+                        FileTransferProtocol.Limits.ChunkBytes,
                         st.Size - st.SentBytes);
 
                     int bytesRead;

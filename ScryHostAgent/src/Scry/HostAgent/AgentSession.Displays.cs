@@ -128,7 +128,7 @@ public sealed partial class AgentSession : IAsyncDisposable
             var device = Scry.Shared.Displays.PreferredDisplay.DeviceNameFromDisplayId(body.DisplayId);
             if (device != null)
                 await Win32DisplayModes.WaitForScreenSizeAsync(
-                    device, outcome.Width, outcome.Height, TimeSpan.FromSeconds(3)).ConfigureAwait(false);
+                    device, outcome.Width, outcome.Height, ScreenSettleTimeout).ConfigureAwait(false);
         }
         _log.LogInformation("Second display {DisplayId}: mode {Width}x{Height} -> ok={Ok} {Detail}",
             body.DisplayId, outcome.Width, outcome.Height, outcome.Ok, outcome.Detail ?? string.Empty);

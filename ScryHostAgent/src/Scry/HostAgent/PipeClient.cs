@@ -63,7 +63,7 @@ public sealed class PipeClient(
     public Task WriteRawAsync(ReadOnlyMemory<byte> pcm)
     {
         var copy = pcm.ToArray();
-        var envelope = IpcEnvelopeFactory.Build("AudioFrame", new AudioFrameBody(48_000, 2, copy.Length / 4), args.SessionId);
+        var envelope = IpcEnvelopeFactory.Build("AudioFrame", new AudioFrameBody(Capture.WasapiLoopbackAudioCapturer.OutputSampleRate, Capture.WasapiLoopbackAudioCapturer.OutputChannels, copy.Length / 4), args.SessionId);
         return WriteEnvelopeAsync(envelope, copy);
     }
 

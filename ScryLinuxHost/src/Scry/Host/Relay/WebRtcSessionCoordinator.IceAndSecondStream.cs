@@ -383,7 +383,7 @@ public DiagnosticHostStats? CaptureStatsSnapshot()
     return new DiagnosticHostStats(
         SessionId: sessionId,
         Codec: _activeCodec.ToString(),
-        Fps: (int)Math.Round(capture?.FpsActual ?? 30.0),
+        Fps: (int)Math.Round(capture?.FpsActual ?? DefaultFps),
         MaxDim: DefaultMaxDimension,
         BitrateBps: _lastReportedBitrateBps,
         FramesEncoded: Interlocked.Read(ref _framesEncoded),
