@@ -204,10 +204,7 @@ public sealed partial class SecondDisplaySession
 		// adopts it.
 		SecondDisplayId = IsOpen ? second.SecondDisplayId : null;
 		// A switch is done once the inventory names a different second display.
-		if (_switchingSince is not null && SecondDisplayId is not null && SecondDisplayId != previous)
-		{
-			_switchingSince = null;
-		}
+		EndSwitchOnMove(previous);
 		// So the monitor the window shows survives into the next request, instead of
 		// being mistaken for "no pick".
 		if (SecondDisplayId is int id)
@@ -348,10 +345,7 @@ public sealed partial class SecondDisplaySession
 			int? previous = SecondDisplayId;
 			SecondDisplayId = state.DisplayId ?? SecondDisplayId;
 			// A switch is also done once a showing reading names a different second display.
-			if (_switchingSince is not null && SecondDisplayId is not null && SecondDisplayId != previous)
-			{
-				_switchingSince = null;
-			}
+			EndSwitchOnMove(previous);
 			// ...and what a later reconnect re-opens - the real slot, after a switch,
 			// not the id the first open asked for.
 			if (SecondDisplayId is int id)
