@@ -1,8 +1,8 @@
 namespace Scry.Services;
 
 /// <summary>
-/// Receiver-side RTP sequence accounting for the packet-loss counter: every accepted
-/// <c>RTPVideoFrame</c> records its first packet's sequence, and a poll snapshot gives the
+/// Receiver-side RTP sequence accounting for the packet-loss counter: every received video RTP
+/// packet records its sequence, and a poll snapshot gives the
 /// count of received packets and the contiguous sequence span they cover. A gap in the run is a
 /// lost packet until it arrives, so <c>Lost = Expected - Received</c>, which is exactly what
 /// <see cref="ConnectionStats.PacketLoss"/> reads. 16-bit sequences wrap, so extension is
@@ -19,20 +19,20 @@ public sealed class RtpLossCounter
     private long _base = -1;
     private long _highest = -1;
     /// <summary>
-    /// Counts every accepted frame, including duplicates and reordered ones. A duplicate raises
+    /// Counts every received packet, including duplicates and reordered ones. A duplicate raises
     /// Received without widening the span, so Expected minus Received can fall.
     /// </summary>
     private long _received;
 
     /// <summary>
-    /// Record an accepted video frame's first-packet sequence.
+    /// Record a received video packet's sequence.
     /// </summary>
     public void Record(ushort sequence)
     {
         lock (_lock)
         {
             _received++;
-            // The first frame after construction or Reset sets both ends of the span to its
+            // The first packet after construction or Reset sets both ends of the span to its
             // sequence, so the span starts at one.
             if (_highest < 0)
             {
@@ -62,7 +62,7 @@ public sealed class RtpLossCounter
     /// <summary>
     /// Point-in-time <c>(packetsReceived, packetsExpected)</c> for
     /// <c>ConnectionStats.Sample</c>: the span's received packet count and the sequence
-    /// span it covers. <c>(0, 0)</c> before any accepted frame this session.
+    /// span it covers. <c>(0, 0)</c> before any packet this session.
     /// </summary>
     public (long Received, long Expected) Snapshot()
     {

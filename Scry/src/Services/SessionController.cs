@@ -3964,13 +3964,13 @@ public class SessionController
     /// </summary>
     private void PublishConnectionStats()
     {
-        var (lost, received) = _lossCounter.Snapshot();
+        var (received, expected) = _lossCounter.Snapshot();
         var sample = new ConnectionStats.Sample(
             At: _inputClock.Elapsed,
             BytesReceived: Interlocked.Read(ref _inboundVideoBytes),
             FramesDecoded: Interlocked.Read(ref _framesDecoded),
             PacketsReceived: received,
-            PacketsExpected: received + lost,
+            PacketsExpected: expected,
             RoundTripMs: ReadRoundTripMs(),
             CodecMime: _negotiatedVideoCodec == "unknown" ? null : _negotiatedVideoCodec,
             FrameWidth: _lastFrameWidth,
