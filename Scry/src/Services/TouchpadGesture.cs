@@ -94,10 +94,8 @@ public sealed class TouchpadGesture
             // would reopen the pan toward Initial the moment a second one began
             if (previous == Status.Inertia && current == Status.Running)
             {
-                // Closing the gesture here and re-anchoring the start scale makes a second touch
-                // during inertia start as a new gesture. Without the re-anchor, the scale left
-                // over from the inertia would read as a pinch.
-                EndGesture();
+                // Only the start scale is re-anchored. Without it, the scale left over from the
+                // inertia would read as a pinch.
                 _startScale = _lastScale;
             }
             // At Ready the element still reports the previous use's decay transform, which the
