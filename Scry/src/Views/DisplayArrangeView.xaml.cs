@@ -641,10 +641,10 @@ public partial class DisplayArrangeView : UserControl, ISheetContent, IDisposabl
         {
             if (_dragId != id) return;
             var point = e.GetPosition(Stage);
-            // The position is read before the capture is released, because releasing raises
+            // The drop ends the drag before the capture is released, because releasing raises
             // LostMouseCapture, which would otherwise cancel this same drag first.
-            root.ReleaseMouseCapture();
             EndPointer(point);
+            root.ReleaseMouseCapture();
             e.Handled = true;
         };
         root.LostMouseCapture += (_, _) =>
