@@ -1476,11 +1476,15 @@ public partial class SettingsWindow : Window
         {
             try
             {
-                // A failed confirmation is swallowed, and the toggle and mirror below are still
-                // set to off.
                 await firehose.Consent.ConfirmOptOutAsync();
             }
-            catch { }
+            catch (Exception ex)
+            {
+                // A failed confirmation changes nothing: the card is re-read from the library.
+                DiagnosticLogBuffer.Shared.Warn("SettingsWindow", "ConfirmOptOutAsync failed; nothing changed", ex);
+                await InitErrorTelemetryToggleAsync();
+                return;
+            }
         }
         ErrorTelemetryOptOutNote.Visibility = Visibility.Collapsed;
         ErrorTelemetryToggle.IsChecked = false;
