@@ -9,4 +9,5 @@ public enum ExperienceLandingKind
     App,
     MoneySurface,
     Hold,
+    EndingQuestion,
 }
